@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using UnityEngine;
+
+public class CommandLineHelper : MonoBehaviour
+{
+	public MultiplayerTestClient botClient;
+
+	public static bool IsTestClient
+	{
+		get;
+		private set;
+	}
+
+	private void Awake()
+	{
+
+		string[] commandLineArgs = System.Environment.GetCommandLineArgs();
+		Debug.Log("Command line: " + ((commandLineArgs != null) ? string.Join(",", commandLineArgs) : "null"));
+	}
+
+	/// <summary>
+	/// Matches whole arguments exactly. The overload below matches by prefix.
+	/// </summary>
+	public static bool HasCommandlineArgument(string arg)
+	{
+		string[] args = System.Environment.GetCommandLineArgs();
+        return args != null && args.Contains(arg);
+	}
+
+	/// <summary>
+	/// Matches by prefix, so "-port" also matches "-portal". The value is the text after the last
+	/// colon, or the whole argument when there is no colon.
+	/// </summary>
+	public static bool HasCommandlineArgument(string arg, out string value)
+	{
+		string[] commandLineArgs = System.Environment.GetCommandLineArgs();
+		for (int i = 0; i < commandLineArgs.Length; i++)
+		{
+			string text = commandLineArgs[i];
+			if (text.StartsWith(arg))
+			{
+				value = text.Split(new char[]
+				{
+					':'
+				}).Last<string>();
+				return true;
+			}
+		}
+		value = string.Empty;
+		return false;
+    }
+}

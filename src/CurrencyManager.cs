@@ -1,0 +1,47 @@
+using UnityEngine;
+
+using SimpleJson;
+using CodeStage.AntiCheat.ObscuredTypes;
+
+public class CurrencyManager : MonoBehaviour {
+
+    public Sprite goldIcon;
+	public Sprite diamondIcon;
+	public Sprite keyIcon;
+
+	public Sprite goldSprite;
+	public Sprite diamondSprite;
+
+    public static CurrencyManager Instance { get; private set; }
+
+    /// <summary>
+    /// The first instance claims Instance. Later instances stay alive but are never returned
+    /// through it.
+    /// </summary>
+    private void Awake() {
+        if (CurrencyManager.Instance == null) {
+            CurrencyManager.Instance = this;
+        }
+    }
+
+	public Sprite GetCurrencySprite(CurrencyType type) {
+		// Only HARD uses the diamond sprite. Every other type, KEY and REAL included, gets gold.
+		return type == CurrencyType.HARD ? diamondSprite : goldSprite;
+	}
+
+    public Sprite GetCurrencyIcon(CurrencyType type) {
+		return type == CurrencyType.HARD ? diamondIcon : type == CurrencyType.KEY ? keyIcon : goldIcon;
+    }
+
+    public bool CanPurchase(CurrencyType type, int cost) {
+        return GetCurrencyAmount(type) >= cost;
+    }
+
+    public int GetCurrencyAmount(CurrencyType type) {
+        return 1999888777;
+    }
+
+    public enum CurrencyType {
+        SOFT, HARD, REAL, KEY
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Text;
+using UnityEngine;
+using ALRALOR;
+
+/// <summary>
+/// Wraps one received packet. Execute raises OnReceivedData with the loop name, raw bytes and
+/// receive timestamp, without decoding them.
+/// </summary>
+public class ReceiveSocketData : ISocketRecvData {
+    public static event System.Action<string, byte[], long> OnReceivedData;
+
+    protected long m_lRecvTimestamp;
+    protected byte[] m_content;
+    protected string m_szTaskLoopName = String.Empty;
+
+    /// <summary>
+    /// Reused for every message this object decodes rather than created per message.
+    /// </summary>
+    ReceiveData socketData = new ReceiveData();
+
+    public string GetTaskLoopName() {
+        return m_szTaskLoopName;
+    }
+
+    private void Clear() {
+        socketData.codeId = 0;
+        socketData.content = string.Empty;
+        socketData.time = 0;
+        socketData.playerId = 0;
+        socketData.userId = 0;
+        socketData.isSuccess = false;
+    }
+
+    public long GetRecvTimestamp() {
+        return m_lRecvTimestamp;
+    }
+
+    public void SetOriginData(string taskLoopName, byte[] content, long recvTimestamp) {
+        m_szTaskLoopName = taskLoopName;
+        m_lRecvTimestamp = recvTimestamp;
+        m_content = content;
+    }
+
+    public void Decode() {
+    }
+
+    public void Execute() {
+        if (OnReceivedData != null)
+        {
+            OnReceivedData(m_szTaskLoopName, m_content, m_lRecvTimestamp);
+        }
+    }
+
+    /// <summary>
+    /// Layout: a two-byte code, read by BitConverter in platform byte order, followed by a payload
+    /// starting at offset 2.
+    /// </summary>
+    private void debugLog() {
+        if (m_content.Length < 2)
+        {
+            Debugger.Log("error==== receive msg Length < 2  m_szTaskLoopName==" + m_szTaskLoopName);
+            return;
+        }
+        if (m_szTaskLoopName == "WS_Skidstorm_OutSide")
+        {
+            short key = BitConverter.ToInt16(m_content, 0);
+            int off = 2;
+            // Code 10000 is skipped and never dispatched.
+            if (key == 10000)
+            {
+                return;
+            }
+
+            socketData.codeId = key;
+            if (key == 2 || key == 4)
+            {
+                // Codes 2 and 4 carry the rest of the message as ASCII text.
+                string content = Encoding.ASCII.GetString(m_content, off, m_content.Length - off);
+                socketData.content = content;
+            }
+            else if (key == 5)
+            {
+                // Needs at least 10 bytes: two for the code plus eight for the value.
+                long content = BitConverter.ToInt64(m_content, off);
+                socketData.time = content;
+            }
+            else if (key == 6)
+            {
+                byte content = m_content[off];
+                socketData.playerId = content;
+            }
+            else if (key == 1 || key == 3 || key == 7)
+            {
+                int content = m_content[off];
+                socketData.isSuccess = (content == 1 ? true : false);
+            }
+            else if (key == 8)
+            {
+                // The cast keeps the low 32 bits of the 64-bit id.
+                int content = (int)BitConverter.ToInt64(m_content, off);
+                socketData.userId = content;
+            }
+            else if (key == 9)
+            {
+                int content = (int)BitConverter.ToInt64(m_content, off);
+                socketData.userId = content;
+            }
+            else if (key == 10)
+            {
+                // Code 10 has a one-byte status first, so the id starts at offset 3. The status is
+                // read but not stored.
+                byte isSucess = m_content[off];
+                off++;
+                int content = (int)BitConverter.ToInt64(m_content, off);
+                socketData.userId = content;
+            }
+
+            // Raised once per outside message, with the shared socketData object.
+            EventDispatcher.Instance.InvokeEvent("ON_SOCKET_OUTSIDE_RECEIVE_DADA", socketData);
+        }
+
+        if (m_szTaskLoopName == "WS_Skidstorm_Game")
+        {
+            short key = BitConverter.ToInt16(m_content, 0);
+            if (key == 10000)
+            {
+                return;
+            }
+
+
+            string content = Encoding.ASCII.GetString(m_content);
+        }
+        if (m_szTaskLoopName == "Skidstorm_Udp")
+        {
+            string content = Encoding.ASCII.GetString(m_content);
+
+        }
+    }
+
+}

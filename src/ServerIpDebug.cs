@@ -1,0 +1,43 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class ServerIpDebug : MonoBehaviour {
+
+	public InputField IpAddress;
+    public Text ErrorMessage;
+	private bool changed = false;
+
+    public void OnIpButton(GameObject button)
+    {
+        // Copies the label of the pressed preset button into the field.
+        IpAddress.text = button.GetComponentInChildren<Text>().text;
+        changed = true;
+    }
+
+	public void OnOkButton()
+	{
+		// Without a change, the panel closes at once. Otherwise the new URL is applied before
+		// login, and the panel closes only if login succeeds. A failed login leaves the URL
+		// applied.
+		if (changed)
+		{
+            ErrorMessage.text = "checking...";
+			Backend.Instance.ServerUrl = IpAddress.text;
+			StartupHelper.Instance.BackendLogin(delegate(bool success)
+				{
+                    if (success)
+                    {
+                        Destroy(this.gameObject);
+                    }
+                    else
+                    {
+						ErrorMessage.text = "invalid server";
+                    }
+				}, false);
+		}
+		else
+		{
+			Destroy(this.gameObject);
+		}
+	}
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+
+namespace TMPro
+{
+    public class FastAction /*growable list of delegates that allows us to remove items quickly*/
+    {
+        /// <summary>
+        /// The lookup maps each delegate to its list node, so Remove needs no list search.
+        /// </summary>
+        private LinkedList<Action> delegates = new LinkedList<Action>();
+        private Dictionary<Action, LinkedListNode<Action>> lookup = new Dictionary<Action, LinkedListNode<Action>>();
+
+        public void Add(Action rhs)
+        {
+            // A delegate added twice is kept once and called once.
+            if (lookup.ContainsKey(rhs))
+                return;
+
+            LinkedListNode<Action> node = delegates.AddLast(rhs);
+            lookup[rhs] = node;
+        }
+
+        public void Remove(Action rhs)
+        {
+            LinkedListNode<Action> node;
+            if (lookup.TryGetValue(rhs, out node))
+            {
+                lookup.Remove(rhs);
+                delegates.Remove(node);
+            }
+        }
+
+        /// <summary>
+        /// Calls delegates in the order they were added. Removing the running node inside its own
+        /// callback clears its Next, and the loop stops there.
+        /// </summary>
+        public void Call()
+        {
+            var node = delegates.First;
+            while (node != null)
+            {
+                node.Value();
+                node = node.Next;
+            }
+        }
+    }
+}
