@@ -110,6 +110,6 @@ public class ADMenu : BaseMenuController
 
     public void OnShowInterstitial()
     {
-        MyAdManager.Instance.ShowInterstitial();
+        MyAdManager.Instance.ShowInterstitial(null);
     }
 }

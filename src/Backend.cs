@@ -1008,7 +1008,7 @@ public class Backend : UnityEngine.MonoBehaviour
 				else
 				{
 					Dictionary<string, string> dictionary = new Dictionary<string, string>();
-					dictionary["login"] = GetLoginJson(null, false).ToString();
+					dictionary["login"] = GetLoginJson((string)null, false).ToString();
 					dictionary["content-type"] = "application/json";
 					HttpHelper.Instance.Request(BackendURL("/load/binary"), null, dictionary, delegate(WebRequest req)
 					{

@@ -42,7 +42,7 @@ public class MusicManager : MonoBehaviour
         playerCar.carSounds.recoverSound();
       if (GameManager.Instance.Cars != null)
       {
-        for (int index = 0; index < GameManager.Instance.Cars.Length; ++index)
+        for (int index = 0; index < GameManager.Instance.Cars.Count; ++index)
         {
           ArcadeCarController car = GameManager.Instance.Cars[index];
           if ((Object) car != (Object) null && (Object) car.carSounds != (Object) null)
@@ -53,7 +53,7 @@ public class MusicManager : MonoBehaviour
         Debug.Log((object) "alex : OnMusicWillEnterForeground GameManager.Instance.Cars == null");
       if (GameManager.Instance.ghostCars != null)
       {
-        for (int index = 0; index < GameManager.Instance.ghostCars.Length; ++index)
+        for (int index = 0; index < GameManager.Instance.ghostCars.Count; ++index)
         {
           ArcadeCarController ghostCar = GameManager.Instance.ghostCars[index];
           if ((Object) ghostCar != (Object) null && (Object) ghostCar.carSounds != (Object) null)
@@ -83,7 +83,7 @@ public class MusicManager : MonoBehaviour
         playerCar.carSounds.mute();
       if (GameManager.Instance.Cars != null)
       {
-        for (int index = 0; index < GameManager.Instance.Cars.Length; ++index)
+        for (int index = 0; index < GameManager.Instance.Cars.Count; ++index)
         {
           ArcadeCarController car = GameManager.Instance.Cars[index];
           if ((Object) car != (Object) null && (Object) car.carSounds != (Object) null)
@@ -94,7 +94,7 @@ public class MusicManager : MonoBehaviour
         Debug.Log((object) "alex : GameManager.Instance.Cars == null");
       if (GameManager.Instance.ghostCars != null)
       {
-        for (int index = 0; index < GameManager.Instance.ghostCars.Length; ++index)
+        for (int index = 0; index < GameManager.Instance.ghostCars.Count; ++index)
         {
           ArcadeCarController ghostCar = GameManager.Instance.ghostCars[index];
           if ((Object) ghostCar != (Object) null && (Object) ghostCar.carSounds != (Object) null)

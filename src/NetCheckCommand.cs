@@ -2,7 +2,7 @@ using UnityEngine;
 using CodeStage.AntiCheat.ObscuredTypes;
 using System.Collections.Generic;
 using SimpleJson;
-using Backend;
+using static Backend;
 /// <summary>
 /// Decides which backend requests are answered from the cached player data on the device, and runs
 /// them there, replying with a JsonResponse shaped like a server reply.

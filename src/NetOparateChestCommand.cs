@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Backend;
+using static Backend;
 using SimpleJson;
 using CodeStage.AntiCheat.ObscuredTypes;
 using GameVideoAD;

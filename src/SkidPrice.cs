@@ -1,4 +1,4 @@
-using Backend;
+using static Backend;
 using SimpleJson;
 using FenvaRex;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ALRALOR.Thread;
 
 namespace ALRALOR
 {
@@ -14,6 +13,7 @@ namespace ALRALOR
         #region 任务信息
         public enum EManagerState
         {
+            MgrState_Null,
             MgrState_Uninited,
             MgrState_Inited,
             MgrState_WillDestroy
@@ -22,7 +22,7 @@ namespace ALRALOR
         /// Start sets Inited and OnApplicationQuit sets Uninited; Update and the pause handlers do
         /// nothing unless Inited.
         /// </summary>
-        protected EManagerState _EMgrState = EManagerState.MgrState_Uninited;
+        protected EManagerState _EMgrState = EManagerState.MgrState_Null;
 
         // task loop name 
         public static string ActiveHttpTaskLoop = "OT_HttpTaskLoop";

@@ -1,0 +1,49 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+/// <summary>
+/// The Unity player's part for the first scene: what the "init" scene holds, built as Unity would load it.
+/// </summary>
+public static class InitScene
+{
+    /// <summary>
+    /// The persistent objects that SingletonInstanceController spawns once per process, as prefabs.
+    /// </summary>
+    public static GameObject[] InitObjects()
+    {
+        GameObject singletons = EngineLoop.CreatePrefab("Singletons");
+        singletons.AddComponent<Singleton>();
+        singletons.AddComponent<AsyncSceneManager>();
+        singletons.AddComponent<CommandLineHelper>();
+        return new GameObject[] { singletons };
+    }
+
+    /// <summary>Registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
+    public static void Register()
+    {
+        EngineLoop.RegisterScene(Singleton.initScene, () =>
+        {
+            // Created first, so its Awake spawns the persistent objects before GameInitializer wakes.
+            GameObject controller = new GameObject("SingletonInstanceController");
+            controller.AddComponent<SingletonInstanceController>().InitObjects = InitObjects();
+
+            GameObject canvas = new GameObject("Canvas");
+            GameObject splash = new GameObject("Splash", typeof(Image));
+            splash.transform.SetParent(canvas.transform, false);
+
+            GameObject initializer = new GameObject("GameInitializer");
+            initializer.AddComponent<GameInitializer>().splash = splash.GetComponent<Image>();
+        });
+        EngineLoop.RegisterScene(Singleton.splashScene, () =>
+        {
+            new GameObject("SplashMenu").AddComponent<SplashMenuController>();
+        });
+    }
+
+    /// <summary>Loads the first scene, as the player does at start.</summary>
+    public static void Load()
+    {
+        SceneManager.LoadScene(Singleton.initScene);
+    }
+}

@@ -1,0 +1,73 @@
+using UnityEngine;
+
+/// <summary>
+/// A car's visual effects: the tire marks (TireMarkGenerators, on while the car drifts), the shadow's alpha, and whether any of the car's renderers is visible.
+/// </summary>
+public class CarEffectsController : MonoBehaviour
+{
+    /// <summary>Tells whether the car is seen: any of its renderers is visible.</summary>
+    public class VisibilityHelper
+    {
+        public Transform root;
+
+        public bool IsVisible()
+        {
+            if (root == null) return false;
+            foreach (Renderer r in root.GetComponentsInChildren<Renderer>())
+            {
+                if (r.isVisible) return true;
+            }
+            return false;
+        }
+    }
+
+    public VisibilityHelper visibilityHelper = new VisibilityHelper();
+
+    private ArcadeCarController car;
+
+    void Awake()
+    {
+        car = GetComponent<ArcadeCarController>();
+        visibilityHelper.root = transform;
+        if (car != null)
+        {
+            car.OnDriftStarted += StartTireMarks;
+            car.OnDriftEnded += EndTireMarks;
+        }
+    }
+
+    void OnDestroy()
+    {
+        if (car != null)
+        {
+            car.OnDriftStarted -= StartTireMarks;
+            car.OnDriftEnded -= EndTireMarks;
+        }
+    }
+
+    private void StartTireMarks()
+    {
+        foreach (var generator in car.TireMarkGenerators)
+        {
+            if (generator != null) generator.enabled = true;
+        }
+    }
+
+    /// <summary>Stops the current tire marks; they start again on the next drift.</summary>
+    public void EndTireMarks()
+    {
+        if (car == null) return;
+        foreach (var generator in car.TireMarkGenerators)
+        {
+            if (generator != null) generator.enabled = false;
+        }
+    }
+
+    public void SetAlpha(float a)
+    {
+        if (car != null && car.shadow != null)
+        {
+            car.shadow.SetAlpha(a);
+        }
+    }
+}

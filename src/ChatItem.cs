@@ -1,0 +1,21 @@
+using System.Globalization;
+using UnityEngine;
+
+/// <summary>
+/// One row of the chat list.
+/// </summary>
+public class ChatItem : MonoBehaviour
+{
+    /// <summary>
+    /// "RRGGBB" or "RRGGBBAA", with or without a leading '#'; alpha is 255 when absent.
+    /// </summary>
+    public static Color HexToColor(string hex)
+    {
+        hex = hex.TrimStart('#');
+        byte r = byte.Parse(hex.Substring(0, 2), NumberStyles.HexNumber);
+        byte g = byte.Parse(hex.Substring(2, 2), NumberStyles.HexNumber);
+        byte b = byte.Parse(hex.Substring(4, 2), NumberStyles.HexNumber);
+        byte a = hex.Length >= 8 ? byte.Parse(hex.Substring(6, 2), NumberStyles.HexNumber) : (byte)255;
+        return new Color32(r, g, b, a);
+    }
+}

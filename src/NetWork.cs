@@ -1,0 +1,4 @@
+// Imported by first-commit files; holds nothing.
+namespace NetWork
+{
+}
