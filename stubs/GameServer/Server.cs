@@ -90,6 +90,7 @@ namespace GameServer
         partial void MapAnalyticsRoutes();
         partial void MapChestRoutes();
         partial void MapRoomRoutes();
+        partial void MapSocketRoutes();
 
         /// <summary>Starts the servers on 127.0.0.1; port 0 takes a free one.</summary>
         public static Server Start(int port = 0)
@@ -106,6 +107,7 @@ namespace GameServer
             MapAnalyticsRoutes();
             MapChestRoutes();
             MapRoomRoutes();
+            MapSocketRoutes();
 
             WebApplicationBuilder builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
