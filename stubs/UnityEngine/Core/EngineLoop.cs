@@ -77,12 +77,18 @@ namespace UnityEngine
             while (Time.s_Unscaled < end) Step();
         }
         /// <summary>Steps until condition() is true or maxSeconds of simulated time passed; returns whether it became true.</summary>
+        /// <summary>
+        /// Steps until condition holds, for at most maxSeconds of simulated time; then, for work that
+        /// runs outside the loop (a server's answer), it goes on in real time up to maxSeconds more.
+        /// </summary>
         public static bool RunUntil(Func<bool> condition, float maxSeconds)
         {
             if (condition()) return true;
             double end = Time.s_Unscaled + maxSeconds - 1e-6;
-            while (Time.s_Unscaled < end)
+            Stopwatch real = null;
+            while (Time.s_Unscaled < end || (real ??= Stopwatch.StartNew()).Elapsed.TotalSeconds < maxSeconds)
             {
+                if (real != null) Thread.Sleep(TimeSpan.FromSeconds(FrameDeltaTime));
                 Step();
                 if (condition()) return true;
             }
