@@ -30,7 +30,10 @@ public class EncryptValue : ICloneable
 
     public EncryptValue Clone()
     {
-        return new EncryptValue(this);
+        // A copy of the same runtime type (an EncryptInt clones to an EncryptInt), under a new key.
+        EncryptValue copy = (EncryptValue)MemberwiseClone();
+        copy.SetData(GetData());
+        return copy;
     }
 
     object ICloneable.Clone()
@@ -80,6 +83,7 @@ public class EncryptInt : EncryptValue
 {
     public EncryptInt()
     {
+        Set(0);
     }
 
     public EncryptInt(int value)
@@ -122,16 +126,18 @@ public class EncryptInt : EncryptValue
 
     /// <summary>
     /// Compares decoded values, not stored bytes, because equal values usually carry different
-    /// keys. Both operands must be non-null.
+    /// keys. A null operand equals only null.
     /// </summary>
     public static bool operator ==(EncryptInt value1, EncryptInt value2)
     {
+        if (ReferenceEquals(value1, null) || ReferenceEquals(value2, null))
+            return ReferenceEquals(value1, value2);
         return value1.Get() == value2.Get();
     }
 
     public static bool operator !=(EncryptInt value1, EncryptInt value2)
     {
-        return value1.Get() != value2.Get();
+        return !(value1 == value2);
     }
 
     public override string ToString()
@@ -144,6 +150,7 @@ public class EncryptFloat : EncryptValue
 {
     public EncryptFloat()
     {
+        Set(0);
     }
 
     public EncryptFloat(float value)
@@ -182,6 +189,7 @@ public class EncryptDouble : EncryptValue
 {
     public EncryptDouble()
     {
+        Set(0);
     }
 
     public EncryptDouble(double value)
@@ -220,6 +228,7 @@ public class EncryptLong : EncryptValue
 {
     public EncryptLong()
     {
+        Set(0);
     }
 
     public EncryptLong(long value)

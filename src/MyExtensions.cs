@@ -185,8 +185,8 @@ public static class MyExtensions
         var items = new T[arr.Count];
         for (int i = 0; i < items.Length; i++)
         {
-            // Each element must already be of type T; numbers are not converted here.
-            items[i] = (T)arr[i];
+            // Elements of another type (JSON numbers are long or double) are converted to T.
+            items[i] = arr[i] is T ? (T)arr[i] : (T)Convert.ChangeType(arr[i], typeof(T));
         }
         return items;
     }
@@ -357,7 +357,7 @@ public static class MyExtensions
     }
 
     /// <summary>
-    /// Sets public fields whose names match JSON keys. Int32, float and string are read directly.
+    /// Sets public fields whose names match JSON keys. Int32, float, string, bool, long and double are read directly.
     /// </summary>
     public static void ParseFromJson(this object obj, JsonObject json)
     {
@@ -374,13 +374,19 @@ public static class MyExtensions
                     field.SetValue(obj, json.GetFloat(field.Name));
                 else if (field.FieldType == typeof(string))
                     field.SetValue(obj, json.GetString(field.Name));
+                else if (field.FieldType == typeof(bool))
+                    field.SetValue(obj, json.GetBool(field.Name));
+                else if (field.FieldType == typeof(long))
+                    field.SetValue(obj, json.GetLong(field.Name));
+                else if (field.FieldType == typeof(double))
+                    field.SetValue(obj, json.GetDouble(field.Name));
                 else
                 {
                     // Any other field type is treated as a nested object and parsed into the
                     // field's current value. An empty or non-object entry leaves the field
-                    // unchanged.
+                    // unchanged, and so does a field holding null.
                     var subJson = json.GetJson(field.Name);
-                    if (subJson != null && subJson.Keys.Count > 0)
+                    if (subJson != null && subJson.Keys.Count > 0 && field.GetValue(obj) != null)
                         field.GetValue(obj).ParseFromJson(json.GetJson(field.Name));
                 }
             }

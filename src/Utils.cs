@@ -152,9 +152,9 @@ public static class Utils
     {
         string randomString = string.Empty;
         const string characters = "abcdefghijklmnopqrstuvwxyzo0123456789QWERTYUIOPASDFGHJKLZXCCVBMN";
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < len; i++)
         {
-            randomString += characters[UnityEngine.Random.Range(0, characters.Length-1)];
+            randomString += characters[UnityEngine.Random.Range(0, characters.Length)];
         }
         return randomString;
     }
@@ -171,7 +171,8 @@ public static class Utils
         // Values outside TimeSpan's range return "-" rather than throwing from FromSeconds.
         if (secs > TimeSpan.MinValue.TotalSeconds && secs < TimeSpan.MaxValue.TotalSeconds)
         {
-            TimeSpan t = TimeSpan.FromSeconds(secs);
+            // Rounded to the millisecond as TimeSpan.FromSeconds did before .NET Core 3.0 (0.7f gives 700 ms, not 699).
+            TimeSpan t = TimeSpan.FromMilliseconds(Math.Round(secs * 1000.0, MidpointRounding.AwayFromZero));
             humanTimeStr.Length = 0;
             int hours = (int)t.TotalHours;
             if (hours > 0 || showZeroHours)

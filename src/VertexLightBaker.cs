@@ -7,6 +7,9 @@ public class VertexLightBaker : MonoBehaviour {
 	public Material propMaterial;
 	public Material propMaterialSimple;
 
+	// The mesh each baked object had before its first bake, so RestoreAllObjects can put it back.
+	private Dictionary<MeshFilter, Mesh> bakedObjects = new Dictionary<MeshFilter, Mesh>();
+
 	// Use this for initialization
 	void Start () {
 		
@@ -18,14 +21,26 @@ public class VertexLightBaker : MonoBehaviour {
 	}
 
 
+	/// <summary>
+	/// Forgets the objects baked so far: their bake stays and RestoreAllObjects no longer undoes it.
+	/// </summary>
 	public void ClearAllObjects(){
 
-
+		bakedObjects.Clear();
 	}
 	
+	/// <summary>
+	/// Undoes the bake: each baked object gets its original mesh and propMaterial back.
+	/// </summary>
 	public void RestoreAllObjects(){
 		
-		
+		foreach (KeyValuePair<MeshFilter, Mesh> baked in bakedObjects) {
+			if (baked.Key == null)
+				continue;
+			baked.Key.sharedMesh = baked.Value;
+			baked.Key.GetComponent<MeshRenderer>().sharedMaterial = propMaterial;
+		}
+		bakedObjects.Clear();
 	}
 
 	/// <summary>
@@ -60,6 +75,7 @@ public class VertexLightBaker : MonoBehaviour {
 
 		MeshFilter meshFilter = obj.GetComponent<MeshFilter>();
 		Mesh originalMesh = meshFilter.sharedMesh;
+		bakedObjects.TryAdd(meshFilter, originalMesh);
 		// Works on a copy so the shared mesh asset keeps its colors and normals.
 		Mesh instanceMesh = (Mesh)Object.Instantiate(originalMesh);
 
