@@ -171,7 +171,7 @@ public static class Utils
         // Values outside TimeSpan's range return "-" rather than throwing from FromSeconds.
         if (secs > TimeSpan.MinValue.TotalSeconds && secs < TimeSpan.MaxValue.TotalSeconds)
         {
-            // Rounded to the millisecond as TimeSpan.FromSeconds did before .NET Core 3.0 (0.7f gives 700 ms, not 699).
+            // Rounded to the nearest millisecond as FromSeconds does on Unity's Mono runtime (0.7f gives 700 ms, not 699).
             TimeSpan t = TimeSpan.FromMilliseconds(Math.Round(secs * 1000.0, MidpointRounding.AwayFromZero));
             humanTimeStr.Length = 0;
             int hours = (int)t.TotalHours;
