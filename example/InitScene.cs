@@ -16,6 +16,16 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<CheetahPerformance>();
+        singletons.AddComponent<MyAdManager>();
+        singletons.AddComponent<IronSourceHelper>();
+
+        // The analytics object stays inactive until InfocDisabler hears the shared cloud config.
+        GameObject infoC = new GameObject("InfoC");
+        infoC.transform.SetParent(singletons.transform, false);
+        infoC.SetActive(false);
+        infoC.AddComponent<InfocNativeUtil>();
+        singletons.AddComponent<InfocDisabler>().InfoC = infoC;
         return new GameObject[] { singletons };
     }
 

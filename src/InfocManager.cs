@@ -31,12 +31,11 @@ public class InfocManager : Singleton<InfocManager>
     public void InfocUpLoad(InfocType type, params object[] args)
     {
         InfocBase infoc = null;
-        // Any type missing from the mapping is ignored without any report.
-        if (_infocMapping.TryGetValue(type, out infoc))
+        // Any type missing from the mapping is ignored without any report, and so is every upload
+        // while the InfoC object is inactive (before the cloud config enables it).
+        if (InfocNativeUtil.Instance != null && _infocMapping.TryGetValue(type, out infoc))
         {
             infoc.SetInfocDatas(args);
-            // InfocNativeUtil.Instance is used without a check, so it must exist before any
-            // upload.
             InfocNativeUtil.Instance.uploadInfoCData(infoc.TableName, string.Join("&", infoc.GetInfocDatas()));
         }
     }

@@ -45,7 +45,7 @@ public class InfocSignIn : InfocBase
          // The format puts spaces around the dashes. Keep it as it is if reports are matched on
          // this text.
          _infocDatas["local_time1"] = DateTime.Now.ToString("yyyy - MM - dd HH:mm:ss"); //local time
-         _infocDatas["total_time"] = Singleton<NetCacheDataManager>.Instance.getDiamond();
+         _infocDatas["total_time"] = Profile.GetProfile().profile.GetInt("timePlayed", 0);
          _infocDatas["Player_rank"] = Singleton<NetCacheDataManager>.Instance.getRank() ;
          _infocDatas["Player_id"] = Singleton<NetCacheDataManager>.Instance.playerInfo._id;
          _infocDatas["Player_level"] = Singleton<NetCacheDataManager>.Instance.getLevel();

@@ -77,7 +77,7 @@ public class IronSourceHelper : MonoBehaviour
         // before init.
         IronSource.Agent.setUserId(MyPlayer.Me.DeviceID);
         IronSource.Agent.validateIntegration();
-        IronSource.Agent.init(appKey, new string[] { IronSourceAdUnits.REWARDED_VIDEO });
+        IronSource.Agent.init(appKey, new string[] { IronSourceAdUnits.REWARDED_VIDEO, IronSourceAdUnits.OFFERWALL });
     }
 
     private void Update()

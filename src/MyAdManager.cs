@@ -149,14 +149,14 @@ public class MyAdManager : MonoBehaviour
             // Offers
             JsonObject offers = prefs.GetJson("offers");
             offerPopupEnabled = offers.GetBool("enabled", false);
-            int maxShowCount = offers.GetInt("maxShowCount", 4);
-            int requiredLevel = offers.GetInt("requiredLevel", 2);
-            int minimumTime = offers.GetInt("minimumTime", 120);
+            offerPopupMaximumShow = offers.GetInt("maxShowCount", 4);
+            offerRequiredLevel = offers.GetInt("requiredLevel", 2);
+            offerMinimumTime = offers.GetInt("minimumTime", 120);
             
             // Backdates the last offer by a random 0 to minimumTime-1 seconds so the first offer
             // comes sooner. With both times at 120 and a roll of 50, offers can appear once more
             // than 70 further seconds pass.
-            lastOfferShown = Time.realtimeSinceStartup - UnityEngine.Random.Range(0, minimumTime);
+            lastOfferShown = Time.realtimeSinceStartup - UnityEngine.Random.Range(0, offerMinimumTime);
             offerCounter = (int)CloudPlayerPrefs.Instance.GetInt("offerCounter", 0);
             Debug.Log("ad settings loaded");
         }
@@ -313,6 +313,11 @@ public class MyAdManager : MonoBehaviour
     /// <param name="localizationID">Localization (title, description, offer text) ID</param>
     public void ShowOffer(string localizationID)
     {
+        lastOfferShown = Time.realtimeSinceStartup;
+        ++offerCounter;
+        CloudPlayerPrefs.Instance.SetInt("offerCounter", offerCounter);
+        CloudPlayerPrefs.Instance.Save();
+        PopupController.Instance.ShowPlainText(I2.Loc.ScriptLocalization.Get(localizationID + "_TITLE"), I2.Loc.ScriptLocalization.Get(localizationID + "_DESCRIPTION"));
     }
 
     public bool isShowBounsChest()
@@ -422,6 +427,9 @@ public class MyAdManager : MonoBehaviour
     /// </summary>
     public void ShowInterstitial(Action callBack, bool compulsive = false)
     {
+        // Update hands the callback on once the ad has closed.
+        interstialCallBack = callBack ?? delegate { };
+        ShowNativeInterstitial();
     }
 
     #endregion
@@ -445,7 +453,22 @@ public class MyAdManager : MonoBehaviour
     }
 
     void ShowNativeInterstitial()
-    {     
+    {
+        if (!nativeInterstitialIsLoaded())
+        {
+            // Nothing to show: the caller goes on at once, and the next ad is requested.
+            interstialCallBack();
+            interstialCallBack = null;
+            RequestNativeInterstitial();
+            return;
+        }
+        lastInterstitialShown = Time.realtimeSinceStartup;
+        interstitialCounter = 0;
+        if (OnShowInterstitial != null)
+        {
+            OnShowInterstitial();
+        }
+        interstitial.Show();
     }
 
     void initInterstitial()

@@ -86,6 +86,16 @@ namespace GoogleMobileAds.Api
             return loaded ? "GoogleMobileAdsStandIn" : null;
         }
 
+        /// <summary>Shows the loaded ad; the player closes it at once.</summary>
+        public void Show()
+        {
+            if (!loaded) return;
+            loaded = false;
+            GoogleMobileAdsStandIn.Shown++;
+            Debug.Log("[GoogleMobileAds] show " + adUnitId);
+            if (OnAdClosed != null) OnAdClosed(this, EventArgs.Empty);
+        }
+
         public void Destroy()
         {
             loaded = false;
@@ -103,6 +113,7 @@ namespace GoogleMobileAds.Api
         public static bool Fill { get; private set; }
         public static string InitializedAppId { get; internal set; }
         public static AdRequest LastRequest { get; internal set; }
+        public static int Shown { get; internal set; }
 
         /// <summary>Test-only: later loads fill (or not).</summary>
         public static void SetFill(bool fill)
@@ -115,6 +126,7 @@ namespace GoogleMobileAds.Api
             Fill = false;
             InitializedAppId = null;
             LastRequest = null;
+            Shown = 0;
         }
     }
 }

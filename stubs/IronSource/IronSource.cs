@@ -6,6 +6,7 @@ public class IronSource
     public static readonly IronSource Agent = new IronSource();
 
     internal bool initialized;
+    internal readonly System.Collections.Generic.HashSet<string> initializedUnits = new System.Collections.Generic.HashSet<string>();
     internal string userId;
     internal bool trackNetworkState;
     internal bool paused;
@@ -40,8 +41,9 @@ public class IronSource
     public void init(string appKey, params string[] adUnits)
     {
         initialized = true;
+        initializedUnits.UnionWith(adUnits);
         Debug.Log("[IronSource] init " + appKey + " (" + string.Join(",", adUnits) + ")");
-        IronSourceEvents.PostAvailability(IronSourceStandIn.Fill);
+        IronSourceEvents.PostAvailability();
     }
 
     public void onApplicationPause(bool isPaused)
@@ -51,7 +53,7 @@ public class IronSource
 
     public bool isRewardedVideoAvailable()
     {
-        return initialized && IronSourceStandIn.Fill;
+        return initializedUnits.Contains(IronSourceAdUnits.REWARDED_VIDEO) && IronSourceStandIn.Fill;
     }
 
     /// <summary>With a fill: opened, started, ended, rewarded, closed. Without: show failed.</summary>
@@ -60,9 +62,10 @@ public class IronSource
         IronSourceEvents.PostRewardedVideoShow(isRewardedVideoAvailable());
     }
 
+    /// <summary>Only when the offer wall ad unit was initialised.</summary>
     public bool isOfferwallAvailable()
     {
-        return initialized && IronSourceStandIn.Fill;
+        return initializedUnits.Contains(IronSourceAdUnits.OFFERWALL) && IronSourceStandIn.Fill;
     }
 
     /// <summary>With a fill: opened, one credit, closed. Without: show failed.</summary>
@@ -87,6 +90,7 @@ public class IronSourceConfig
 public static class IronSourceAdUnits
 {
     public const string REWARDED_VIDEO = "rewardedvideo";
+    public const string OFFERWALL = "offerwall";
 }
 
 public class IronSourcePlacement

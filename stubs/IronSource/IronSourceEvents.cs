@@ -46,10 +46,12 @@ public class IronSourceEvents : MonoBehaviour
         pending.Clear();
     }
 
-    internal static void PostAvailability(bool available)
+    internal static void PostAvailability()
     {
-        Post(() => onRewardedVideoAvailabilityChangedEvent?.Invoke(available));
-        Post(() => onOfferwallAvailableEvent?.Invoke(available));
+        bool video = IronSource.Agent.isRewardedVideoAvailable();
+        bool offerwall = IronSource.Agent.isOfferwallAvailable();
+        Post(() => onRewardedVideoAvailabilityChangedEvent?.Invoke(video));
+        Post(() => onOfferwallAvailableEvent?.Invoke(offerwall));
     }
 
     internal static void PostRewardedVideoShow(bool filled)

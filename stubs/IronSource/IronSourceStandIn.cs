@@ -12,7 +12,7 @@ public static class IronSourceStandIn
     {
         Fill = fill;
         if (IronSource.Agent.initialized)
-            IronSourceEvents.PostAvailability(fill);
+            IronSourceEvents.PostAvailability();
     }
 
     /// <summary>Test-only: back to a fresh, uninitialised SDK with no fill.</summary>
@@ -21,6 +21,7 @@ public static class IronSourceStandIn
         Fill = false;
         TotalCredits = 0;
         IronSource.Agent.initialized = false;
+        IronSource.Agent.initializedUnits.Clear();
         IronSourceEvents.Clear();
     }
 
