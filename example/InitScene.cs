@@ -16,6 +16,7 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<NetHandlerDriver>();
         return new GameObject[] { singletons };
     }
 

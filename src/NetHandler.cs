@@ -188,6 +188,7 @@ public class NetHandler : IWsListener, IUdpListener, IStatListener {
     public void onUpdate() {
         if(_NetSdkBridge != null) {
             _NetSdkBridge.Update();
+            UpdateHeartBeatTask();
         }
     }
 
@@ -283,7 +284,7 @@ public class NetHandler : IWsListener, IUdpListener, IStatListener {
 
     public void postWsTask(string taskLoopName, byte[] content, int len, bool isBinary) {
         if(getSocketState(taskLoopName).netState == NETState.NET_Opend) {
-            _NetSdkBridge.PostWsTask(taskLoopName, content, content.Length, isBinary);
+            _NetSdkBridge.PostWsTask(taskLoopName, content, len, isBinary);
         } else {
             Debugger.Log("hack---------------------socket not connented-------please connent--------------");
         }
@@ -439,19 +440,19 @@ public class NetHandler : IWsListener, IUdpListener, IStatListener {
     }
 
     /// <summary>
-    /// Always creates the loop named Skidstorm_Udp, whatever name connectUdp later runs.
+    /// Creates the loop under the name connectUdp then runs.
     /// </summary>
-    public void StartUdp() {
+    public void StartUdp(string taskLoopName) {
         if(!_UdpState.isStart) {
             _UdpState.isStart = true;
-            _NetSdkBridge.CreateTaskLoop(NetSDKBridge.UdpTaskLoop, "Skidstorm_Udp");
+            _NetSdkBridge.CreateTaskLoop(NetSDKBridge.UdpTaskLoop, taskLoopName);
         }
     }
 
     //udp
     //连接udp
     public virtual void connectUdp(string url, int port, string taskLoopName) {//连接udp
-        StartUdp();
+        StartUdp(taskLoopName);
         // UDP state changes bypass changeNetState, so UDP never gets an entry in the heartbeat
         // table.
         if(_UdpState.netState == NETState.NET_DisConnet) {

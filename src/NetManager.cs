@@ -53,13 +53,14 @@ public class NetManager
     /// <summary>
     /// Messages whose code has no handler are dropped without notice.
     /// </summary>
-    private bool InvokeNetMsg(NetData netData)
+    public bool InvokeNetMsg(NetData netData)
     {
         if (m_mapCallbacks != null)
         {
             if (m_mapCallbacks.ContainsKey(netData.codeId))
             {
                 m_mapCallbacks[netData.codeId](netData);
+                return true;
             }
            
         }

@@ -4,8 +4,10 @@ using UnityEngine;
 using ALRALOR;
 
 /// <summary>
-/// Wraps one received packet. Execute raises OnReceivedData with the loop name, raw bytes and
-/// receive timestamp, without decoding them.
+/// Wraps one received packet. Decode (on the bridge's worker thread for websocket data) reads the
+/// code and its fields; Execute (on the main thread) raises OnReceivedData with the loop name, raw
+/// bytes and receive timestamp, then hands a coded websocket message to its listeners: the outside
+/// socket's event and NetManager's handler for the code.
 /// </summary>
 public class ReceiveSocketData : ISocketRecvData {
     public static event System.Action<string, byte[], long> OnReceivedData;
@@ -43,12 +45,25 @@ public class ReceiveSocketData : ISocketRecvData {
     }
 
     public void Decode() {
+        Clear();
+        debugLog();
     }
 
     public void Execute() {
         if (OnReceivedData != null)
         {
             OnReceivedData(m_szTaskLoopName, m_content, m_lRecvTimestamp);
+        }
+        if (socketData.codeId != 0)
+        {
+            if (m_szTaskLoopName == "WS_Skidstorm_OutSide")
+            {
+                // Raised once per outside message, with the shared socketData object.
+                EventDispatcher.Instance.InvokeEvent("ON_SOCKET_OUTSIDE_RECEIVE_DADA", socketData);
+            }
+            byte[] payload = new byte[m_content.Length - 2];
+            Array.Copy(m_content, 2, payload, 0, payload.Length);
+            NetManager.Instance.InvokeNetMsg(new NetData { codeId = socketData.codeId, _isSuccess = true, _byte = payload });
         }
     }
 
@@ -115,9 +130,6 @@ public class ReceiveSocketData : ISocketRecvData {
                 int content = (int)BitConverter.ToInt64(m_content, off);
                 socketData.userId = content;
             }
-
-            // Raised once per outside message, with the shared socketData object.
-            EventDispatcher.Instance.InvokeEvent("ON_SOCKET_OUTSIDE_RECEIVE_DADA", socketData);
         }
 
         if (m_szTaskLoopName == "WS_Skidstorm_Game")
@@ -128,7 +140,7 @@ public class ReceiveSocketData : ISocketRecvData {
                 return;
             }
 
-
+            socketData.codeId = key;
             string content = Encoding.ASCII.GetString(m_content);
         }
         if (m_szTaskLoopName == "Skidstorm_Udp")

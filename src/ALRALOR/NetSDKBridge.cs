@@ -1065,6 +1065,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start udp  {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = UdpConnectError");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }
@@ -1127,6 +1128,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start udp {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = {reason}");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }
@@ -1154,6 +1156,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start udp {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = {reason}");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }

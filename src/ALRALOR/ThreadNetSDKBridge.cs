@@ -72,6 +72,11 @@ namespace ALRALOR
             // read this frame.
             _updateDecodedWsData();
 
+            while (_RemovedTaskLoops.Count > 0)
+            {
+                _RealDestroyTaskLoop(_RemovedTaskLoops.Dequeue());
+            }
+
             // 更新任务循环
             List<string> taskLoopNames = new List<string>(_TaskLoopMap.Keys);
             // This walks a copy of the keys because the update calls run listener callbacks that
@@ -466,6 +471,7 @@ namespace ALRALOR
             }
 
             m_Thread = new Thread(new ThreadStart(_runInternal));
+            m_Thread.IsBackground = true;
             m_Thread.Start();
         }
 
@@ -520,9 +526,10 @@ namespace ALRALOR
         void IMsgLoop.Join()
         {
 
-            if (m_Thread != null)
+            Thread thread = m_Thread;
+            if (thread != null)
             {
-                m_Thread.Join();
+                thread.Join();
             }
         }
 

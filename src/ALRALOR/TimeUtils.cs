@@ -16,7 +16,7 @@ namespace ALRALOR
         }
 
         public static DateTime Begin = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-        private static string timeformat = "yyyy-MM-dd00: 00: 00";
+        private static string timeformat = "yyyy-MM-dd 00:00:00";
 
 
         #region 时间算法
