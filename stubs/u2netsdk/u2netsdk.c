@@ -286,6 +286,7 @@ static int tcp_open(Loop *l, const char *host, int port, int timeout_s, int sess
         if (e) { snprintf(err, 256, "connect %s:%d: %s", host, port, strerror(e)); close(fd); fd = -1; }
     }
     freeaddrinfo(res);
+    if (fd >= 0) *err = 0;
     return fd;
 }
 

@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using ALRALOR;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Sets an environment variable for managed and native code alike (the u2netsdk library reads libc's copy).</summary>
+public static class NativeEnvironment
+{
+    [DllImport("libc", EntryPoint = "setenv")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc", EntryPoint = "unsetenv")] private static extern int unsetenv(string name);
+
+    public static void Set(string name, string value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        if (value == null) unsetenv(name); else setenv(name, value, 1);
+    }
+}
+
+public class NetSdkTests : ServerTest
+{
+    private const string Outside = GameConfig.WS_Skidstorm_OutSide;
+    private readonly List<string> connected = new List<string>(), failed = new List<string>(), dropped = new List<string>(), closed = new List<string>();
+    private readonly List<ReceiveData> outside = new List<ReceiveData>();
+    private readonly List<(string loop, byte[] data)> received = new List<(string, byte[])>();
+
+    public NetSdkTests()
+    {
+        // A new process's network statics: no handler, no bridge, no message handlers.
+        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+        (handler.GetValue(null) as NetHandler)?.onAppQuit();
+        handler.SetValue(null, null);
+        typeof(NetManager).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        EngineLoop.RealTime = true;
+        NetHandler.OnConnected += OnConnected;
+        NetHandler.OnConnectionFailed += OnFailed;
+        NetHandler.OnConnectionDropped += OnDropped;
+        NetHandler.OnDisconnected += OnClosed;
+        ReceiveSocketData.OnReceivedData += OnReceived;
+        EventDispatcher.Instance.AddEventListener(GameConfig.ON_SOCKET_OUTSIDE_RECEIVE_DADA, OnOutside);
+    }
+
+    public override void Dispose()
+    {
+        NetHandler.Instance.onAppQuit();
+        NetHandler.OnConnected -= OnConnected;
+        NetHandler.OnConnectionFailed -= OnFailed;
+        NetHandler.OnConnectionDropped -= OnDropped;
+        NetHandler.OnDisconnected -= OnClosed;
+        ReceiveSocketData.OnReceivedData -= OnReceived;
+        EventDispatcher.Instance.RemoveEventListener(GameConfig.ON_SOCKET_OUTSIDE_RECEIVE_DADA, OnOutside);
+        EngineLoop.RealTime = false;
+        NativeEnvironment.Set("http_proxy", null);
+        base.Dispose();
+    }
+
+    private void OnConnected(string loop, float time) => connected.Add(loop);
+    private void OnFailed(string loop, float time) => failed.Add(loop);
+    private void OnDropped(string loop, string reason) => dropped.Add(loop);
+    private void OnClosed(string loop) => closed.Add(loop);
+    private void OnReceived(string loop, byte[] data, long time) => received.Add((loop, data));
+    private void OnOutside(object data) => outside.Add(new ReceiveData { codeId = ((ReceiveData)data).codeId, time = ((ReceiveData)data).time });
+
+    private string WsUrl => "ws://127.0.0.1:" + Server.Port;
+
+    private static void StartDriver() => new GameObject("Net").AddComponent<NetHandlerDriver>();
+
+    private static void AskNetTime() => NetHandler.Instance.postWsTask(Outside, new byte[] { 5, 0, 9, 9 }, 2, true);
+
+    private bool NetTimeArrived(int count) => EngineLoop.RunUntil(() => outside.Count(d => d.codeId == 5) >= count, 5f);
+
+    private void ConnectOutside()
+    {
+        NetHandler.Instance.ConnectWs(WsUrl, Outside);
+        Assert.True(EngineLoop.RunUntil(() => connected.Contains(Outside), 5f));
+    }
+
+    [Fact]
+    public void ProgramStartsTheNetSdkAndPassesPauseResumeAndQuitOn()
+    {
+        InitScene.Register();
+        InitScene.Load();
+        EngineLoop.Step();
+        Assert.False(NetHandler.Instance.hasQuited());
+        Assert.True(NetDllWrapper.u2_isTaskLoopActive(GameConfig.Http_Skidstorm));
+        ConnectOutside();
+
+        // Paused, the worker decodes nothing: the answer waits for the resume.
+        EngineLoop.SendApplicationPause(true);
+        AskNetTime();
+        EngineLoop.RunFor(0.5f);
+        Assert.Empty(outside);
+        EngineLoop.SendApplicationPause(false);
+        Assert.True(NetTimeArrived(1));
+        Assert.InRange(outside[0].time, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 10000, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        Assert.Empty(dropped);
+
+        EngineLoop.Quit();
+        Assert.True(NetHandler.Instance.hasQuited());
+        Assert.False(NetDllWrapper.u2_isTaskLoopActive(GameConfig.Http_Skidstorm));
+        Assert.True(EngineLoop.RunUntil(() => { lock (Server.Sync) return Server.SocketSessions.Count == 0; }, 5f));
+    }
+
+    [Fact]
+    public void HttpTasksAnswerTheirCallbacks()
+    {
+        StartDriver();
+        var answers = new Dictionary<string, HttpResponse>();
+        HttpCallback keep = r => answers[r.szReqTaskGuid] = new HttpResponse { bSuc = r.bSuc, lResultCode = r.lResultCode, szErrorStr = Encoding.UTF8.GetString(r.aContent, 0, r.nContentLen) };
+        string queued = NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, Server.Url + "/nowhere?x=1", "{}", keep);
+        string immediate = NetHandler.Instance.postImmediateHttpTask(GameConfig.Http_Skidstorm, EHttpType.GET, Server.Url + "/elsewhere", "", keep);
+
+        Assert.NotEqual(queued, immediate);
+        Assert.True(EngineLoop.RunUntil(() => answers.Count == 2, 5f));
+        Assert.True(answers[queued].bSuc);
+        Assert.Equal(404, answers[queued].lResultCode);
+        Assert.Contains("no route POST /nowhere", answers[queued].szErrorStr);
+        Assert.Contains("no route GET /elsewhere", answers[immediate].szErrorStr);
+    }
+
+    [Theory]
+    [InlineData("http://us.skidstorm.game.example:80/report", true, 404L)]
+    [InlineData("http://127.0.0.1:1/report", false, -1L)]
+    public void HttpTasksGoThroughTheProxyOrReportTheirFailure(string url, bool success, long code)
+    {
+        if (success) NativeEnvironment.Set("http_proxy", Server.Url);
+        StartDriver();
+        HttpResponse answer = null;
+        NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, url, "a=1", r => answer = r);
+
+        Assert.True(EngineLoop.RunUntil(() => answer != null, 5f));
+        Assert.Equal(success, answer.bSuc);
+        Assert.Equal(code, answer.lResultCode);
+        Assert.Equal(success, answer.szErrorStr == "");
+    }
+
+    [Fact]
+    public void WebSocketSessionDecodesHeartbeatsAndReconnectsAfterADrop()
+    {
+        StartDriver();
+        var byCode = new List<NetData>();
+        NetManager.Instance.RegisterNetCallBack(5, byCode.Add);
+        ConnectOutside();
+
+        AskNetTime();
+        Assert.True(NetTimeArrived(1));
+        Assert.Equal(8, byCode.Single()._byte.Length);
+        Assert.True(EngineLoop.RunUntil(() => { lock (Server.Sync) return Server.SocketSessions.Single().Heartbeats >= 2; }, 5f));
+
+        SocketSession first;
+        lock (Server.Sync) first = Server.SocketSessions.Single();
+        first.Drop();
+        Assert.True(EngineLoop.RunUntil(() => { lock (Server.Sync) return Server.SocketSessions.Count == 1 && Server.SocketSessions[0] != first; }, 5f));
+        EngineLoop.RunFor(0.2f);
+        AskNetTime();
+        Assert.True(NetTimeArrived(2));
+        Assert.Empty(dropped);
+        Assert.Single(connected);
+    }
+
+    [Fact]
+    public void UdpSessionRelaysDatagramsBothWays()
+    {
+        StartDriver();
+        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var server = new IPEndPoint(IPAddress.Loopback, Server.UdpPort);
+        peer.Client.ReceiveTimeout = 5000;
+        peer.Send(new byte[] { 0x10, 0x27 }, 2, server);
+        IPEndPoint from = null;
+        Assert.Equal(new byte[] { 0x10, 0x27 }, peer.Receive(ref from));
+
+        NetHandler.Instance.connectUdp("127.0.0.1", Server.UdpPort, GameConfig.UDP_Skidstorm);
+        Assert.True(EngineLoop.RunUntil(() => connected.Contains(GameConfig.UDP_Skidstorm), 5f));
+        NetHandler.Instance.postUdpTask(GameConfig.UDP_Skidstorm, new byte[] { 11, 0, 42 }, 3);
+        Assert.Equal(new byte[] { 11, 0, 42 }, peer.Receive(ref from));
+        peer.Send(new byte[] { 11, 0, 7 }, 3, server);
+        Assert.True(EngineLoop.RunUntil(() => received.Any(r => r.loop == GameConfig.UDP_Skidstorm && r.data.SequenceEqual(new byte[] { 11, 0, 7 })), 5f));
+
+        NetHandler.Instance.disconnectUdp(GameConfig.UDP_Skidstorm);
+        Assert.True(EngineLoop.RunUntil(() => closed.Contains(GameConfig.UDP_Skidstorm), 5f));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AFailedConnectIsRetriedOnceThenReportedOnce(bool websocket)
+    {
+        StartDriver();
+        string loop = websocket ? Outside : GameConfig.UDP_Skidstorm;
+        if (websocket) NetHandler.Instance.ConnectWs("ws://127.0.0.1:1", loop);
+        else NetHandler.Instance.connectUdp("no-such-host.invalid", 9, loop);
+
+        Assert.True(EngineLoop.RunUntil(() => failed.Count > 0, 5f));
+        EngineLoop.RunFor(0.5f);
+        Assert.Equal(new[] { loop }, failed);
+        Assert.Empty(connected);
+    }
+}
