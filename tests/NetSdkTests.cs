@@ -76,9 +76,9 @@ public class NetSdkTests : ServerTest
 
     private bool NetTimeArrived(int count) => EngineLoop.RunUntil(() => outside.Count(d => d.codeId == 5) >= count, 5f);
 
-    private void ConnectOutside()
+    private void ConnectOutside(string url = null)
     {
-        NetHandler.Instance.ConnectWs(WsUrl, Outside);
+        NetHandler.Instance.ConnectWs(url ?? WsUrl, Outside);
         Assert.True(EngineLoop.RunUntil(() => connected.Contains(Outside), 5f));
     }
 
@@ -147,7 +147,8 @@ public class NetSdkTests : ServerTest
         StartDriver();
         var byCode = new List<NetData>();
         NetManager.Instance.RegisterNetCallBack(5, byCode.Add);
-        ConnectOutside();
+        NativeEnvironment.Set("http_proxy", Server.Url);
+        ConnectOutside(GameConfig.GetSocketUrl("us"));
 
         AskNetTime();
         Assert.True(NetTimeArrived(1));

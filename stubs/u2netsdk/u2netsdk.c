@@ -374,7 +374,7 @@ static void http_do(Loop *l, Job *j)
     free(hdr);
     pthread_mutex_lock(&G);
     push(l, rec);
-    stat_row("u2netsdk_http", "loop=%s&url=%s&code=%lld&cost=%lld", l->name, j->url, (long long)rec->code, (long long)(mono_ms() - t0));
+    stat_row("u2netsdk_http", "loop=%s&host=%s&code=%lld&cost=%lld", l->name, host, (long long)rec->code, (long long)(mono_ms() - t0));
     pthread_mutex_unlock(&G);
 }
 
