@@ -16,8 +16,22 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
-        return new GameObject[] { singletons };
+        singletons.AddComponent<UnityThreadDispatcher>();
+        singletons.AddComponent<LocalDataManager>();
+        singletons.AddComponent<ExperienceManager>();
+        singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        singletons.AddComponent<PopupController>();
+
+        // The backend's inspector fields, then the account logic that logs in at start-up.
+        GameObject backend = EngineLoop.CreatePrefab("Backend");
+        Backend server = backend.AddComponent<Backend>();
+        if (ServerUrl != null) server.ServerUrl = ServerUrl;
+        backend.AddComponent<AccountHelper>();
+        return new GameObject[] { singletons, backend };
     }
+
+    /// <summary>The backend address the host sets on Backend (null keeps the inspector default).</summary>
+    public static string ServerUrl;
 
     /// <summary>Registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
     public static void Register()

@@ -7,7 +7,8 @@ using UnityEngine.UI;
 /// <summary>
 /// Starts the game: loads the "init" scene as the Unity player would, then runs the player loop.
 /// Arguments: --seconds N (how long to run, default 5), --no-consent (the GDPR stand-in answers
-/// that the player has not agreed, so crash reporting and analytics stay off).
+/// that the player has not agreed, so crash reporting and analytics stay off), --server (starts the
+/// stand-in game server in this process and points the game at it).
 /// </summary>
 public static class Program
 {
@@ -17,6 +18,16 @@ public static class Program
         int at = Array.IndexOf(args, "--seconds");
         if (at >= 0 && at + 1 < args.Length) seconds = float.Parse(args[at + 1], System.Globalization.CultureInfo.InvariantCulture);
         CMPGDPRUtilsHelp.SetAgreed(!args.Contains("--no-consent"));
+
+        GameServer.Server server = null;
+        if (args.Contains("--server"))
+        {
+            server = GameServer.Server.Start();
+            InitScene.ServerUrl = server.Url;
+            Environment.SetEnvironmentVariable("http_proxy", server.Url);
+            Console.WriteLine("[Host] game server stand-in on " + server.Url);
+        }
+        Backend.OnLogin += success => Console.WriteLine("[Host] backend login " + (success ? "succeeded: player " + MyPlayer.Me.ID + ", token " + (Backend.Instance.Token ?? "") : "failed: " + Backend.Message));
 
         SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("[Host] scene loaded: " + scene.name + " (" + mode + ")");
         SceneManager.sceneUnloaded += scene => Console.WriteLine("[Host] scene unloaded: " + scene.name);
@@ -48,6 +59,7 @@ public static class Program
         Console.WriteLine("[Host] loaded scenes: " + string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name)));
         Console.WriteLine("[Host] persistent root: " + (Singleton.Instance != null ? Singleton.Instance.gameObject.name + " in " + Singleton.Instance.gameObject.scene.name : "none"));
         Console.WriteLine("[Host] Crasheye started: " + Crasheye.ExtraData.ContainsKey("init") + ", Umeng started: " + Umeng.Analytics.Started);
+        if (server != null) server.Dispose();
         return 0;
     }
 }

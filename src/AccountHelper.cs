@@ -161,6 +161,7 @@ public class AccountHelper : MonoBehaviour
             if (json.success)
             {
                 AccountHelper.Accounts = json.json.GetArray("accounts");
+                if (AccountHelper.OnAccountChanged != null) AccountHelper.OnAccountChanged();
                 // The Accounts getter turns a null into a fresh empty array, so the log and the
                 // callback below see Count 0 rather than null.
                 if (AccountHelper.Accounts == null)
@@ -914,7 +915,7 @@ public class AccountHelper : MonoBehaviour
             {
                 PopupController.Instance.ShowPlainText(ScriptLocalization.Get("OFFLINE_LOGIN"), ScriptLocalization.Get("OFFLINE_LOGIN_CONTENT"), null, true, true);
             }
-            if (callback != null)
+            if (!suc && callback != null)
             {
                 callback(suc);
             }
@@ -934,6 +935,7 @@ public class AccountHelper : MonoBehaviour
         AccountHelper.OnAccountInUse += new Action(this._OnAccountInUse);
         AccountHelper.OnAccountBanned += new Action(this._OnAccountBanned);
         SettingsManager.Setting.OnSettingChanged += new Action<string>(this.OnSettingsChanged);
+        HttpHelper.OnRequestCompleted += this.OnRequestCompleted;
 
         AccountHelper.ActivateGooglePlay();
 
@@ -951,6 +953,7 @@ public class AccountHelper : MonoBehaviour
         // Unsubscribing mirrors Awake, because the events are static and would otherwise keep this
         // destroyed instance alive.
         SettingsManager.Setting.OnSettingChanged -= new Action<string>(this.OnSettingsChanged);
+        HttpHelper.OnRequestCompleted -= this.OnRequestCompleted;
         AccountHelper.OnAccountInvalid -= new Action(this._OnAccountInvalid);
         AccountHelper.OnAccountSwitch -= new Action(this._OnAccountSwitch);
         AccountHelper.OnAccountInUse -= new Action(this._OnAccountInUse);
@@ -1101,6 +1104,14 @@ public class AccountHelper : MonoBehaviour
     private void Update()
     {
         AccountStatesCheck();
+    }
+
+    // Backend has already set the state from the reply (a session check included); this raises the matching event.
+    private void OnRequestCompleted(WebRequest req)
+    {
+        SimpleJson.JsonObject json = req.ResponseText.ToJson();
+        if (Backend.CheckBanned(json) && AccountHelper.OnAccountBanned != null) AccountHelper.OnAccountBanned();
+        if (Backend.CheckAccountInUse(json) && Backend.AccountStates == AccountState.InUse && AccountHelper.OnAccountInUse != null) AccountHelper.OnAccountInUse();
     }
 
     public enum LoginType

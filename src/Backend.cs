@@ -525,6 +525,7 @@ public class Backend : UnityEngine.MonoBehaviour
 		if (string.IsNullOrEmpty(Token) && !url.Contains("/newlogin") && !url.Contains("/login") && !url.Contains("/region") && !url.Contains("/news") && !url.Contains("/get/accounts") && !url.Contains("/bind") && !url.Contains("/status") && !url.Contains("/load/shared") && !url.Contains("/highscores/list"))
 		{
 			Debug.LogError("Skip request to " + url + " because no token exists");
+			if (callback != null) callback(new JsonResponse("no token"));
 			return;
 		}
 

@@ -43,7 +43,8 @@ public class HttpHelper : SingletonMono<HttpHelper>
             else
             {
                 string parameters = (body != null && !allHeaders.ContainsKey("content-type")) ? Encoding.UTF8.GetString(body) : null;
-                login = backend.GetLoginJson(parameters, false);
+                // /bind names the device to bind to (OverrideDeviceAndBind sets it just for that call).
+                login = backend.GetLoginJson(parameters, url.Contains("/bind"));
                 allHeaders["login"] = login.ToString();
             }
             req.Token = login.GetString("scene", string.Empty) + "~~" + login.GetString("token", string.Empty);

@@ -33,6 +33,11 @@ public class StartupHelper : SingletonMono<StartupHelper>
         Backend.Instance.Login(delegate(bool success)
         {
             Backend.LoginFailed = !success;
+            // The start-up's wait popup (AccountHelper.InitLogin) ends with the login.
+            if (PopupController.Instance != null && PopupController.Instance.IsWaiting)
+            {
+                PopupController.Instance.Hide();
+            }
             if (success && markSynced)
             {
                 LocalDataManager.Instance.SetSyncedOffline(true);

@@ -152,7 +152,7 @@ public static class Utils
     {
         string randomString = string.Empty;
         const string characters = "abcdefghijklmnopqrstuvwxyzo0123456789QWERTYUIOPASDFGHJKLZXCCVBMN";
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < len; i++)
         {
             randomString += characters[UnityEngine.Random.Range(0, characters.Length-1)];
         }
