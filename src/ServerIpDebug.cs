@@ -19,7 +19,7 @@ public class ServerIpDebug : MonoBehaviour {
 		// Without a change, the panel closes at once. Otherwise the new URL is applied before
 		// login, and the panel closes only if login succeeds. A failed login leaves the URL
 		// applied.
-		if (changed)
+		if (changed || IpAddress.text != Backend.Instance.ServerUrl)
 		{
             ErrorMessage.text = "checking...";
 			Backend.Instance.ServerUrl = IpAddress.text;
@@ -27,6 +27,8 @@ public class ServerIpDebug : MonoBehaviour {
 				{
                     if (success)
                     {
+                        // Kept as the debug server of the next start (Backend reads it under GameConfig.DevelopOption).
+                        SystemSafety.SetValue<string>("DIY_SERVER_IP", IpAddress.text);
                         Destroy(this.gameObject);
                     }
                     else

@@ -24,7 +24,13 @@ public class SettingsManager : SingletonMono<SettingsManager>
 
         public void SetValue(int value)
         {
-            PlayerPrefs.SetString(key, value.ToString(CultureInfo.InvariantCulture));
+            SetValue(value.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>An option shown as text, such as "On" / "Off".</summary>
+        public void SetValue(string value)
+        {
+            PlayerPrefs.SetString(key, value);
             PlayerPrefs.Save();
             if (OnSettingChanged != null)
             {

@@ -1,7 +1,13 @@
 using System;
 using System.Linq;
+using System.Text;
 using GameServer;
+using Facebook.Unity;
+using SimpleJson;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.SocialPlatforms;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>Backend and account jobs (B1-B9) against the stand-in game server.</summary>
@@ -14,8 +20,9 @@ public class AccountTests : ServerTest
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.CurLoggedID = string.Empty;
         Backend.AccountStates = AccountState.Normal;
-        Facebook.Unity.FBStandIn.Reset();
-        UnityEngine.SocialPlatforms.SocialStandIn.Reset();
+        Backend.HasLoggedIn = false;
+        FBStandIn.Reset();
+        SocialStandIn.Reset();
         // Replies come over real HTTP: frames are paced in real time while waiting for them.
         EngineLoop.RealTime = true;
     }
@@ -23,11 +30,12 @@ public class AccountTests : ServerTest
     public override void Dispose()
     {
         EngineLoop.RealTime = false;
+        InitScene.ServerUrl = null;
         base.Dispose();
     }
 
     /// <summary>What the init scene's persistent objects give the backend: Backend pointed at the server, and its helpers.</summary>
-    protected Backend Host()
+    protected Backend Host(string serverUrl = null)
     {
         GameObject go = new GameObject("Backend");
         go.SetActive(false);
@@ -36,7 +44,7 @@ public class AccountTests : ServerTest
         go.AddComponent<ExperienceManager>();
         go.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         go.AddComponent<PopupController>();
-        go.AddComponent<Backend>().ServerUrl = Server.Url;
+        go.AddComponent<Backend>().ServerUrl = serverUrl ?? Server.Url;
         go.SetActive(true);
         return Backend.Instance;
     }
@@ -45,8 +53,40 @@ public class AccountTests : ServerTest
     {
         bool? result = null;
         backend.Login(ok => result = ok);
-        Assert.True(EngineLoop.RunUntil(() => result != null, 10f));
+        Wait(() => result != null);
         return result.Value;
+    }
+
+    protected static void Wait(Func<bool> condition)
+    {
+        Assert.True(EngineLoop.RunUntil(condition, 10f));
+    }
+
+    protected static T Answer<T>(Action<Action<T>> request) where T : class
+    {
+        T answer = null;
+        request(a => answer = a);
+        Wait(() => answer != null);
+        return answer;
+    }
+
+    /// <summary>The start as the example runs it: the init scene with its persistent objects, which log in by themselves.</summary>
+    protected void StartUp()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () => new GameObject("MainMenu").AddComponent<MenuStateController>());
+        InitScene.Load();
+        Wait(() => Backend.HasLoggedIn && !PopupController.Instance.IsOpen);
+    }
+
+    /// <summary>A player the server already has (another device's account).</summary>
+    protected PlayerRecord Account(int number, string device, string facebook = "", string social = "")
+    {
+        var player = new PlayerRecord { Id = number.ToString(), Number = number, Device = device, Facebook = facebook, Social = social, Username = "P" + number };
+        player.Economy = new System.Text.Json.Nodes.JsonObject { ["coins"] = number * 10, ["xp"] = new System.Text.Json.Nodes.JsonObject { ["level"] = number } };
+        Server.Players[player.Id] = player;
+        return player;
     }
 
     [Fact]
@@ -79,5 +119,110 @@ public class AccountTests : ServerTest
         Assert.Equal(1, EconomyHelper.LatestResponse.GetJson("xp").GetInt("level", 0));
         // The reply is kept on the device as the offline save.
         Assert.Equal(player.Number, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetInt("id", 0));
+    }
+
+    [Fact]
+    public void ServerIpDebugLogsInToTheChosenServerAndTheNextStartResolvesIt()
+    {
+        Host("http://127.0.0.1:1");
+        GameObject panel = new GameObject("ServerIpDebug");
+        ServerIpDebug debug = panel.AddComponent<ServerIpDebug>();
+        debug.IpAddress = panel.AddComponent<InputField>();
+        debug.ErrorMessage = new GameObject("Error").AddComponent<Text>();
+        GameObject preset = new GameObject("Preset");
+        new GameObject("Label", typeof(Text)).transform.SetParent(preset.transform, false);
+        preset.GetComponentInChildren<Text>().text = Server.Url;
+
+        debug.IpAddress.text = "http://127.0.0.1:2";
+        debug.OnOkButton();
+        Wait(() => debug.ErrorMessage.text == "invalid server");
+
+        debug.OnIpButton(preset);
+        debug.OnOkButton();
+        Wait(() => panel == null);
+        Assert.True(Backend.HasLoggedIn);
+
+        // The next start names the server by a host name; the debug setting's address replaces it.
+        EngineLoop.Reset();
+        Backend backend = Host("http://api.racegame.example:" + Server.Port);
+        Wait(() => backend.ServerUrl == Server.Url);
+        Assert.True(LogIn(backend));
+    }
+
+    [Theory]
+    [InlineData(true, AccountState.Banned, "HACK_BANNED")]
+    [InlineData(false, AccountState.InUse, "ACCOUNT_LOCKED")]
+    public void RefusedRepliesSetTheAccountStateAndTheModalPopupLeadsBackToTheStart(bool banned, AccountState state, string content)
+    {
+        StartUp();
+        int raised = 0;
+        Action count = () => raised++;
+        AccountHelper.OnAccountBanned += count;
+        AccountHelper.OnAccountInUse += count;
+        try
+        {
+            PlayerRecord player = Server.Players.Values.Single();
+            if (banned) player.Banned = true;
+            else player.Session = "another device's login";
+            Answer<object>(cb => Backend.Instance.SyncAccountData(ok => cb(ok)));
+            Assert.Equal(state, Backend.AccountStates);
+            Assert.Equal(1, raised);
+        }
+        finally
+        {
+            AccountHelper.OnAccountBanned -= count;
+            AccountHelper.OnAccountInUse -= count;
+        }
+
+        EngineLoop.Step();
+        PopupController popup = PopupController.Instance;
+        Assert.Equal(content, popup.Content);
+        Assert.True(PopupController.ForceKeepOpen);
+        popup.OnCancelButton();
+        Assert.True(popup.IsOpen);
+
+        popup.OnOkButton();
+        EngineLoop.Step();
+        Assert.Equal(Singleton.initScene, SceneManager.GetActiveScene().name);
+        Assert.True(SplashMenuController.isKickOut);
+        Assert.Equal(AccountState.Normal, Backend.AccountStates);
+        Assert.False(LocalDataManager.Instance.GetSyncedOffline());
+    }
+
+    [Fact]
+    public void OfflineProgressSyncsUpAndTheServersRankComesBack()
+    {
+        Backend backend = Host();
+        Assert.True(LogIn(backend));
+        PlayerRecord player = Server.Players.Values.Single();
+        player.Rank = 250;
+        NetCacheDataManager cache = Singleton<NetCacheDataManager>.Instance;
+        cache.setCoins(77);
+        cache.writeJson(true, "test");
+
+        Assert.True(Answer<object>(cb => backend.SyncAccountData(ok => cb(ok))) is true);
+        Assert.Equal(77, (int)player.Economy["coins"]);
+        Assert.Equal(250, cache.getRank());
+        Assert.Equal(250, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetInt("rank", 0));
+    }
+
+    [Fact]
+    public void CloudSavesRoundTripAsLzfAndOnlyNewerVersionsAreFetched()
+    {
+        Backend backend = Host();
+        Assert.True(LogIn(backend));
+        byte[] save = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("{\"career_track0_stars\":3}", 20)));
+
+        Assert.True(Answer<Backend.JsonResponse>(cb => backend.Save(save, 2, cb)).success);
+        Assert.True(Server.Players.Values.Single().Save.Length < save.Length);
+        Assert.False(Answer<Backend.JsonResponse>(cb => backend.Save(save, 1, cb)).success);
+        Backend.LoadResult newer = Answer<Backend.LoadResult>(cb => backend.Load(1, cb));
+        Assert.True(newer.success);
+        Assert.Equal(save, newer.data);
+        Backend.LoadResult same = Answer<Backend.LoadResult>(cb => backend.Load(2, cb));
+        Assert.True(same.success && same.data == null && same.version == 2);
+
+        Assert.True(Answer<Backend.JsonResponse>(cb => backend.SaveShared(save, cb)).success);
+        Assert.Equal(save, Answer<Backend.LoadResult>(cb => backend.LoadShared(cb)).data);
     }
 }

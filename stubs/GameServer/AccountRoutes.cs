@@ -7,6 +7,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Net.Http.Headers;
 
 namespace GameServer
 {
@@ -47,12 +49,37 @@ namespace GameServer
         /// <summary>XP the first level needs, for a new player's economy.</summary>
         public int FirstLevelXP = 100;
 
-        private int nextPlayerNumber = 1;
-
         partial void MapAccountRoutes()
         {
             MapAny("/newlogin", call => Login(call, true));
             MapAny("/login", call => Login(call, false));
+            MapAny("/get/accounts", Accounts);
+            MapAny("/bind", Bind);
+            MapAny("/data/sync", call => AsCaller(call, p => SyncProgress(p, call.Json as JsonObject)));
+            MapAny("/save", call => AsCaller(call, p => SavePlayer(p, call)));
+            MapAny("/save/shared", call => AsCaller(call, p => SaveShared(call)));
+            MapAny("/load", call => AsCaller(call, p => Ok(p.Save == null ? null : new JsonObject { ["save"] = new JsonObject { ["version"] = p.SaveVersion } })));
+            MapAny("/load/binary", call => AsCaller(call, p => p.Save == null ? Error("no save") : Reply.Bytes(p.Save)));
+            MapAny("/load/shared", call => SharedSave == null ? Reply.Bytes(new byte[0], 404) : Reply.Bytes(SharedSave));
+            MapAny("/highscores/post/*", call => AsCaller(call, p => PostScore(p, call.Path.Substring("/highscores/post/".Length), call.Json as JsonObject)));
+            MapAny("/highscores/list/*", ListScores);
+            MapAny("/highscores/ghost/*", call => AsCaller(call, p => Ghost(call.Path.Substring("/highscores/ghost/".Length))));
+            MapAny("/highscores/metadata/*", call => AsCaller(call, p => ScoreById(call.Path.Substring("/highscores/metadata/".Length))));
+            MapAny("/highscores/show/*", call => AsCaller(call, p => PlayerScore(call.Path.Substring("/highscores/show/".Length))));
+            MapAny("/data/raceLog", call => AsCaller(call, p => RaceLog(p, call.Json as JsonObject)));
+            MapAny("/rank/list/*", call => AsCaller(call, p => Rankings(call.Path.Substring("/rank/list/".Length).Split('/'))));
+            MapAny("/news", News);
+            MapAny("/checkVersion", call => AsCaller(call, p => Ok(new JsonObject { ["update"] = VersionLess(Str(Credentials(call), "version") ?? "0", LatestVersion) ? LatestVersion : string.Empty })));
+            MapAny("/status/check", call => Ok(new JsonObject { ["server_status"] = ServerStatus }));
+            MapAny("/matchmaking", call => AsCaller(call, p => Matchmake(p, call)));
+            MapAny("/matchmaking/state", call => AsCaller(call, p => MatchState(p, call.Json as JsonObject)));
+            MapAny("/matchmaking/cancel", call => AsCaller(call, p => { LeaveGames(p); return Ok(); }));
+        }
+
+        private Reply AsCaller(Call call, Func<PlayerRecord, Reply> handler)
+        {
+            PlayerRecord player = Caller(call, out Reply error);
+            return player == null ? error : handler(player);
         }
 
         /// <summary>The client sends a request without a body as GET, with one as POST.</summary>
@@ -60,6 +87,255 @@ namespace GameServer
         {
             Map("GET", path, handler);
             Map("POST", path, handler);
+        }
+
+        /// <summary>Linked accounts: the players bound to the Facebook or social id asked for.</summary>
+        private Reply Accounts(Call call)
+        {
+            if (Credentials(call) == null) return Error("bad credentials", 401);
+            JsonObject body = call.Json as JsonObject;
+            string facebook = Str(body, "facebook"), social = Str(body, "social");
+            var accounts = new JsonArray();
+            foreach (PlayerRecord p in Players.Values.Where(p => (!string.IsNullOrEmpty(facebook) && p.Facebook == facebook) || (!string.IsNullOrEmpty(social) && p.Social == social)))
+            {
+                JsonObject account = PlayerJson(p);
+                account["profile"] = new JsonObject { ["facebook"] = p.Facebook, ["social"] = p.Social };
+                accounts.Add(account);
+            }
+            return Ok(new JsonObject { ["accounts"] = accounts });
+        }
+
+        /// <summary>Binds the Facebook or social id of the body to the player of the credentials' device, taking it off any other.</summary>
+        private Reply Bind(Call call)
+        {
+            JsonObject login = Credentials(call);
+            JsonObject body = call.Json as JsonObject;
+            if (login == null || Str(login, "device") == null) return Error("bad credentials", 401);
+            string facebook = Str(body, "facebook"), social = Str(body, "social");
+            if (string.IsNullOrEmpty(facebook) && string.IsNullOrEmpty(social)) return Error("nothing to bind");
+            PlayerRecord player = Players.Values.FirstOrDefault(p => p.Device == Str(login, "device")) ?? NewPlayer(Str(login, "device"));
+            if (player.Banned) return Error("You are banned");
+            foreach (PlayerRecord other in Players.Values)
+            {
+                if (!string.IsNullOrEmpty(facebook) && other.Facebook == facebook) other.Facebook = string.Empty;
+                if (!string.IsNullOrEmpty(social) && other.Social == social) other.Social = string.Empty;
+            }
+            if (!string.IsNullOrEmpty(facebook)) player.Facebook = facebook;
+            if (!string.IsNullOrEmpty(social)) player.Social = social;
+            return Ok(new JsonObject { ["id"] = player.Number });
+        }
+
+        /// <summary>The device's offline progress: its economy and counters replace the kept ones; rank stays the server's.</summary>
+        private Reply SyncProgress(PlayerRecord player, JsonObject archive)
+        {
+            JsonObject info = archive?["player"] as JsonObject;
+            if (info == null) return Error("no player");
+            if (info["economy"] is JsonObject economy) player.Economy = (JsonObject)economy.DeepClone();
+            if (int.TryParse(Str(info, "wins"), out int wins)) player.Wins = wins;
+            if (int.TryParse(Str(info, "gamesPlayed"), out int games)) player.GamesPlayed = games;
+            player.DailyChallenge = Str(info, "dailyChallenge") ?? player.DailyChallenge;
+            return Ok(new JsonObject { ["player"] = new JsonObject { ["rank"] = player.Rank, ["legendaryTrophies"] = player.LegendaryTrophies } });
+        }
+
+        /// <summary>A multipart save: "json" {version} and the LZF bytes "save"; only a newer version replaces the kept one.</summary>
+        private Reply SavePlayer(PlayerRecord player, Call call)
+        {
+            Dictionary<string, byte[]> form = Form(call);
+            if (form == null || !form.ContainsKey("save")) return Error("no save");
+            JsonObject json = form.TryGetValue("json", out byte[] text) ? JsonNode.Parse(text) as JsonObject : null;
+            if (!int.TryParse(Str(json, "version"), out int version)) return Error("no version");
+            if (player.Save != null && version <= player.SaveVersion) return Error("outdated save");
+            player.Save = form["save"];
+            player.SaveVersion = version;
+            return Ok(new JsonObject { ["version"] = version });
+        }
+
+        private Reply SaveShared(Call call)
+        {
+            Dictionary<string, byte[]> form = Form(call);
+            if (form == null || !form.ContainsKey("save")) return Error("no save");
+            SharedSave = form["save"];
+            return Ok();
+        }
+
+        private static Dictionary<string, byte[]> Form(Call call)
+        {
+            string type = call.Header("content-type") ?? string.Empty;
+            int at = type.IndexOf("boundary=", StringComparison.Ordinal);
+            if (at < 0) return null;
+            var reader = new MultipartReader(type.Substring(at + "boundary=".Length).Trim('"'), new MemoryStream(call.Body));
+            var form = new Dictionary<string, byte[]>();
+            for (MultipartSection section = reader.ReadNextSectionAsync().Result; section != null; section = reader.ReadNextSectionAsync().Result)
+            {
+                var disposition = ContentDispositionHeaderValue.Parse(section.ContentDisposition);
+                var bytes = new MemoryStream();
+                section.Body.CopyTo(bytes);
+                form[disposition.Name.Value.Trim('"')] = bytes.ToArray();
+            }
+            return form;
+        }
+
+        /// <summary>A time on a leaderboard; the lowest per player and car is kept.</summary>
+        public sealed class Score
+        {
+            public int Id;
+            public string Board;
+            public string Car;
+            public PlayerRecord Player;
+            public double Value;
+            public JsonNode Metadata;
+
+            public JsonObject ToJson(int position)
+            {
+                return new JsonObject { ["id"] = Id, ["score"] = Value, ["player"] = Player.Username, ["playerId"] = Player.Number, ["rank"] = position, ["metadata"] = Metadata?.DeepClone() };
+            }
+        }
+
+        public readonly List<Score> Scores = new List<Score>();
+        public readonly List<JsonObject> RaceLogs = new List<JsonObject>();
+        /// <summary>News items {id, language, type, title, text}; a request gets those of its language and type.</summary>
+        public readonly List<JsonObject> NewsItems = new List<JsonObject>();
+        /// <summary>What /status/check answers; 1 and above means the servers are up.</summary>
+        public int ServerStatus = 1;
+        /// <summary>The shared configuration (CloudPlayerPrefs.SharedInstance) as LZF bytes.</summary>
+        public byte[] SharedSave;
+
+        private Reply PostScore(PlayerRecord player, string board, JsonObject body)
+        {
+            if (body == null || !double.TryParse(Str(body, "score"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value) || value <= 0) return Error("bad score");
+            string car = Str(body, "filter") ?? string.Empty;
+            Score score = Scores.FirstOrDefault(s => s.Board == board && s.Player == player && s.Car == car);
+            if (score == null) Scores.Add(score = new Score { Id = Scores.Count + 1, Board = board, Car = car, Player = player, Value = double.MaxValue });
+            if (value < score.Value)
+            {
+                score.Value = value;
+                score.Metadata = body["metadata"]?.DeepClone();
+            }
+            return Ok(new JsonObject { ["id"] = score.Id, ["position"] = Board(board, car).IndexOf(score) });
+        }
+
+        private List<Score> Board(string board, string car)
+        {
+            return Scores.Where(s => s.Board == board && (car.Length == 0 || s.Car == car)).OrderBy(s => s.Value).ToList();
+        }
+
+        /// <summary>/highscores/list/{board}/{country|ALL}-{car}/{from}-{to}, positions counted from 0.</summary>
+        private Reply ListScores(Call call)
+        {
+            string[] parts = call.Path.Substring("/highscores/list/".Length).Split('/');
+            if (parts.Length < 3) return Error("bad list");
+            if (parts[0] == "friends") return Error("bad list");
+            int dash = parts[1].IndexOf('-');
+            string country = dash < 0 ? parts[1] : parts[1].Substring(0, dash), car = dash < 0 ? string.Empty : parts[1].Substring(dash + 1);
+            string[] range = parts[2].Split('-');
+            if (range.Length != 2 || !int.TryParse(range[0], out int from) || !int.TryParse(range[1], out int to)) return Error("bad range");
+            List<Score> board = Board(parts[0], car).Where(s => country == "ALL" || Str(s.Player.Profile, "country") == country).ToList();
+            var scores = new JsonArray();
+            for (int i = Math.Max(0, from); i <= to && i < board.Count; i++) scores.Add(board[i].ToJson(i));
+            return Ok(new JsonObject { ["scores"] = scores, ["total"] = board.Count });
+        }
+
+        /// <summary>The best time on the board with that car, to race against.</summary>
+        private Reply Ghost(string path)
+        {
+            int slash = path.LastIndexOf('/');
+            if (slash < 0) return Error("bad ghost");
+            Score best = Board(path.Substring(0, slash), path.Substring(slash + 1)).FirstOrDefault(s => s.Metadata is JsonObject meta && meta.ContainsKey("ghost"));
+            return best == null ? Error("no ghost") : Ok(new JsonObject { ["score"] = best.ToJson(0) });
+        }
+
+        private Reply ScoreById(string id)
+        {
+            Score score = Scores.FirstOrDefault(s => s.Id.ToString() == id);
+            return score == null ? Error("no score") : Ok(new JsonObject { ["score"] = score.ToJson(Board(score.Board, score.Car).IndexOf(score)) });
+        }
+
+        private Reply PlayerScore(string path)
+        {
+            int slash = path.LastIndexOf('/');
+            string board = slash < 0 ? path : path.Substring(0, slash), id = slash < 0 ? string.Empty : path.Substring(slash + 1);
+            List<Score> all = Board(board, string.Empty);
+            Score score = all.FirstOrDefault(s => s.Player.Id == id || s.Player.Device == id);
+            return score == null ? Error("no score") : Ok(new JsonObject { ["score"] = score.ToJson(all.IndexOf(score)) });
+        }
+
+        private Reply RaceLog(PlayerRecord player, JsonObject body)
+        {
+            if (body == null) return Error("no race");
+            JsonObject race = (JsonObject)body.DeepClone();
+            race["player"] = player.Number;
+            RaceLogs.Add(race);
+            return Ok(new JsonObject { ["races"] = RaceLogs.Count(r => Str(r, "player") == player.Id) });
+        }
+
+        /// <summary>/rank/list/{from-to}/{country|ALL}[/true]: players by rank, or by legendary trophies.</summary>
+        private Reply Rankings(string[] parts)
+        {
+            string[] range = parts[0].Split('-');
+            int.TryParse(range[0], out int from);
+            int to = range.Length > 1 && int.TryParse(range[1], out int t) ? t : int.MaxValue;
+            string country = parts.Length > 1 ? parts[1] : "ALL";
+            bool legendary = parts.Length > 2 && parts[2] == "true";
+            List<PlayerRecord> ranked = Players.Values.Where(p => country == "ALL" || Str(p.Profile, "country") == country)
+                .OrderByDescending(p => legendary ? p.LegendaryTrophies : p.Rank).ThenBy(p => p.Number).ToList();
+            var players = new JsonArray();
+            for (int i = Math.Max(0, from); i <= to && i < ranked.Count; i++)
+            {
+                players.Add(new JsonObject { ["id"] = ranked[i].Number, ["username"] = ranked[i].Username, ["rank"] = ranked[i].Rank, ["legendaryTrophies"] = ranked[i].LegendaryTrophies, ["position"] = i });
+            }
+            return Ok(new JsonObject { ["players"] = players });
+        }
+
+        private Reply News(Call call)
+        {
+            JsonObject body = call.Json as JsonObject;
+            string language = Str(body, "language") ?? "en", type = Str(body, "type") ?? "0";
+            var news = new JsonArray();
+            foreach (JsonObject item in NewsItems.Where(n => (Str(n, "language") ?? language) == language && (Str(n, "type") ?? "0") == type)) news.Add(item.DeepClone());
+            return Ok(new JsonObject { ["news"] = news });
+        }
+
+        /// <summary>A game being filled by matchmaking; it closes to newcomers once a player reports a state.</summary>
+        public sealed class Game
+        {
+            public string Id;
+            public string Version;
+            public readonly List<PlayerRecord> Players = new List<PlayerRecord>();
+            public readonly Dictionary<string, int> States = new Dictionary<string, int>();
+            public bool Open => States.Count == 0;
+        }
+
+        public readonly List<Game> Games = new List<Game>();
+        /// <summary>Players in one matchmade game.</summary>
+        public int MatchSize = 8;
+
+        /// <summary>Puts the player in an open game of its version (never the one it left last), or a new one.</summary>
+        private Reply Matchmake(PlayerRecord player, Call call)
+        {
+            if (player.Cheater) return Error("you are cheat");
+            JsonObject body = call.Json as JsonObject;
+            string version = Str(body, "version") ?? string.Empty, last = Str(body, "last_game") ?? string.Empty;
+            LeaveGames(player);
+            Game game = Games.FirstOrDefault(g => g.Open && g.Version == version && g.Id != last && g.Players.Count < MatchSize);
+            if (game == null) Games.Add(game = new Game { Id = Guid.NewGuid().ToString("N"), Version = version });
+            game.Players.Add(player);
+            var players = new JsonArray();
+            foreach (PlayerRecord p in game.Players) players.Add(p.Device);
+            return Ok(new JsonObject { ["match"] = new JsonObject { ["game_id"] = game.Id, ["server"] = Url, ["players"] = players } });
+        }
+
+        private Reply MatchState(PlayerRecord player, JsonObject body)
+        {
+            Game game = Games.FirstOrDefault(g => g.Id == Str(body, "game_id") && g.Players.Contains(player));
+            if (game == null || !int.TryParse(Str(body, "state"), out int state)) return Error("not in game");
+            game.States[player.Id] = state;
+            return Ok();
+        }
+
+        private void LeaveGames(PlayerRecord player)
+        {
+            foreach (Game game in Games.Where(g => g.Open)) game.Players.Remove(player);
+            Games.RemoveAll(g => g.Players.Count == 0);
         }
 
         /// <summary>The signed credentials of the "login" header, checked; null when missing or not signed right.</summary>
@@ -152,7 +428,7 @@ namespace GameServer
 
         private PlayerRecord NewPlayer(string device)
         {
-            var player = new PlayerRecord { Number = nextPlayerNumber++, Device = device, Created = Now() };
+            var player = new PlayerRecord { Number = Players.Count == 0 ? 1 : Players.Values.Max(p => p.Number) + 1, Device = device, Created = Now() };
             player.Id = player.Number.ToString();
             player.Economy = new JsonObject
             {
@@ -181,8 +457,8 @@ namespace GameServer
                 ["wins"] = player.Wins,
                 ["gamesPlayed"] = player.GamesPlayed,
                 ["dailyChallenge"] = player.DailyChallenge,
-                ["created"] = player.Created,
-                ["last_login"] = player.LastLogin,
+                ["created"] = DateTimeOffset.FromUnixTimeSeconds(player.Created).UtcDateTime.ToString("o"),
+                ["last_login"] = DateTimeOffset.FromUnixTimeSeconds(player.LastLogin).UtcDateTime.ToString("o"),
                 ["economy"] = player.Economy.DeepClone(),
                 ["profile"] = player.Profile.DeepClone()
             };
