@@ -225,4 +225,112 @@ public class AccountTests : ServerTest
         Assert.True(Answer<Backend.JsonResponse>(cb => backend.SaveShared(save, cb)).success);
         Assert.Equal(save, Answer<Backend.LoadResult>(cb => backend.LoadShared(cb)).data);
     }
+
+    [Fact]
+    public void PostedTimesMakeTheLeaderboardTheGhostAndTheRankings()
+    {
+        Backend backend = Host();
+        Assert.True(LogIn(backend));
+        Account(100, "other").Rank = 900;
+        JsonObject meta = new JsonObject { { "car", "1.Mini" }, { "ghost", Convert.ToBase64String(new byte[] { 1, 2, 3 }) } };
+        foreach (float time in new[] { 62.5f, 61.25f, 70f })
+        {
+            var item = new HighscoreHelper.PostScoreCacheItem("track1", time, meta, "1.Mini");
+            Assert.True(Answer<Backend.JsonResponse>(cb => HighscoreHelper.PostScore(item, true, cb)).success);
+        }
+        Assert.Equal(61.25f, HighscoreHelper.GetBestTime("track1"));
+
+        JsonArray scores = Answer<Backend.JsonResponse>(cb => backend.GetHighscores("track1", null, 0, 10, "1.Mini", cb)).json.GetArray("scores");
+        Assert.Equal(61.25f, new Highscore((JsonObject)Assert.Single(scores), 0).score);
+        Highscore ghost = new Highscore(Answer<Backend.JsonResponse>(cb => backend.GetGhostScore("track1", "1.Mini", cb)).json.GetJson("score"), 1);
+        Assert.Equal(new byte[] { 1, 2, 3 }, ghost.metadata.ghost);
+        Assert.False(Answer<Backend.JsonResponse>(cb => backend.GetGhostScore("track2", "1.Mini", cb)).success);
+
+        JsonArray ranks = Answer<Backend.JsonResponse>(cb => backend.GetRankings("0-9", "ALL", cb)).json.GetArray("players");
+        Assert.Equal(new[] { 100, MyPlayer.Me.ID }, ranks.Select(r => ((JsonObject)r).GetInt("id", 0)));
+    }
+
+    [Fact]
+    public void NewsAndServerChecksFollowTheServersState()
+    {
+        Backend backend = Host();
+        NewsHelper news = new GameObject("News").AddComponent<NewsHelper>();
+        Server.NewsItems.Add(new System.Text.Json.Nodes.JsonObject { ["id"] = 3, ["language"] = "en", ["type"] = 0, ["title"] = "Season" });
+        Assert.True(LogIn(backend));
+        Wait(() => news.HasNewMessages());
+
+        Server.LatestVersion = "99";
+        Assert.Equal("99", Answer<string>(cb => backend.CheckVersion((ok, update) => cb(update))));
+        Assert.True(Answer<object>(cb => backend.StatusCheck(up => cb(up))) is true);
+        Server.ServerStatus = 0;
+        Assert.True(Answer<object>(cb => backend.StatusCheck(up => cb(up))) is false);
+    }
+
+    [Fact]
+    public void MatchmakingJoinsAnOpenGameUntilItStartsAndRefusesACheater()
+    {
+        Backend backend = Host();
+        StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+        car.prefabName = "1.Mini";
+        new GameObject("Cars").AddComponent<CarManager>().Cars.Add(car);
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () => { });
+        Assert.True(LogIn(backend));
+        PlayerRecord me = Server.Players.Values.Single();
+        var waiting = new Server.Game { Id = "g1", Version = backend.MultiplayerVersion };
+        waiting.Players.Add(Account(100, "other"));
+        Server.Games.Add(waiting);
+
+        string roomServer = null;
+        Action<bool, int, string> onRequest = (ok, ms, server) => roomServer = server;
+        Backend.OnMatchmakingRequest += onRequest;
+        try
+        {
+            JsonObject match = Answer<Backend.JsonResponse>(cb => backend.Matchmaking(cb)).json.GetJson("match");
+            Assert.Equal("g1", match.GetString("game_id", ""));
+            Assert.Equal(new object[] { "other", me.Device }, match.GetArray("players").ToArray());
+            Assert.Equal(Server.Url, roomServer);
+        }
+        finally
+        {
+            Backend.OnMatchmakingRequest -= onRequest;
+        }
+
+        backend.reportMatchCurrentStage("g1", 1);
+        Wait(() => !waiting.Open);
+        MatchmakingHelper.Instance.LastJoinedRoom = "g1";
+        Assert.NotEqual("g1", Answer<Backend.JsonResponse>(cb => backend.Matchmaking(cb)).json.GetJson("match").GetString("game_id", ""));
+        Assert.True(Answer<Backend.JsonResponse>(cb => backend.CancelMatchmaking(cb)).success);
+        Assert.Same(waiting, Assert.Single(Server.Games));
+
+        me.Cheater = true;
+        Assert.False(Answer<Backend.JsonResponse>(cb => backend.Matchmaking(cb)).success);
+        Assert.True(Backend.YouAreCheat);
+    }
+
+    [Fact]
+    public void StartUpLogsInByItselfThenTheFacebookButtonBindsThatAccount()
+    {
+        StartUp();
+        PlayerRecord guest = Assert.Single(Server.Players.Values);
+        Assert.Equal(SystemInfo.deviceUniqueIdentifier, guest.Device);
+        Assert.True(LocalDataManager.Instance.GetSyncedOffline());
+
+        FBStandIn.SignIn("fb-1", "token");
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+        int calls = 0;
+        bool result = false;
+        AccountHelper.OnLoginButton(AccountHelper.LoginType.FACEBOOK, ok => { calls++; result = ok; });
+        Wait(() => calls > 0);
+        EngineLoop.RunFor(0.5f);
+
+        Assert.Equal(1, calls);
+        Assert.True(result);
+        Assert.Same(guest, Assert.Single(Server.Players.Values));
+        Assert.Equal("fb-1", guest.Facebook);
+        Assert.Equal(AccountHelper.LoginType.FACEBOOK, AccountHelper.CurrentLoginType);
+        Assert.Equal("fb-1", AccountHelper.CurLoggedID);
+        Assert.Equal(guest.Token, Backend.Instance.Token);
+        Assert.False(PopupController.Instance.IsOpen);
+    }
 }
