@@ -115,7 +115,7 @@ public class AccountTests : ServerTest
         Assert.Equal(player.Number, MyPlayer.Me.ID);
         Assert.Equal(player.Number, Profile.GetProfile().GetId());
         Assert.Equal(player.Id, PlayerPrefs.GetString("backend_password", ""));
-        Assert.InRange(backend.ServerTimeDifference, -2, 2);
+        Assert.InRange(backend.ServerTimeStamp - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -2, 2);
         Assert.Equal(1, EconomyHelper.LatestResponse.GetJson("xp").GetInt("level", 0));
         // The reply is kept on the device as the offline save.
         Assert.Equal(player.Number, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetInt("id", 0));
@@ -332,5 +332,88 @@ public class AccountTests : ServerTest
         Assert.Equal("fb-1", AccountHelper.CurLoggedID);
         Assert.Equal(guest.Token, Backend.Instance.Token);
         Assert.False(PopupController.Instance.IsOpen);
+    }
+
+    private static T Child<T>(GameObject parent) where T : Component
+    {
+        GameObject child = new GameObject(typeof(T).Name, typeof(T));
+        child.transform.SetParent(parent.transform, false);
+        return child.GetComponent<T>();
+    }
+
+    [Fact]
+    public void ChoosingALinkedAccountBindsTheSignInToItAndLogsIntoIt()
+    {
+        Backend backend = Host();
+        new GameObject("MainMenu").AddComponent<MenuStateController>();
+        PlayerRecord first = Account(100, "dev-100", facebook: "fb-1"), second = Account(200, "dev-200", social: "gp-1");
+        FBStandIn.SignIn("fb-1", "token");
+        FB.Init();
+        FB.LogInWithReadPermissions();
+        SocialStandIn.SignIn("gp-1", "Gamer");
+        Social.localUser.Authenticate(null);
+        Wait(() => FB.IsLoggedIn);
+        PlayerPrefs.SetInt("facebook_used", 1);
+        AccountHelper.NewLoggedInType = AccountHelper.LoginType.FACEBOOK;
+        Assert.True(LogIn(backend));
+        Assert.Equal(100, MyPlayer.Me.ID);
+
+        GameObject row = new GameObject("AccountItem");
+        row.SetActive(false);
+        AccountMenuItem template = row.AddComponent<AccountMenuItem>();
+        template.Username = Child<Text>(row);
+        template.ContentTitle = Child<Text>(row);
+        template.ContentText = Child<Text>(row);
+        template.Level = Child<TMPro.TextMeshProUGUI>(row);
+        template.Rank = Child<TMPro.TextMeshProUGUI>(row);
+        template.Coins = Child<TMPro.TextMeshProUGUI>(row);
+        template.Diamonds = Child<TMPro.TextMeshProUGUI>(row);
+        template.ProfilePicture = Child<Image>(row);
+        template.UseButton = Child<Button>(row);
+        GameObject menu = new GameObject("AccountSelect");
+        menu.SetActive(false);
+        AccountSelectMenu select = menu.AddComponent<AccountSelectMenu>();
+        select.accountRoot = new GameObject("Accounts").transform;
+        select.accountItemPrefab = row;
+        select.loading = new GameObject("Loading");
+        menu.SetActive(true);
+        Wait(() => select.accountRoot.childCount == 2 && select.accountRoot.GetComponentsInChildren<AccountMenuItem>(true).Length == 2);
+
+        AccountMenuItem choice = select.accountRoot.GetComponentsInChildren<AccountMenuItem>(true).Single(i => i.accountInfo.GetString("device", "") == "dev-200");
+        Assert.Equal("2000", choice.Coins.text);
+        string device = backend.myDevice;
+        choice.OnUseButton();
+        PopupController.Instance.OnOkButton();
+        Wait(() => MyPlayer.Me.ID == 200 && !PopupController.Instance.IsOpen);
+        Assert.Equal("fb-1", second.Facebook);
+        Assert.Equal(string.Empty, first.Facebook);
+        Assert.Equal(device, backend.myDevice);
+    }
+
+    [Fact]
+    public void PicturePrivacyFollowsTheSettingAndLogoutReturnsToAGuestAtTheStart()
+    {
+        PlayerPrefs.SetInt("facebook_used", 1);
+        FBStandIn.SignIn("fb-1", "token");
+        StartUp();
+        PlayerRecord player = Assert.Single(Server.Players.Values);
+        Assert.Equal("fb-1", player.Facebook);
+        SettingsManager.Setting picture = SettingsManager.Instance.Find("profilePicture");
+        picture.SetValue("On");
+        Assert.Equal("fb-1", Profile.GetProfile().profile.GetString("facebook", ""));
+        picture.SetValue("Off");
+        Assert.Equal(string.Empty, Profile.GetProfile().profile.GetString("facebook", ""));
+        picture.SetValue("On");
+
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+        AccountHelper.LogoutAndToSplash();
+        Wait(() => SceneManager.GetActiveScene().name == Singleton.initScene);
+        Assert.Equal(AccountHelper.LoginType.GUEST, AccountHelper.CurrentLoginType);
+        Assert.False(FB.IsLoggedIn);
+        Assert.True(Backend.HasLoggedIn);
+        Assert.Equal(player.Token, Backend.Instance.Token);
+        picture.SetValue("On");
+        Assert.Equal(string.Empty, Profile.GetProfile().profile.GetString("facebook", ""));
     }
 }

@@ -98,9 +98,7 @@ namespace GameServer
             var accounts = new JsonArray();
             foreach (PlayerRecord p in Players.Values.Where(p => (!string.IsNullOrEmpty(facebook) && p.Facebook == facebook) || (!string.IsNullOrEmpty(social) && p.Social == social)))
             {
-                JsonObject account = PlayerJson(p);
-                account["profile"] = new JsonObject { ["facebook"] = p.Facebook, ["social"] = p.Social };
-                accounts.Add(account);
+                accounts.Add(PlayerJson(p));
             }
             return Ok(new JsonObject { ["accounts"] = accounts });
         }
