@@ -23,13 +23,10 @@ public class AccountTests : ServerTest
         Backend.HasLoggedIn = false;
         FBStandIn.Reset();
         SocialStandIn.Reset();
-        // Replies come over real HTTP: frames are paced in real time while waiting for them.
-        EngineLoop.RealTime = true;
     }
 
     public override void Dispose()
     {
-        EngineLoop.RealTime = false;
         InitScene.ServerUrl = null;
         base.Dispose();
     }
