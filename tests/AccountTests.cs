@@ -119,6 +119,15 @@ public class AccountTests : ServerTest
     }
 
     [Fact]
+    public void ARequestThatNeedsATokenFailsAtOnceBeforeLogin()
+    {
+        Backend backend = Host();
+        SystemSafety.SetValue("playerarchiving", "{\"player\":{\"rank\":5}}");
+        Assert.True(Answer<object>(cb => backend.SyncAccountData(ok => cb(ok))) is false);
+        Assert.Empty(Server.Players);
+    }
+
+    [Fact]
     public void ServerIpDebugLogsInToTheChosenServerAndTheNextStartResolvesIt()
     {
         Host("http://127.0.0.1:1");
