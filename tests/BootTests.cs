@@ -98,6 +98,8 @@ public class BootTests : EngineTest
     [Fact]
     public void GenericSingletonsAreCreatedLazilyOnceAndInitialised()
     {
+        // As in a new process, where no test has made the singleton yet.
+        typeof(Singleton<NativeHelper>).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         int inits = 0;
         EngineLoop.OnLog += Count;
         try
