@@ -657,8 +657,9 @@ public class Backend : UnityEngine.MonoBehaviour
                         CupDef careerCup2 = LevelManager.Instance.careerCup;
                         for (int trackIndex = 0; trackIndex < careerCup2.tracks.Count; trackIndex++)
                         {
-                            int careerLevelStar = (int)CloudPlayerPrefs.Instance.GetInt("career_track" + trackIndex + "_stars", 0);
-                            economy_.careerLevelInfo.Add(careerLevelStar);
+                            int trackID = careerCup2.tracks[trackIndex].GetTrackID();
+                            while (economy_.careerLevelInfo.Count <= trackID) economy_.careerLevelInfo.Add(0);
+                            economy_.careerLevelInfo[trackID] = (int)CloudPlayerPrefs.Instance.GetInt("career_track" + trackID + "_stars", 0);
                         }
                     }
 

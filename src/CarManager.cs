@@ -102,22 +102,61 @@ public class CarManager : SingletonMono<CarManager>
         return part.ToString();
     }
 
-    /// <summary>The player's upgrade levels (0..1) of the car.</summary>
+    /// <summary>
+    /// The player's upgrade levels (0..1) of the car: each part's bought steps (of TotalUpgradeCount
+    /// / 5 per part) scale the car's maxValues. ENGINE sets top speed, GEARBOX acceleration, NITRO
+    /// the boost, TIRES turning and grip, SUSPENSION offroad.
+    /// </summary>
     public CarProperties.Values GetUpgrades(string prefabName)
     {
-        throw new NotImplementedException("G1");
+        StoredCar car = FindCar(prefabName);
+        int[] bought = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(prefabName).upgrades;
+        float perPart = Math.Max(1, car.TotalUpgradeCount / 5);
+        Func<CarPart, float> part = p => Mathf.Clamp01(bought[(int)p] / perPart);
+        CarProperties.Values max = car.maxValues;
+        return new CarProperties.Values
+        {
+            normalMaxSpeed = max.normalMaxSpeed * part(CarPart.ENGINE),
+            acceleration = max.acceleration * part(CarPart.GEARBOX),
+            boostMaxSpeed = max.boostMaxSpeed * part(CarPart.NITRO),
+            boostPerSecond = max.boostPerSecond * part(CarPart.NITRO),
+            turnSpeed = max.turnSpeed * part(CarPart.TIRES),
+            normalfriction = max.normalfriction * part(CarPart.TIRES),
+            driftFriction = max.driftFriction * part(CarPart.TIRES),
+            offroad = max.offroad * part(CarPart.SUSPENSION)
+        };
     }
 
-    /// <summary>A bot's upgrade levels of the car for a difficulty (0..1).</summary>
+    /// <summary>A bot's upgrade levels of the car for a difficulty (0..1): that share of every maxValue.</summary>
     public CarProperties.Values GetUpgrades(string prefabName, float difficulty)
     {
-        throw new NotImplementedException("G1");
+        CarProperties.Values max = FindCar(prefabName).maxValues;
+        return new CarProperties.Values
+        {
+            acceleration = max.acceleration * difficulty, normalMaxSpeed = max.normalMaxSpeed * difficulty,
+            boostMaxSpeed = max.boostMaxSpeed * difficulty, turnSpeed = max.turnSpeed * difficulty,
+            normalfriction = max.normalfriction * difficulty, driftFriction = max.driftFriction * difficulty,
+            boostPerSecond = max.boostPerSecond * difficulty, offroad = max.offroad * difficulty
+        };
     }
 
-    /// <summary>count cars close in strength to the given one, for bots of this difficulty.</summary>
+    /// <summary>
+    /// count cars close in strength (maxValues.normalMaxSpeed) to the given one, drawn at random
+    /// from the three closest, repeats allowed; the difficulty goes into the bots' upgrades. None
+    /// when there are no cars.
+    /// </summary>
     public List<StoredCar> SimilarCars(string prefabName, int count, float difficulty)
     {
-        throw new NotImplementedException("G1");
+        float strength = FindCar(prefabName).maxValues.normalMaxSpeed;
+        List<StoredCar> closest = new List<StoredCar>(Cars.FindAll(c => c != null && c.maxValues != null));
+        closest.Sort(new FuncComparer<StoredCar>((a, b) => Mathf.Abs(a.maxValues.normalMaxSpeed - strength).CompareTo(Mathf.Abs(b.maxValues.normalMaxSpeed - strength))));
+        closest = closest.GetRange(0, Math.Min(3, closest.Count));
+        List<StoredCar> result = new List<StoredCar>();
+        for (int i = 0; i < count && closest.Count > 0; i++)
+        {
+            result.Add(closest[UnityEngine.Random.Range(0, closest.Count)]);
+        }
+        return result;
     }
 
     /// <summary>
@@ -126,6 +165,30 @@ public class CarManager : SingletonMono<CarManager>
     /// </summary>
     public ArcadeCarController SpawnCar(string prefabName, int skinIndex, Vector3 position, Quaternion rotation, ArcadeCarController.CarType carType)
     {
-        throw new NotImplementedException("G1");
+        StoredCar stored = FindCar(prefabName);
+        ArcadeCarController car = Instantiate(stored.prefab, position, rotation).GetComponent<ArcadeCarController>();
+        car.name = prefabName;
+        car.carType = carType;
+        car.SetStoredCar(stored);
+        CarSkinDef skin = stored.GetSkin(skinIndex) ?? stored.GetSkin(0);
+        car.textureName = skin != null ? skin.uniqueID : null;
+
+        // Shadow and tire marks live beside the car (it hides and destroys them with itself);
+        // the sounds are a child, so they sleep and fade with the car.
+        car.shadow = new GameObject(prefabName + " Shadow").AddComponent<CarShadow>();
+        car.shadow.car = car;
+        for (int i = 0; i < car.tires.Count; i++)
+        {
+            TireMarkGenerator marks = new GameObject(prefabName + " TireMarks").AddComponent<TireMarkGenerator>();
+            marks.enabled = false;
+            car.TireMarkGenerators.Add(marks);
+        }
+        car.carSounds = car.GetComponentInChildren<CarSoundController>(true);
+        if (car.carSounds == null)
+        {
+            car.carSounds = new GameObject("Sounds").AddComponent<CarSoundController>();
+            car.carSounds.transform.SetParent(car.transform, false);
+        }
+        return car;
     }
 }

@@ -37,7 +37,7 @@ public class GameManager : MonoBehaviour
     {
         GlobalSettings.LapCount = 3;
         GlobalSettings.raceType = RaceType.TESTING;
-        GlobalSettings.CarName = string.Empty;
+        GlobalSettings.CarName = CarManager.Instance.GetSelectedCar().prefabName;
         // Needs a non-empty array; the first entry becomes the main ghost.
         GlobalSettings.Ghost = ghosts[0];
         GlobalSettings.Ghosts = ghosts;
@@ -370,6 +370,7 @@ public class GameManager : MonoBehaviour
             Race.OnRaceEnd += OnRaceEnd;
             Race.OnPlayerFinished += OnPlayerFinished;
             HighscoreHelper.OnPostScoreSuccess += OnPostScore;
+            PauseMenu.OnExit += OnExit;
             MusicManager.Instance.PlayRandomRaceMusic();
             SceneTransitionController.Instance.SceneTransitionOut();
             InitBotNames();
@@ -460,6 +461,12 @@ public class GameManager : MonoBehaviour
        
     }
 
+    /// <summary>The pause menu's Exit leaves the race for the main menu.</summary>
+    void OnExit()
+    {
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+    }
+
     void OnResetGame()
     {
         ActivateCars(true);
@@ -492,6 +499,7 @@ public class GameManager : MonoBehaviour
         Race.OnRaceEnd -= OnRaceEnd;
         Race.OnPlayerFinished -= OnPlayerFinished;
         HighscoreHelper.OnPostScoreSuccess -= OnPostScore;
+        PauseMenu.OnExit -= OnExit;
 
         // Clears the ghost list and cup track so the next scene does not inherit them;
         // GlobalSettings.Ghost is left as it is.
@@ -704,16 +712,16 @@ public class GameManager : MonoBehaviour
             playerNameIndicatorGhost.playerName.playerName.gameObject.SetActive(false);
 
             // Ghosts are compared by reference. The chain reads Ghosts[1] and Ghosts[2] only when
-            // h is not an earlier entry, so the icon number follows the sorted order.
+            // h is not an earlier entry and they exist, so the icon number follows the sorted order.
             if (h == GlobalSettings.Ghosts[0])
             {
                 playerNameIndicatorGhost.playerName.AddIcons(null, 1);
             }
-            else if (h == GlobalSettings.Ghosts[1])
+            else if (GlobalSettings.Ghosts.Length > 1 && h == GlobalSettings.Ghosts[1])
             {
                 playerNameIndicatorGhost.playerName.AddIcons(null, 2);
             }
-            else if (h == GlobalSettings.Ghosts[2])
+            else if (GlobalSettings.Ghosts.Length > 2 && h == GlobalSettings.Ghosts[2])
             {
                 playerNameIndicatorGhost.playerName.AddIcons(null, 3);
             }

@@ -118,7 +118,8 @@ public class LapCheck : MonoBehaviour
         }
             
         Checkpoint checkpoint = collider.GetComponent<Checkpoint>();
-        if (checkpoint != null)
+        // A checkpoint that is not in the track's list (IndexOf -1) is ignored.
+        if (checkpoint != null && SceneReferences.Instance.Checkpoints.Contains(checkpoint))
         {
             // missed checkpoint 
             if (allowNextMissedCheckpoint)

@@ -284,7 +284,7 @@ public class LevelManager : MonoBehaviour
         int result = 0;
         for (int i = 0; i < careerCup.tracks.Count; i++)
         {
-            result += GetTrackCrowns(i);
+            result += GetTrackCrowns(careerCup.tracks[i].GetTrackID());
         }
         return result;
     }
@@ -297,8 +297,8 @@ public class LevelManager : MonoBehaviour
 
     /// <summary>
     /// index is a page of six display positions, so page 1 covers positions 6 to 11. Each position
-    /// maps to the track whose showPosition equals it, and the last match wins. With no match, the
-    /// position itself is used as the track index.
+    /// maps to the track whose showPosition equals it, and the last match wins. A position with no
+    /// track adds nothing.
     /// </summary>
     public int GetCollectedCrowns(int index)
     {
@@ -310,16 +310,16 @@ public class LevelManager : MonoBehaviour
             //0 1 2
             //3 4 5
 
-            int trackIndex = i;
+            int trackID = -1;
             for (int j = 0; j < LevelManager.Instance.careerCup.tracks.Count; j++)
             {
                 if (LevelManager.Instance.careerCup.showPosition[j] == i)
                 {
-                    trackIndex = j;
+                    trackID = LevelManager.Instance.careerCup.tracks[j].GetTrackID();
                 }
             }
 
-            result += GetTrackCrowns(trackIndex);
+            if (trackID >= 0) result += GetTrackCrowns(trackID);
         }
         return result;
     }
@@ -341,7 +341,7 @@ public class LevelManager : MonoBehaviour
         int result = 0;
         for (int i = 0; i < careerCup.tracks.Count; i++)
         {
-            result += GetTrackStars(i);
+            result += GetTrackStars(careerCup.tracks[i].GetTrackID());
         }
         return result;
     }
@@ -359,16 +359,16 @@ public class LevelManager : MonoBehaviour
             //0 1 2
             //3 4 5
 
-            int trackIndex = i;
+            int trackID = -1;
             for(int j = 0; j < LevelManager.Instance.careerCup.tracks.Count; j++)
             {
                 if(LevelManager.Instance.careerCup.showPosition[j] == i)
                 {
-                    trackIndex = j;
+                    trackID = LevelManager.Instance.careerCup.tracks[j].GetTrackID();
                 }
             }
 
-            result += GetTrackStars(trackIndex);
+            if (trackID >= 0) result += GetTrackStars(trackID);
         }
         return result;
     }
@@ -429,7 +429,7 @@ public class LevelManager : MonoBehaviour
         CupDef cup = LevelManager.Instance.careerCup;
         for (int i = 0; i < cup.tracks.Count; i++)
         {
-            if (cup.showPosition[i] > nShowID && GetTrackStars(i) > 0)
+            if (cup.showPosition[i] > nShowID && GetTrackStars(cup.tracks[i].GetTrackID()) > 0)
                 return true;
         }
         return false;
@@ -485,11 +485,12 @@ public class LevelManager : MonoBehaviour
                 }
                 ecl.careerLevelInfo[track.GetTrackID()] = stars;
             }
+            Singleton<NetCacheDataManager>.Instance.writeJson(true, "CompleteTrack");
 
             // This only runs on a first clear, when the previous best was 0.
             if (oldscore == 0)
             {
-                // The SDK value is a display position and is mapped to the track index shown
+                // The SDK value is a display position and is mapped to the ID of the track shown
                 // there. With no match, the raw value is compared.
                 int nShowIndex = PriviFenSDKUtils.Instance.getShowInterstialInCareerIndex();
 
@@ -497,7 +498,7 @@ public class LevelManager : MonoBehaviour
                 {
                     if(LevelManager.Instance.careerCup.showPosition[i] == PriviFenSDKUtils.Instance.getShowInterstialInCareerIndex())
                     {
-                        nShowIndex = i;
+                        nShowIndex = LevelManager.Instance.careerCup.tracks[i].GetTrackID();
                     }
                 }
 
@@ -510,7 +511,7 @@ public class LevelManager : MonoBehaviour
                 {
                     if (LevelManager.Instance.careerCup.showPosition[i] == PriviFenSDKUtils.Instance.getShowBonusInCareerIndex())
                     {
-                        nShowIndex = i;
+                        nShowIndex = LevelManager.Instance.careerCup.tracks[i].GetTrackID();
                     }
                 }
                 bIsFirstPassEarlyBouns = track.GetTrackID() == nShowIndex;

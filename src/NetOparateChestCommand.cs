@@ -405,7 +405,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         int levelNo = 0;
         for (int i = 0; i < _cup_def.tracks.Count; ++i)
         {
-            if (track == i)
+            if (track == _cup_def.tracks[i].GetTrackID())
             {
                 levelNo = _cup_def.showPosition[i];
             }

@@ -8,6 +8,8 @@ using UnityEngine;
 public class StoredCar : ScriptableObject
 {
     public string prefabName;
+    /// <summary>The race car CarManager.SpawnCar instantiates (ArcadeCarController and its parts).</summary>
+    public GameObject prefab;
     public string carDisplayName;
     public Sprite icon;
     public int TotalUpgradeCount;
