@@ -329,4 +329,76 @@ public class RaceTests : EngineTest
         Assert.Equal(data.Length, offset);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
+
+    [Fact]
+    public void LevelManagerFiltersSelectsAndScoresTheCareerByTrackID()
+    {
+        new GameObject("Menus").AddComponent<MenuStateController>();
+        new GameObject("Data").AddComponent<LocalDataManager>();
+        GameObject backend = new GameObject("Backend");
+        backend.SetActive(false);
+        backend.AddComponent<Backend>().ServerUrl = "http://127.0.0.1:9";
+        backend.SetActive(true);
+        Level Make(string name) => new Level { SceneName = name };
+        Level a = Make("A"), b = Make("B"), c = Make("C"), d = Make("D");
+        b.Disable = true;
+        c.PersonalLevel = true;
+        d.HiddenLevel = true;
+        CupDef cup = ScriptableObject.CreateInstance<CupDef>();
+        TrackDef[] tracks = new[] { a, b, c }.Select(l => { var t = ScriptableObject.CreateInstance<TrackDef>(); t.trackName = l.SceneName; return t; }).ToArray();
+        cup.tracks.AddRange(tracks);
+        cup.showPosition.AddRange(new[] { 2, 0, 1 });
+        GameObject go = new GameObject("Levels");
+        go.SetActive(false);
+        LevelManager levels = go.AddComponent<LevelManager>();
+        levels.levels = new List<Level> { a, b, c, d };
+        levels.careerCup = cup;
+        go.SetActive(true);
+
+        // The disabled level and its cup track are gone; track IDs keep the original positions.
+        Assert.Equal(new[] { "A", "B", "C", "D" }, levels.GetLevelNames());
+        Assert.Equal(new[] { a, c, d }, levels.levels);
+        Assert.Equal(new[] { tracks[0], tracks[2] }, levels.careerCup.tracks);
+        Assert.Equal(new[] { 1, 0 }, levels.careerCup.showPosition);
+        Assert.Equal((2, 1), (tracks[0].GetTrackID(), tracks[2].GetTrackID()));
+
+        var selected = new List<Level>();
+        Action<Level> onSelected = selected.Add;
+        LevelManager.OnLevelSelected += onSelected;
+        try
+        {
+            levels.SetSelectedLevel("c");
+            Assert.Same(c, levels.GetSelectedLevel());
+            levels.SetRandomLevel();
+            Assert.Same(a, levels.GetSelectedLevel());
+            levels.ClearRandom();
+            Assert.Same(c, levels.GetSelectedLevel());
+            Assert.Equal(new[] { c, null }, selected);
+        }
+        finally
+        {
+            LevelManager.OnLevelSelected -= onSelected;
+        }
+
+        // Track A (ID 2, shown at position 1): 2nd place with a crown, then a win with two crowns,
+        // then a worse finish that keeps the record. Values above 3 are crowns.
+        levels.CompleteTrack(tracks[0], 2, 1);
+        Assert.Equal(3, CloudPlayerPrefs.Instance.GetInt("career_track2_stars", 0));
+        levels.CompleteTrack(tracks[0], 1, 2);
+        levels.CompleteTrack(tracks[0], 3, 0);
+        Singleton<NetCacheDataManager>.Instance.readJson("test");
+        Assert.Equal(new[] { 0, 0, 5 }, Singleton<NetCacheDataManager>.Instance.getEconomy().careerLevelInfo);
+        Assert.Equal((3, 2), (levels.GetTrackStars(2), levels.GetTrackCrowns(2)));
+        Assert.Equal((3, 2, 6), (levels.GetCollectedStars(), levels.GetCollectedCrowns(), levels.GetTotalStars()));
+        Assert.Equal((3, 2, 0), (levels.GetCollectedStars(0), levels.GetCollectedCrowns(0), levels.GetCollectedStars(1)));
+        Assert.True(levels.isHasShowedFormThisID(0));
+        Assert.False(levels.isHasShowedFormThisID(1));
+        Assert.True(TutorialSceneController.IsTutorialCompleted);
+
+        levels.checkShowRate(1);
+        Assert.False(levels.m_bShowRateFlag);
+        levels.checkShowRate(2);
+        Assert.True(levels.m_bShowRateFlag);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
 }
