@@ -16,12 +16,25 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
+        // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
+        singletons.AddComponent<LayerHelper>();
         return new GameObject[] { singletons };
     }
 
-    /// <summary>Registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
+    /// <summary>The project's layers (its tag manager): the ones LayerHelper looks up.</summary>
+    public static void NameLayers()
+    {
+        LayerMask.SetLayerName(8, "Players");
+        LayerMask.SetLayerName(9, "Ghost");
+        LayerMask.SetLayerName(10, "Ground");
+        LayerMask.SetLayerName(11, "GroundMesh");
+        LayerMask.SetLayerName(12, "DynamicObjects");
+    }
+
+    /// <summary>Names the project's layers, then registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
     public static void Register()
     {
+        NameLayers();
         EngineLoop.RegisterScene(Singleton.initScene, () =>
         {
             // Created first, so its Awake spawns the persistent objects before GameInitializer wakes.

@@ -1518,8 +1518,8 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
 
     /// <summary>
     /// Makes the body kinematic and hides every child except those with a MinimapIcon, so the car
-    /// stays on the minimap. Bots, ghosts and, on the master, online bots are woken by GameManager
-    /// after 1.5 s. Other cars need WakeUp called.
+    /// stays on the minimap. Bots, ghosts, the player's car and, on the master, online bots are woken
+    /// by GameManager after 1.5 s. Other cars need WakeUp called.
     /// </summary>
     public void Sleep()
     {
@@ -1543,7 +1543,7 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         }
 
         // && binds tighter than ||, so the master check applies only to online bots.
-        if (IsBot() || IsGhost() || MyPlayer.Me.IsMaster && player.PlayerType == MyPlayer.Type.ONLINE_BOT)
+        if (IsBot() || IsGhost() || IsPlayer() || MyPlayer.Me.IsMaster && player.PlayerType == MyPlayer.Type.ONLINE_BOT)
         {
             GameManager.Instance.StartCoroutine(GameManager.Instance.WakeUpCar(this, 1.5f));
         }
@@ -1901,8 +1901,8 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         if (!startPositionSet)
         {
             int p = GameManager.Instance.GetMultiplayerStartPosition(player, false);
-            Vector3 spawn = SceneReferences.Instance.GetSpawnPosition(0);
-            Quaternion rotation = SceneReferences.Instance.GetSpawnOrientation(0);
+            Vector3 spawn = SceneReferences.Instance.GetSpawnPosition(p);
+            Quaternion rotation = SceneReferences.Instance.GetSpawnOrientation(p);
             SetCarPositionRaycast(spawn);
             transform.rotation = rotation;
 

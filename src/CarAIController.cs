@@ -12,6 +12,9 @@ public class CarAIController : MonoBehaviour
     /// <summary>How many seconds of speed the steering target lies ahead.</summary>
     public float lookAheadTime = 0.6f;
 
+    /// <summary>Degrees off the nose at which the target gets full lock.</summary>
+    public float fullLockAngle = 20f;
+
     private ArcadeCarController car;
     private float lerpTime = 1f;
     private float steering;
@@ -61,7 +64,7 @@ public class CarAIController : MonoBehaviour
         int ahead = 1 + Mathf.CeilToInt(velocity.magnitude * lookAheadTime / Mathf.Max(0.01f, spline.PointInterval));
         Vector3 target = spline.GetPointWithIndex(car.lastSplineIndex + ahead, true).pos;
         Vector3 local = car.transform.InverseTransformDirection(target - car.transform.position);
-        float wanted = Mathf.Clamp(Mathf.Atan2(local.x, Mathf.Max(0.01f, local.z)) / (Mathf.PI * 0.25f), -1f, 1f);
+        float wanted = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg / fullLockAngle, -1f, 1f);
         steering = Mathf.Lerp(steering, wanted, Mathf.Clamp01(Time.deltaTime / lerpTime * 4f));
         car.steeringInput = steering;
 

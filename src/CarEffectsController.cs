@@ -1,7 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// A car's visual effects: the tire marks (TireMarkGenerators, on while the car drifts), the shadow's alpha, and whether any of the car's renderers is visible.
+/// A car's visual effects: the tire marks (TireMarkGenerators, on while the car drifts), smoke
+/// from the rear tires (tires 0 and 1) while a visible car drifts, sparks where it hits something,
+/// the shadow's alpha, and whether any of the car's renderers is visible.
 /// </summary>
 public class CarEffectsController : MonoBehaviour
 {
@@ -42,6 +44,29 @@ public class CarEffectsController : MonoBehaviour
         {
             car.OnDriftStarted -= StartTireMarks;
             car.OnDriftEnded -= EndTireMarks;
+        }
+    }
+
+    void FixedUpdate()
+    {
+        ParticleManager particles = ParticleManager.ptr;
+        if (car == null || particles == null || !car.IsDrifting() || !visibilityHelper.IsVisible()) return;
+        for (int i = 0; i < 2 && i < car.tires.Count; i++)
+        {
+            if (!car.tires[i].IsGrounded() || !particles.CanEmitSmoke()) continue;
+            var smoke = new ParticleSystem.EmitParams();
+            smoke.position = car.tires[i].transform.position;
+            smoke.velocity = car.velocity * 0.2f + Vector3.up;
+            smoke.startLifetime = 1f;
+            particles.smokeParticles.Emit(smoke, 1);
+        }
+    }
+
+    void OnCollisionEnter(Collision col)
+    {
+        if (car != null && ParticleManager.ptr != null && col.contacts.Length > 0)
+        {
+            ParticleManager.ptr.HitParticles(col.contacts[0].point, transform.forward, car.velocity);
         }
     }
 

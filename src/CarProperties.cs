@@ -58,13 +58,13 @@ public class CarProperties : MonoBehaviour
     public Values min = new Values
     {
         acceleration = 10f, normalMaxSpeed = 26f, boostMaxSpeed = 1.25f, turnSpeed = 0.8f,
-        normalfriction = 0.9f, driftFriction = 0.5f, boostPerSecond = 0.08f, offroad = 0f
+        normalfriction = 2.6f, driftFriction = 1.4f, boostPerSecond = 0.08f, offroad = 0f
     };
 
     public Values max = new Values
     {
         acceleration = 16f, normalMaxSpeed = 34f, boostMaxSpeed = 1.45f, turnSpeed = 1.1f,
-        normalfriction = 1.1f, driftFriction = 0.7f, boostPerSecond = 0.14f, offroad = 1f
+        normalfriction = 3.4f, driftFriction = 1.8f, boostPerSecond = 0.14f, offroad = 1f
     };
 
     public float GetAcceleration(float level) { return Mathf.Lerp(min.acceleration, max.acceleration, level); }

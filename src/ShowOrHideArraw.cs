@@ -18,7 +18,7 @@ public class ShowOrHideArraw : MonoBehaviour {
 				int pos = 0;
 				for (int i = 0; i < cup.tracks.Count; i++) {
 				
-					if(GameManager.currentCupTrack.GetTrackID() == i)
+					if(GameManager.currentCupTrack == cup.tracks[i])
 					{
 						pos = cup.showPosition[i];
 					}

@@ -3,8 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// One wheel: each physics step it probes the ground below, holds the car up with a damped
-/// spring, and reports the surface it stands on. The surface is the hit collider's tag read as a
-/// TrackType name; other ground is the default road.
+/// spring, and reports the surface it stands on. Only the ground layers (LayerHelper) hold it up.
+/// The surface is the hit collider's tag read as a TrackType name; other ground is the default road.
 /// </summary>
 public class TireController : MonoBehaviour
 {
@@ -52,7 +52,8 @@ public class TireController : MonoBehaviour
 
     private bool Probe(out RaycastHit hit)
     {
-        grounded = Physics.Raycast(transform.position, -transform.up, out hit, suspensionDistance + tireRadius);
+        grounded = Physics.Raycast(transform.position, -transform.up, out hit, suspensionDistance + tireRadius,
+            LayerHelper.GetMask(LayerHelper.groundLayer, LayerHelper.groundMeshLayer));
         if (!grounded)
         {
             trackType = TrackType.NONE;

@@ -126,7 +126,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
         {
-            var go = new GameObject(src.name, src.transform.GetType());
+            var go = new GameObject(src.transform.GetType(), src.name, true);
             map[src] = go;
             go.m_ActiveSelf = src.m_ActiveSelf;
             go.tag = src.tag;

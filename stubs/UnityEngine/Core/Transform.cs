@@ -18,8 +18,25 @@ namespace UnityEngine
         protected internal Transform() { }
 
         public bool hasChanged { get; set; }
-        public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value; hasChanged = true; } }
+        // As Unity does, a NaN pose is refused with an error and the transform keeps its pose.
+        public Vector3 localPosition
+        {
+            get { return m_LocalPosition; }
+            set
+            {
+                if (float.IsNaN(value.x + value.y + value.z)) { Debug.LogError("transform.localPosition assign attempt for '" + name + "' is not valid. Input localPosition is " + value + "."); return; }
+                m_LocalPosition = value; hasChanged = true;
+            }
+        }
+        public Quaternion localRotation
+        {
+            get { return m_LocalRotation; }
+            set
+            {
+                if (float.IsNaN(value.x + value.y + value.z + value.w)) { Debug.LogError("transform.localRotation assign attempt for '" + name + "' is not valid. Input rotation is " + value + "."); return; }
+                m_LocalRotation = value; hasChanged = true;
+            }
+        }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; hasChanged = true; } }
 
         public Vector3 position
