@@ -36,6 +36,11 @@ public static class RaceScene
     /// </summary>
     public static void Build(bool track, int laps = 2)
     {
+        InitScene.NameLayers();
+        GameObject root = new GameObject("Persistent");
+        UnityEngine.Object.DontDestroyOnLoad(root);
+        root.AddComponent<LayerHelper>();
+        root.SetActive(false);
         CarPrefab = MakeCarPrefab();
         GameObject skin = EngineLoop.CreatePrefab("MiniSkin");
         skin.AddComponent<CarBaseSkin>().patternRoot = Child(skin, "Patterns", Vector3.zero).transform;
@@ -70,9 +75,6 @@ public static class RaceScene
         cup.tracks.Add(CupTrack);
         cup.showPosition.Add(0);
 
-        GameObject root = new GameObject("Persistent");
-        UnityEngine.Object.DontDestroyOnLoad(root);
-        root.SetActive(false);
         root.AddComponent<LocalDataManager>();
         MusicManager music = root.AddComponent<MusicManager>();
         music.musicSource = root.AddComponent<AudioSource>();
@@ -163,7 +165,7 @@ public static class RaceScene
         for (int i = 0; i < 4; i++)
         {
             GameObject tire = Child(car, "Tire" + i, new Vector3(i % 2 == 0 ? -0.9f : 0.9f, -0.3f, i < 2 ? -1.4f : 1.4f));
-            Child(tire, "Wheel", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+            tire.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
             acc.tires.Add(tire.AddComponent<TireController>());
         }
         GameObject label = Child(car, "Name", Vector3.up * 2f);

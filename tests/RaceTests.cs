@@ -30,7 +30,7 @@ public class RaceTests : EngineTest
 
     private void OnLog(string line)
     {
-        if (line.Contains("Exception")) exceptions.Add(line);
+        if (line.Contains("Exception") || line.Contains("Ghost load error")) exceptions.Add(line);
     }
 
     private static GameManager GM { get { return GameManager.Instance; } }
@@ -246,6 +246,7 @@ public class RaceTests : EngineTest
             Vector3 spawn = Checkpoints[1].SpawnPosition;
             Assert.InRange(Vector2.Distance(new Vector2(spawn.x, spawn.z), new Vector2(player.transform.position.x, player.transform.position.z)), 0f, 0.5f);
             Assert.Equal(2, lapCheck.CurrentLap);
+            Assert.True(EngineLoop.RunUntil(() => !player.isSleeping, 2f));
         }
         finally
         {
@@ -293,6 +294,21 @@ public class RaceTests : EngineTest
         }
         Assert.True(Vector3.Distance(replay.carRigidBody.position, recorded[0]) > 5f);
         Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 4f));
+
+        // Two test ghosts watched together, then the same run as a cup track's crown ghost.
+        Highscore Copy() => new Highscore(ghost.json, 0);
+        GameManager.TestGhosts(new[] { Copy(), Copy() }, RaceScene.Track);
+        EngineLoop.Step();
+        Assert.Equal(2, GM.ghostCars.Count);
+        Assert.Null(GM.PlayerCar);
+        RaceScene.CupTrack.crownGhosts.Add(new TextAsset(ghost.json.ToString()));
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+        GameManager.GrandPrix(RaceScene.CupTrack);
+        EngineLoop.RunFor(0.1f);
+        Assert.Equal(GhostRecorder.GhostMode.Playback, GM.GetGhost().ghost.mode);
+        Assert.True(GM.GetGhost().IsAlphaHidden());
+        Assert.Equal(3, GM.Cars.Count);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 

@@ -94,7 +94,8 @@ namespace UnityEngine
             foreach (Transform child in transform.m_Children.ToArray())
                 foreach (GameObject g in child.m_GameObject.SelfAndDescendants(includeInactive)) yield return g;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { return GetComponentsInChildren(type, includeInactive).FirstOrDefault(); }
+        // The object itself is always searched, active or not (Unity's documented behaviour); its children only when active or includeInactive.
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) { return GetComponents(type).FirstOrDefault() ?? GetComponentsInChildren(type, includeInactive).FirstOrDefault(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray(); }
