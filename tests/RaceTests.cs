@@ -320,29 +320,44 @@ public class RaceTests : EngineTest
     }
 
     [Fact]
-    public void MultiplayerCarDataCarriesTheCarAndItsBotsRoundTrip()
+    public void LeagueRaceGridsByRoomOrderAndCachesCarDataThatRoundTrips()
     {
         RaceScene.Build(true);
-        PlayerPrefs.SetString("singleRaceBotCount", "2");
-        StartedRace(GameManager.SingleRace);
-        EngineLoop.RunFor(0.5f);
-        GM.PlayerCar.SetBoost(true);
-        MyPlayer.Me.IncludePlayersInData = GameRoom.CurrentRoom.Players.Where(p => !p.IsMe).ToList();
+        GameRoom room = GameRoom.CurrentRoom = new GameRoom("room") { MasterClient = MyPlayer.Me };
+        MyPlayer.Me.SetBasicMetadata();
+        MyPlayer bot = MyPlayer.CreateMultiplayerBot(4, "Bo", 0, CarManager.Instance.FindCar(RaceScene.Muscle), 0.8f);
+        room.Players.AddRange(new[] { bot, MyPlayer.Me });
+        room.SetMetadataItem("spawnOrder", new JsonArray { 5, 1, 0 });
+        StartedRace(() => GameManager.Multiplayer(RaceType.RACINGLEAGUE, RaceScene.Track));
 
-        byte[] data = GM.PlayerCar.multiplayerCar.GetWriteData();
-        Assert.Equal(3, data[0]);
+        // Players by ID are Me (index 0) then the bot (index 1); SpawnOrder skips 5, so the bot
+        // takes slot 0 and Me slot 1. The master drives the online bot.
+        Assert.Equal((1, 1), (GM.nMyMulPlayIndex, GM.GetMultiplayerStartPosition(MyPlayer.Me)));
+        Vector3 Slot(int i) => SceneReferences.Instance.GetSpawnPosition(i);
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(0).x, Slot(0).z), new Vector2(bot.Car.transform.position.x, bot.Car.transform.position.z)), 0f, 1f);
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(1).x, Slot(1).z), new Vector2(GM.PlayerCar.transform.position.x, GM.PlayerCar.transform.position.z)), 0f, 1f);
+        Assert.Equal(ControlType.AI, bot.Car.input.controlType);
+        Assert.Equal(new[] { bot }, MyPlayer.Me.IncludePlayersInData);
+
+        // The race log caches the write data (the player's car, then the bot's) 15 times a second.
+        EngineLoop.RunFor(1f);
+        JsonObject metadata = GM.PlayerCar.GetRaceMetadata();
+        byte[] data = Convert.FromBase64String((string)metadata["ghost"]);
+        Assert.Equal(1f / 15f, Convert.ToSingle(metadata["fixedFrameTime"]), 4);
+        Assert.InRange(data.Length / 29, 14, 16);
+        Assert.Equal(0, data.Length % 29);
+        byte[] now = GM.PlayerCar.multiplayerCar.GetWriteData();
+        Assert.Equal(2, now[0]);
         int offset = 1;
-        foreach (ArcadeCarController car in new[] { GM.PlayerCar }.Concat(MyPlayer.Me.IncludePlayersInData.Select(p => p.Car)))
+        foreach (ArcadeCarController car in new[] { GM.PlayerCar, bot.Car })
         {
-            Assert.Equal(car.player.ID, Utils.BytesToInt(data, ref offset));
-            Vector3 pos = MultiplayerCar.CompressedVector.GetWorldPosition(MultiplayerCar.CompressedVector.DeSerialize(data, ref offset));
+            Assert.Equal(car.player.ID, Utils.BytesToInt(now, ref offset));
+            Vector3 pos = MultiplayerCar.CompressedVector.GetWorldPosition(MultiplayerCar.CompressedVector.DeSerialize(now, ref offset));
             Assert.InRange(Vector3.Distance(pos, car.transform.position), 0f, 0.05f);
-            Vector3 euler = MultiplayerCar.DeserializeRotation(Utils.BytesToInt(data, ref offset), out bool boost, out bool drift);
+            Vector3 euler = MultiplayerCar.DeserializeRotation(Utils.BytesToInt(now, ref offset), out bool boost, out bool drift);
             Assert.InRange(Quaternion.Angle(Quaternion.Euler(euler), car.transform.rotation), 0f, 1f);
-            Assert.Equal(car.IsBoosting(), boost);
-            Assert.Equal(car.IsDrifting(), drift);
+            Assert.Equal((car.IsBoosting(), car.IsDrifting()), (boost, drift));
         }
-        Assert.Equal(data.Length, offset);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
