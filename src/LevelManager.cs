@@ -187,9 +187,9 @@ public class LevelManager : MonoBehaviour
 
             Level l = GetLevel(index);
 
-            // Custom races don't offer disabled or personal levels. They fall back to the last
-            // index SetSelectedLevel stored for a level that is neither.
-            if (l.Disable || l.PersonalLevel)
+            // Custom races don't offer disabled or personal levels (nor a stored index past the
+            // list). They fall back to the last index SetSelectedLevel stored for a level that is neither.
+            if (l == null || l.Disable || l.PersonalLevel)
                 index = LocalDataManager.Instance.PreValidLevel;
         }
 

@@ -364,7 +364,7 @@ public class RaceTests : EngineTest
     [Fact]
     public void LevelManagerFiltersSelectsAndScoresTheCareerByTrackID()
     {
-        new GameObject("Menus").AddComponent<MenuStateController>();
+        MenuStateController menu = new GameObject("Menus").AddComponent<MenuStateController>();
         new GameObject("Data").AddComponent<LocalDataManager>();
         GameObject backend = new GameObject("Backend");
         backend.SetActive(false);
@@ -405,6 +405,15 @@ public class RaceTests : EngineTest
             levels.ClearRandom();
             Assert.Same(c, levels.GetSelectedLevel());
             Assert.Equal(new[] { c, null }, selected);
+
+            // The custom race lobby offers no personal level, nor an index past the list: it falls
+            // back to the last level valid for everyone.
+            levels.SetSelectedLevel(a);
+            levels.SetSelectedLevel(c);
+            menu.OpenMenu(MenuState.CUSTOMRACE_LOBBY);
+            Assert.Same(a, levels.GetSelectedLevel());
+            CloudPlayerPrefs.Instance.SetInt("selected_level", 7);
+            Assert.Same(a, levels.GetSelectedLevel());
         }
         finally
         {
