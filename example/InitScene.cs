@@ -18,6 +18,7 @@ public static class InitScene
         singletons.AddComponent<CommandLineHelper>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
+        singletons.AddComponent<NetHandlerDriver>();
         return new GameObject[] { singletons };
     }
 
