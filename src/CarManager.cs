@@ -148,7 +148,7 @@ public class CarManager : SingletonMono<CarManager>
     public List<StoredCar> SimilarCars(string prefabName, int count, float difficulty)
     {
         float strength = FindCar(prefabName).maxValues.normalMaxSpeed;
-        List<StoredCar> closest = new List<StoredCar>(Cars.FindAll(c => c != null && c.maxValues != null));
+        List<StoredCar> closest = Cars.FindAll(c => c != null);
         closest.Sort(new FuncComparer<StoredCar>((a, b) => Mathf.Abs(a.maxValues.normalMaxSpeed - strength).CompareTo(Mathf.Abs(b.maxValues.normalMaxSpeed - strength))));
         closest = closest.GetRange(0, Math.Min(3, closest.Count));
         List<StoredCar> result = new List<StoredCar>();
@@ -177,6 +177,7 @@ public class CarManager : SingletonMono<CarManager>
         // the sounds are a child, so they sleep and fade with the car.
         car.shadow = new GameObject(prefabName + " Shadow").AddComponent<CarShadow>();
         car.shadow.car = car;
+        car.shadow.transform.position = position;
         for (int i = 0; i < car.tires.Count; i++)
         {
             TireMarkGenerator marks = new GameObject(prefabName + " TireMarks").AddComponent<TireMarkGenerator>();
@@ -186,8 +187,9 @@ public class CarManager : SingletonMono<CarManager>
         car.carSounds = car.GetComponentInChildren<CarSoundController>(true);
         if (car.carSounds == null)
         {
-            car.carSounds = new GameObject("Sounds").AddComponent<CarSoundController>();
-            car.carSounds.transform.SetParent(car.transform, false);
+            GameObject sounds = new GameObject("Sounds");
+            sounds.transform.SetParent(car.transform, false);
+            car.carSounds = sounds.AddComponent<CarSoundController>();
         }
         return car;
     }
