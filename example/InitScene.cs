@@ -21,6 +21,8 @@ public static class InitScene
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
+        // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
+        singletons.AddComponent<LayerHelper>();
         singletons.AddComponent<NetHandlerDriver>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
@@ -34,9 +36,20 @@ public static class InitScene
     /// <summary>The backend address the host sets on Backend (null keeps the inspector default).</summary>
     public static string ServerUrl;
 
-    /// <summary>Registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
+    /// <summary>The project's layers (its tag manager): the ones LayerHelper looks up.</summary>
+    public static void NameLayers()
+    {
+        LayerMask.SetLayerName(8, "Players");
+        LayerMask.SetLayerName(9, "Ghost");
+        LayerMask.SetLayerName(10, "Ground");
+        LayerMask.SetLayerName(11, "GroundMesh");
+        LayerMask.SetLayerName(12, "DynamicObjects");
+    }
+
+    /// <summary>Names the project's layers, then registers "init" (the first scene) and "splash", the scene it hands over to.</summary>
     public static void Register()
     {
+        NameLayers();
         EngineLoop.RegisterScene(Singleton.initScene, () =>
         {
             // Created first, so its Awake spawns the persistent objects before GameInitializer wakes.
