@@ -16,6 +16,8 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
         return new GameObject[] { singletons };
     }
 

@@ -910,7 +910,7 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void Social_RoomCurPlayers(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/room/recentlyPlayer/list/", offset, limit);
+		string text = string.Format("/room/recentlyPlayer/list?offset={0}&limit={1}", offset, limit);
 		RequestJSON(text, null, callback, null);
 	}
 

@@ -76,6 +76,10 @@ public class LoginCheck : MonoBehaviour
                     {
                         ApplicationUtils.KillApplication();
                     }
+                    else
+                    {
+                        StartupHelper.Instance.BackendLogin((success) => { if (success) PopupController.Instance.Hide(); }, true);
+                    }
                 }, true);
                 PopupController.Instance.SetOkButton(ScriptLocalization.Get("TRY_AGAIN"), false);
             }

@@ -62,8 +62,8 @@ public class Profile
     }
 
     /// <summary>
-    /// Delivers the player's picture from Facebook or the social platform. A player with neither
-    /// id gets null.
+    /// Delivers the player's picture from Facebook (the public Graph picture of that size) or the
+    /// social platform. A player with neither id, or whose picture cannot be had, gets null.
     /// </summary>
     public static void GetProfilePic(string facebookId, string socialId, Action<Sprite> callback, ProfilePictureSize size)
     {
@@ -75,6 +75,25 @@ public class Profile
             }
             return;
         }
-        throw new NotImplementedException("B10");
+        if (!string.IsNullOrEmpty(facebookId))
+        {
+            string url = "https://graph.facebook.com/" + facebookId + "/picture?type=" + size.ToString().ToLower();
+            HttpHelper.Instance.Request(url, null, null, delegate(WebRequest req)
+            {
+                Texture2D texture = new Texture2D(2, 2);
+                bool loaded = req.Success && texture.LoadImage(req.ResponseBytes);
+                callback(loaded ? ToSprite(texture) : null);
+            });
+            return;
+        }
+        Social.LoadUsers(new string[] { socialId }, delegate(UnityEngine.SocialPlatforms.IUserProfile[] users)
+        {
+            callback(users.Length > 0 && users[0].image != null ? ToSprite(users[0].image) : null);
+        });
+    }
+
+    private static Sprite ToSprite(Texture2D texture)
+    {
+        return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using I2.Loc;
+using SimpleJson;
 
 namespace U2Social
 {
@@ -20,14 +21,56 @@ namespace U2Social
             return friends.Contains(playerId);
         }
 
-        public bool DelFriend(int playerId)
+        /// <summary>Reloads the friend ids from the friend list; the social session calls it after each login.</summary>
+        public void LoadFriends()
         {
-            throw new NotImplementedException("B11");
+            Backend.Instance.Social_GetFriends(0, 100, delegate(Backend.JsonResponse res)
+            {
+                if (!res.success)
+                {
+                    return;
+                }
+                friends.Clear();
+                foreach (object o in res.json.GetArray("data"))
+                {
+                    JsonObject json = o as JsonObject;
+                    if (json != null)
+                    {
+                        friends.Add(json.GetInt("id", 0));
+                    }
+                }
+            });
         }
 
+        /// <summary>
+        /// Ends the friendship at once and tells the server; false when offline or not a friend. A
+        /// refused request makes the player a friend again.
+        /// </summary>
+        public bool DelFriend(int playerId)
+        {
+            if (!SingletonMono<SocialClient>.Instance.IsConnect || !friends.Remove(playerId))
+            {
+                return false;
+            }
+            Backend.Instance.RequestJSON("/friend/delete", new JsonObject { { "id", playerId } }, delegate(Backend.JsonResponse res)
+            {
+                if (!res.success)
+                {
+                    friends.Add(playerId);
+                }
+            });
+            return true;
+        }
+
+        /// <summary>Sends the player an invite to the current room; false when offline or in no room.</summary>
         public bool InviteToRoom(int playerId)
         {
-            throw new NotImplementedException("B11");
+            if (!SingletonMono<SocialClient>.Instance.IsConnect || GameRoom.CurrentRoom == null)
+            {
+                return false;
+            }
+            Backend.Instance.RequestJSON("/friend/inviteRoom", new JsonObject { { "id", playerId }, { "roomId", GameRoom.CurrentRoom.ID } }, null);
+            return true;
         }
 
         /// <summary>Stops following the status of these players.</summary>

@@ -11,6 +11,18 @@ namespace UnityEngine
         {
             get { return SocialStandIn.localUser; }
         }
+
+        /// <summary>The profiles of these ids that the signed-in user can see (itself and its friends), on the same call.</summary>
+        public static void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
+        {
+            List<IUserProfile> users = new List<IUserProfile>();
+            if (SocialStandIn.localUser.authenticated)
+            {
+                List<IUserProfile> known = new List<IUserProfile>(SocialStandIn.accountFriends) { SocialStandIn.account };
+                users = known.FindAll(u => Array.IndexOf(userIDs, u.id) >= 0);
+            }
+            callback(users.ToArray());
+        }
     }
 }
 
@@ -20,6 +32,8 @@ namespace UnityEngine.SocialPlatforms
     {
         string userName { get; }
         string id { get; }
+        /// <summary>Stand-in: the account's picture; null, as there is no art.</summary>
+        Texture2D image { get; }
     }
 
     public interface ILocalUser : IUserProfile
@@ -67,6 +81,7 @@ namespace UnityEngine.SocialPlatforms
     {
         public string userName { get; private set; }
         public string id { get; private set; }
+        public Texture2D image { get { return null; } }
 
         public UserProfile(string id, string userName)
         {
@@ -82,6 +97,7 @@ namespace UnityEngine.SocialPlatforms
         public IUserProfile[] friends { get; internal set; } = new IUserProfile[0];
         public string id { get { return authenticated ? SocialStandIn.account.id : string.Empty; } }
         public string userName { get { return authenticated ? SocialStandIn.account.userName : string.Empty; } }
+        public Texture2D image { get { return null; } }
 
         public void Authenticate(Action<bool, string> callback)
         {
