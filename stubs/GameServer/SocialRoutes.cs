@@ -1,4 +1,4 @@
-// Stand-in for the game's backend, social area: profiles, friends (friend graph, search, delete,
+// Stand-in for the game's backend, social area: profile updates, friends (friend graph, search, delete,
 // room invites), complaints against players and cheater reports.
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,6 @@ namespace GameServer
         partial void MapSocialRoutes()
         {
             Map("POST", "/profile/update", call => WithCaller(call, p => UpdateProfile(p, call.Json as JsonObject)));
-            Map("GET", "/profile/*", call => WithCaller(call, p => ShowProfile(call.Path.Substring("/profile/".Length))));
             Map("POST", "/friends/update", call => WithCaller(call, p => UpdateFriendGraph(p, call.Json?["friends"] as JsonObject)));
             Map("GET", "/friend/list", call => WithCaller(call, p => Page(call, p.Friends.Select(n => ByNumber(n)))));
             Map("POST", "/friend/searchByName", call => WithCaller(call, p => SearchByName(call, p)));
@@ -70,12 +69,6 @@ namespace GameServer
                 }
             }
             return Ok(new JsonObject { ["profile"] = player.Profile.DeepClone() });
-        }
-
-        private Reply ShowProfile(string device)
-        {
-            PlayerRecord player = Players.Values.FirstOrDefault(p => p.Device == device);
-            return player == null ? Error("no such player") : Ok(new JsonObject { ["player"] = PlayerJson(player) });
         }
 
         /// <summary>Players whose Google Play or Facebook id is in the uploaded lists become friends of the uploader.</summary>
