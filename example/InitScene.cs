@@ -22,6 +22,7 @@ public static class InitScene
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
