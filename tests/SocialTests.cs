@@ -66,7 +66,7 @@ public class SocialTests : ServerTest
         Backend.Instance.Login(ok => result = ok);
         Assert.True(EngineLoop.RunUntil(() => result != null, 10f));
         Assert.True(result);
-        EngineLoop.RunFor(0.3f);
+        Assert.True(EngineLoop.RunUntil(() => !HttpHelper.Instance.HasActiveRequests(), 10f));
         return Server.Players.Values.Single(p => p.Device == device);
     }
 
@@ -85,6 +85,7 @@ public class SocialTests : ServerTest
         go.transform.SetParent(parent.transform, false);
         return go.AddComponent<T>();
     }
+
     /// <summary>A scene object whose inspector fields are set before it wakes.</summary>
     private static T Scene<T>(string name, Action<T> inspector) where T : Component
     {
@@ -216,7 +217,7 @@ public class SocialTests : ServerTest
         Assert.True(uploaded);
         Assert.Contains(me.Number, bea.Friends);
         LogInAs("dev-me");   // the social session of the login loads the friends
-        Assert.True(EngineLoop.RunUntil(() => Singleton<SocialFriend>.Instance.IsMyFriend(bea.Number), 10f));
+        Assert.True(Singleton<SocialFriend>.Instance.IsMyFriend(bea.Number));
 
         FriendScrollItemFriend row = Scene<FriendScrollItemFriend>("FriendRow", r =>
         {
