@@ -74,7 +74,7 @@ public class AccountTests : ServerTest
         InitScene.Register();
         EngineLoop.RegisterScene(Singleton.mainmenuScene, () => new GameObject("MainMenu").AddComponent<MenuStateController>());
         InitScene.Load();
-        Wait(() => Backend.HasLoggedIn && !PopupController.Instance.IsOpen);
+        Wait(() => Backend.HasLoggedIn && !PopupController.Instance.IsOpen && !HttpHelper.Instance.HasActiveRequests());
     }
 
     /// <summary>A player the server already has (another device's account).</summary>
