@@ -42,6 +42,13 @@ public class StartupHelper : SingletonMono<StartupHelper>
             {
                 LocalDataManager.Instance.SetSyncedOffline(true);
             }
+            if (success)
+            {
+                // The shared game configuration and the player's cloud values follow the login;
+                // their listeners (analytics, XP, leagues) hear CloudPlayerPrefs.OnLoaded.
+                CloudPlayerPrefs.SharedInstance.Load();
+                CloudPlayerPrefs.Instance.Load();
+            }
             if (callback != null)
             {
                 callback(success);

@@ -42,6 +42,32 @@ public class AnalyticsTests : ServerTest
         Assert.Contains("network=3", rows[2].content);
     }
 
+    [Theory]
+    [InlineData(0, true)]
+    [InlineData(1, false)]
+    public void AfterTheStartsLoginTheSharedConfigTurnsAnalyticsOnUnlessDisabled(int disabled, bool active)
+    {
+        Server.SharedSave = CLZF2.Compress(System.Text.Encoding.UTF8.GetBytes("{\"DisableInfoc\":" + disabled + "}"));
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        InitScene.Load();
+        bool loaded = false;
+        Action<CloudPlayerPrefs> onLoaded = prefs => loaded |= prefs.IsShared;
+        CloudPlayerPrefs.OnLoaded += onLoaded;
+        try
+        {
+            Assert.True(EngineLoop.RunUntil(() => loaded, 10f));
+        }
+        finally
+        {
+            CloudPlayerPrefs.OnLoaded -= onLoaded;
+            InitScene.ServerUrl = null;
+        }
+        Assert.Equal(active, GameObject.Find("InfoC") != null);
+        InfocManager.Instance.InfocUpLoad(InfocType.Connection, 3, 1);
+        Assert.Equal(active, Rows().Any(r => r.table == new InfocConnection().TableName));
+    }
+
     [Fact]
     public void PauseMenuExitAndNetSdkStatsAreReported()
     {
