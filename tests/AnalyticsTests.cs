@@ -1,3 +1,4 @@
+using GameServer;
 using System;
 using System.Linq;
 using UnityEngine;
@@ -97,16 +98,17 @@ public class AnalyticsTests : ServerTest
         HttpHelper.Instance.Request(Server.Url + "/highscores/list?track=1", null, null, r => done = true);
         Assert.True(EngineLoop.RunUntil(() => done, 5f));
 
+        // Every protocol with events goes out once (earlier tests' connections may have left some).
         CheetahPerformance.Send();
-        Assert.True(EngineLoop.RunUntil(() => Server.PerformanceReports.Count == 1, 5f));
-        var report = Server.PerformanceReports[0];
-        Assert.Equal("1005", report.Fields["protocolVer"]);
+        Func<PerformanceReport[]> timed = () => Server.PerformanceReports.Where(r => r.Fields["protocolVer"] == "1005").ToArray();
+        Assert.True(EngineLoop.RunUntil(() => timed().Length == 1, 5f));
+        PerformanceReport report = timed()[0];
         Assert.Equal(Backend.Instance.myDevice, report.Fields["hardid"]);
         Assert.Single(report.Content["list"].AsArray());
 
         EngineLoop.Run(30);
         CheetahPerformance.Send();
         EngineLoop.Run(30);
-        Assert.Single(Server.PerformanceReports);
+        Assert.Single(timed());
     }
 }
