@@ -15,7 +15,11 @@ public static class InitScene
         GameObject singletons = EngineLoop.CreatePrefab("Singletons");
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
-        singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
+        singletons.AddComponent<MultiplayerHelper>();
+        singletons.AddComponent<MultiplayerTransport>();
+        singletons.AddComponent<MatchmakingHelper>();
+        singletons.AddComponent<VallaNex.ChatClient>();
         return new GameObject[] { singletons };
     }
 

@@ -14,9 +14,22 @@ public class CommandLineHelper : MonoBehaviour
 
 	private void Awake()
 	{
+		IsTestClient = HasCommandlineArgument("testclient");
 
 		string[] commandLineArgs = System.Environment.GetCommandLineArgs();
 		Debug.Log("Command line: " + ((commandLineArgs != null) ? string.Join(",", commandLineArgs) : "null"));
+	}
+
+	/// <summary>
+	/// After every init object woke (the bot needs the Backend), the "testclient" argument starts the
+	/// soak-test bot.
+	/// </summary>
+	private void Start()
+	{
+		if (IsTestClient && botClient != null)
+		{
+			Instantiate(botClient);
+		}
 	}
 
 	/// <summary>

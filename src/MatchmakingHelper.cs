@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Generic;
+using SimpleJson;
+using UnityEngine;
 
 /// <summary>
 /// State of the online matchmaking search: the found game, its players and the room server
-/// domains that GameConfig connects to while IsMatchmakingMode is set.
+/// domains that GameConfig connects to while IsMatchmakingMode is set. Opening the MATCHMAKING
+/// menu starts a search: /matchmaking is asked every GameConfig.MatchMakingTime seconds until its
+/// "match" names a room server, then the game's room is joined, and the race starts once every
+/// matched player is in it.
 /// </summary>
 public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
 {
@@ -34,4 +40,95 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
     public string TcpServerDomain { get; set; }
 
     public string HttpServerDomain { get; set; }
+
+    /// <summary>
+    /// The match's track (scene name).
+    /// </summary>
+    private string track;
+
+    private bool raceStarted;
+
+    private void Awake()
+    {
+        MultiplayerHelper.OnDisconnected += ResetMatch;
+        MultiplayerHelper.OnJoinRoomFailed += ResetMatch;
+    }
+
+    private void OnDestroy()
+    {
+        MultiplayerHelper.OnDisconnected -= ResetMatch;
+        MultiplayerHelper.OnJoinRoomFailed -= ResetMatch;
+    }
+
+    private void Update()
+    {
+        if (!IsMatchmaking && !MatchFound && MenuStateController.Instance != null && MenuStateController.Instance.isOpen(MenuState.MATCHMAKING))
+        {
+            StartMatchmaking();
+        }
+        if (IsMatchmaking)
+        {
+            SearchTime += Time.deltaTime;
+        }
+        if (MatchFound && !raceStarted && MultiplayerHelper.AllPlayersConnected)
+        {
+            raceStarted = true;
+            GameManager.Multiplayer(GameManager.RaceType.RACINGLEAGUE, track);
+        }
+    }
+
+    public void StartMatchmaking()
+    {
+        IsMatchmaking = true;
+        SearchTime = 0f;
+        if (OnMatchmakingStart != null)
+        {
+            OnMatchmakingStart();
+        }
+        RequestMatch();
+    }
+
+    private void RequestMatch()
+    {
+        Backend.Instance.Matchmaking(response =>
+        {
+            if (!IsMatchmaking)
+            {
+                return;
+            }
+            JsonObject match = response.success ? response.json.GetJson("match") : new JsonObject();
+            string server = match.GetString("server", string.Empty);
+            if (server.Length == 0)
+            {
+                Invoke("RequestMatch", GameConfig.MatchMakingTime);
+                return;
+            }
+            IsMatchmaking = false;
+            MatchFound = true;
+            IsMatchmakingMode = true;
+            TcpServerDomain = server;
+            HttpServerDomain = server;
+            GameId = match.GetString("game_id", string.Empty);
+            LastJoinedRoom = GameId;
+            track = match.GetString("track", string.Empty);
+            List<string> players = new List<string>();
+            foreach (object device in match.GetArray("players"))
+            {
+                players.Add(device.ToString());
+            }
+            PlayerList = players.ToArray();
+            MultiplayerHelper.JoinRoom(null, GameId, 1, GameConfig.HTTP_JoinOrCreateRoom);
+        });
+    }
+
+    /// <summary>
+    /// The room was left or could not be joined: the next MATCHMAKING opening searches again.
+    /// </summary>
+    private void ResetMatch()
+    {
+        IsMatchmaking = false;
+        MatchFound = false;
+        IsMatchmakingMode = false;
+        raceStarted = false;
+    }
 }

@@ -167,7 +167,8 @@ public class MultiplayerTransport : MonoBehaviour
     }
 
     /// <summary>
-    /// One room service request: the body {codeId, roomId, device, userId, maxPlayers}; the callback
+    /// One room service request: the body {codeId, roomId, device, userId (the account's player id),
+    /// maxPlayers}; the callback
     /// gets the answer, or {} when the request failed.
     /// </summary>
     private void Post(int code, string room, Action<JsonObject> callback)
@@ -177,7 +178,7 @@ public class MultiplayerTransport : MonoBehaviour
             { "codeId", code },
             { "roomId", room },
             { "device", MyPlayer.Me.DeviceID },
-            { "userId", userId },
+            { "userId", MyPlayer.Me.ID },
             { "maxPlayers", GameRoom.CurrentRoom != null ? GameRoom.CurrentRoom.MaxPlayers : 8 }
         };
         NetHandler.Instance.StartHttp();
@@ -264,6 +265,7 @@ public class MultiplayerTransport : MonoBehaviour
                 if (player != null && !player.IsMe)
                 {
                     player.SetMetadata(json.GetJson("metadata"));
+                    player.DeviceID = player.Metadata.GetString("device", null);
                     if (player.IsMaster)
                     {
                         SyncBots(room, player.Metadata.GetArray("bots"));

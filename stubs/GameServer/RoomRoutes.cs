@@ -44,7 +44,7 @@ namespace GameServer
         /// <summary>Rooms by region (the host's first label less "ws"/"tt") and id.</summary>
         private readonly Dictionary<string, Dictionary<string, Room>> rooms = new Dictionary<string, Dictionary<string, Room>>();
         private readonly Dictionary<int, RoomPlayer> roomPlayers = new Dictionary<int, RoomPlayer>();
-        private int nextUserId = 1000;
+        private int nextUserId = 1000000;
 
         partial void MapRoomRoutes()
         {
@@ -55,7 +55,7 @@ namespace GameServer
         }
 
         /// <summary>
-        /// GameConfig's HTTP codes: body {codeId, roomId, device, maxPlayers}; the answer {codeId,
+        /// GameConfig's HTTP codes: body {codeId, roomId, device, userId, maxPlayers}; the answer {codeId,
         /// code (0 ok, negative the reason), roomId, userId, playerId, create}, the list for 3 and the
         /// UDP address for 5.
         /// </summary>
@@ -70,6 +70,9 @@ namespace GameServer
             region = region.EndsWith("ws") ? region.Substring(0, region.Length - 2) : region;
             if (!rooms.TryGetValue(region, out var regionRooms)) rooms[region] = regionRooms = new Dictionary<string, Room>();
             var reply = new JsonObject { ["codeId"] = codeId, ["code"] = 0 };
+            // The account's player id, unless none was given; a user is in one room at a time.
+            int userId = (int?)body["userId"] ?? 0;
+            if (codeId != 3 && codeId != 5 && roomPlayers.TryGetValue(userId, out RoomPlayer old)) LeaveRoom(old);
             regionRooms.TryGetValue(roomId, out Room room);
             switch (codeId)
             {
@@ -91,7 +94,7 @@ namespace GameServer
                     }
                     int error = room == null ? -1 : JoinError(room, device);
                     if (error != 0) return Reply.Json(new JsonObject { ["codeId"] = codeId, ["code"] = error });
-                    var player = new RoomPlayer { UserId = ++nextUserId, Device = device, Room = room };
+                    var player = new RoomPlayer { UserId = userId > 0 ? userId : ++nextUserId, Device = device, Room = room };
                     while (room.Players.Any(p => p.Slot == player.Slot)) player.Slot++;
                     if (room.Players.Count == 0) room.Master = player.UserId;
                     room.Players.Add(player);
@@ -110,8 +113,7 @@ namespace GameServer
                     reply["rooms"] = list;
                     reply["online"] = regionRooms.Values.Sum(r => r.Players.Count);
                     break;
-                case 4: // exit
-                    if (roomPlayers.TryGetValue((int?)body["userId"] ?? 0, out RoomPlayer leaving)) LeaveRoom(leaving);
+                case 4: // exit (done above)
                     break;
                 case 5: // UDP address
                     reply["udpHost"] = "127.0.0.1";
@@ -196,12 +198,12 @@ namespace GameServer
             }
         }
 
-        /// <summary>The session closed: the player leaves its room.</summary>
-        public void RoomSocketClosed(int userId)
+        /// <summary>The session (send as RoomSocketOpened got it) closed: its player leaves the room.</summary>
+        public void RoomSocketClosed(int userId, Action<byte[]> send)
         {
             lock (Sync)
             {
-                if (roomPlayers.TryGetValue(userId, out RoomPlayer player)) LeaveRoom(player);
+                if (roomPlayers.TryGetValue(userId, out RoomPlayer player) && player.Send == send) LeaveRoom(player);
             }
         }
 
