@@ -16,6 +16,7 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
+        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<MultiplayerHelper>();
         singletons.AddComponent<MultiplayerTransport>();
         singletons.AddComponent<MatchmakingHelper>();
