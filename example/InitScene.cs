@@ -17,15 +17,15 @@ public static class InitScene
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         singletons.AddComponent<NetHandlerDriver>();
-        singletons.AddComponent<MultiplayerHelper>();
-        singletons.AddComponent<MultiplayerTransport>();
-        singletons.AddComponent<MatchmakingHelper>();
-        singletons.AddComponent<VallaNex.ChatClient>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
+        singletons.AddComponent<MultiplayerHelper>();
+        singletons.AddComponent<MultiplayerTransport>();
+        singletons.AddComponent<MatchmakingHelper>();
+        singletons.AddComponent<VallaNex.ChatClient>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");

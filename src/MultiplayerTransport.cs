@@ -46,6 +46,7 @@ public class MultiplayerTransport : MonoBehaviour
         MultiplayerHelper.GetRoomListFunc += GetRoomList;
         MultiplayerHelper.UpdatePlayerMetadataFunc += SendPlayerData;
         MultiplayerHelper.UpdateRoomMetadataFunc += SendRoomData;
+        NetHandler.OnConnected += OnConnected;
         NetHandler.OnConnectionFailed += OnConnectionFailed;
         NetHandler.OnConnectionDropped += OnConnectionDropped;
         EventDispatcher.Instance.AddEventListener(GameConfig.ON_SOCKET_OUTSIDE_RECEIVE_DADA, OnReceive);
@@ -63,6 +64,7 @@ public class MultiplayerTransport : MonoBehaviour
         MultiplayerHelper.GetRoomListFunc -= GetRoomList;
         MultiplayerHelper.UpdatePlayerMetadataFunc -= SendPlayerData;
         MultiplayerHelper.UpdateRoomMetadataFunc -= SendRoomData;
+        NetHandler.OnConnected -= OnConnected;
         NetHandler.OnConnectionFailed -= OnConnectionFailed;
         NetHandler.OnConnectionDropped -= OnConnectionDropped;
         EventDispatcher.Instance.RemoveEventListener(GameConfig.ON_SOCKET_OUTSIDE_RECEIVE_DADA, OnReceive);
@@ -113,7 +115,7 @@ public class MultiplayerTransport : MonoBehaviour
             {
                 GameRoom.CurrentRoom = new GameRoom(roomId);
             }
-            NetHandler.Instance.ConnectWs(GameConfig.GetSocketUrl(region) + "/room?userId=" + userId, Loop);
+            NetHandler.Instance.ConnectWs(GameConfig.GetSocketUrl(region) + "/?userId=" + userId, Loop);
         });
     }
 
@@ -188,6 +190,17 @@ public class MultiplayerTransport : MonoBehaviour
         });
     }
 
+    /// <summary>
+    /// The session is open: asking for this player's slot puts it in the room.
+    /// </summary>
+    private void OnConnected(string loop, float seconds)
+    {
+        if (loop == Loop && userId != 0)
+        {
+            Send(GameConfig.WS_GetPlayerId, new byte[0]);
+        }
+    }
+
     private void OnConnectionFailed(string loop, float seconds)
     {
         if (loop == Loop && userId != 0)
@@ -209,17 +222,11 @@ public class MultiplayerTransport : MonoBehaviour
     }
 
     /// <summary>
-    /// The decoded frames of the room session (ReceiveSocketData's layout), handled on the main thread.
+    /// The decoded frames of the room session (ReceiveSocketData's layout).
     /// </summary>
     private void OnReceive(object param)
     {
         ReceiveData data = (ReceiveData)param;
-        ReceiveData copy = new ReceiveData { codeId = data.codeId, content = data.content, time = data.time, userId = data.userId };
-        UnityThreadDispatcher.RunOnMainThread(() => Handle(copy));
-    }
-
-    private void Handle(ReceiveData data)
-    {
         if (userId == 0 || GameRoom.CurrentRoom == null)
         {
             return;

@@ -1,5 +1,6 @@
-// Stand-in for the game's room servers: the room service (GameConfig's HTTP codes 1-7 and the room
-// side of the WebSocket codes) and the room chat on TCP, state in memory.
+// Stand-in for the game's room servers: the room service (GameConfig's HTTP codes 1-7 on POST /room,
+// the room side of the WebSocket codes through SocketRoutes' handlers) and the room chat on TCP,
+// state in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,9 +17,6 @@ namespace GameServer
     {
         /// <summary>The chat service's TCP port on 127.0.0.1.</summary>
         public int ChatPort { get; private set; }
-
-        /// <summary>Where HTTP code 5 sends the room's UDP traffic (the UDP service's port).</summary>
-        public int RoomUdpPort;
 
         private sealed class Room
         {
@@ -38,7 +36,7 @@ namespace GameServer
             public byte Slot;
             public Room Room;
             public JsonObject Metadata = new JsonObject();
-            public Action<byte[]> Send;
+            public SocketSession Session;
         }
 
         /// <summary>Rooms by region (the host's first label less "ws"/"tt") and id.</summary>
@@ -52,6 +50,7 @@ namespace GameServer
             AddService(chat);
             ChatPort = chat.Port;
             Map("POST", "/room", RoomCall);
+            MapRoomSocket();
         }
 
         /// <summary>
@@ -117,7 +116,7 @@ namespace GameServer
                     break;
                 case 5: // UDP address
                     reply["udpHost"] = "127.0.0.1";
-                    reply["udpPort"] = RoomUdpPort;
+                    reply["udpPort"] = UdpPort;
                     break;
                 default:
                     reply["code"] = -1;
@@ -138,122 +137,108 @@ namespace GameServer
         private void LeaveRoom(RoomPlayer player)
         {
             Room room = player.Room;
-            roomPlayers.Remove(player.UserId);
             if (!room.Players.Remove(player)) return;
+            roomPlayers.Remove(player.UserId);
             if (room.Players.Count == 0)
             {
                 foreach (var regionRooms in rooms.Values) regionRooms.Remove(room.Id);
                 return;
             }
-            Broadcast(room, null, RoomFrame(9, BitConverter.GetBytes((long)player.UserId)));
+            Broadcast(room, null, 9, Id(player.UserId));
             if (room.Master == player.UserId)
             {
                 room.Master = room.Players[0].UserId;
-                Broadcast(room, null, RoomFrame(10, new byte[] { 1 }.Concat(BitConverter.GetBytes((long)room.Master)).ToArray()));
+                Broadcast(room, null, 10, new byte[] { 1 }.Concat(Id(room.Master)).ToArray());
             }
         }
 
-        private static byte[] RoomFrame(short code, byte[] payload)
+        private static byte[] Id(int userId)
         {
-            return BitConverter.GetBytes(code).Concat(payload).ToArray();
+            return BitConverter.GetBytes((long)userId);
         }
 
-        private static byte[] RoomFrame(short code, JsonNode text)
+        private static byte[] Text(JsonNode json)
         {
-            return RoomFrame(code, Encoding.UTF8.GetBytes(text.ToJsonString()));
+            return Encoding.UTF8.GetBytes(json.ToJsonString());
         }
 
-        private static void Broadcast(Room room, RoomPlayer except, byte[] frame)
+        private static void Broadcast(Room room, RoomPlayer except, short code, byte[] payload)
         {
             foreach (RoomPlayer p in room.Players)
             {
-                if (p != except && p.Send != null) p.Send(frame);
+                if (p != except && p.Session != null) p.Session.Send(code, payload);
             }
         }
 
-        private static JsonObject PlayerData(RoomPlayer player)
+        private static byte[] PlayerData(RoomPlayer player)
         {
-            return new JsonObject { ["userId"] = player.UserId, ["metadata"] = player.Metadata.DeepClone() };
+            return Text(new JsonObject { ["userId"] = player.UserId, ["metadata"] = player.Metadata.DeepClone() });
         }
 
         /// <summary>
-        /// A player's WebSocket session opened (the user id the HTTP join gave): it hears who is in
-        /// the room (8, itself first), the master (10), the room data (2) and each player's data (4);
-        /// the others hear 8 for it.
+        /// The room side of the WebSocket session ("/?userId=" the HTTP join gave). Its first frame, 6
+        /// (the player's slot), puts the session in the room: it hears who is in it (8, itself first),
+        /// the master (10), the room data (2) and each player's data (4); the others hear 8 for it.
+        /// Then 1 the room data (master only; the players in its "kicked" list may not come back)
+        /// and 3 its own data go on to the others as 2 and 4; 2 and 4 ask for them. A closed session
+        /// leaves the room.
         /// </summary>
-        public bool RoomSocketOpened(int userId, Action<byte[]> send)
+        private void MapRoomSocket()
         {
-            lock (Sync)
+            SocketHandlers[6] = (session, payload) => // GetPlayerId
             {
-                if (!roomPlayers.TryGetValue(userId, out RoomPlayer player)) return false;
-                player.Send = send;
-                Room room = player.Room;
-                send(RoomFrame(8, BitConverter.GetBytes((long)userId)));
-                foreach (RoomPlayer p in room.Players.Where(p => p != player)) send(RoomFrame(8, BitConverter.GetBytes((long)p.UserId)));
-                send(RoomFrame(10, new byte[] { 1 }.Concat(BitConverter.GetBytes((long)room.Master)).ToArray()));
-                send(RoomFrame(2, room.Metadata));
-                foreach (RoomPlayer p in room.Players.Where(p => p != player)) send(RoomFrame(4, PlayerData(p)));
-                Broadcast(room, player, RoomFrame(8, BitConverter.GetBytes((long)userId)));
-                return true;
-            }
-        }
-
-        /// <summary>The session (send as RoomSocketOpened got it) closed: its player leaves the room.</summary>
-        public void RoomSocketClosed(int userId, Action<byte[]> send)
-        {
-            lock (Sync)
-            {
-                if (roomPlayers.TryGetValue(userId, out RoomPlayer player) && player.Send == send) LeaveRoom(player);
-            }
-        }
-
-        /// <summary>
-        /// One frame (2-byte code, payload) from a player: 1 the room data (master only; the players in
-        /// its "kicked" list may not come back) and 3 its own
-        /// data, passed on to the others as 2 and 4; 2 and 4 ask for them; 5 the server time in ms;
-        /// and 6 its slot.
-        /// </summary>
-        public void RoomSocketFrame(int userId, short code, byte[] payload)
-        {
-            lock (Sync)
-            {
-                if (!roomPlayers.TryGetValue(userId, out RoomPlayer player)) return;
-                Room room = player.Room;
-                bool master = room.Master == userId;
-                switch (code)
+                if (session.State == null && int.TryParse(session.Call.Query.GetValueOrDefault("userId"), out int userId)
+                    && roomPlayers.TryGetValue(userId, out RoomPlayer joined) && joined.Session == null)
                 {
-                    case 1:
-                        if (master && JsonNode.Parse(payload) is JsonObject roomData)
-                        {
-                            foreach (JsonNode id in roomData["kicked"] as JsonArray ?? new JsonArray())
-                            {
-                                RoomPlayer kicked = room.Players.FirstOrDefault(p => p.UserId == (int)id);
-                                if (kicked != null) room.KickedDevices.Add(kicked.Device);
-                            }
-                            room.Metadata = roomData;
-                            Broadcast(room, player, RoomFrame(2, room.Metadata));
-                        }
-                        player.Send(RoomFrame(1, new byte[] { (byte)(master ? 1 : 0) }));
-                        break;
-                    case 2:
-                        player.Send(RoomFrame(2, room.Metadata));
-                        break;
-                    case 3:
-                        if (JsonNode.Parse(payload) is JsonObject data) player.Metadata = data;
-                        Broadcast(room, player, RoomFrame(4, PlayerData(player)));
-                        player.Send(RoomFrame(3, new byte[] { 1 }));
-                        break;
-                    case 4:
-                        foreach (RoomPlayer p in room.Players.Where(p => p != player)) player.Send(RoomFrame(4, PlayerData(p)));
-                        break;
-                    case 5:
-                        player.Send(RoomFrame(5, BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())));
-                        break;
-                    case 6:
-                        player.Send(RoomFrame(6, new[] { player.Slot }));
-                        break;
+                    session.State = joined;
+                    joined.Session = session;
+                    Room joinedRoom = joined.Room;
+                    session.Send(8, Id(userId));
+                    foreach (RoomPlayer p in joinedRoom.Players.Where(p => p != joined)) session.Send(8, Id(p.UserId));
+                    session.Send(10, new byte[] { 1 }.Concat(Id(joinedRoom.Master)).ToArray());
+                    session.Send(2, Text(joinedRoom.Metadata));
+                    foreach (RoomPlayer p in joinedRoom.Players.Where(p => p != joined)) session.Send(4, PlayerData(p));
+                    Broadcast(joinedRoom, joined, 8, Id(userId));
                 }
-            }
+                if (session.State is RoomPlayer player) session.Send(6, new[] { player.Slot });
+            };
+            SocketHandlers[1] = (session, payload) => // WriteRoomData
+            {
+                if (!(session.State is RoomPlayer player)) return;
+                Room room = player.Room;
+                bool master = room.Master == player.UserId;
+                if (master && JsonNode.Parse(payload) is JsonObject roomData)
+                {
+                    foreach (JsonNode id in roomData["kicked"] as JsonArray ?? new JsonArray())
+                    {
+                        RoomPlayer kicked = room.Players.FirstOrDefault(p => p.UserId == (int)id);
+                        if (kicked != null) room.KickedDevices.Add(kicked.Device);
+                    }
+                    room.Metadata = roomData;
+                    Broadcast(room, player, 2, Text(room.Metadata));
+                }
+                session.Send(1, new byte[] { (byte)(master ? 1 : 0) });
+            };
+            SocketHandlers[2] = (session, payload) => // GetRoomData
+            {
+                if (session.State is RoomPlayer player) session.Send(2, Text(player.Room.Metadata));
+            };
+            SocketHandlers[3] = (session, payload) => // WritePlayerData
+            {
+                if (!(session.State is RoomPlayer player)) return;
+                if (JsonNode.Parse(payload) is JsonObject data) player.Metadata = data;
+                Broadcast(player.Room, player, 4, PlayerData(player));
+                session.Send(3, new byte[] { 1 });
+            };
+            SocketHandlers[4] = (session, payload) => // GetPlayerData
+            {
+                if (!(session.State is RoomPlayer player)) return;
+                foreach (RoomPlayer p in player.Room.Players.Where(p => p != player)) session.Send(4, PlayerData(p));
+            };
+            SocketClosed += session =>
+            {
+                if (session.State is RoomPlayer player && player.Session == session) LeaveRoom(player);
+            };
         }
     }
 
