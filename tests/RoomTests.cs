@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using SimpleJson;
 using UnityEngine;
 using VallaNex;
@@ -11,11 +17,119 @@ using Xunit;
 /// <summary>Rooms, room chat and the soak-test bot against the stand-in servers on loopback.</summary>
 public class RoomTests : ServerTest
 {
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
+
+    private readonly HttpClient http = new HttpClient();
+
     public RoomTests()
     {
         EngineLoop.RealTime = true;
         VallaNex.Server.chatHost = "127.0.0.1";
         VallaNex.Server.chatPort = Server.ChatPort;
+        // The game's room hosts reach the stand-in through the proxy (the net SDK reads libc's copy).
+        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
+        setenv("http_proxy", Server.Url, 1);
+        // A new process's network and player statics.
+        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+        (handler.GetValue(null) as NetHandler)?.onAppQuit();
+        handler.SetValue(null, null);
+        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
+        GameRoom.CurrentRoom = null;
+    }
+
+    public override void Dispose()
+    {
+        NetHandler.Instance.onAppQuit();
+        unsetenv("http_proxy");
+        base.Dispose();
+    }
+
+    /// <summary>The main menu as a scene holds it: the multiplayer parts, the menus, cars and leagues.</summary>
+    private static void LoadMainMenu()
+    {
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
+        {
+            GameObject root = new GameObject("Menu");
+            root.SetActive(false);
+            root.AddComponent<NetHandlerDriver>();
+            root.AddComponent<MultiplayerHelper>();
+            root.AddComponent<MultiplayerTransport>();
+            root.AddComponent<PopupController>();
+            root.AddComponent<MenuStateController>();
+            root.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
+            StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+            car.prefabName = CarManager.startingCar;
+            car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
+            root.AddComponent<CarManager>().Cars.Add(car);
+            root.SetActive(true);
+        });
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+    }
+
+    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
+    private ClientWebSocket JoinAsOther(int userId, out int code)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"userId\":" + userId + "}") };
+        request.Headers.Host = "us.skidstorm.game.example";
+        code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
+        if (code != 0) return null;
+        var socket = new ClientWebSocket();
+        socket.ConnectAsync(new Uri("ws://127.0.0.1:" + Server.Port + "/?userId=" + userId), CancellationToken.None).Wait();
+        Send(socket, 6, "");
+        return socket;
+    }
+
+    private static void Send(ClientWebSocket socket, short code, string text)
+    {
+        byte[] frame = BitConverter.GetBytes(code).Concat(Encoding.UTF8.GetBytes(text)).ToArray();
+        socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
+    }
+
+    /// <summary>The text of the next frame with this code (other frames are skipped).</summary>
+    private static string Receive(ClientWebSocket socket, short code)
+    {
+        var buffer = new byte[65536];
+        while (true)
+        {
+            var read = socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token).Result;
+            if (BitConverter.ToInt16(buffer, 0) == code) return Encoding.UTF8.GetString(buffer, 2, read.Count - 2);
+        }
+    }
+
+    [Fact]
+    public void MultiplayerHelperJoinsSeesASecondPlayerSyncsMetadataKicksAndLeaves()
+    {
+        LoadMainMenu();
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster, 10f));
+        Assert.Equal(MenuState.CUSTOMRACE_LOBBY, MenuStateController.Instance.CurrentMenuState);
+
+        ClientWebSocket other = JoinAsOther(77, out int code);
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) != null, 5f));
+        Send(other, 3, "{\"username\":\"Second\",\"device\":\"dev2\"}");
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer("dev2")?.Username == "Second", 5f));
+        // The master's room data (its grid order) and its own data reach the other player.
+        Assert.Contains("spawnOrder", Receive(other, 2));
+        EngineLoop.RunFor(1.1f);
+        Assert.Contains("\"userId\":1", Receive(other, 4));
+
+        MultiplayerHelper.GetRoomList();
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Any(r => r.ID == "lobby"), 5f));
+
+        MultiplayerHelper.KickPlayer(GameRoom.CurrentRoom.FindPlayer(77));
+        Assert.Contains("\"kicked\":[77]", Receive(other, 2));
+        other.Abort();
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) == null, 5f));
+        Assert.Contains(GameRoom.CurrentRoom.DisconnectedPlayers, p => p.ID == 77);
+        Assert.Null(JoinAsOther(78, out code));
+        Assert.Equal(-7, code);
+
+        MultiplayerHelper.Disconnect();
+        Assert.False(MultiplayerHelper.IsInRoom);
+        MultiplayerHelper.GetRoomList();
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Count == 0, 5f));
     }
 
     [Fact]
