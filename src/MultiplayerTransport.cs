@@ -186,7 +186,6 @@ public class MultiplayerTransport : MonoBehaviour
         NetHandler.Instance.StartHttp();
         NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, GameConfig.GetHttpUrl(region) + "/room", body.ToString(), resp =>
         {
-            Debug.Log("DBG http " + resp.bSuc + " " + resp.lResultCode + " " + resp.szErrorStr);
             callback(resp.bSuc ? Encoding.UTF8.GetString(resp.aContent, 0, resp.nContentLen).ToJson() : new JsonObject());
         });
     }

@@ -20,7 +20,7 @@ public class RoomTests : ServerTest
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc")] private static extern int unsetenv(string name);
 
-    private readonly HttpClient http = new HttpClient();
+    private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
 
     public RoomTests()
     {
@@ -76,6 +76,7 @@ public class RoomTests : ServerTest
         code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
         if (code != 0) return null;
         var socket = new ClientWebSocket();
+        socket.Options.Proxy = null;
         socket.ConnectAsync(new Uri("ws://127.0.0.1:" + Server.Port + "/?userId=" + userId), CancellationToken.None).Wait();
         Send(socket, 6, "");
         return socket;
@@ -87,15 +88,18 @@ public class RoomTests : ServerTest
         socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
     }
 
-    /// <summary>The text of the next frame with this code (other frames are skipped).</summary>
-    private static string Receive(ClientWebSocket socket, short code)
+    private readonly List<(short code, string text)> frames = new List<(short, string)>();
+
+    /// <summary>Whether a frame with this code and text came (or comes within 5 s).</summary>
+    private bool Received(ClientWebSocket socket, short code, string text)
     {
         var buffer = new byte[65536];
-        while (true)
+        while (!frames.Any(f => f.code == code && f.text.Contains(text)))
         {
             var read = socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token).Result;
-            if (BitConverter.ToInt16(buffer, 0) == code) return Encoding.UTF8.GetString(buffer, 2, read.Count - 2);
+            frames.Add((BitConverter.ToInt16(buffer, 0), Encoding.UTF8.GetString(buffer, 2, read.Count - 2)));
         }
+        return true;
     }
 
     [Fact]
@@ -111,15 +115,15 @@ public class RoomTests : ServerTest
         Send(other, 3, "{\"username\":\"Second\",\"device\":\"dev2\"}");
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer("dev2")?.Username == "Second", 5f));
         // The master's room data (its grid order) and its own data reach the other player.
-        Assert.Contains("spawnOrder", Receive(other, 2));
         EngineLoop.RunFor(1.1f);
-        Assert.Contains("\"userId\":1", Receive(other, 4));
+        Assert.True(Received(other, 2, "spawnOrder"));
+        Assert.True(Received(other, 4, "\"userId\":1,"));
 
         MultiplayerHelper.GetRoomList();
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Any(r => r.ID == "lobby"), 5f));
 
         MultiplayerHelper.KickPlayer(GameRoom.CurrentRoom.FindPlayer(77));
-        Assert.Contains("\"kicked\":[77]", Receive(other, 2));
+        Assert.True(Received(other, 2, "\"kicked\":[77]"));
         other.Abort();
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) == null, 5f));
         Assert.Contains(GameRoom.CurrentRoom.DisconnectedPlayers, p => p.ID == 77);
