@@ -7,8 +7,8 @@ using UnityEngine;
 /// State of the online matchmaking search: the found game, its players and the room server
 /// domains that GameConfig connects to while IsMatchmakingMode is set. Opening the MATCHMAKING
 /// menu starts a search: /matchmaking is asked every GameConfig.MatchMakingTime seconds until its
-/// "match" names a room server, then the game's room is joined, and the race starts once every
-/// matched player is in it.
+/// "match" names a room server ("host:port"), then the game's room is joined. Once every matched
+/// player is in it, the master picks the track (room metadata "scene") and everyone races on it.
 /// </summary>
 public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
 {
@@ -41,11 +41,6 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
 
     public string HttpServerDomain { get; set; }
 
-    /// <summary>
-    /// The match's track (scene name).
-    /// </summary>
-    private string track;
-
     private bool raceStarted;
 
     private void Awake()
@@ -72,8 +67,16 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
         }
         if (MatchFound && !raceStarted && MultiplayerHelper.AllPlayersConnected)
         {
-            raceStarted = true;
-            GameManager.Multiplayer(GameManager.RaceType.RACINGLEAGUE, track);
+            if (MyPlayer.Me.IsMaster && !GameRoom.CurrentRoom.Metadata.ContainsKey("scene"))
+            {
+                GameRoom.CurrentRoom.SetMetadataItem("scene", LevelManager.Instance.GetRandomLevel().SceneName);
+            }
+            string track = GameRoom.CurrentRoom.Metadata.GetString("scene", string.Empty);
+            if (track.Length > 0)
+            {
+                raceStarted = true;
+                GameManager.Multiplayer(GameManager.RaceType.RACINGLEAGUE, track);
+            }
         }
     }
 
@@ -110,7 +113,6 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
             HttpServerDomain = server;
             GameId = match.GetString("game_id", string.Empty);
             LastJoinedRoom = GameId;
-            track = match.GetString("track", string.Empty);
             List<string> players = new List<string>();
             foreach (object device in match.GetArray("players"))
             {

@@ -57,15 +57,22 @@ public class RoomTests : ServerTest
             root.AddComponent<MultiplayerTransport>();
             root.AddComponent<PopupController>();
             root.AddComponent<MenuStateController>();
-            root.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
-            StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
-            car.prefabName = CarManager.startingCar;
-            car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
-            root.AddComponent<CarManager>().Cars.Add(car);
+            AddCarsAndLeagues(root);
             root.SetActive(true);
         });
         UnityEngine.SceneManagement.SceneManager.LoadScene(Singleton.mainmenuScene);
         EngineLoop.Step();
+    }
+
+    /// <summary>The menu's car list (the starting car, one skin) and leagues, as the inspector sets them.</summary>
+    private static void AddCarsAndLeagues(GameObject menu)
+    {
+        menu.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
+        StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+        car.prefabName = CarManager.startingCar;
+        car.maxValues = new CarProperties.Values();
+        car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
+        menu.AddComponent<CarManager>().Cars.Add(car);
     }
 
     /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
@@ -160,5 +167,46 @@ public class RoomTests : ServerTest
         while ((line = reader.ReadLine()) != null && !line.Contains("INFO")) { }
         Assert.DoesNotContain("dev1", line);
         Assert.Contains("dev2", line);
+    }
+
+    [Fact]
+    public void TestBotLogsInAndMatchmakesIntoARace()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
+        {
+            GameObject menu = new GameObject("MainMenu");
+            menu.SetActive(false);
+            menu.AddComponent<MenuStateController>();
+            AddCarsAndLeagues(menu);
+            menu.SetActive(true);
+        });
+        EngineLoop.RegisterScene("track1", () => { });
+        InitScene.Load();
+        EngineLoop.Step();
+        // The init scene's level list holds the track.
+        Level track = new Level { SceneName = "track1" };
+        LevelManager.Instance.levels.Add(track);
+        ((Dictionary<string, Level>)typeof(LevelManager).GetField("levelsDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LevelManager.Instance))["track1"] = track;
+        // What the "testclient" argument makes CommandLineHelper start.
+        UnityEngine.Object.Instantiate(UnityEngine.Object.FindObjectOfType<CommandLineHelper>().botClient);
+
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom, 30f));
+        Assert.True(MyPlayer.Me.Metadata.GetBool("isBot", false));
+        Assert.Equal(MatchmakingHelper.Instance.GameId, GameRoom.CurrentRoom.ID);
+        Assert.True(EngineLoop.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "track1", 10f));
+        Assert.Equal(GameManager.RaceType.RACINGLEAGUE, GameManager.GlobalSettings.raceType);
+    }
+
+    [Fact]
+    public void TheTestClientArgumentStartsTheBot()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Example.dll testclient --seconds 1") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        using var process = System.Diagnostics.Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Contains("MultiplayerTestClient: set Backend.UseTestDeviceID = true", output);
+        Assert.Contains("Using test device id!", output);
     }
 }
