@@ -76,9 +76,9 @@ public class RoomTests : ServerTest
     }
 
     /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
-    private ClientWebSocket JoinAsOther(int userId, out int code)
+    private ClientWebSocket JoinAsOther(int userId, out int code, int maxPlayers = 8)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"userId\":" + userId + "}") };
+        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"maxPlayers\":" + maxPlayers + ",\"userId\":" + userId + "}") };
         request.Headers.Host = "us.skidstorm.game.example";
         code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
         if (code != 0) return null;
@@ -167,6 +167,22 @@ public class RoomTests : ServerTest
         while ((line = reader.ReadLine()) != null && !line.Contains("INFO")) { }
         Assert.DoesNotContain("dev1", line);
         Assert.Contains("dev2", line);
+    }
+
+    [Theory]
+    [InlineData("{\"open\":false}", 8, "CANNOT_JOIN_ROOM_REASON6")]
+    [InlineData("{}", 1, "CANNOT_JOIN_ROOM_REASON4")]
+    public void ARefusedJoinShowsWhyAndLeavesNoRoom(string roomData, int maxPlayers, string reason)
+    {
+        LoadMainMenu();
+        ClientWebSocket master = JoinAsOther(77, out int code, maxPlayers);
+        Send(master, 1, roomData);
+        Assert.True(Received(master, 1, "\u0001"));
+
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => PopupController.Instance.IsOpen, 10f));
+        Assert.Equal(I2.Loc.ScriptLocalization.Get(reason), PopupController.Instance.Content);
+        Assert.False(MultiplayerHelper.IsInRoom || MultiplayerHelper.IsJoiningRoom);
     }
 
     [Fact]
