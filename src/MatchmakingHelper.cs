@@ -7,7 +7,7 @@ using UnityEngine;
 /// State of the online matchmaking search: the found game, its players and the room server
 /// domains that GameConfig connects to while IsMatchmakingMode is set. Opening the MATCHMAKING
 /// menu starts a search: /matchmaking is asked every GameConfig.MatchMakingTime seconds until its
-/// "match" names a room server ("host:port"), then the game's room is joined. Once every matched
+/// "match" names a room server, then the game's room is joined. Once every matched
 /// player is in it, the master picks the track (room metadata "scene") and everyone races on it.
 /// </summary>
 public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
@@ -109,8 +109,9 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
             IsMatchmaking = false;
             MatchFound = true;
             IsMatchmakingMode = true;
-            TcpServerDomain = server;
-            HttpServerDomain = server;
+            // GameConfig puts its own scheme in front of the domain.
+            TcpServerDomain = server.Contains("://") ? new Uri(server).Authority : server;
+            HttpServerDomain = TcpServerDomain;
             GameId = match.GetString("game_id", string.Empty);
             LastJoinedRoom = GameId;
             List<string> players = new List<string>();

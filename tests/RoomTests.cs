@@ -42,6 +42,8 @@ public class RoomTests : ServerTest
     {
         NetHandler.Instance.onAppQuit();
         unsetenv("http_proxy");
+        // The game's clock is anchored to the player loop's time, which the next test starts again.
+        typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
         base.Dispose();
     }
 
