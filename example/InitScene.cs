@@ -16,12 +16,12 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
-        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
+        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<MultiplayerHelper>();
         singletons.AddComponent<MultiplayerTransport>();
         singletons.AddComponent<MatchmakingHelper>();
