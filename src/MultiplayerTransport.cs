@@ -21,8 +21,6 @@ public class MultiplayerTransport : MonoBehaviour
     /// </summary>
     public float pingInterval = 1f;
 
-    private string region;
-
     private string roomId;
 
     /// <summary>
@@ -94,17 +92,12 @@ public class MultiplayerTransport : MonoBehaviour
     /// </summary>
     private void JoinRoom(string room, int keyType)
     {
-        region = MultiplayerHelper.CurrentRegion;
         Post(keyType, room, reply =>
         {
             int code = reply.GetInt("code", -1);
             if (code != 0)
             {
-                MultiplayerHelper._OnJoinRoomFailed();
-                if (MultiplayerHelper.JoinRoomType == 2)
-                {
-                    MultiplayerHelper._OnJoinCustomLobby(false, code);
-                }
+                JoinFailed(code);
                 return;
             }
             roomId = reply.GetString("roomId", room);
@@ -115,8 +108,20 @@ public class MultiplayerTransport : MonoBehaviour
             {
                 GameRoom.CurrentRoom = new GameRoom(roomId);
             }
-            NetHandler.Instance.ConnectWs(GameConfig.GetSocketUrl(region) + "/?userId=" + userId, Loop);
+            NetHandler.Instance.ConnectWs(GameConfig.GetSocketUrl(MultiplayerHelper.CurrentRegion) + "/?userId=" + userId, Loop);
         });
+    }
+
+    /// <summary>
+    /// The custom lobby also hears the service's reason (0 when the session failed).
+    /// </summary>
+    private static void JoinFailed(int code)
+    {
+        MultiplayerHelper._OnJoinRoomFailed();
+        if (MultiplayerHelper.JoinRoomType == 2)
+        {
+            MultiplayerHelper._OnJoinCustomLobby(false, code);
+        }
     }
 
     /// <summary>
@@ -184,7 +189,7 @@ public class MultiplayerTransport : MonoBehaviour
             { "maxPlayers", GameRoom.CurrentRoom != null ? GameRoom.CurrentRoom.MaxPlayers : 8 }
         };
         NetHandler.Instance.StartHttp();
-        NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, GameConfig.GetHttpUrl(region) + "/room", body.ToString(), resp =>
+        NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, GameConfig.GetHttpUrl(MultiplayerHelper.CurrentRegion) + "/room", body.ToString(), resp =>
         {
             callback(resp.bSuc ? Encoding.UTF8.GetString(resp.aContent, 0, resp.nContentLen).ToJson() : new JsonObject());
         });
@@ -207,7 +212,7 @@ public class MultiplayerTransport : MonoBehaviour
         {
             Post(GameConfig.HTTP_ExitRoom, roomId, reply => { });
             userId = 0;
-            MultiplayerHelper._OnJoinRoomFailed();
+            JoinFailed(0);
         }
     }
 

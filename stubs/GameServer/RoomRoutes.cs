@@ -200,11 +200,11 @@ namespace GameServer
                     foreach (RoomPlayer p in joinedRoom.Players.Where(p => p != joined)) session.Send(4, PlayerData(p));
                     Broadcast(joinedRoom, joined, 8, Id(userId));
                 }
-                if (session.State is RoomPlayer player) session.Send(6, new[] { player.Slot });
+                if (InRoom(session) is RoomPlayer player) session.Send(6, new[] { player.Slot });
             };
             SocketHandlers[1] = (session, payload) => // WriteRoomData
             {
-                if (!(session.State is RoomPlayer player)) return;
+                if (!(InRoom(session) is RoomPlayer player)) return;
                 Room room = player.Room;
                 bool master = room.Master == player.UserId;
                 if (master && JsonNode.Parse(payload) is JsonObject roomData)
@@ -221,24 +221,30 @@ namespace GameServer
             };
             SocketHandlers[2] = (session, payload) => // GetRoomData
             {
-                if (session.State is RoomPlayer player) session.Send(2, Text(player.Room.Metadata));
+                if (InRoom(session) is RoomPlayer player) session.Send(2, Text(player.Room.Metadata));
             };
             SocketHandlers[3] = (session, payload) => // WritePlayerData
             {
-                if (!(session.State is RoomPlayer player)) return;
+                if (!(InRoom(session) is RoomPlayer player)) return;
                 if (JsonNode.Parse(payload) is JsonObject data) player.Metadata = data;
                 Broadcast(player.Room, player, 4, PlayerData(player));
                 session.Send(3, new byte[] { 1 });
             };
             SocketHandlers[4] = (session, payload) => // GetPlayerData
             {
-                if (!(session.State is RoomPlayer player)) return;
+                if (!(InRoom(session) is RoomPlayer player)) return;
                 foreach (RoomPlayer p in player.Room.Players.Where(p => p != player)) session.Send(4, PlayerData(p));
             };
             SocketClosed += session =>
             {
-                if (session.State is RoomPlayer player && player.Session == session) LeaveRoom(player);
+                if (InRoom(session) is RoomPlayer player) LeaveRoom(player);
             };
+        }
+
+        /// <summary>The session's player while it is in its room (not after it left or joined another).</summary>
+        private RoomPlayer InRoom(SocketSession session)
+        {
+            return session.State is RoomPlayer player && player.Session == session && roomPlayers.GetValueOrDefault(player.UserId) == player ? player : null;
         }
     }
 
