@@ -175,8 +175,7 @@ public class MultiplayerTransport : MonoBehaviour
 
     /// <summary>
     /// One room service request: the body {codeId, roomId, device, userId (the account's player id),
-    /// maxPlayers}; the callback
-    /// gets the answer, or {} when the request failed.
+    /// maxPlayers}; the callback gets the answer, or {} when the request failed.
     /// </summary>
     private void Post(int code, string room, Action<JsonObject> callback)
     {
