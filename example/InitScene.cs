@@ -15,7 +15,7 @@ public static class InitScene
         GameObject singletons = EngineLoop.CreatePrefab("Singletons");
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
-        singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
@@ -25,6 +25,10 @@ public static class InitScene
         singletons.AddComponent<LayerHelper>();
         singletons.AddComponent<LoginCheck>();
         singletons.AddComponent<NetHandlerDriver>();
+        singletons.AddComponent<MultiplayerHelper>();
+        singletons.AddComponent<MultiplayerTransport>();
+        singletons.AddComponent<MatchmakingHelper>();
+        singletons.AddComponent<VallaNex.ChatClient>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
         singletons.AddComponent<CheetahPerformance>();
         singletons.AddComponent<MyAdManager>();
