@@ -181,31 +181,23 @@ public class CarTests : EngineTest
 {
     public CarTests()
     {
-        EngineLoop.OnLog += s => System.Console.WriteLine("LOG " + s);
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
         GameManager.GlobalSettings.raceType = GameManager.RaceType.SINGLERACE;
         RaceTrack.Build();
     }
 
-    private static ArcadeCarController StartRace()
+    private static ArcadeCarController StartRace(string skin = "red")
     {
-        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER);
+        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER, 0, skin);
         car.SetPlayer(MyPlayer.Me);
         Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 4f));
         return car;
     }
 
-    [Fact]
-    public void AiProbe()
+    private static float OffLine(ArcadeCarController car)
     {
-        var car = StartRace();
-        UI.Instance.OnSwitchPlayModeButton();
-        for (int i = 0; i < 40; i++)
-        {
-            EngineLoop.RunFor(0.25f);
-            var p = car.transform.position;
-            System.Console.WriteLine($"t={Time.time:0.00} pos=({p.x:0.0},{p.y:0.00},{p.z:0.0}) r={new Vector2(p.x, p.z).magnitude:0.0} idx={car.lastSplineIndex} steer={car.steeringInput:0.00} v={car.velocityMagnitude:0.0} yaw={car.transform.eulerAngles.y:0} drift={car.IsDrifting()} g={car.GetTrackParameters().groundedTires} side={car.GetSideWaysSpeed():0.00} fm={car.frictionMultiplier:0.00} sfm={car.sideWaysFrictionMult:0.00} up={car.transform.up} vel={car.velocity}");
-        }
+        Vector3 p = car.transform.position;
+        return Mathf.Abs(new Vector2(p.x, p.z).magnitude - RaceTrack.Radius);
     }
 
     [Fact]
@@ -234,14 +226,86 @@ public class CarTests : EngineTest
         // The HUD's switch hands the wheel to the AI, which finds the racing line and follows it.
         UI.Instance.OnSwitchPlayModeButton();
         Assert.Equal(ControlType.AI, car.input.controlType);
-        EngineLoop.RunFor(4f);
+        Assert.True(EngineLoop.RunUntil(() => OffLine(car) < 5f, 10f), "back on the line");
         int progress = car.GetRaceProgress();
         float worst = 0f;
         for (int i = 0; i < 300; i++)
         {
             EngineLoop.Step();
-            worst = Mathf.Max(worst, Mathf.Abs(new Vector2(car.transform.position.x, car.transform.position.z).magnitude - RaceTrack.Radius));
+            worst = Mathf.Max(worst, OffLine(car));
         }
-        System.Console.WriteLine("worst " + worst + " progress " + progress + " -> " + car.GetRaceProgress() + " speed " + car.velocityMagnitude);
+        Assert.True(worst < 12f, "stays on the line: " + worst);
+        Assert.True(car.GetRaceProgress() - progress > 50, "progress " + progress + " -> " + car.GetRaceProgress());
+    }
+
+    [Theory]
+    [InlineData("stuck")]
+    [InlineData("reset surface")]
+    [InlineData("fallen")]
+    public void CarIsPutBackAtItsCheckpointThenWakesAndDrivesOn(string cause)
+    {
+        var car = StartRace();
+        // Jammed on the grid, as against a wall: it cannot move off.
+        if (cause == "stuck") car.carRigidBody.isKinematic = true;
+        else EngineLoop.RunFor(1f);
+        Vector3 ahead = car.transform.position + car.transform.forward * 10f;
+        if (cause == "reset surface")
+            RaceTrack.Box("Water", new Vector3(ahead.x, -0.48f, ahead.z), new Vector3(8f, 1f, 8f), LayerMask.NameToLayer("Ground"), "RESET");
+        if (cause == "fallen") car.carRigidBody.position += Vector3.down * 250f;
+
+        Assert.True(EngineLoop.RunUntil(() => car.isSleeping, 3f));
+        Vector3 spawn = SceneReferences.Instance.Checkpoints[0].SpawnPosition;
+        Assert.True(new Vector2(car.transform.position.x - spawn.x, car.transform.position.z - spawn.z).magnitude < 0.1f);
+        Assert.False(car.model.gameObject.activeSelf);
+
+        Assert.True(EngineLoop.RunUntil(() => !car.isSleeping, 1.6f), "the player's car wakes up");
+        Assert.True(car.model.gameObject.activeSelf && car.engineRunning);
+        if (cause == "stuck") car.carRigidBody.isKinematic = false;
+        EngineLoop.RunFor(1f);
+        Assert.True(car.velocityMagnitude > 5f);
+    }
+
+    [Theory]
+    [InlineData(0.2f, false, 0.2f)]
+    [InlineData(0.5f, true, 0.17f)]
+    public void BoostNeedsOneBarAndEndsOneBarLower(float meter, bool boosts, float left)
+    {
+        var car = StartRace();
+        car.boostAmount = meter;
+        car.StartBoost();
+        Assert.Equal(boosts, car.IsBoosting());
+        EngineLoop.RunFor(1.5f);
+        Assert.False(car.IsBoosting());
+        Assert.Equal(left, car.boostAmount, 3);
+    }
+
+    [Fact]
+    public void CarPresentationAlphaNameSkinAtlasAndControlSwitching()
+    {
+        var car = StartRace("red");
+        var other = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER, 1, "blue");
+        var label = car.multiplayerCar.playerName;
+        Assert.Equal("You", label.playerName.text);
+        Assert.True(label.root.gameObject.activeSelf);
+        EngineLoop.RunFor(3.1f);
+        Assert.False(label.root.gameObject.activeSelf);
+
+        // Two skins share a 2x2 atlas: each car's body UVs are moved into its skin's cell, the layout kept in uv2.
+        Mesh mesh = car.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Mesh otherMesh = other.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(new[] { Vector2.zero, Vector2.one }, mesh.uv2);
+        Assert.Equal(new[] { Vector2.zero, new Vector2(0.5f, 0.5f) }, mesh.uv);
+        Assert.Equal(new[] { new Vector2(0.5f, 0f), new Vector2(1f, 0.5f) }, otherMesh.uv);
+
+        car.SetAlpha(0f);
+        Assert.False(car.model.gameObject.activeSelf || car.tires[0].gameObject.activeSelf || car.carSounds.gameObject.activeSelf);
+        car.SetAlpha(0.5f);
+        Assert.True(car.model.gameObject.activeSelf && car.tires[0].gameObject.activeSelf && car.carSounds.gameObject.activeSelf);
+        Assert.Equal(0.5f, label.playerName.color.a);
+
+        Race.Instance.FinishRace();
+        Assert.Equal(ControlType.AI, car.input.controlType);
+        UI.Instance.OnSwitchPlayModeButton();
+        Assert.Equal(ControlType.Touch, car.input.controlType);
     }
 }
