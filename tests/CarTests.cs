@@ -120,6 +120,11 @@ public static class RaceTrack
         return car;
     }
 
+    public static AudioClip Clip(string name)
+    {
+        return AudioClip.Create(name, 44100, 1, 44100, false);
+    }
+
     static Transform Child(Transform parent, string name, Vector3 local)
     {
         var t = new GameObject(name).transform;
@@ -158,7 +163,7 @@ public static class RaceTrack
         return stored;
     }
 
-    /// <summary>What CarManager.SpawnCar does for a car: the copy on its grid slot, with its stored car, skin and sounds object.</summary>
+    /// <summary>What CarManager.SpawnCar does for a car: the copy on its grid slot, with its stored car, skin and sounds object (an engine with a low and a high sample).</summary>
     public static ArcadeCarController Spawn(ArcadeCarController.CarType type, int slot = 0, string skin = "red")
     {
         var refs = SceneReferences.Instance;
@@ -167,8 +172,20 @@ public static class RaceTrack
         car.carType = type;
         car.SetStoredCar(StoredCar(prefab, skin));
         car.textureName = skin;
-        var sounds = new GameObject("Sounds").AddComponent<CarSoundController>();
-        sounds.transform.SetParent(car.transform, false);
+        var soundObject = new GameObject("Sounds");
+        soundObject.transform.SetParent(car.transform, false);
+        var engine = new GameObject("Engine").AddComponent<EngineSoundController>();
+        engine.transform.SetParent(soundObject.transform, false);
+        engine.gears.Add(new EngineSoundController.GearData { time = 1f, lowRPM = 800f, highRPM = 6500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("low"), rpm = 1000f, rpmStart = 0f, rpmEnd = 3500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("high"), rpm = 4000f, rpmStart = 3000f, rpmEnd = 7000f });
+        for (int i = 0; i < 2; i++)
+        {
+            var source = engine.gameObject.AddComponent<AudioSource>();
+            source.loop = true;
+            engine.engineSources.Add(source);
+        }
+        var sounds = soundObject.AddComponent<CarSoundController>();
         sounds.car = car;
         car.carSounds = sounds;
         car.SetCarPositionRaycast(refs.GetSpawnPosition(slot));
@@ -307,5 +324,59 @@ public class CarTests : EngineTest
         Assert.Equal(ControlType.AI, car.input.controlType);
         UI.Instance.OnSwitchPlayModeButton();
         Assert.Equal(ControlType.Touch, car.input.controlType);
+    }
+
+    [Fact]
+    public void EngineSoundFollowsSpeedMusicLoopsAfterItsIntroPauseMenuRestartsAndParticlesFly()
+    {
+        var particles = new GameObject("Particles").AddComponent<ParticleManager>();
+        particles.collisionParticles = particles.gameObject.AddComponent<ParticleSystem>();
+        particles.smokeParticles = new GameObject("Smoke").AddComponent<ParticleSystem>();
+        var pause = new GameObject("PauseMenu").AddComponent<PauseMenu>();
+        pause.gameObject.SetActive(false);
+        var music = MusicManager.Instance;
+        music.music.Add(new MusicManager.MusicTrackDef { ID = "RACE_MUSIC1", intro = RaceTrack.Clip("intro"), loop = RaceTrack.Clip("loop") });
+
+        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER);
+        car.SetPlayer(MyPlayer.Me);
+        var engine = car.carSounds.GetComponentInChildren<EngineSoundController>();
+
+        // Music: the race's track plays its intro once, then its loop.
+        music.PlayMusic("RACE_MUSIC1");
+        Assert.Equal("intro", music.musicSource.clip.name);
+        EngineLoop.RunFor(1.1f);
+        Assert.Equal("loop", music.musicSource.clip.name);
+        Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
+
+        // Idle on the grid the low sample sounds; at speed the high one takes over.
+        Assert.True(engine.engineSources[0].isPlaying && engine.engineSources[0].volume > 0f);
+        Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 3f));
+        EngineLoop.RunFor(3f);
+        Assert.Equal(0f, engine.engineSources[0].volume);
+        Assert.True(engine.engineSources[1].volume > 0.5f && engine.engineSources[1].pitch > 1f && engine.engineSources[1].isPlaying);
+        music.OnMusicWillEnterBackground();
+        EngineLoop.Step();
+        Assert.True(engine.engineSources[1].mute && music.musicSource.mute);
+        music.OnMusicWillEnterForeground();
+        EngineLoop.Step();
+        Assert.False(engine.engineSources[1].mute || music.musicSource.mute);
+
+        // A drift smokes; a hit sparks.
+        Input.SetAxis("Horizontal", -1f);
+        Assert.True(EngineLoop.RunUntil(car.IsDrifting, 2f));
+        EngineLoop.RunFor(0.2f);
+        Assert.True(particles.smokeParticles.particleCount > 0);
+        particles.HitParticles(car.transform.position, car.transform.forward, car.velocity);
+        Assert.Equal(1, particles.collisionParticles.particleCount);
+
+        // Pause, then restart: the race goes back to its countdown with the car on the grid.
+        pause.Show();
+        Assert.True(PauseMenu.IsOpen());
+        pause.Restart();
+        pause.Hide();
+        Assert.False(PauseMenu.IsOpen());
+        Assert.Equal(Race.State.NOT_STARTED, Race.Instance.RaceState);
+        Assert.True(Vector3.Distance(car.transform.position, SceneReferences.Instance.GetSpawnPosition(0)) < 1.5f);
+        Assert.False(car.engineRunning);
     }
 }
