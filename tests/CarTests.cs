@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -33,8 +35,12 @@ public static class RaceTrack
         return go;
     }
 
-    /// <summary>Builds the scene; the race starts after its 3 s countdown.</summary>
-    public static void Build(int checkpoints = 4)
+    /// <summary>
+    /// Builds the scene, opened directly: the GameManager's own Settings (the player's "Mini" and,
+    /// with a bot, a "Rival" bot) set the race, and its Start spawns the cars on the grid; the race
+    /// starts after its 3 s countdown.
+    /// </summary>
+    public static void Build(bool bot)
     {
         InitScene.NameLayers();
         new GameObject("Layers").AddComponent<LayerHelper>();
@@ -47,16 +53,16 @@ public static class RaceTrack
             spline.RealPoints.Add(new TrackSpline.SplinePoint { pos = At(2f * Mathf.PI * i / points) });
         var sr = refs.AddComponent<SceneReferences>();
         sr.DefaultSpline = spline;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < 2; i++)
         {
             var slot = new GameObject("Spawn" + i).transform;
-            slot.position = At(-0.05f * (i + 1)) + Vector3.right * (i % 2 == 0 ? 2f : -2f);
+            slot.position = At(-0.05f * (i + 1), 0.9f) + Vector3.right * (i == 0 ? 2f : -2f);
             slot.rotation = Facing(-0.05f * (i + 1));
             sr.spawnPoints.Add(slot);
         }
-        for (int i = 0; i < checkpoints; i++)
+        for (int i = 0; i < 4; i++)
         {
-            float a = 2f * Mathf.PI * i / checkpoints;
+            float a = 2f * Mathf.PI * i / 4;
             var cp = Box("Checkpoint" + i, At(a, 2f), new Vector3(60f, 4f, 4f), 0, trigger: true);
             cp.transform.rotation = Facing(a);
             sr.Checkpoints.Add(cp.AddComponent<Checkpoint>());
@@ -67,12 +73,19 @@ public static class RaceTrack
         new GameObject("LocalData").AddComponent<LocalDataManager>();
         var levels = new GameObject("Levels");
         levels.SetActive(false);
-        levels.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        cup.showPosition.Add(0);
+        levels.AddComponent<LevelManager>().careerCup = cup;
         levels.SetActive(true);
         var leagues = new GameObject("Leagues");
         leagues.SetActive(false);
         leagues.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
         leagues.SetActive(true);
+        CarManager.Instance.Cars.Add(StoredCar("Mini", "red", "green"));
+        CarManager.Instance.Cars.Add(StoredCar("Rival", "blue"));
+        CarManager.Instance.SelectCar(CarManager.Instance.Cars[0]);
+
         new GameObject("Camera").AddComponent<CameraController>();
         var atlas = new GameObject("SkinAtlas");
         atlas.AddComponent<Camera>();
@@ -82,13 +95,18 @@ public static class RaceTrack
         renderer.ghostMaterial = new Material(Shader.Find("Standard"));
         new GameObject("HUD").AddComponent<UI>();
         new GameObject("Race").AddComponent<Race>();
-        new GameObject("GameManager").AddComponent<GameManager>();
+        var manager = new GameObject("GameManager");
+        manager.SetActive(false);
+        var settings = manager.AddComponent<GameManager>().Settings;
+        settings.CarName = "Mini";
+        if (bot) settings.BotCars = new List<AIDef> { new AIDef { car = "Rival", skin = "blue", difficulty = 0.5f, rubberband = 0.5f, boostUsage = 1f } };
+        manager.SetActive(true);
     }
 
-    /// <summary>A car prefab as the game's car prefabs are laid out: body, model, four tires (2 and 3 steer), name label, interpolated root.</summary>
-    public static GameObject CarPrefab()
+    /// <summary>A car prefab as the game's car prefabs are laid out: body, model, four tires (2 and 3 steer), name label, sounds (an engine with a low and a high sample), interpolated root.</summary>
+    public static GameObject CarPrefab(string name)
     {
-        GameObject car = EngineLoop.CreatePrefab("Car");
+        GameObject car = EngineLoop.CreatePrefab(name);
         car.layer = LayerMask.NameToLayer("Players");
         car.AddComponent<Rigidbody>();
         car.AddComponent<BoxCollider>().size = new Vector3(1.8f, 0.8f, 4f);
@@ -111,12 +129,23 @@ public static class RaceTrack
             acc.tires.Add(tire.gameObject.AddComponent<TireController>());
         }
         Transform label = Child(car.transform, "Name", Vector3.up * 2f);
-        var name = label.gameObject.AddComponent<PlayerNameController>();
-        name.root = Child(label, "Root", Vector3.zero);
-        name.playerName = name.root.gameObject.AddComponent<TextMesh>();
-        car.GetComponent<MultiplayerCar>().playerName = name;
+        var tag = label.gameObject.AddComponent<PlayerNameController>();
+        tag.root = Child(label, "Root", Vector3.zero);
+        tag.playerName = tag.root.gameObject.AddComponent<TextMesh>();
+        car.GetComponent<MultiplayerCar>().playerName = tag;
         acc.interpolateRoot = Child(car.transform, "Interpolated", Vector3.zero);
         acc.interpolateRoot.gameObject.AddComponent<InterpolateController>();
+        var engine = Child(Child(car.transform, "Sounds", Vector3.zero), "Engine", Vector3.zero).gameObject.AddComponent<EngineSoundController>();
+        engine.gears.Add(new EngineSoundController.GearData { time = 1f, lowRPM = 800f, highRPM = 6500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("low"), rpm = 1000f, rpmStart = 0f, rpmEnd = 3500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("high"), rpm = 4000f, rpmStart = 3000f, rpmEnd = 7000f });
+        for (int i = 0; i < 2; i++)
+        {
+            var source = engine.gameObject.AddComponent<AudioSource>();
+            source.loop = true;
+            engine.engineSources.Add(source);
+        }
+        engine.transform.parent.gameObject.AddComponent<CarSoundController>();
         return car;
     }
 
@@ -142,13 +171,15 @@ public static class RaceTrack
         go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
     }
 
-    /// <summary>A garage car: its prefab's skins (a skin prefab with two patterns) and its body mesh.</summary>
-    public static StoredCar StoredCar(GameObject prefab, params string[] skins)
+    /// <summary>A garage car: its prefab, its skins (a skin prefab with two patterns) and its body mesh.</summary>
+    public static StoredCar StoredCar(string name, params string[] skins)
     {
         var stored = ScriptableObject.CreateInstance<StoredCar>();
-        stored.prefabName = prefab.name;
+        stored.prefabName = name;
+        stored.prefab = CarPrefab(name);
+        stored.TotalUpgradeCount = 25;
         stored.maxValues = new CarProperties.Values { normalMaxSpeed = 0.5f };
-        stored.CarMesh = prefab.GetComponent<ArcadeCarController>().model.GetComponent<MeshRenderer>();
+        stored.CarMesh = stored.prefab.GetComponent<ArcadeCarController>().model.GetComponent<MeshRenderer>();
         stored.carSkin = EngineLoop.CreatePrefab("Skin");
         var skin = stored.carSkin.AddComponent<CarBaseSkin>();
         skin.patternRoot = Child(stored.carSkin.transform, "Patterns", Vector3.zero);
@@ -162,53 +193,21 @@ public static class RaceTrack
         }
         return stored;
     }
-
-    /// <summary>What CarManager.SpawnCar does for a car: the copy on its grid slot, with its stored car, skin and sounds object (an engine with a low and a high sample).</summary>
-    public static ArcadeCarController Spawn(ArcadeCarController.CarType type, int slot = 0, string skin = "red")
-    {
-        var refs = SceneReferences.Instance;
-        GameObject prefab = CarPrefab();
-        var car = Object.Instantiate(prefab, refs.GetSpawnPosition(slot), refs.GetSpawnOrientation(slot)).GetComponent<ArcadeCarController>();
-        car.carType = type;
-        car.SetStoredCar(StoredCar(prefab, skin));
-        car.textureName = skin;
-        var soundObject = new GameObject("Sounds");
-        soundObject.transform.SetParent(car.transform, false);
-        var engine = new GameObject("Engine").AddComponent<EngineSoundController>();
-        engine.transform.SetParent(soundObject.transform, false);
-        engine.gears.Add(new EngineSoundController.GearData { time = 1f, lowRPM = 800f, highRPM = 6500f });
-        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("low"), rpm = 1000f, rpmStart = 0f, rpmEnd = 3500f });
-        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("high"), rpm = 4000f, rpmStart = 3000f, rpmEnd = 7000f });
-        for (int i = 0; i < 2; i++)
-        {
-            var source = engine.gameObject.AddComponent<AudioSource>();
-            source.loop = true;
-            engine.engineSources.Add(source);
-        }
-        var sounds = soundObject.AddComponent<CarSoundController>();
-        sounds.car = car;
-        car.carSounds = sounds;
-        car.SetCarPositionRaycast(refs.GetSpawnPosition(slot));
-        GameManager.Instance.Cars.Add(car);
-        return car;
-    }
 }
 
 public class CarTests : EngineTest
 {
     public CarTests()
     {
+        typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
-        GameManager.GlobalSettings.raceType = GameManager.RaceType.SINGLERACE;
-        RaceTrack.Build();
     }
 
-    private static ArcadeCarController StartRace(string skin = "red")
+    private static ArcadeCarController StartRace(bool bot = false)
     {
-        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER, 0, skin);
-        car.SetPlayer(MyPlayer.Me);
+        RaceTrack.Build(bot);
         Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 4f));
-        return car;
+        return GameManager.Instance.PlayerCar;
     }
 
     private static float OffLine(ArcadeCarController car)
@@ -299,8 +298,8 @@ public class CarTests : EngineTest
     [Fact]
     public void CarPresentationAlphaNameSkinAtlasAndControlSwitching()
     {
-        var car = StartRace("red");
-        var other = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER, 1, "blue");
+        var car = StartRace(bot: true);
+        var other = GameManager.Instance.Cars.Find(c => c.IsBot());
         var label = car.multiplayerCar.playerName;
         Assert.Equal("You", label.playerName.text);
         Assert.True(label.root.gameObject.activeSelf);
@@ -329,6 +328,7 @@ public class CarTests : EngineTest
     [Fact]
     public void EngineSoundFollowsSpeedMusicLoopsAfterItsIntroPauseMenuRestartsAndParticlesFly()
     {
+        RaceTrack.Build(false);
         var particles = new GameObject("Particles").AddComponent<ParticleManager>();
         particles.collisionParticles = particles.gameObject.AddComponent<ParticleSystem>();
         particles.smokeParticles = new GameObject("Smoke").AddComponent<ParticleSystem>();
@@ -337,8 +337,8 @@ public class CarTests : EngineTest
         var music = MusicManager.Instance;
         music.music.Add(new MusicManager.MusicTrackDef { ID = "RACE_MUSIC1", intro = RaceTrack.Clip("intro"), loop = RaceTrack.Clip("loop") });
 
-        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER);
-        car.SetPlayer(MyPlayer.Me);
+        EngineLoop.Step();
+        var car = GameManager.Instance.PlayerCar;
         var engine = car.carSounds.GetComponentInChildren<EngineSoundController>();
 
         // Music: the race's track plays its intro once, then its loop.
