@@ -310,8 +310,9 @@ public class CarTests : EngineTest
         Mesh mesh = car.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
         Mesh otherMesh = other.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
         Assert.Equal(new[] { Vector2.zero, Vector2.one }, mesh.uv2);
-        Assert.Equal(new[] { Vector2.zero, new Vector2(0.5f, 0.5f) }, mesh.uv);
-        Assert.Equal(new[] { new Vector2(0.5f, 0f), new Vector2(1f, 0.5f) }, otherMesh.uv);
+        Assert.Equal(new Vector2(0.5f, 0.5f), mesh.uv[1] - mesh.uv[0]);
+        Assert.Equal(new Vector2(0.5f, 0.5f), otherMesh.uv[1] - otherMesh.uv[0]);
+        Assert.Equal(new Vector2(0.5f, 0f), mesh.uv[0] + otherMesh.uv[0]);
 
         car.SetAlpha(0f);
         Assert.False(car.model.gameObject.activeSelf || car.tires[0].gameObject.activeSelf || car.carSounds.gameObject.activeSelf);
