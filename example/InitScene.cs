@@ -21,9 +21,11 @@ public static class InitScene
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
-        singletons.AddComponent<NetHandlerDriver>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
+        singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<NetHandlerDriver>();
+        singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");

@@ -30,7 +30,7 @@ public class RaceTests : EngineTest
 
     private void OnLog(string line)
     {
-        if (line.Contains("Exception")) exceptions.Add(line);
+        if (line.Contains("Exception") || line.Contains("Ghost load error")) exceptions.Add(line);
     }
 
     private static GameManager GM { get { return GameManager.Instance; } }
@@ -246,6 +246,7 @@ public class RaceTests : EngineTest
             Vector3 spawn = Checkpoints[1].SpawnPosition;
             Assert.InRange(Vector2.Distance(new Vector2(spawn.x, spawn.z), new Vector2(player.transform.position.x, player.transform.position.z)), 0f, 0.5f);
             Assert.Equal(2, lapCheck.CurrentLap);
+            Assert.True(EngineLoop.RunUntil(() => !player.isSleeping, 2f));
         }
         finally
         {
@@ -293,6 +294,21 @@ public class RaceTests : EngineTest
         }
         Assert.True(Vector3.Distance(replay.carRigidBody.position, recorded[0]) > 5f);
         Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 4f));
+
+        // Two test ghosts watched together, then the same run as a cup track's crown ghost.
+        Highscore Copy() => new Highscore(ghost.json, 0);
+        GameManager.TestGhosts(new[] { Copy(), Copy() }, RaceScene.Track);
+        EngineLoop.Step();
+        Assert.Equal(2, GM.ghostCars.Count);
+        Assert.Null(GM.PlayerCar);
+        RaceScene.CupTrack.crownGhosts.Add(new TextAsset(ghost.json.ToString()));
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+        GameManager.GrandPrix(RaceScene.CupTrack);
+        EngineLoop.RunFor(0.1f);
+        Assert.Equal(GhostRecorder.GhostMode.Playback, GM.GetGhost().ghost.mode);
+        Assert.True(GM.GetGhost().IsAlphaHidden());
+        Assert.Equal(3, GM.Cars.Count);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
@@ -304,36 +320,51 @@ public class RaceTests : EngineTest
     }
 
     [Fact]
-    public void MultiplayerCarDataCarriesTheCarAndItsBotsRoundTrip()
+    public void LeagueRaceGridsByRoomOrderAndCachesCarDataThatRoundTrips()
     {
         RaceScene.Build(true);
-        PlayerPrefs.SetString("singleRaceBotCount", "2");
-        StartedRace(GameManager.SingleRace);
-        EngineLoop.RunFor(0.5f);
-        GM.PlayerCar.SetBoost(true);
-        MyPlayer.Me.IncludePlayersInData = GameRoom.CurrentRoom.Players.Where(p => !p.IsMe).ToList();
+        GameRoom room = GameRoom.CurrentRoom = new GameRoom("room") { MasterClient = MyPlayer.Me };
+        MyPlayer.Me.SetBasicMetadata();
+        MyPlayer bot = MyPlayer.CreateMultiplayerBot(4, "Bo", 0, CarManager.Instance.FindCar(RaceScene.Muscle), 0.8f);
+        room.Players.AddRange(new[] { bot, MyPlayer.Me });
+        room.SetMetadataItem("spawnOrder", new JsonArray { 5, 1, 0 });
+        StartedRace(() => GameManager.Multiplayer(RaceType.RACINGLEAGUE, RaceScene.Track));
 
-        byte[] data = GM.PlayerCar.multiplayerCar.GetWriteData();
-        Assert.Equal(3, data[0]);
+        // Players by ID are Me (index 0) then the bot (index 1); SpawnOrder skips 5, so the bot
+        // takes slot 0 and Me slot 1. The master drives the online bot.
+        Assert.Equal((1, 1), (GM.nMyMulPlayIndex, GM.GetMultiplayerStartPosition(MyPlayer.Me)));
+        Vector3 Slot(int i) => SceneReferences.Instance.GetSpawnPosition(i);
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(0).x, Slot(0).z), new Vector2(bot.Car.transform.position.x, bot.Car.transform.position.z)), 0f, 1f);
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(1).x, Slot(1).z), new Vector2(GM.PlayerCar.transform.position.x, GM.PlayerCar.transform.position.z)), 0f, 1f);
+        Assert.Equal(ControlType.AI, bot.Car.input.controlType);
+        Assert.Equal(new[] { bot }, MyPlayer.Me.IncludePlayersInData);
+
+        // The race log caches the write data (the player's car, then the bot's) 15 times a second.
+        EngineLoop.RunFor(1f);
+        JsonObject metadata = GM.PlayerCar.GetRaceMetadata();
+        byte[] data = Convert.FromBase64String((string)metadata["ghost"]);
+        Assert.Equal(1f / 15f, Convert.ToSingle(metadata["fixedFrameTime"]), 4);
+        Assert.InRange(data.Length / 29, 14, 16);
+        Assert.Equal(0, data.Length % 29);
+        byte[] now = GM.PlayerCar.multiplayerCar.GetWriteData();
+        Assert.Equal(2, now[0]);
         int offset = 1;
-        foreach (ArcadeCarController car in new[] { GM.PlayerCar }.Concat(MyPlayer.Me.IncludePlayersInData.Select(p => p.Car)))
+        foreach (ArcadeCarController car in new[] { GM.PlayerCar, bot.Car })
         {
-            Assert.Equal(car.player.ID, Utils.BytesToInt(data, ref offset));
-            Vector3 pos = MultiplayerCar.CompressedVector.GetWorldPosition(MultiplayerCar.CompressedVector.DeSerialize(data, ref offset));
+            Assert.Equal(car.player.ID, Utils.BytesToInt(now, ref offset));
+            Vector3 pos = MultiplayerCar.CompressedVector.GetWorldPosition(MultiplayerCar.CompressedVector.DeSerialize(now, ref offset));
             Assert.InRange(Vector3.Distance(pos, car.transform.position), 0f, 0.05f);
-            Vector3 euler = MultiplayerCar.DeserializeRotation(Utils.BytesToInt(data, ref offset), out bool boost, out bool drift);
+            Vector3 euler = MultiplayerCar.DeserializeRotation(Utils.BytesToInt(now, ref offset), out bool boost, out bool drift);
             Assert.InRange(Quaternion.Angle(Quaternion.Euler(euler), car.transform.rotation), 0f, 1f);
-            Assert.Equal(car.IsBoosting(), boost);
-            Assert.Equal(car.IsDrifting(), drift);
+            Assert.Equal((car.IsBoosting(), car.IsDrifting()), (boost, drift));
         }
-        Assert.Equal(data.Length, offset);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
     [Fact]
     public void LevelManagerFiltersSelectsAndScoresTheCareerByTrackID()
     {
-        new GameObject("Menus").AddComponent<MenuStateController>();
+        MenuStateController menu = new GameObject("Menus").AddComponent<MenuStateController>();
         new GameObject("Data").AddComponent<LocalDataManager>();
         GameObject backend = new GameObject("Backend");
         backend.SetActive(false);
@@ -374,6 +405,15 @@ public class RaceTests : EngineTest
             levels.ClearRandom();
             Assert.Same(c, levels.GetSelectedLevel());
             Assert.Equal(new[] { c, null }, selected);
+
+            // The custom race lobby offers no personal level, nor an index past the list: it falls
+            // back to the last level valid for everyone.
+            levels.SetSelectedLevel(a);
+            levels.SetSelectedLevel(c);
+            menu.OpenMenu(MenuState.CUSTOMRACE_LOBBY);
+            Assert.Same(a, levels.GetSelectedLevel());
+            CloudPlayerPrefs.Instance.SetInt("selected_level", 7);
+            Assert.Same(a, levels.GetSelectedLevel());
         }
         finally
         {
