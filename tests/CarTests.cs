@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.Reflection;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The host's part of a race scene, as the track's scene would hold it: a flat ground on the Ground
-/// layer, a circular racing line (radius 60, counter-clockwise seen from above), grid slots and
-/// checkpoints on it, the race, the game manager and the singletons they reach, and a car prefab.
+/// The host's part of a race scene built for driving, as the track's scene would hold it: a flat
+/// ground on the Ground layer, a circular racing line (radius 60, counter-clockwise seen from above),
+/// grid slots just above the ground and checkpoints on it, the race, the game manager and the
+/// singletons they reach, and the garage's cars with their prefabs.
 /// </summary>
 public static class RaceTrack
 {
