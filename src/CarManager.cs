@@ -181,6 +181,7 @@ public class CarManager : SingletonMono<CarManager>
         for (int i = 0; i < car.tires.Count; i++)
         {
             TireMarkGenerator marks = new GameObject(prefabName + " TireMarks").AddComponent<TireMarkGenerator>();
+            marks.tire = car.tires[i];
             marks.enabled = false;
             car.TireMarkGenerators.Add(marks);
         }

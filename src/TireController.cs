@@ -59,10 +59,14 @@ public class TireController : MonoBehaviour
             trackType = TrackType.NONE;
             return false;
         }
+        GroundPoint = hit.point;
         TrackType tagged;
         trackType = Enum.TryParse(hit.collider.tag, out tagged) ? tagged : TrackProperties.Shared.defaultRoadType;
         return true;
     }
+
+    /// <summary>Where the last probe met the ground.</summary>
+    public Vector3 GroundPoint { get; private set; }
 
     public bool IsGrounded()
     {

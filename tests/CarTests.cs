@@ -229,6 +229,8 @@ public class CarTests : EngineTest
         Assert.True(EngineLoop.RunUntil(car.IsDrifting, 2f), "drifts");
         Assert.True(Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y) < -20f, "turns left");
         Assert.True(EngineLoop.RunUntil(() => car.boostAmount >= car.boostBar, 8f), "drifting fills the meter");
+        LineRenderer[] marks = car.TireMarkGenerators[0].GetComponentsInChildren<LineRenderer>();
+        Assert.True(marks[marks.Length - 1].numPositions > 10, "skid marks");
 
         Input.SetAxis("Horizontal", 0f);
         Input.SetButton("Jump", true);
