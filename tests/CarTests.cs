@@ -1,11 +1,13 @@
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The host's part of a race scene, as the track's scene would hold it: a flat ground on the Ground
-/// layer, a circular racing line (radius 60, counter-clockwise seen from above), grid slots and
-/// checkpoints on it, the race, the game manager and the singletons they reach, and a car prefab.
+/// The host's part of a race scene built for driving, as the track's scene would hold it: a flat
+/// ground on the Ground layer, a circular racing line (radius 60, counter-clockwise seen from above),
+/// grid slots just above the ground and checkpoints on it, the race, the game manager and the
+/// singletons they reach, and the garage's cars with their prefabs.
 /// </summary>
 public static class RaceTrack
 {
@@ -33,8 +35,12 @@ public static class RaceTrack
         return go;
     }
 
-    /// <summary>Builds the scene; the race starts after its 3 s countdown.</summary>
-    public static void Build(int checkpoints = 4)
+    /// <summary>
+    /// Builds the scene, opened directly: the GameManager's own Settings (the player's "Mini" and,
+    /// with a bot, a "Rival" bot) set the race, and its Start spawns the cars on the grid; the race
+    /// starts after its 3 s countdown.
+    /// </summary>
+    public static void Build(bool bot)
     {
         InitScene.NameLayers();
         new GameObject("Layers").AddComponent<LayerHelper>();
@@ -47,16 +53,16 @@ public static class RaceTrack
             spline.RealPoints.Add(new TrackSpline.SplinePoint { pos = At(2f * Mathf.PI * i / points) });
         var sr = refs.AddComponent<SceneReferences>();
         sr.DefaultSpline = spline;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < 2; i++)
         {
             var slot = new GameObject("Spawn" + i).transform;
-            slot.position = At(-0.05f * (i + 1)) + Vector3.right * (i % 2 == 0 ? 2f : -2f);
+            slot.position = At(-0.05f * (i + 1), 0.9f) + Vector3.right * (i == 0 ? 2f : -2f);
             slot.rotation = Facing(-0.05f * (i + 1));
             sr.spawnPoints.Add(slot);
         }
-        for (int i = 0; i < checkpoints; i++)
+        for (int i = 0; i < 4; i++)
         {
-            float a = 2f * Mathf.PI * i / checkpoints;
+            float a = 2f * Mathf.PI * i / 4;
             var cp = Box("Checkpoint" + i, At(a, 2f), new Vector3(60f, 4f, 4f), 0, trigger: true);
             cp.transform.rotation = Facing(a);
             sr.Checkpoints.Add(cp.AddComponent<Checkpoint>());
@@ -67,12 +73,19 @@ public static class RaceTrack
         new GameObject("LocalData").AddComponent<LocalDataManager>();
         var levels = new GameObject("Levels");
         levels.SetActive(false);
-        levels.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        cup.showPosition.Add(0);
+        levels.AddComponent<LevelManager>().careerCup = cup;
         levels.SetActive(true);
         var leagues = new GameObject("Leagues");
         leagues.SetActive(false);
         leagues.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
         leagues.SetActive(true);
+        CarManager.Instance.Cars.Add(StoredCar("Mini", "red", "green"));
+        CarManager.Instance.Cars.Add(StoredCar("Rival", "blue"));
+        CarManager.Instance.SelectCar(CarManager.Instance.Cars[0]);
+
         new GameObject("Camera").AddComponent<CameraController>();
         var atlas = new GameObject("SkinAtlas");
         atlas.AddComponent<Camera>();
@@ -82,13 +95,18 @@ public static class RaceTrack
         renderer.ghostMaterial = new Material(Shader.Find("Standard"));
         new GameObject("HUD").AddComponent<UI>();
         new GameObject("Race").AddComponent<Race>();
-        new GameObject("GameManager").AddComponent<GameManager>();
+        var manager = new GameObject("GameManager");
+        manager.SetActive(false);
+        var settings = manager.AddComponent<GameManager>().Settings;
+        settings.CarName = "Mini";
+        if (bot) settings.BotCars = new List<AIDef> { new AIDef { car = "Rival", skin = "blue", difficulty = 0.5f, rubberband = 0.5f, boostUsage = 1f } };
+        manager.SetActive(true);
     }
 
-    /// <summary>A car prefab as the game's car prefabs are laid out: body, model, four tires (2 and 3 steer), name label, interpolated root.</summary>
-    public static GameObject CarPrefab()
+    /// <summary>A car prefab as the game's car prefabs are laid out: body, model, four tires (2 and 3 steer), name label, sounds (an engine with a low and a high sample), interpolated root.</summary>
+    public static GameObject CarPrefab(string name)
     {
-        GameObject car = EngineLoop.CreatePrefab("Car");
+        GameObject car = EngineLoop.CreatePrefab(name);
         car.layer = LayerMask.NameToLayer("Players");
         car.AddComponent<Rigidbody>();
         car.AddComponent<BoxCollider>().size = new Vector3(1.8f, 0.8f, 4f);
@@ -111,13 +129,29 @@ public static class RaceTrack
             acc.tires.Add(tire.gameObject.AddComponent<TireController>());
         }
         Transform label = Child(car.transform, "Name", Vector3.up * 2f);
-        var name = label.gameObject.AddComponent<PlayerNameController>();
-        name.root = Child(label, "Root", Vector3.zero);
-        name.playerName = name.root.gameObject.AddComponent<TextMesh>();
-        car.GetComponent<MultiplayerCar>().playerName = name;
+        var tag = label.gameObject.AddComponent<PlayerNameController>();
+        tag.root = Child(label, "Root", Vector3.zero);
+        tag.playerName = tag.root.gameObject.AddComponent<TextMesh>();
+        car.GetComponent<MultiplayerCar>().playerName = tag;
         acc.interpolateRoot = Child(car.transform, "Interpolated", Vector3.zero);
         acc.interpolateRoot.gameObject.AddComponent<InterpolateController>();
+        var engine = Child(Child(car.transform, "Sounds", Vector3.zero), "Engine", Vector3.zero).gameObject.AddComponent<EngineSoundController>();
+        engine.gears.Add(new EngineSoundController.GearData { time = 1f, lowRPM = 800f, highRPM = 6500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("low"), rpm = 1000f, rpmStart = 0f, rpmEnd = 3500f });
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = Clip("high"), rpm = 4000f, rpmStart = 3000f, rpmEnd = 7000f });
+        for (int i = 0; i < 2; i++)
+        {
+            var source = engine.gameObject.AddComponent<AudioSource>();
+            source.loop = true;
+            engine.engineSources.Add(source);
+        }
+        engine.transform.parent.gameObject.AddComponent<CarSoundController>();
         return car;
+    }
+
+    public static AudioClip Clip(string name)
+    {
+        return AudioClip.Create(name, 44100, 1, 44100, false);
     }
 
     static Transform Child(Transform parent, string name, Vector3 local)
@@ -137,13 +171,15 @@ public static class RaceTrack
         go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
     }
 
-    /// <summary>A garage car: its prefab's skins (a skin prefab with two patterns) and its body mesh.</summary>
-    public static StoredCar StoredCar(GameObject prefab, params string[] skins)
+    /// <summary>A garage car: its prefab, its skins (a skin prefab with two patterns) and its body mesh.</summary>
+    public static StoredCar StoredCar(string name, params string[] skins)
     {
         var stored = ScriptableObject.CreateInstance<StoredCar>();
-        stored.prefabName = prefab.name;
+        stored.prefabName = name;
+        stored.prefab = CarPrefab(name);
+        stored.TotalUpgradeCount = 25;
         stored.maxValues = new CarProperties.Values { normalMaxSpeed = 0.5f };
-        stored.CarMesh = prefab.GetComponent<ArcadeCarController>().model.GetComponent<MeshRenderer>();
+        stored.CarMesh = stored.prefab.GetComponent<ArcadeCarController>().model.GetComponent<MeshRenderer>();
         stored.carSkin = EngineLoop.CreatePrefab("Skin");
         var skin = stored.carSkin.AddComponent<CarBaseSkin>();
         skin.patternRoot = Child(stored.carSkin.transform, "Patterns", Vector3.zero);
@@ -157,55 +193,27 @@ public static class RaceTrack
         }
         return stored;
     }
-
-    /// <summary>What CarManager.SpawnCar does for a car: the copy on its grid slot, with its stored car, skin and sounds object.</summary>
-    public static ArcadeCarController Spawn(ArcadeCarController.CarType type, int slot = 0, string skin = "red")
-    {
-        var refs = SceneReferences.Instance;
-        GameObject prefab = CarPrefab();
-        var car = Object.Instantiate(prefab, refs.GetSpawnPosition(slot), refs.GetSpawnOrientation(slot)).GetComponent<ArcadeCarController>();
-        car.carType = type;
-        car.SetStoredCar(StoredCar(prefab, skin));
-        car.textureName = skin;
-        var sounds = new GameObject("Sounds").AddComponent<CarSoundController>();
-        sounds.transform.SetParent(car.transform, false);
-        sounds.car = car;
-        car.carSounds = sounds;
-        car.SetCarPositionRaycast(refs.GetSpawnPosition(slot));
-        GameManager.Instance.Cars.Add(car);
-        return car;
-    }
 }
 
 public class CarTests : EngineTest
 {
     public CarTests()
     {
-        EngineLoop.OnLog += s => System.Console.WriteLine("LOG " + s);
+        typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
-        GameManager.GlobalSettings.raceType = GameManager.RaceType.SINGLERACE;
-        RaceTrack.Build();
     }
 
-    private static ArcadeCarController StartRace()
+    private static ArcadeCarController StartRace(bool bot = false)
     {
-        var car = RaceTrack.Spawn(ArcadeCarController.CarType.PLAYER);
-        car.SetPlayer(MyPlayer.Me);
+        RaceTrack.Build(bot);
         Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 4f));
-        return car;
+        return GameManager.Instance.PlayerCar;
     }
 
-    [Fact]
-    public void AiProbe()
+    private static float OffLine(ArcadeCarController car)
     {
-        var car = StartRace();
-        UI.Instance.OnSwitchPlayModeButton();
-        for (int i = 0; i < 40; i++)
-        {
-            EngineLoop.RunFor(0.25f);
-            var p = car.transform.position;
-            System.Console.WriteLine($"t={Time.time:0.00} pos=({p.x:0.0},{p.y:0.00},{p.z:0.0}) r={new Vector2(p.x, p.z).magnitude:0.0} idx={car.lastSplineIndex} steer={car.steeringInput:0.00} v={car.velocityMagnitude:0.0} yaw={car.transform.eulerAngles.y:0} drift={car.IsDrifting()} g={car.GetTrackParameters().groundedTires} side={car.GetSideWaysSpeed():0.00} fm={car.frictionMultiplier:0.00} sfm={car.sideWaysFrictionMult:0.00} up={car.transform.up} vel={car.velocity}");
-        }
+        Vector3 p = car.transform.position;
+        return Mathf.Abs(new Vector2(p.x, p.z).magnitude - RaceTrack.Radius);
     }
 
     [Fact]
@@ -221,6 +229,8 @@ public class CarTests : EngineTest
         Assert.True(EngineLoop.RunUntil(car.IsDrifting, 2f), "drifts");
         Assert.True(Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y) < -20f, "turns left");
         Assert.True(EngineLoop.RunUntil(() => car.boostAmount >= car.boostBar, 8f), "drifting fills the meter");
+        LineRenderer[] marks = car.TireMarkGenerators[0].GetComponentsInChildren<LineRenderer>();
+        Assert.True(marks[marks.Length - 1].numPositions > 10, "skid marks");
 
         Input.SetAxis("Horizontal", 0f);
         Input.SetButton("Jump", true);
@@ -234,14 +244,142 @@ public class CarTests : EngineTest
         // The HUD's switch hands the wheel to the AI, which finds the racing line and follows it.
         UI.Instance.OnSwitchPlayModeButton();
         Assert.Equal(ControlType.AI, car.input.controlType);
-        EngineLoop.RunFor(4f);
+        Assert.True(EngineLoop.RunUntil(() => OffLine(car) < 5f, 10f), "back on the line");
         int progress = car.GetRaceProgress();
         float worst = 0f;
         for (int i = 0; i < 300; i++)
         {
             EngineLoop.Step();
-            worst = Mathf.Max(worst, Mathf.Abs(new Vector2(car.transform.position.x, car.transform.position.z).magnitude - RaceTrack.Radius));
+            worst = Mathf.Max(worst, OffLine(car));
         }
-        System.Console.WriteLine("worst " + worst + " progress " + progress + " -> " + car.GetRaceProgress() + " speed " + car.velocityMagnitude);
+        Assert.True(worst < 12f, "stays on the line: " + worst);
+        Assert.True(car.GetRaceProgress() - progress > 50, "progress " + progress + " -> " + car.GetRaceProgress());
+    }
+
+    [Theory]
+    [InlineData("stuck")]
+    [InlineData("reset surface")]
+    [InlineData("fallen")]
+    public void CarIsPutBackAtItsCheckpointThenWakesAndDrivesOn(string cause)
+    {
+        var car = StartRace();
+        // Jammed on the grid, as against a wall: it cannot move off.
+        if (cause == "stuck") car.carRigidBody.isKinematic = true;
+        else EngineLoop.RunFor(1f);
+        Vector3 ahead = car.transform.position + car.transform.forward * 10f;
+        if (cause == "reset surface")
+            RaceTrack.Box("Water", new Vector3(ahead.x, -0.48f, ahead.z), new Vector3(8f, 1f, 8f), LayerMask.NameToLayer("Ground"), "RESET");
+        if (cause == "fallen") car.carRigidBody.position += Vector3.down * 250f;
+
+        Assert.True(EngineLoop.RunUntil(() => car.isSleeping, 3f));
+        Vector3 spawn = SceneReferences.Instance.Checkpoints[0].SpawnPosition;
+        Assert.True(new Vector2(car.transform.position.x - spawn.x, car.transform.position.z - spawn.z).magnitude < 0.1f);
+        Assert.False(car.model.gameObject.activeSelf);
+
+        Assert.True(EngineLoop.RunUntil(() => !car.isSleeping, 1.6f), "the player's car wakes up");
+        Assert.True(car.model.gameObject.activeSelf && car.engineRunning);
+        if (cause == "stuck") car.carRigidBody.isKinematic = false;
+        EngineLoop.RunFor(1f);
+        Assert.True(car.velocityMagnitude > 5f);
+    }
+
+    [Theory]
+    [InlineData(0.2f, false, 0.2f)]
+    [InlineData(0.5f, true, 0.17f)]
+    public void BoostNeedsOneBarAndEndsOneBarLower(float meter, bool boosts, float left)
+    {
+        var car = StartRace();
+        car.boostAmount = meter;
+        car.StartBoost();
+        Assert.Equal(boosts, car.IsBoosting());
+        EngineLoop.RunFor(1.5f);
+        Assert.False(car.IsBoosting());
+        Assert.Equal(left, car.boostAmount, 3);
+    }
+
+    [Fact]
+    public void CarPresentationAlphaNameSkinAtlasAndControlSwitching()
+    {
+        var car = StartRace(bot: true);
+        var other = GameManager.Instance.Cars.Find(c => c.IsBot());
+        var label = car.multiplayerCar.playerName;
+        Assert.Equal("You", label.playerName.text);
+        Assert.True(label.root.gameObject.activeSelf);
+        EngineLoop.RunFor(3.1f);
+        Assert.False(label.root.gameObject.activeSelf);
+
+        // Two skins share a 2x2 atlas: each car's body UVs are moved into its skin's cell, the layout kept in uv2.
+        Mesh mesh = car.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Mesh otherMesh = other.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(new[] { Vector2.zero, Vector2.one }, mesh.uv2);
+        Assert.Equal(new Vector2(0.5f, 0.5f), mesh.uv[1] - mesh.uv[0]);
+        Assert.Equal(new Vector2(0.5f, 0.5f), otherMesh.uv[1] - otherMesh.uv[0]);
+        Assert.Equal(new Vector2(0.5f, 0f), mesh.uv[0] + otherMesh.uv[0]);
+
+        car.SetAlpha(0f);
+        Assert.False(car.model.gameObject.activeSelf || car.tires[0].gameObject.activeSelf || car.carSounds.gameObject.activeSelf);
+        car.SetAlpha(0.5f);
+        Assert.True(car.model.gameObject.activeSelf && car.tires[0].gameObject.activeSelf && car.carSounds.gameObject.activeSelf);
+        Assert.Equal(0.5f, label.playerName.color.a);
+
+        Race.Instance.FinishRace();
+        Assert.Equal(ControlType.AI, car.input.controlType);
+        UI.Instance.OnSwitchPlayModeButton();
+        Assert.Equal(ControlType.Touch, car.input.controlType);
+    }
+
+    [Fact]
+    public void EngineSoundFollowsSpeedMusicLoopsAfterItsIntroPauseMenuRestartsAndParticlesFly()
+    {
+        RaceTrack.Build(false);
+        var particles = new GameObject("Particles").AddComponent<ParticleManager>();
+        particles.collisionParticles = particles.gameObject.AddComponent<ParticleSystem>();
+        particles.smokeParticles = new GameObject("Smoke").AddComponent<ParticleSystem>();
+        var pause = new GameObject("PauseMenu").AddComponent<PauseMenu>();
+        pause.gameObject.SetActive(false);
+        var music = MusicManager.Instance;
+        music.music.Add(new MusicManager.MusicTrackDef { ID = "RACE_MUSIC1", intro = RaceTrack.Clip("intro"), loop = RaceTrack.Clip("loop") });
+
+        EngineLoop.Step();
+        var car = GameManager.Instance.PlayerCar;
+        var engine = car.carSounds.GetComponentInChildren<EngineSoundController>();
+
+        // Music: the race's track plays its intro once, then its loop.
+        music.PlayMusic("RACE_MUSIC1");
+        Assert.Equal("intro", music.musicSource.clip.name);
+        EngineLoop.RunFor(1.1f);
+        Assert.Equal("loop", music.musicSource.clip.name);
+        Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
+
+        // Idle on the grid the low sample sounds; at speed the high one takes over.
+        Assert.True(engine.engineSources[0].isPlaying && engine.engineSources[0].volume > 0f);
+        Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 3f));
+        EngineLoop.RunFor(3f);
+        Assert.Equal(0f, engine.engineSources[0].volume);
+        Assert.True(engine.engineSources[1].volume > 0.5f && engine.engineSources[1].pitch > 1f && engine.engineSources[1].isPlaying);
+        music.OnMusicWillEnterBackground();
+        EngineLoop.Step();
+        Assert.True(engine.engineSources[1].mute && music.musicSource.mute);
+        music.OnMusicWillEnterForeground();
+        EngineLoop.Step();
+        Assert.False(engine.engineSources[1].mute || music.musicSource.mute);
+
+        // A drift smokes; a hit sparks.
+        Input.SetAxis("Horizontal", -1f);
+        Assert.True(EngineLoop.RunUntil(car.IsDrifting, 2f));
+        EngineLoop.RunFor(0.2f);
+        Assert.True(particles.smokeParticles.particleCount > 0);
+        particles.HitParticles(car.transform.position, car.transform.forward, car.velocity);
+        Assert.Equal(1, particles.collisionParticles.particleCount);
+
+        // Pause, then restart: the race goes back to its countdown with the car on the grid.
+        pause.Show();
+        Assert.True(PauseMenu.IsOpen());
+        pause.Restart();
+        pause.Hide();
+        Assert.False(PauseMenu.IsOpen());
+        Assert.Equal(Race.State.NOT_STARTED, Race.Instance.RaceState);
+        Assert.True(Vector3.Distance(car.transform.position, SceneReferences.Instance.GetSpawnPosition(0)) < 1.5f);
+        Assert.False(car.engineRunning);
     }
 }
