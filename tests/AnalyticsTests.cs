@@ -84,7 +84,7 @@ public class AnalyticsTests : ServerTest
     [Fact]
     public void PerformanceReportIsSignedAndItsEventsClearedOnceSent()
     {
-        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
+        ProxyToServer();
         EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
         {
             new GameObject("Backend").AddComponent<Backend>().ServerUrl = Server.Url;

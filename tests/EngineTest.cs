@@ -14,12 +14,14 @@ public abstract class EngineTest : IDisposable
 {
     protected EngineTest()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "game-tests", GetType().Name);
+        string folder = Path.Combine(Path.GetTempPath(), "game-tests", Environment.ProcessId.ToString(), GetType().Name);
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
         EngineLoop.Reset();
         typeof(SingletonInstanceController).GetField("init", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         SplashMenuController.initFade = false;
+        // Utils' clock counts on from the player's start, which a reset player starts again.
+        typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
     }
 
     public virtual void Dispose()

@@ -4,25 +4,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using ALRALOR;
 using GameServer;
 using UnityEngine;
 using Xunit;
-
-/// <summary>Sets an environment variable for managed and native code alike (the u2netsdk library reads libc's copy).</summary>
-public static class NativeEnvironment
-{
-    [DllImport("libc", EntryPoint = "setenv")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc", EntryPoint = "unsetenv")] private static extern int unsetenv(string name);
-
-    public static void Set(string name, string value)
-    {
-        Environment.SetEnvironmentVariable(name, value);
-        if (value == null) unsetenv(name); else setenv(name, value, 1);
-    }
-}
 
 public class NetSdkTests : ServerTest
 {
@@ -57,7 +43,6 @@ public class NetSdkTests : ServerTest
         ReceiveSocketData.OnReceivedData -= OnReceived;
         EventDispatcher.Instance.RemoveEventListener(GameConfig.ON_SOCKET_OUTSIDE_RECEIVE_DADA, OnOutside);
         EngineLoop.RealTime = false;
-        NativeEnvironment.Set("http_proxy", null);
         base.Dispose();
     }
 
@@ -130,7 +115,7 @@ public class NetSdkTests : ServerTest
     [InlineData("http://127.0.0.1:1/report", false, -1L)]
     public void HttpTasksGoThroughTheProxyOrReportTheirFailure(string url, bool success, long code)
     {
-        if (success) NativeEnvironment.Set("http_proxy", Server.Url);
+        if (success) ProxyToServer();
         StartDriver();
         HttpResponse answer = null;
         NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, url, "a=1", r => answer = r);
@@ -147,7 +132,7 @@ public class NetSdkTests : ServerTest
         StartDriver();
         var byCode = new List<NetData>();
         NetManager.Instance.RegisterNetCallBack(5, byCode.Add);
-        NativeEnvironment.Set("http_proxy", Server.Url);
+        ProxyToServer();
         ConnectOutside(GameConfig.GetSocketUrl("us"));
 
         AskNetTime();

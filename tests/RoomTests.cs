@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using SimpleJson;
@@ -17,9 +16,6 @@ using Xunit;
 /// <summary>Rooms, room chat and the soak-test bot against the stand-in servers on loopback.</summary>
 public class RoomTests : ServerTest
 {
-    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] private static extern int unsetenv(string name);
-
     private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
 
     public RoomTests()
@@ -28,8 +24,7 @@ public class RoomTests : ServerTest
         VallaNex.Server.chatHost = "127.0.0.1";
         VallaNex.Server.chatPort = Server.ChatPort;
         // The game's room hosts reach the stand-in through the proxy (the net SDK reads libc's copy).
-        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
-        setenv("http_proxy", Server.Url, 1);
+        ProxyToServer();
         // A new process's network and player statics.
         var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
         (handler.GetValue(null) as NetHandler)?.onAppQuit();
@@ -41,9 +36,6 @@ public class RoomTests : ServerTest
     public override void Dispose()
     {
         NetHandler.Instance.onAppQuit();
-        unsetenv("http_proxy");
-        // The game's clock is anchored to the player loop's time, which the next test starts again.
-        typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
         base.Dispose();
     }
 

@@ -23,7 +23,6 @@ public class SocialTests : ServerTest
         PopupController.ForceKeepOpen = false;
         typeof(Backend).GetProperty("IsOldVersion").SetValue(null, false);
         typeof(Backend).GetProperty("ForceUpdate").SetValue(null, false);
-        ResampleClock();
         // Replies come over real HTTP: frames are paced in real time while waiting for them.
         EngineLoop.RealTime = true;
     }
@@ -33,13 +32,6 @@ public class SocialTests : ServerTest
         EngineLoop.RealTime = false;
         GameRoom.CurrentRoom = null;
         base.Dispose();
-        ResampleClock();
-    }
-
-    /// <summary>Utils' clock counts on from the player's start; a reset player starts it again, as a new process does.</summary>
-    private static void ResampleClock()
-    {
-        typeof(Utils).GetField("firstTimestamp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0L);
     }
 
     /// <summary>The init scene's persistent objects that the backend needs, Backend pointed at the server.</summary>
