@@ -38,7 +38,7 @@ public class CurrencyManager : MonoBehaviour {
     }
 
     public int GetCurrencyAmount(CurrencyType type) {
-        return 1999888777;
+        return type == CurrencyType.SOFT ? EconomyHelper.LatestResponse.GetInt("coins") : type == CurrencyType.HARD ? EconomyHelper.LatestResponse.GetInt("diamonds") : type == CurrencyType.KEY ? EconomyHelper.GetChestBoost().getValue() : 0;
     }
 
     public enum CurrencyType {

@@ -229,7 +229,7 @@ public static class EconomyHelper
             {
                 JsonObject test = null;
                 // When the command is not handled locally, the economy is rebuilt through the
-                // economy type and re-parsed from its text form.
+                // economy type and re-parsed from its text form; keys it does not model are kept.
                 if (!Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/economy/purchase", input))
                 {
                     test = new JsonObject();
@@ -238,6 +238,7 @@ public static class EconomyHelper
                     e.writeToJson(test);
 
                     test = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(test.ToString());
+                    foreach (var kv in json.json.GetJson("economy")) { if (!test.ContainsKey(kv.Key)) test[kv.Key] = kv.Value; }
                 }else{
                     test = json.json.GetJson("economy");
                 }

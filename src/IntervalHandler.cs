@@ -151,7 +151,7 @@ public class IntervalHandler
 
         // infiniteValueEnds stays on the raw TimeUtils.GetTimeStamp scale, unlike lastUpdate,
         // which is divided by 1000.
-        long milliseconds = minutes * 60 * 1000;
+        long milliseconds = minutes * 60 * 1000L;
         infiniteValue = true;
         // minutes == 0 means no end time; otherwise time is added to a running period or counted
         // from now.
@@ -187,11 +187,12 @@ public class IntervalHandler
     {
         long toSpend = getTimeSpent();        
         // Long division counts whole intervals only. Example: lastValue 1, interval 28800 s, 60000
-        // s spent gives 1 + 2 = 3, capped at maxValue.
+        // s spent gives 1 + 2 = 3, capped at maxValue; extraValue comes on top of the cap, as the
+        // client's EconomyHelper.IntervalHelper counts it.
         double delta = toSpend / intervalSeconds;
 
-        long gotten = lastValue + extraValue + (long)Math.Floor(delta);
-        return Math.Min(gotten, maxValue);
+        long gotten = lastValue + (long)Math.Floor(delta);
+        return Math.Min(gotten, maxValue) + extraValue;
     }
 
     public void setValue(long value)

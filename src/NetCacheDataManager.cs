@@ -143,6 +143,8 @@ public class NetCacheDataManager : Singleton<NetCacheDataManager>
             carsJson[kv.Key] = car;
         }
         eco["cars"] = carsJson;
+        // A reply's flag (the local "dailychallenge" adds it), not part of the save.
+        eco.Remove("dailyChallengeCompleted");
         return eco;
     }
 

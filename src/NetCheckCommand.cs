@@ -204,6 +204,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                     dailyRootData.Add("status", "ok");
 
                     callback(new JsonResponse(dailyRootData, command));
+                    Singleton<NetCacheDataManager>.Instance.writeJson(false, "dailychallenge");
                 }
                 break;
             case "bonusChest":
@@ -226,6 +227,9 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                     Singleton<NetOparateChestCommand>.Instance.giveBonusChest();
                 }
                 Singleton<NetCacheDataManager>.Instance.writeJson(false, "bonusChest");
+                SimpleJson.JsonObject bonusRoot = SimpleJson.SimpleJson.DeserializeObject<SimpleJson.JsonObject>(new SimpleJson.JsonObject { { "economy", Singleton<NetCacheDataManager>.Instance.getEconomyJsonObject() } }.ToString());
+                bonusRoot.Add("status", "ok");
+                callback(new JsonResponse(bonusRoot, command));
                 break;
             case "conversion":
                 Singleton<NetCacheDataManager>.Instance.readJson("conversion");

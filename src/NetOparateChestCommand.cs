@@ -104,6 +104,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         }
         // Refreshes duplicate flags and coin values now that new chests may hold parts.
         chechDuplicatesPart();
+        Singleton<NetCacheDataManager>.Instance.writeJson(false, "getUpdateRankQuery");
     }
 
     /// <summary>
@@ -413,6 +414,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
 
         int stars = param.GetInt("stars");
         setLevelRating(levelNo, stars, track);
+        Singleton<NetCacheDataManager>.Instance.writeJson(false, "/career/finish");
 
         JsonObject obj = new JsonObject { { "status", "ok" } };
         JsonResponse resp = new JsonResponse(obj, command, 200);

@@ -12,7 +12,7 @@ public class economy
     public int coins;
     public int diamond;
     /// <summary>The "xp" object: currentXP, level, requiredXP, totalXP, lastGivenXP, gainedLevel.</summary>
-    public JsonObject xp = new JsonObject();
+    public JsonObject xp = new JsonObject { { "currentXP", 0 }, { "level", 1 }, { "requiredXP", 0 }, { "totalXP", 0 }, { "lastGivenXP", 0 }, { "gainedLevel", false } };
     public List<string> purchases = new List<string>();
     public bool adsRemoved;
     public bool dailyChallengeCompleted;
