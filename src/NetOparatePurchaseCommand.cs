@@ -125,8 +125,12 @@ public class NetOparatePurchaseCommand : Singleton<NetOparatePurchaseCommand>
         cache.readJson("upgrade");
         string car = param.GetString("car");
         int slot = param.GetInt("type", -1);
-        carinfo info = cache.getCarInfoByName(car);
         string error = OwnedCarError(car);
+        if (error == null)
+        {
+            addSpecialCarInfo(cache.getCarInfoDic(), car);
+        }
+        carinfo info = cache.getCarInfoByName(car);
         if (error == null && (slot < 0 || slot >= info.upgrades.Length || info.upgrades[slot] >= info.upgradePrices.Length))
         {
             error = "MAX_LEVEL";

@@ -1,31 +1,38 @@
 using System;
 using System.Reflection;
 using SimpleJson;
+using TMPro;
 using UnityEngine;
 using Xunit;
+using JsonResponse = Backend.JsonResponse;
 
+/// <summary>Jobs C1-C4: the economy cache, the transactions answered on the device, timed counters, currency labels.</summary>
 public class EconomyTests : ServerTest
 {
+    private const string Cars = "\"cars\":{\"1.Mini\":{\"upgradePrices\":[100,200,300,400,500],\"skinPrices\":{\"mini_red\":20},\"unlockPartPrice\":10},"
+        + "\"2.Golf\":{\"upgradePrices\":[100,200,300,400,500],\"unlockPartPrice\":30}}";
+
     public EconomyTests()
     {
         PlayerPrefs.DeleteAll();
         foreach (string name in new[] { "_instance", "_sharedInstance" })
             typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        ExperienceManager.Instance = null;
+        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
+            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
+            + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
     }
 
-    private static void Shared(string json)
-    {
-        PlayerPrefs.SetString("CloudPlayerPrefs_shared", json);
-    }
-
-    /// <summary>The host's part: the persistent objects, the player's save on the device, then the start's login.</summary>
+    /// <summary>The host's part (the persistent objects and the player's save on the device), then the start's login.</summary>
     private void LogIn(string economy)
     {
         var root = new GameObject("Root");
         root.AddComponent<Backend>().ServerUrl = Server.Url;
         root.AddComponent<LocalDataManager>();
         root.AddComponent<ExperienceManager>();
+        root.AddComponent<CurrencyManager>();
+        root.AddComponent<InfocNativeUtil>();
         SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
         LocalDataManager.Instance.SetSyncedOffline(true);
         Singleton<NetCheckCommand>.Instance.init();
@@ -35,10 +42,154 @@ public class EconomyTests : ServerTest
         Assert.True(ok);
     }
 
+    private static JsonResponse Run(Action<Action<JsonResponse>> transaction)
+    {
+        JsonResponse reply = null;
+        transaction(r => reply = r);
+        Assert.True(EngineLoop.RunUntil(() => reply != null, 2f));
+        return reply;
+    }
+
+    private static JsonObject Saved()
+    {
+        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
+    }
+
     [Fact]
-    public void LocalLoginFillsLatestResponse()
+    public void RefreshLoadsTheSavedEconomyIntoTheCache()
     {
         LogIn("{\"coins\":500,\"diamonds\":40}");
         Assert.Equal(500, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(5, EconomyHelper.GetChestOpenVideos().getValue());
+
+        // A transaction that leaves the cache alone: the save changes, the cache does not until Refresh.
+        EconomyHelper.ConsumeChestOpenVideo();
+        Assert.Equal(4, Saved().GetJson("openChestVideos").GetInt("lastValue"));
+        Assert.Equal(5, EconomyHelper.GetChestOpenVideos().getValue());
+        bool done = false;
+        EconomyHelper.Refresh(() => done = true);
+        Assert.True(done);
+        Assert.Equal(4, EconomyHelper.GetChestOpenVideos().getValue());
+
+        // Saved: a new process reads the cache back from PlayerPrefs.
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Assert.Equal(500, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(4, EconomyHelper.GetChestOpenVideos().getValue());
+    }
+
+    [Fact]
+    public void PurchasesOnTheDeviceChangeBalancesPartsAndSkins()
+    {
+        LogIn("{\"coins\":150,\"diamonds\":100}");
+
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("coinConversion", cb)).success);
+        Assert.Equal("coins", ((JsonObject)EconomyHelper.LatestResponse.GetArray("messages")[0]).GetString("type"));
+        Assert.True(Run(cb => EconomyHelper.Upgrade("1.Mini", 2, cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Skin("1.Mini", "mini_red", cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Unlock("2.Golf", 3, cb)).success);
+
+        JsonObject eco = EconomyHelper.LatestResponse;
+        Assert.Equal(150 + 1000 - 100, eco.GetInt("coins"));
+        Assert.Equal(100 - 10 - 20 - 30, eco.GetInt("diamonds"));
+        Singleton<NetCacheDataManager>.Instance.readJson("test");
+        carinfo mini = Singleton<NetCacheDataManager>.Instance.getCarInfoByName("1.Mini");
+        Assert.Equal(new[] { 0, 0, 1, 0, 0 }, mini.upgrades);
+        Assert.Contains("mini_red", mini.skins);
+        Assert.True(Singleton<NetCacheDataManager>.Instance.isPartUnlock("2.Golf", 3));
+        Assert.Equal(1050, Saved().GetInt("coins"));
+        Assert.Empty(Saved().GetArray("messages"));
+    }
+
+    [Theory]
+    [InlineData("upgrade", "1.Mini", "NOT_ENOUGH_COINS")]
+    [InlineData("skin", "1.Mini", "NOT_ENOUGH_DIAMONDS")]
+    [InlineData("upgrade", "2.Golf", "CAR_LOCKED")]
+    [InlineData("unlock", "3.Unknown", "UNKNOWN_CAR")]
+    public void APurchaseThePlayerCannotMakeChangesNothing(string action, string car, string message)
+    {
+        LogIn("{\"coins\":50,\"diamonds\":10}");
+        JsonResponse reply = Run(cb =>
+        {
+            if (action == "upgrade") EconomyHelper.Upgrade(car, 0, cb);
+            else if (action == "skin") EconomyHelper.Skin(car, "mini_red", cb);
+            else EconomyHelper.Unlock(car, 0, cb);
+        });
+        Assert.False(reply.success);
+        Assert.Equal(message, reply.message);
+        Assert.Equal(50, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(10, Saved().GetInt("diamonds"));
+        Assert.Equal("{}", Saved().GetJson("cars").ToString());
+    }
+
+    [Fact]
+    public void TimedCountersRefillAndAreSpent()
+    {
+        long past = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2 * 5400 - 60;
+        LogIn("{\"coins\":0,\"diamonds\":20,\"chestBoost\":{\"lastUpdate\":" + past + ",\"lastValue\":1,\"maxValue\":5}}");
+
+        // Keys: one plus one per 90 minutes passed, then bought keys on top of the cap.
+        Assert.Equal(3, EconomyHelper.GetChestBoost().getValue());
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("keyConversion", cb)).success);
+        Assert.Equal(6, EconomyHelper.GetChestBoost().getValue());
+
+        // Free diamonds: three a period, each pays the video reward; the fourth pays nothing.
+        for (int i = 0; i < 4; i++) Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.Equal(20 - 5 + 3 * 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.Equal(0, EconomyHelper.GetFreeDiamonds().getValue());
+
+        // Bonus chest: one at a time; selling it (not upgraded) pays coins and removes it.
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.Single(EconomyHelper.LatestResponse.GetArray("chests"));
+        Assert.Equal(2, EconomyHelper.LatestResponse.GetJson("bonusChests").GetInt("lastValue"));
+        Assert.True(Run(cb => EconomyHelper.ClaimChest("bonus", false, false, cb)).success);
+        Assert.InRange(Saved().GetInt("coins"), 50, 150);
+        Assert.Empty(Saved().GetArray("chests"));
+    }
+
+    [Fact]
+    public void CurrencyLabelsShowTheBalance()
+    {
+        LogIn("{\"coins\":321,\"diamonds\":20}");
+        TextMeshProUGUI[] labels = new TextMeshProUGUI[3];
+        var types = new[] { CurrencyManager.CurrencyType.SOFT, CurrencyManager.CurrencyType.HARD, CurrencyManager.CurrencyType.KEY };
+        for (int i = 0; i < 3; i++)
+        {
+            var go = new GameObject("Currency" + i, typeof(TextMeshProUGUI));
+            go.SetActive(false);
+            CurrencyHelper helper = go.AddComponent<CurrencyHelper>();
+            helper.type = types[i];
+            helper.currencyText = labels[i] = go.GetComponent<TextMeshProUGUI>();
+            go.SetActive(true);
+        }
+        Assert.Equal(new[] { "321", "20", "5" }, Array.ConvertAll(labels, l => l.text));
+        Assert.True(CurrencyManager.Instance.CanPurchase(CurrencyManager.CurrencyType.SOFT, 321));
+        Assert.False(CurrencyManager.Instance.CanPurchase(CurrencyManager.CurrencyType.HARD, 21));
+
+        Run(EconomyHelper.FreeDiamonds);
+        Assert.Equal("35", labels[1].text);
+    }
+
+    [Fact]
+    public void CareerFinishStoresTheRatingChestAndExperience()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0}");
+        var levels = new GameObject("Levels");
+        levels.SetActive(false);
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        cup.showPosition.Add(0);
+        levels.AddComponent<LevelManager>().careerCup = cup;
+        levels.SetActive(true);
+
+        Assert.True(Run(cb => Backend.Instance.FinishCareerRace(0, 2, cb)).success);
+        JsonObject eco = Saved();
+        Assert.Equal("[2]", eco.GetArray("levelRatings").ToString());
+        JsonObject chest = (JsonObject)eco.GetArray("chests")[0];
+        Assert.Equal("career_chest", chest.GetString("source"));
+        Assert.Equal(100, chest.GetInt("coins"));
+        Assert.Equal(5, chest.GetInt("diamonds"));
+        Assert.Equal(2, eco.GetJson("xp").GetInt("level"));
+        Assert.Equal(10, eco.GetJson("xp").GetInt("currentXP"));
     }
 }
