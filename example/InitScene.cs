@@ -21,6 +21,8 @@ public static class InitScene
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
+        singletons.AddComponent<InfocNativeUtil>();
+        singletons.AddComponent<CurrencyManager>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");

@@ -17,29 +17,41 @@ public class EconomyTests : ServerTest
         PlayerPrefs.DeleteAll();
         foreach (string name in new[] { "_instance", "_sharedInstance" })
             typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
+            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        ExperienceManager.Instance = null;
+        AccountHelper.OnRealLogin = false;
+        AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
+        AccountHelper.CurLoggedID = string.Empty;
+        Backend.HasLoggedIn = false;
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
             + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
             + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
+        // Replies from the stand-in server come over real HTTP: frames are paced in real time while waiting.
+        EngineLoop.RealTime = true;
     }
 
-    /// <summary>The host's part (the persistent objects and the player's save on the device), then the start's login.</summary>
+    public override void Dispose()
+    {
+        EngineLoop.RealTime = false;
+        base.Dispose();
+    }
+
+    /// <summary>The start: the init scene with Backend pointed at the server, and its login.</summary>
+    private void Boot()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        InitScene.Load();
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10f));
+    }
+
+    /// <summary>A player whose progress is saved on the device (synced before), so the start logs in on the device.</summary>
     private void LogIn(string economy)
     {
-        var root = new GameObject("Root");
-        root.AddComponent<Backend>().ServerUrl = Server.Url;
-        root.AddComponent<LocalDataManager>();
-        root.AddComponent<ExperienceManager>();
-        root.AddComponent<CurrencyManager>();
-        root.AddComponent<InfocNativeUtil>();
         SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-        LocalDataManager.Instance.SetSyncedOffline(true);
-        Singleton<NetCheckCommand>.Instance.init();
-        bool? ok = null;
-        Backend.Instance.Login(r => ok = r);
-        Assert.True(EngineLoop.RunUntil(() => ok != null, 2f));
-        Assert.True(ok);
+        SystemSafety.SetValue("Key_Sync_Offline", true);
+        Boot();
     }
 
     private static JsonResponse Run(Action<Action<JsonResponse>> transaction)
