@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using SimpleJson;
 using TMPro;
@@ -203,5 +204,61 @@ public class EconomyTests : ServerTest
         Assert.Equal(5, chest.GetInt("diamonds"));
         Assert.Equal(2, eco.GetJson("xp").GetInt("level"));
         Assert.Equal(10, eco.GetJson("xp").GetInt("currentXP"));
+    }
+
+    [Fact]
+    public void StartLoginFillsTheCacheAndServerOnlyTransactionsGoToTheServer()
+    {
+        Server.EconomyConfig["ninja_pack_reward"] = 250;
+        Boot();
+        Assert.Equal(Server.Players.Values.Single().Economy["xp"]["requiredXP"].ToJsonString(), EconomyHelper.LatestResponse.GetJson("xp").GetInt("requiredXP").ToString());
+        TextMeshProUGUI diamonds = Label(CurrencyManager.CurrencyType.HARD);
+        Assert.Equal("0", diamonds.text);
+
+        string receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"tx1\",\"Payload\":\"\"}";
+        Assert.True(Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).success);
+        Assert.Equal("250", diamonds.text);
+        Assert.True(InappItemHelper.CheckIfPurchased("ninja_pack"));
+        Assert.Equal("INVALID_RECEIPT", Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).message);
+
+        Assert.True(Run(EconomyHelper.ConsumeChestBoost).success);
+        Assert.Equal("4", Label(CurrencyManager.CurrencyType.KEY).text);
+        Assert.True(Run(cb => EconomyHelper.BeginnerLeague(1, cb)).success);
+        Assert.Equal("matchmaking", ((JsonObject)EconomyHelper.LatestResponse.GetArray("chests")[0]).GetString("source"));
+        // Answered by the server: the device's save did not change.
+        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetJson("economy").GetInt("diamonds"));
+    }
+
+    [Fact]
+    public void WithNeedNetworkEveryTransactionIsTheServers()
+    {
+        SystemSafety.SetValue("neednetwork", true);
+        Server.EconomyConfig["coinConversion_price"] = 10;
+        Server.EconomyConfig["coinConversion_reward"] = 1000;
+        Boot();
+        lock (Server.Sync) Server.Players.Values.Single().Economy["diamonds"] = 50;
+        bool refreshed = false;
+        EconomyHelper.Refresh(() => refreshed = true);
+        Assert.True(EngineLoop.RunUntil(() => refreshed, 10f));
+        Assert.Equal(50, EconomyHelper.LatestResponse.GetInt("diamonds"));
+
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("coinConversion", cb)).success);
+        Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.Equal(1000, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(50 - 10 + 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.Equal(2, EconomyHelper.GetFreeDiamonds().getValue());
+        Assert.Equal("1000", Server.Players.Values.Single().Economy["coins"].ToJsonString());
+        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCoins());
+    }
+
+    private static TextMeshProUGUI Label(CurrencyManager.CurrencyType type)
+    {
+        var go = new GameObject("Currency", typeof(TextMeshProUGUI));
+        go.SetActive(false);
+        CurrencyHelper helper = go.AddComponent<CurrencyHelper>();
+        helper.type = type;
+        helper.currencyText = go.GetComponent<TextMeshProUGUI>();
+        go.SetActive(true);
+        return helper.currencyText;
     }
 }
