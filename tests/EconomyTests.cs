@@ -1,0 +1,264 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using SimpleJson;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using JsonResponse = Backend.JsonResponse;
+
+/// <summary>Jobs C1-C4: the economy cache, the transactions answered on the device, timed counters, currency labels.</summary>
+public class EconomyTests : ServerTest
+{
+    private const string Cars = "\"cars\":{\"1.Mini\":{\"upgradePrices\":[100,200,300,400,500],\"skinPrices\":{\"mini_red\":20},\"unlockPartPrice\":10},"
+        + "\"2.Golf\":{\"upgradePrices\":[100,200,300,400,500],\"unlockPartPrice\":30}}";
+
+    public EconomyTests()
+    {
+        PlayerPrefs.DeleteAll();
+        foreach (string name in new[] { "_instance", "_sharedInstance" })
+            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
+            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        AccountHelper.OnRealLogin = false;
+        AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
+        AccountHelper.CurLoggedID = string.Empty;
+        Backend.HasLoggedIn = false;
+        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
+            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
+            + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
+        // Replies from the stand-in server come over real HTTP: frames are paced in real time while waiting.
+        EngineLoop.RealTime = true;
+    }
+
+    public override void Dispose()
+    {
+        EngineLoop.RealTime = false;
+        base.Dispose();
+    }
+
+    /// <summary>The start: the init scene with Backend pointed at the server, and its login.</summary>
+    private void Boot()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        InitScene.Load();
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10f));
+    }
+
+    /// <summary>A player whose progress is saved on the device (synced before), so the start logs in on the device.</summary>
+    private void LogIn(string economy)
+    {
+        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
+        SystemSafety.SetValue("Key_Sync_Offline", true);
+        Boot();
+    }
+
+    private static JsonResponse Run(Action<Action<JsonResponse>> transaction)
+    {
+        JsonResponse reply = null;
+        transaction(r => reply = r);
+        Assert.True(EngineLoop.RunUntil(() => reply != null, 2f));
+        return reply;
+    }
+
+    private static JsonObject Saved()
+    {
+        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
+    }
+
+    [Fact]
+    public void RefreshLoadsTheSavedEconomyIntoTheCache()
+    {
+        LogIn("{\"coins\":500,\"diamonds\":40}");
+        Assert.Equal(500, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(5, EconomyHelper.GetChestOpenVideos().getValue());
+
+        // A transaction that leaves the cache alone: the save changes, the cache does not until Refresh.
+        EconomyHelper.ConsumeChestOpenVideo();
+        Assert.Equal(4, Saved().GetJson("openChestVideos").GetInt("lastValue"));
+        Assert.Equal(5, EconomyHelper.GetChestOpenVideos().getValue());
+        bool done = false;
+        EconomyHelper.Refresh(() => done = true);
+        Assert.True(done);
+        Assert.Equal(4, EconomyHelper.GetChestOpenVideos().getValue());
+
+        // Saved: a new process reads the cache back from PlayerPrefs.
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Assert.Equal(500, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(4, EconomyHelper.GetChestOpenVideos().getValue());
+    }
+
+    [Fact]
+    public void PurchasesOnTheDeviceChangeBalancesPartsAndSkins()
+    {
+        LogIn("{\"coins\":150,\"diamonds\":100}");
+
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("coinConversion", cb)).success);
+        Assert.Equal("coins", ((JsonObject)EconomyHelper.LatestResponse.GetArray("messages")[0]).GetString("type"));
+        Assert.True(Run(cb => EconomyHelper.Upgrade("1.Mini", 2, cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Skin("1.Mini", "mini_red", cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Unlock("2.Golf", 3, cb)).success);
+
+        JsonObject eco = EconomyHelper.LatestResponse;
+        Assert.Equal(150 + 1000 - 100, eco.GetInt("coins"));
+        Assert.Equal(100 - 10 - 20 - 30, eco.GetInt("diamonds"));
+        Singleton<NetCacheDataManager>.Instance.readJson("test");
+        carinfo mini = Singleton<NetCacheDataManager>.Instance.getCarInfoByName("1.Mini");
+        Assert.Equal(new[] { 0, 0, 1, 0, 0 }, mini.upgrades);
+        Assert.Contains("mini_red", mini.skins);
+        Assert.True(Singleton<NetCacheDataManager>.Instance.isPartUnlock("2.Golf", 3));
+        Assert.Equal(1050, Saved().GetInt("coins"));
+        Assert.Empty(Saved().GetArray("messages"));
+    }
+
+    [Theory]
+    [InlineData("upgrade", "1.Mini", "NOT_ENOUGH_COINS")]
+    [InlineData("skin", "1.Mini", "NOT_ENOUGH_DIAMONDS")]
+    [InlineData("upgrade", "2.Golf", "CAR_LOCKED")]
+    [InlineData("unlock", "3.Unknown", "UNKNOWN_CAR")]
+    public void APurchaseThePlayerCannotMakeChangesNothing(string action, string car, string message)
+    {
+        LogIn("{\"coins\":50,\"diamonds\":10}");
+        JsonResponse reply = Run(cb =>
+        {
+            if (action == "upgrade") EconomyHelper.Upgrade(car, 0, cb);
+            else if (action == "skin") EconomyHelper.Skin(car, "mini_red", cb);
+            else EconomyHelper.Unlock(car, 0, cb);
+        });
+        Assert.False(reply.success);
+        Assert.Equal(message, reply.message);
+        Assert.Equal(50, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(10, Saved().GetInt("diamonds"));
+        Assert.Equal("{}", Saved().GetJson("cars").ToString());
+    }
+
+    [Fact]
+    public void TimedCountersRefillAndAreSpent()
+    {
+        long past = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2 * 5400 - 60;
+        LogIn("{\"coins\":0,\"diamonds\":20,\"chestBoost\":{\"lastUpdate\":" + past + ",\"lastValue\":1,\"maxValue\":5}}");
+
+        // Keys: one plus one per 90 minutes passed, then bought keys on top of the cap.
+        Assert.Equal(3, EconomyHelper.GetChestBoost().getValue());
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("keyConversion", cb)).success);
+        Assert.Equal(6, EconomyHelper.GetChestBoost().getValue());
+
+        // Free diamonds: three a period, each pays the video reward; the fourth pays nothing.
+        for (int i = 0; i < 4; i++) Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.Equal(20 - 5 + 3 * 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.Equal(0, EconomyHelper.GetFreeDiamonds().getValue());
+
+        // Bonus chest: one at a time; selling it (not upgraded) pays coins and removes it.
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.Single(EconomyHelper.LatestResponse.GetArray("chests"));
+        Assert.Equal(2, EconomyHelper.LatestResponse.GetJson("bonusChests").GetInt("lastValue"));
+        Assert.True(Run(cb => EconomyHelper.ClaimChest("bonus", false, false, cb)).success);
+        Assert.InRange(Saved().GetInt("coins"), 50, 150);
+        Assert.Empty(Saved().GetArray("chests"));
+    }
+
+    [Fact]
+    public void CurrencyLabelsShowTheBalance()
+    {
+        LogIn("{\"coins\":321,\"diamonds\":20}");
+        TextMeshProUGUI[] labels = new TextMeshProUGUI[3];
+        var types = new[] { CurrencyManager.CurrencyType.SOFT, CurrencyManager.CurrencyType.HARD, CurrencyManager.CurrencyType.KEY };
+        for (int i = 0; i < 3; i++)
+        {
+            var go = new GameObject("Currency" + i, typeof(TextMeshProUGUI));
+            go.SetActive(false);
+            CurrencyHelper helper = go.AddComponent<CurrencyHelper>();
+            helper.type = types[i];
+            helper.currencyText = labels[i] = go.GetComponent<TextMeshProUGUI>();
+            go.SetActive(true);
+        }
+        Assert.Equal(new[] { "321", "20", "5" }, Array.ConvertAll(labels, l => l.text));
+        Assert.True(CurrencyManager.Instance.CanPurchase(CurrencyManager.CurrencyType.SOFT, 321));
+        Assert.False(CurrencyManager.Instance.CanPurchase(CurrencyManager.CurrencyType.HARD, 21));
+
+        Run(EconomyHelper.FreeDiamonds);
+        Assert.Equal("35", labels[1].text);
+    }
+
+    [Fact]
+    public void CareerFinishStoresTheRatingChestAndExperience()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0}");
+        var levels = new GameObject("Levels");
+        levels.SetActive(false);
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        cup.showPosition.Add(0);
+        levels.AddComponent<LevelManager>().careerCup = cup;
+        levels.SetActive(true);
+
+        Assert.True(Run(cb => Backend.Instance.FinishCareerRace(0, 2, cb)).success);
+        JsonObject eco = Saved();
+        Assert.Equal("[2]", eco.GetArray("levelRatings").ToString());
+        JsonObject chest = (JsonObject)eco.GetArray("chests")[0];
+        Assert.Equal("career_chest", chest.GetString("source"));
+        Assert.Equal(100, chest.GetInt("coins"));
+        Assert.Equal(5, chest.GetInt("diamonds"));
+        Assert.Equal(2, eco.GetJson("xp").GetInt("level"));
+        Assert.Equal(10, eco.GetJson("xp").GetInt("currentXP"));
+    }
+
+    [Fact]
+    public void StartLoginFillsTheCacheAndServerOnlyTransactionsGoToTheServer()
+    {
+        Server.EconomyConfig["ninja_pack_reward"] = 250;
+        Boot();
+        Assert.Equal(Server.Players.Values.Single().Economy["xp"]["requiredXP"].ToJsonString(), EconomyHelper.LatestResponse.GetJson("xp").GetInt("requiredXP").ToString());
+        TextMeshProUGUI diamonds = Label(CurrencyManager.CurrencyType.HARD);
+        Assert.Equal("0", diamonds.text);
+
+        string receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"tx1\",\"Payload\":\"\"}";
+        Assert.True(Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).success);
+        Assert.Equal("250", diamonds.text);
+        Assert.True(InappItemHelper.CheckIfPurchased("ninja_pack"));
+        Assert.Equal("INVALID_RECEIPT", Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).message);
+
+        Assert.True(Run(EconomyHelper.ConsumeChestBoost).success);
+        Assert.Equal("4", Label(CurrencyManager.CurrencyType.KEY).text);
+        Assert.True(Run(cb => EconomyHelper.BeginnerLeague(1, cb)).success);
+        Assert.Equal("matchmaking", ((JsonObject)EconomyHelper.LatestResponse.GetArray("chests")[0]).GetString("source"));
+        // Answered by the server: the device's save did not change.
+        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetJson("economy").GetInt("diamonds"));
+    }
+
+    [Fact]
+    public void WithNeedNetworkEveryTransactionIsTheServers()
+    {
+        SystemSafety.SetValue("neednetwork", true);
+        Server.EconomyConfig["coinConversion_price"] = 10;
+        Server.EconomyConfig["coinConversion_reward"] = 1000;
+        Boot();
+        lock (Server.Sync) Server.Players.Values.Single().Economy["diamonds"] = 50;
+        bool refreshed = false;
+        EconomyHelper.Refresh(() => refreshed = true);
+        Assert.True(EngineLoop.RunUntil(() => refreshed, 10f));
+        Assert.Equal(50, EconomyHelper.LatestResponse.GetInt("diamonds"));
+
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("coinConversion", cb)).success);
+        Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.Equal(1000, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(50 - 10 + 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.Equal(2, EconomyHelper.GetFreeDiamonds().getValue());
+        Assert.Equal("1000", Server.Players.Values.Single().Economy["coins"].ToJsonString());
+        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCoins());
+    }
+
+    private static TextMeshProUGUI Label(CurrencyManager.CurrencyType type)
+    {
+        var go = new GameObject("Currency", typeof(TextMeshProUGUI));
+        go.SetActive(false);
+        CurrencyHelper helper = go.AddComponent<CurrencyHelper>();
+        helper.type = type;
+        helper.currencyText = go.GetComponent<TextMeshProUGUI>();
+        go.SetActive(true);
+        return helper.currencyText;
+    }
+}
