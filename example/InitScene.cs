@@ -20,6 +20,15 @@ public static class InitScene
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
+        // The leagues, with thresholds until the shared config's "leagueLimits" replace them.
+        LeagueManager leagues = singletons.AddComponent<LeagueManager>();
+        foreach (var (name, trophies) in new[] { ("BEGINNER", 0), ("BRONZE", 100), ("SILVER", 300), ("GOLD", 600), ("LEGEND", 1000) })
+        {
+            LeagueDef league = ScriptableObject.CreateInstance<LeagueDef>();
+            league.leagueName = league.leagueID = name;
+            league.requiredTrophies = trophies;
+            leagues.leagues.Add(league);
+        }
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<InfocNativeUtil>();

@@ -105,6 +105,7 @@ public class LeagueManager : MonoBehaviour
             {
                 leagues[i].requiredTrophies = (int) rankLimits[i];
             }
+            currentLeague = GetCurrentLeague().leagueNumber;
         }
     }
 

@@ -18,5 +18,6 @@ public class LevelUpManager : MonoBehaviour {
         rewardTitle.text = ScriptLocalization.Get("LEVEL_UP_REWARD");
         string des = string.Format(ScriptLocalization.Get("LEVEL_UP_REWARD_DESCR"), level);
         rewardDescription.text = des;
+        ExperienceManager.Instance.ResetLevel();
     }
 }

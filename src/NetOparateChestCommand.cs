@@ -757,8 +757,8 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // the top league.
         string bestChest = "best" + GetFirstUpperStr(typeName);
 
-        JsonObject chestType = CRM.GetJson(typeName);
-        JsonObject bestChestType = CRM.GetJson(bestChest);
+        JsonObject chestType = CRM.ContainsKey(typeName) ? CRM.GetJson(typeName) : null;
+        JsonObject bestChestType = CRM.ContainsKey(bestChest) ? CRM.GetJson(bestChest) : null;
 
         if (chestType == null || bestChestType == null)
         {
@@ -769,8 +769,8 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         int rankProgress = getLargestValueIndex(Singleton<NetCacheDataManager>.Instance.getRank(), leagueLimits);
         
         // League progress runs from 0 to 1. With five limits and progress index 2, t is 0.5, so a
-        // goldMin of 100 with a best of 300 gives 200. This needs at least two league limits.
-        float t_rank = (float)rankProgress / ((float)leagueLimits.Count - 1);
+        // goldMin of 100 with a best of 300 gives 200. With fewer than two league limits t is 0.
+        float t_rank = leagueLimits.Count > 1 ? (float)rankProgress / ((float)leagueLimits.Count - 1) : 0f;
 
         int goldMin = (int)Mathf.Lerp((float)chestType.GetInt("goldMin"), (float)bestChestType.GetInt("goldMin"), t_rank);
         int goldMax = (int)Mathf.Lerp((float)chestType.GetInt("goldMax"), (float)bestChestType.GetInt("goldMax"), t_rank);
@@ -804,7 +804,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
         //lancia gold chest
-        if(obtainedCarPartLancia < 3 && rnd % 2 == 0)
+        if(obtainedCarPartLancia < 3 && rnd % 2 == 0 && CloudPlayerPrefs.SharedInstance.GetJson("cars").ContainsKey("Lancia"))
         {
             //lancia
             int lanciaPartIndex = 0;
@@ -817,7 +817,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                 }
             }
             chestpart choicechestpartx = new chestpart();
-            choicechestpartx.partscar = lancia.name;
+            choicechestpartx.partscar = "Lancia";
             choicechestpartx.partindex = lanciaPartIndex;
             choicechestpartx.partsisDuplicate = false;
             choicechestpartx.partscoins = 0;

@@ -73,12 +73,15 @@ public class PartsPoolInfo
     /// <returns></returns>
     public void GetPartsInfosByProb(int num, List<PartsInfo> partsInfos)
     {
-        // Exits only after num additions, so num must not exceed the distinct, resolvable,
-        // weighted parts not yet in partsInfos. Draws are retried when the part is already listed
-        // or cannot be found.
+        // Exits after num additions, or early once no distinct, resolvable, weighted part is left
+        // to draw. Draws are retried when the part is already listed or cannot be found.
         int count = 0;
         while (count < num)
         {
+            if (!partsProbInfos.Exists(s => s.probValue > 0 && !partsInfos.Exists(p => p.id == s.id) && LocalDataManager.Instance.GetPartsInfoById(s.id) != null))
+            {
+                break;
+            }
             var probInfo = GetPartsProbInfoByProb();
             if (probInfo == null)
             {

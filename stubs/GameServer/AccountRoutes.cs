@@ -202,6 +202,12 @@ namespace GameServer
         {
             if (body == null || !double.TryParse(Str(body, "score"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value) || value <= 0) return Error("bad score");
             string car = Str(body, "filter") ?? string.Empty;
+            // The records this time is measured against: the board's best before it, and the best of the player's country.
+            List<Score> before = Board(board, string.Empty);
+            Score local = before.FirstOrDefault(s => Str(s.Player.Profile, "country") == Str(player.Profile, "country"));
+            var records = new JsonObject();
+            if (before.Count > 0) records["worldRecord"] = before[0].Value;
+            if (local != null) records["localRecord"] = local.Value;
             Score score = Scores.FirstOrDefault(s => s.Board == board && s.Player == player && s.Car == car);
             if (score == null) Scores.Add(score = new Score { Id = Scores.Count + 1, Board = board, Car = car, Player = player, Value = double.MaxValue });
             if (value < score.Value)
@@ -209,7 +215,7 @@ namespace GameServer
                 score.Value = value;
                 score.Metadata = body["metadata"]?.DeepClone();
             }
-            return Ok(new JsonObject { ["id"] = score.Id, ["position"] = Board(board, car).IndexOf(score) });
+            return Ok(new JsonObject { ["id"] = score.Id, ["position"] = Board(board, car).IndexOf(score), ["score"] = records });
         }
 
         private List<Score> Board(string board, string car)

@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using SimpleJson;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using JsonResponse = Backend.JsonResponse;
+
+/// <summary>Jobs F1, F2 and F5: opening a chest, rolling chests and parts, XP and level up.</summary>
+public class ChestTests : ServerTest
+{
+    /// <summary>The shared configuration the device keeps: cars with loot, chest tiers, chance bitmaps, parts pools.</summary>
+    private const string Config = "\"cars\":{\"1.Mini\":{\"unlockPartPrice\":10},\"2.Golf\":{\"loot\":1,\"requiredLevel\":0,\"pitytimer\":3,\"unlockPartPrice\":10},"
+        + "\"3.Audi\":{\"loot\":1,\"requiredLevel\":2,\"pitytimer\":3,\"unlockPartPrice\":20}},"
+        + "\"ChestRandomizationManager\":{\"goldChest\":{\"goldMin\":40,\"goldMax\":40,\"premiumMin\":2,\"premiumMax\":2},\"bestGoldChest\":{\"goldMin\":80,\"goldMax\":80,\"premiumMin\":2,\"premiumMax\":2},"
+        + "\"goldChestBoosted\":{\"goldMin\":100,\"goldMax\":100},\"bestGoldChestBoosted\":{\"goldMin\":100,\"goldMax\":100}},"
+        + "\"leagueExperience\":[40,30,20,10],\"levelExperience\":[50,200],\"chestChancesGOLDBoosted\":[-1],\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
+        + "\"PartsTable\":{\"1\":{\"id\":1,\"carName\":\"2.Golf\",\"carPartIndex\":0},\"2\":{\"id\":2,\"carName\":\"2.Golf\",\"carPartIndex\":1}},"
+        + "\"PartsPoolTable\":{\"1\":{\"id\":1,\"part1\":1,\"part1_prob\":1,\"part2\":2,\"part2_prob\":3,\"part3\":9,\"part3_prob\":5},\"2\":{\"id\":2,\"part1\":1}},"
+        + "\"ChestTable\":{\"1\":{\"id\":1,\"currentPartsPoolId\":1,\"currentPartsRandomNum\":3,\"incentivePartsPoolId\":2,\"incentivePartsRandomNum\":1}}";
+
+    public ChestTests()
+    {
+        PlayerPrefs.DeleteAll();
+        foreach (string name in new[] { "_instance", "_sharedInstance" })
+            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
+            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        AccountHelper.OnRealLogin = false;
+        Backend.HasLoggedIn = false;
+        EngineLoop.RealTime = true;
+    }
+
+    public override void Dispose()
+    {
+        EngineLoop.RealTime = false;
+        base.Dispose();
+    }
+
+    /// <summary>The start, for a player whose progress is saved on the device: the init scene logs in on the device.</summary>
+    private void LogIn(string economy, string config = "")
+    {
+        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Config + config + "}");
+        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
+        SystemSafety.SetValue("Key_Sync_Offline", true);
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        InitScene.Load();
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10f));
+        // The menus' scene: what the test creates from here is not unloaded with "init".
+        Assert.True(EngineLoop.RunUntil(() => SceneManager.sceneCount == 1 && SceneManager.GetActiveScene().name == Singleton.splashScene, 10f));
+        LevelManager.Instance.careerCup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        LevelManager.Instance.careerCup.showPosition.Add(0);
+    }
+
+    /// <summary>A car in the device's save with the parts owned.</summary>
+    private static string Car(string name, string parts)
+    {
+        return "\"" + name + "\":{\"name\":\"" + name + "\",\"parts\":[" + parts + "],\"upgradePrices\":[0,0,0,0,0],\"upgrades\":[0,0,0,0,0],\"skins\":[],\"listIndex\":2}";
+    }
+
+    private static JsonObject Saved()
+    {
+        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
+    }
+
+    private static economy Eco { get { return Singleton<NetCacheDataManager>.Instance.getEconomy(); } }
+
+    /// <summary>The chest screen as its prefab holds it: every object and label field filled, three item slots.</summary>
+    private static ChestOpenController ChestScreen()
+    {
+        GameObject root = new GameObject("ChestOpen", typeof(RectTransform));
+        root.SetActive(false);
+        ChestOpenController screen = root.AddComponent<ChestOpenController>();
+        foreach (FieldInfo field in typeof(ChestOpenController).GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            Type type = field.FieldType;
+            if (type.IsGenericType)
+            {
+                var list = (System.Collections.IList)field.GetValue(screen);
+                for (int i = 0; i < 3; i++) list.Add(Part(type.GetGenericArguments()[0], field.Name + i));
+            }
+            else if (typeof(UnityEngine.Object).IsAssignableFrom(type)) field.SetValue(screen, Part(type, field.Name));
+        }
+        screen.trophyRender.AddComponent<Button>();
+        screen.trophyRender.AddComponent<CanvasGroup>();
+        foreach (ChestItemDisplayController display in screen.itemDisplays)
+        {
+            display.amountText = display.gameObject.AddComponent<TextMeshProUGUI>();
+            display.animator = display.gameObject.AddComponent<Animator>();
+        }
+        var car = ScriptableObject.CreateInstance<StoredCar>();
+        car.prefabName = "2.Golf";
+        new GameObject("Cars").AddComponent<CarManager>().Cars = new List<StoredCar> { car };
+        new GameObject("Ads").AddComponent<IronSourceHelper>();
+        return screen;
+    }
+
+    private static object Part(Type type, string name)
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        if (type == typeof(GameObject)) return go;
+        if (type == typeof(Transform)) return go.transform;
+        return go.AddComponent(type);
+    }
+
+    [Fact]
+    public void OpeningAChestWithAKeyUpgradesClaimsAndShowsItsItems()
+    {
+        // A gold matchmaking chest; the Golf is the only car a level 1 player gets parts of, and all its parts are owned.
+        LogIn("{\"coins\":0,\"diamonds\":0,\"cars\":{" + Car("2.Golf", "true,true,true,true,true") + "},"
+            + "\"chests\":[{\"source\":\"matchmaking\",\"placement\":0,\"coins\":40}]}");
+        ChestOpenController screen = ChestScreen();
+        bool? closed = null;
+        string error = null;
+
+        Assert.True(screen.OpenChest(ok => closed = ok, (title, text) => error = text, ChestHelper.MatchmakingChest));
+        EngineLoop.RunFor(2.2f);
+        Assert.True(screen.UpgradeButtonRoot.activeSelf);
+        Assert.Equal("5/5", screen.KeyNumText.text);
+
+        screen.OnUpgradeChest();
+        Assert.True(EngineLoop.RunUntil(() => screen.ExitButtonObject.activeSelf, 5f));
+        Assert.Null(error);
+        // The upgraded roll: 100 coins and a duplicate Golf part, which sells for 5 x 10 coins.
+        List<ChestItem> items = screen.chestHelper.Chest.chestItems;
+        Assert.Equal(new[] { ChestItemType.GOLD, ChestItemType.PART }, items.Select(i => i.type));
+        Assert.Equal("100", screen.itemDisplays[0].amountText.text);
+        Assert.False(items[1].isNew);
+        EngineLoop.RunFor(2.3f);
+        Assert.Equal("50", screen.itemDisplays[1].amountText.text);
+
+        screen.OnExitButton();
+        Assert.True(EngineLoop.RunUntil(() => closed.HasValue, 2f));
+        Assert.True(closed.Value);
+        Assert.False(screen.gameObject.activeSelf);
+        Assert.Equal(150, Saved().GetInt("coins"));
+        Assert.Equal(4, EconomyHelper.GetChestBoost().getValue());
+        Assert.Empty(Saved().GetArray("chests"));
+        Assert.False(ChestHelper.HasChest(ChestHelper.MatchmakingChest));
+    }
+
+    [Fact]
+    public void ChestRollsFollowTheChanceBitmapThePityTimerAndTheBonusValues()
+    {
+        // Rolls 0 and 2 of the gold chest's 32-roll cycle give a part, roll 1 gives diamonds.
+        List<int> bitmap = ChestRandomizationManager.CompressedInts(new List<bool> { true, false, true });
+        LogIn("{\"coins\":0,\"diamonds\":0,\"xp\":{\"level\":2},\"currentPityTimer\":2,\"chestIndex\":[0,0,0,0,0,0,0,0],"
+            + "\"cars\":{" + Car("2.Golf", "true,true,true,true,true") + "," + Car("3.Audi", "true,false,false,false,false") + "}}",
+            ",\"chestChancesGOLD\":[" + bitmap[0] + "]");
+        var command = Singleton<NetOparateChestCommand>.Instance;
+
+        // Pity timer: the third roll in a row without a new part of the next car (Audi) gives its first missing part.
+        command.giveChest(0, false, "matchmaking", false);
+        chestinfo first = Eco.chests[0];
+        Assert.Equal(40, first.coins);
+        Assert.Equal(("3.Audi", 1, false), (first.chests[0].partscar, first.chests[0].partindex, first.chests[0].partsisDuplicate));
+        Assert.Equal(0, Eco.currentPityTimer);
+
+        command.giveChest(0, false, "matchmaking", false);
+        command.giveChest(0, false, "matchmaking", false);
+        Assert.Equal(new[] { 0, 1 }, Eco.chests.Skip(1).Select(c => c.chests.Count));
+        Assert.Equal(2, Eco.chests[1].diamonds);
+        Assert.Equal(3, Eco.chestIndex[2]);
+
+        command.giveBonusChest();
+        chestinfo bonus = Eco.chests.Last();
+        Assert.Equal(("bonus", 4, false), (bonus.source, bonus.diamonds, bonus.isUpgraded));
+
+        // A placement past the last tier, or a tier without configuration, gives no chest.
+        command.giveChest(4, false, "matchmaking", false);
+        command.giveChest(1, false, "matchmaking", false);
+        Assert.Equal(4, Eco.chests.Count);
+    }
+
+    [Theory]
+    [InlineData("[0]", 500, 40)]
+    [InlineData("[0,100,300]", 150, 60)]
+    [InlineData("[0,100,300]", 400, 80)]
+    public void ChestCoinsFollowTheLeagueProgress(string limits, int rank, int coins)
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":" + limits);
+        Singleton<NetCacheDataManager>.Instance.setRank(rank);
+        Assert.Equal(coins, Singleton<NetOparateChestCommand>.Instance.randomizeChest(0, false, "bounstemp", false).coins);
+    }
+
+    [Fact]
+    public void PartsPoolsDrawWeightedPartsWithoutRepeatsAndStopWhenNoneAreLeft()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0}");
+        ChestInfo chest = LocalDataManager.Instance.GetChestInfoById(1);
+
+        // Pool 1 has two known parts (part 9 is unknown), pool 2 has no weights: three asked, two given.
+        List<PartsInfo> parts = chest.GetPartsInfosByPartsPool();
+        Assert.Equal(new[] { 1, 2 }, parts.Select(p => p.id).OrderBy(id => id));
+        Assert.Equal(new[] { 0, 1 }, parts.Select(p => p.carPartIndex).OrderBy(i => i));
+
+        parts[0].AddCarPart();
+        Assert.True(Singleton<NetCacheDataManager>.Instance.isPartUnlock("2.Golf", parts[0].carPartIndex));
+    }
+
+    [Fact]
+    public void LevelUpIsShownOnceAndTheLevelPanelShowsTheLevel()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0,\"xp\":{\"currentXP\":40,\"level\":1,\"requiredXP\":50,\"totalXP\":40}}");
+        int gained = 0;
+        Action onGained = () => gained++;
+        EconomyHelper.OnGainedLevel += onGained;
+        try
+        {
+            // 20 XP more: level 2 with 10 of 200.
+            Assert.True(Singleton<NetOparatePurchaseCommand>.Instance.giveXP(20, false));
+            Singleton<NetCacheDataManager>.Instance.writeJson(false, "test");
+            bool refreshed = false;
+            EconomyHelper.Refresh(() => refreshed = true);
+            Assert.True(EngineLoop.RunUntil(() => refreshed, 5f));
+            ExperienceManager.ExperienceLevel level = ExperienceManager.Instance.GetExperienceLevel();
+            Assert.Equal((2, 10, 200, 60, true), (level.currentLevel, level.currentExperience, level.nextLevelExperience, level.totalExperience, level.gainedLevel));
+            Assert.Equal(1, ExperienceManager.Instance.previousExpLevel.currentLevel);
+            Assert.Equal(1, gained);
+
+            var panel = new GameObject("LevelUp");
+            panel.SetActive(false);
+            LevelUpManager levelUp = panel.AddComponent<LevelUpManager>();
+            levelUp.levelText = panel.AddComponent<TextMeshProUGUI>();
+            levelUp.rewardTitle = new GameObject("Title").AddComponent<TextMeshProUGUI>();
+            levelUp.rewardDescription = new GameObject("Descr").AddComponent<TextMeshProUGUI>();
+            panel.SetActive(true);
+            Assert.Equal("2", levelUp.levelText.text);
+
+            // Shown: later economy updates no longer report the level-up.
+            EconomyHelper.Refresh(() => { });
+            EngineLoop.RunFor(0.5f);
+            Assert.Equal(1, gained);
+            Assert.False(ExperienceManager.Instance.GetExperienceLevel().gainedLevel);
+        }
+        finally
+        {
+            EconomyHelper.OnGainedLevel -= onGained;
+        }
+    }
+}
