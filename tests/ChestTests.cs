@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
 
-/// <summary>Jobs F1, F2 and F5: opening a chest, rolling chests and parts, XP and level up.</summary>
+/// <summary>Jobs F1, F2, F4 and F5: opening a chest, rolling chests and parts, ranks and leagues, XP and level up.</summary>
 public class ChestTests : ServerTest
 {
     /// <summary>The shared configuration the device keeps: cars with loot, chest tiers, chance bitmaps, parts pools.</summary>
@@ -243,5 +243,47 @@ public class ChestTests : ServerTest
         {
             EconomyHelper.OnGainedLevel -= onGained;
         }
+    }
+
+    [Fact]
+    public void ARankedResultRaisesTheRankAndPaysTheLeagueUpAndMatchmakingChestsAndExperience()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0,\"xp\":{\"level\":1,\"requiredXP\":50}}", ",\"leagueLimits\":[0,100,300]");
+        GameRoom.CurrentRoom = new GameRoom("room1");
+        // The server's result: this device won (first in the list), up 20 from 90.
+        Singleton<NetOparateChestCommand>.Instance.getUpdateRankQuery(("{\"status\":\"done\",\"data\":[{\"device\":\"d7\",\"rank\":90,\"deltaRank\":20},"
+            + "{\"device\":\"d8\",\"rank\":300,\"deltaRank\":-5}]}").ToJson());
+
+        JsonObject player = SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player");
+        Assert.Equal((110, 1, 1), (player.GetInt("rank"), player.GetInt("wins"), player.GetInt("gamesPlayed")));
+        JsonObject eco = player.GetJson("economy");
+        Assert.Equal(new[] { "leagueUp", "matchmaking" }, eco.GetArray("chests").Cast<JsonObject>().Select(c => c.GetString("source")));
+        Assert.Equal("room1", ((JsonObject)eco.GetArray("chests")[1]).GetString("roomid"));
+        Assert.Equal(1, eco.GetInt("latestLeagueUpReward"));
+        Assert.Equal(40, eco.GetJson("xp").GetInt("totalXP"));
+    }
+
+    [Fact]
+    public void LeaguesFollowTheProfileRankAndReportOnlyAPromotion()
+    {
+        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":[0,50,100,250,400]");
+        LeagueManager leagues = LeagueManager.Instance;
+        ProfileHelper.SetObject("rank", 120, false);
+        Assert.Equal(("SILVER", 2, "SILVER"), (leagues.GetLeague(300).leagueName, leagues.GetLeagueID(300), leagues.GetNextLeague().leagueName));
+        Assert.Equal("LEGEND", leagues.GetLeagueWithID(99).leagueName);
+        leagues.OnRankUpdate(20);
+        Assert.True(leagues.LeagueChanged());
+        Assert.Equal((100, true), (leagues.GetPreviousRank(), leagues.IsBronzeLeague()));
+
+        // The shared config's thresholds replace the assets' ones: rank 120 is now silver, and a loss within it is no promotion.
+        CloudPlayerPrefs.SharedInstance.Load();
+        Assert.True(EngineLoop.RunUntil(() => leagues.GetCurrentLeagueID() == 2, 5f));
+        ProfileHelper.SetObject("rank", 115, false);
+        leagues.OnRankUpdate(-5);
+        Assert.False(leagues.LeagueChanged());
+        ProfileHelper.SetObject("rank", 260, false);
+        leagues.OnRankUpdate(145);
+        Assert.True(leagues.LeagueChanged());
+        Assert.Equal("GOLD", leagues.GetCurrentLeague().leagueName);
     }
 }
