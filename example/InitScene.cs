@@ -29,6 +29,7 @@ public static class InitScene
             league.requiredTrophies = trophies;
             leagues.leagues.Add(league);
         }
+        singletons.AddComponent<DailyChallengeHelper>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<InfocNativeUtil>();

@@ -231,6 +231,8 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
             task.start = TimeUtils.GetFormatTime(Localfile.resetTime);
         }
         all.challenge = task;
+        // Without a challenge (none loaded for this difficulty) the reply is a failure, not an empty challenge.
+        all.status = task != null ? "ok" : "error";
 
         return JsonUtility.ToJson(all);
     }

@@ -42,12 +42,15 @@ public class ChestTests : ServerTest
         base.Dispose();
     }
 
-    /// <summary>The start, for a player whose progress is saved on the device: the init scene logs in on the device.</summary>
+    /// <summary>The start: for a player whose progress is saved on the device (economy) the init scene logs in on the device, else on the server.</summary>
     private void LogIn(string economy, string config = "")
     {
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Config + config + "}");
-        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-        SystemSafety.SetValue("Key_Sync_Offline", true);
+        if (economy != null)
+        {
+            SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
+            SystemSafety.SetValue("Key_Sync_Offline", true);
+        }
         InitScene.ServerUrl = Server.Url;
         InitScene.Register();
         InitScene.Load();
@@ -285,5 +288,91 @@ public class ChestTests : ServerTest
         leagues.OnRankUpdate(145);
         Assert.True(leagues.LeagueChanged());
         Assert.Equal("GOLD", leagues.GetCurrentLeague().leagueName);
+    }
+
+    /// <summary>Logged in on the server, then the race's persistent objects and menus; the player's car is the Mini.</summary>
+    private void RaceAfterLogin()
+    {
+        LogIn(null, ",\"leagueLimits\":[0,10,300]");
+        RaceScene.Build(true, 3);
+        typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        CarManager.Instance.SelectCar(CarManager.Instance.FindCar(RaceScene.Mini));
+    }
+
+    /// <summary>Counts down, then drives the player's car through every checkpoint of each lap.</summary>
+    private static void DriveLaps(int laps)
+    {
+        Assert.True(EngineLoop.RunUntil(() => Race.Instance != null && Race.Instance.RaceState == Race.State.STARTED, 10f));
+        ArcadeCarController car = GameManager.Instance.PlayerCar;
+        for (int lap = 0; lap < laps; lap++)
+            foreach (int i in new[] { 1, 2, 3, 4, 5, 0 })
+            {
+                Checkpoint checkpoint = SceneReferences.Instance.Checkpoints[i];
+                car.carRigidBody.position = car.transform.position = checkpoint.transform.position + Vector3.up * 0.7f;
+                car.transform.rotation = checkpoint.transform.rotation;
+                car.carRigidBody.velocity = checkpoint.transform.forward * 20f;
+                EngineLoop.RunFor(0.05f);
+            }
+    }
+
+    [Fact]
+    public void ARankedRaceEndsWithTheServersResult()
+    {
+        RaceAfterLogin();
+        GameServer.PlayerRecord me = Server.Players.Values.Single();
+        lock (Server.Sync) Server.Games.Add(new GameServer.Server.Game { Id = "g1", Players = { me } });
+        MatchmakingHelper.Instance.GameId = "g1";
+        GameRoom.CurrentRoom = new GameRoom("g1") { MasterClient = MyPlayer.Me };
+        GameRoom.CurrentRoom.InitRoom();
+        MyPlayer.Me.SetBasicMetadata();
+        GameRoom.CurrentRoom.Players.Add(MyPlayer.Me);
+        (bool, int)? placement = null;
+        Action<bool, int> onPlacement = (time, place) => placement = (time, place);
+        RankSystem.OnPlacementConfirmed += onPlacement;
+        try
+        {
+            GameManager.Multiplayer(GameManager.RaceType.RACINGLEAGUE, RaceScene.Track);
+            EngineLoop.Step();
+            RankSystem ranks = new GameObject("RankSystem").AddComponent<RankSystem>();
+            DriveLaps(3);
+
+            Assert.True(EngineLoop.RunUntil(() => ranks.RankReceived && placement.HasValue, 10f));
+            Assert.Equal((true, 0), placement.Value);
+            // First of one: up 20 on the server, in the profile and in the device's save, with a matchmaking and a league-up chest.
+            Assert.Equal((20, 1), (me.Rank, me.Wins));
+            Assert.Equal(20, Profile.GetProfile().root.GetInt("rank"));
+            Assert.Equal(20, ResultsHelper.Instance.Find(MyPlayer.Me).DeltaRank);
+            JsonObject player = SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player");
+            Assert.Equal(20, player.GetInt("rank"));
+            Assert.Equal(new[] { "leagueUp", "matchmaking" }, player.GetJson("economy").GetArray("chests").Cast<JsonObject>().Select(c => c.GetString("source")));
+        }
+        finally
+        {
+            RankSystem.OnPlacementConfirmed -= onPlacement;
+            GameRoom.CurrentRoom = null;
+        }
+    }
+
+    [Fact]
+    public void TheDailyChallengeComesFromTheServerAndAFinishWithinTheTargetCompletesIt()
+    {
+        SystemSafety.SetValue("neednetwork", true);
+        Server.Challenges = new List<GameServer.Server.Challenge> { new GameServer.Server.Challenge { Id = 5, Car = RaceScene.Mini, Track = RaceScene.Track, TargetTime = 30, Laps = 2, Upgrades = new[] { 0.25f, 0.5f, 0, 0, 0, 0, 0, 0 } } };
+        RaceAfterLogin();
+        // Fetched at login by the init scene's helper.
+        DailyChallengeHelper daily = DailyChallengeHelper.Instance;
+        Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5f));
+        Assert.Equal((5, RaceScene.Mini, RaceScene.Track, 2, 30f, false), (daily.ID, daily.CarName, daily.LevelName, daily.Laps, daily.TargetTime, daily.HasCompleted));
+        Assert.Equal(0.5f, daily.CarUpgrades.normalMaxSpeed);
+        Assert.InRange(daily.SecondsLeft, 0, 24 * 3600);
+
+        daily.OpenGame();
+        EngineLoop.Step();
+        Assert.Equal(GameManager.RaceType.DAILYCHALLENGE, GameManager.GlobalSettings.raceType);
+        DriveLaps(2);
+        Assert.True(EngineLoop.RunUntil(() => daily.HasCompleted, 5f));
+        JsonObject chest = (JsonObject)EconomyHelper.LatestResponse.GetArray("chests")[0];
+        Assert.Equal(("dailychallenge", true), (chest.GetString("source"), chest.GetBool("isUpgraded")));
+        Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), Server.Players.Values.Single().DailyChallengeDone);
     }
 }
