@@ -16,7 +16,6 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>();
-        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
@@ -36,6 +35,9 @@ public static class InitScene
         singletons.AddComponent<CurrencyManager>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
+        singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<NetHandlerDriver>();
+        singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");

@@ -23,13 +23,10 @@ public class AccountTests : ServerTest
         Backend.HasLoggedIn = false;
         FBStandIn.Reset();
         SocialStandIn.Reset();
-        // Replies come over real HTTP: frames are paced in real time while waiting for them.
-        EngineLoop.RealTime = true;
     }
 
     public override void Dispose()
     {
-        EngineLoop.RealTime = false;
         InitScene.ServerUrl = null;
         base.Dispose();
     }
@@ -77,7 +74,7 @@ public class AccountTests : ServerTest
         InitScene.Register();
         EngineLoop.RegisterScene(Singleton.mainmenuScene, () => new GameObject("MainMenu").AddComponent<MenuStateController>());
         InitScene.Load();
-        Wait(() => Backend.HasLoggedIn && !PopupController.Instance.IsOpen);
+        Wait(() => Backend.HasLoggedIn && !PopupController.Instance.IsOpen && !HttpHelper.Instance.HasActiveRequests());
     }
 
     /// <summary>A player the server already has (another device's account).</summary>
@@ -119,6 +116,15 @@ public class AccountTests : ServerTest
         Assert.Equal(1, EconomyHelper.LatestResponse.GetJson("xp").GetInt("level", 0));
         // The reply is kept on the device as the offline save.
         Assert.Equal(player.Number, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetInt("id", 0));
+    }
+
+    [Fact]
+    public void ARequestThatNeedsATokenFailsAtOnceBeforeLogin()
+    {
+        Backend backend = Host();
+        SystemSafety.SetValue("playerarchiving", "{\"player\":{\"rank\":5}}");
+        Assert.True(Answer<object>(cb => backend.SyncAccountData(ok => cb(ok))) is false);
+        Assert.Empty(Server.Players);
     }
 
     [Fact]
