@@ -59,6 +59,7 @@ public static class Program
         Console.WriteLine("[Host] loaded scenes: " + string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name)));
         Console.WriteLine("[Host] persistent root: " + (Singleton.Instance != null ? Singleton.Instance.gameObject.name + " in " + Singleton.Instance.gameObject.scene.name : "none"));
         Console.WriteLine("[Host] Crasheye started: " + Crasheye.ExtraData.ContainsKey("init") + ", Umeng started: " + Umeng.Analytics.Started);
+        if (Backend.HasLoggedIn) Console.WriteLine("[Host] balance shown: coins " + CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.SOFT) + ", diamonds " + CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.HARD) + ", keys " + CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.KEY));
         if (server != null) server.Dispose();
         return 0;
     }

@@ -4,6 +4,7 @@ using System.Reflection;
 using SimpleJson;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
 
@@ -26,7 +27,7 @@ public class EconomyTests : ServerTest
         AccountHelper.CurLoggedID = string.Empty;
         Backend.HasLoggedIn = false;
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
-            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
+            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"keyConversionTimed_price\":7,\"keyConversionTimed_reward\":30,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
             + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
         // Replies from the stand-in server come over real HTTP: frames are paced in real time while waiting.
         EngineLoop.RealTime = true;
@@ -44,7 +45,8 @@ public class EconomyTests : ServerTest
         InitScene.ServerUrl = Server.Url;
         InitScene.Register();
         InitScene.Load();
-        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10f));
+        // Until the init scene is gone (objects made before would go with it) and the login's requests are done.
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && !HttpHelper.Instance.HasActiveRequests() && !SceneManager.GetSceneByName(Singleton.initScene).isLoaded, 10f));
     }
 
     /// <summary>A player whose progress is saved on the device (synced before), so the start logs in on the device.</summary>
@@ -149,6 +151,12 @@ public class EconomyTests : ServerTest
         for (int i = 0; i < 4; i++) Assert.True(Run(EconomyHelper.FreeDiamonds).success);
         Assert.Equal(20 - 5 + 3 * 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
         Assert.Equal(0, EconomyHelper.GetFreeDiamonds().getValue());
+
+        // Timed keys: unlimited for the bought minutes.
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("keyConversionTimed", cb)).success);
+        Assert.True(EconomyHelper.GetChestBoost().infiniteValue && EconomyHelper.GetChestBoost().isInfiniteTimed);
+        Assert.InRange((EconomyHelper.GetChestBoost().infiniteEnds - DateTime.Now).TotalMinutes, 29, 30);
+        Assert.Equal(60 - 7, EconomyHelper.LatestResponse.GetInt("diamonds"));
 
         // Bonus chest: one at a time; selling it (not upgraded) pays coins and removes it.
         Assert.True(Run(EconomyHelper.BonusChest).success);
