@@ -23,6 +23,7 @@ public static class InitScene
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<InfocNativeUtil>();
         singletons.AddComponent<CurrencyManager>();
+        singletons.AddComponent<NetHandlerDriver>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
