@@ -29,14 +29,6 @@ public class EconomyTests : ServerTest
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
             + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"keyConversionTimed_price\":7,\"keyConversionTimed_reward\":30,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
             + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
-        // Replies from the stand-in server come over real HTTP: frames are paced in real time while waiting.
-        EngineLoop.RealTime = true;
-    }
-
-    public override void Dispose()
-    {
-        EngineLoop.RealTime = false;
-        base.Dispose();
     }
 
     /// <summary>The start: the init scene with Backend pointed at the server, and its login.</summary>
