@@ -104,6 +104,10 @@ public class EconomyTests : ServerTest
         Assert.Contains("mini_red", mini.skins);
         Assert.True(Singleton<NetCacheDataManager>.Instance.isPartUnlock("2.Golf", 3));
         Assert.Equal(1050, Saved().GetInt("coins"));
+
+        // A daily challenge the device cannot confirm (no challenge data) rewards nothing, and says so.
+        Assert.False(Run(cb => EconomyHelper.DailyChallenge(30f, cb)).json.GetJson("economy").GetBool("dailyChallengeCompleted", true));
+        Assert.Empty(Saved().GetArray("chests"));
         Assert.Empty(Saved().GetArray("messages"));
     }
 
@@ -235,6 +239,7 @@ public class EconomyTests : ServerTest
         SystemSafety.SetValue("neednetwork", true);
         Server.EconomyConfig["coinConversion_price"] = 10;
         Server.EconomyConfig["coinConversion_reward"] = 1000;
+        Server.EconomyConfig["cars"] = System.Text.Json.Nodes.JsonNode.Parse("{" + Cars + "}")["cars"].DeepClone();
         Boot();
         lock (Server.Sync) Server.Players.Values.Single().Economy["diamonds"] = 50;
         bool refreshed = false;
@@ -247,7 +252,16 @@ public class EconomyTests : ServerTest
         Assert.Equal(1000, EconomyHelper.LatestResponse.GetInt("coins"));
         Assert.Equal(50 - 10 + 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
         Assert.Equal(2, EconomyHelper.GetFreeDiamonds().getValue());
-        Assert.Equal("1000", Server.Players.Values.Single().Economy["coins"].ToJsonString());
+        Assert.True(Run(cb => EconomyHelper.Upgrade("1.Mini", 4, cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Unlock("2.Golf", 0, cb)).success);
+        Assert.Equal("ALREADY_OWNED", Run(cb => EconomyHelper.Unlock("2.Golf", 0, cb)).message);
+        Assert.Equal(55 - 30, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.True(Run(cb => EconomyHelper.ClaimChest("bonus", false, false, cb)).success);
+        Assert.InRange(EconomyHelper.LatestResponse.GetInt("coins"), 900 + 50, 900 + 150);
+        GameServer.PlayerRecord player = Server.Players.Values.Single();
+        Assert.Equal("[0,0,0,0,1]", player.Economy["cars"]["1.Mini"]["upgrades"].ToJsonString());
+        Assert.Empty(player.Economy["chests"].AsArray());
         Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCoins());
     }
 
