@@ -4,6 +4,7 @@ using System.Reflection;
 using SimpleJson;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
 
@@ -26,16 +27,8 @@ public class EconomyTests : ServerTest
         AccountHelper.CurLoggedID = string.Empty;
         Backend.HasLoggedIn = false;
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
-            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
+            + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"keyConversionTimed_price\":7,\"keyConversionTimed_reward\":30,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
             + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");
-        // Replies from the stand-in server come over real HTTP: frames are paced in real time while waiting.
-        EngineLoop.RealTime = true;
-    }
-
-    public override void Dispose()
-    {
-        EngineLoop.RealTime = false;
-        base.Dispose();
     }
 
     /// <summary>The start: the init scene with Backend pointed at the server, and its login.</summary>
@@ -44,7 +37,8 @@ public class EconomyTests : ServerTest
         InitScene.ServerUrl = Server.Url;
         InitScene.Register();
         InitScene.Load();
-        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10f));
+        // Until the init scene is gone (objects made before would go with it) and the login's requests are done.
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && !HttpHelper.Instance.HasActiveRequests() && !SceneManager.GetSceneByName(Singleton.initScene).isLoaded, 10f));
     }
 
     /// <summary>A player whose progress is saved on the device (synced before), so the start logs in on the device.</summary>
@@ -110,6 +104,10 @@ public class EconomyTests : ServerTest
         Assert.Contains("mini_red", mini.skins);
         Assert.True(Singleton<NetCacheDataManager>.Instance.isPartUnlock("2.Golf", 3));
         Assert.Equal(1050, Saved().GetInt("coins"));
+
+        // A daily challenge the device cannot confirm (no challenge data) rewards nothing, and says so.
+        Assert.False(Run(cb => EconomyHelper.DailyChallenge(30f, cb)).json.GetJson("economy").GetBool("dailyChallengeCompleted", true));
+        Assert.Empty(Saved().GetArray("chests"));
         Assert.Empty(Saved().GetArray("messages"));
     }
 
@@ -149,6 +147,12 @@ public class EconomyTests : ServerTest
         for (int i = 0; i < 4; i++) Assert.True(Run(EconomyHelper.FreeDiamonds).success);
         Assert.Equal(20 - 5 + 3 * 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
         Assert.Equal(0, EconomyHelper.GetFreeDiamonds().getValue());
+
+        // Timed keys: unlimited for the bought minutes.
+        Assert.True(Run(cb => EconomyHelper.CurrencyConversion("keyConversionTimed", cb)).success);
+        Assert.True(EconomyHelper.GetChestBoost().infiniteValue && EconomyHelper.GetChestBoost().isInfiniteTimed);
+        Assert.InRange((EconomyHelper.GetChestBoost().infiniteEnds - DateTime.Now).TotalMinutes, 29, 30);
+        Assert.Equal(60 - 7, EconomyHelper.LatestResponse.GetInt("diamonds"));
 
         // Bonus chest: one at a time; selling it (not upgraded) pays coins and removes it.
         Assert.True(Run(EconomyHelper.BonusChest).success);
@@ -235,6 +239,7 @@ public class EconomyTests : ServerTest
         SystemSafety.SetValue("neednetwork", true);
         Server.EconomyConfig["coinConversion_price"] = 10;
         Server.EconomyConfig["coinConversion_reward"] = 1000;
+        Server.EconomyConfig["cars"] = System.Text.Json.Nodes.JsonNode.Parse("{" + Cars + "}")["cars"].DeepClone();
         Boot();
         lock (Server.Sync) Server.Players.Values.Single().Economy["diamonds"] = 50;
         bool refreshed = false;
@@ -247,7 +252,16 @@ public class EconomyTests : ServerTest
         Assert.Equal(1000, EconomyHelper.LatestResponse.GetInt("coins"));
         Assert.Equal(50 - 10 + 15, EconomyHelper.LatestResponse.GetInt("diamonds"));
         Assert.Equal(2, EconomyHelper.GetFreeDiamonds().getValue());
-        Assert.Equal("1000", Server.Players.Values.Single().Economy["coins"].ToJsonString());
+        Assert.True(Run(cb => EconomyHelper.Upgrade("1.Mini", 4, cb)).success);
+        Assert.True(Run(cb => EconomyHelper.Unlock("2.Golf", 0, cb)).success);
+        Assert.Equal("ALREADY_OWNED", Run(cb => EconomyHelper.Unlock("2.Golf", 0, cb)).message);
+        Assert.Equal(55 - 30, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.True(Run(EconomyHelper.BonusChest).success);
+        Assert.True(Run(cb => EconomyHelper.ClaimChest("bonus", false, false, cb)).success);
+        Assert.InRange(EconomyHelper.LatestResponse.GetInt("coins"), 900 + 50, 900 + 150);
+        GameServer.PlayerRecord player = Server.Players.Values.Single();
+        Assert.Equal("[0,0,0,0,1]", player.Economy["cars"]["1.Mini"]["upgrades"].ToJsonString());
+        Assert.Empty(player.Economy["chests"].AsArray());
         Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCoins());
     }
 
