@@ -269,8 +269,10 @@ public class ChestTests : ServerTest
     [Fact]
     public void LeaguesFollowTheProfileRankAndReportOnlyAPromotion()
     {
-        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":[0,50,100,250,400]");
+        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":[0,50,100,250,400],\"RankSystem\":{\"fixedranks\":[[[30,20,10]]]}");
         LeagueManager leagues = LeagueManager.Instance;
+        // The beginner league's fixed rank change by placement (GameManager's beginner races).
+        Assert.Equal((20, 0), (new GameObject("Ranks").AddComponent<RankSystem>().GetBeginnerLeagueDeltaRank(1), RankSystem.Instance.GetBeginnerLeagueDeltaRank(5)));
         ProfileHelper.SetObject("rank", 120, false);
         Assert.Equal(("SILVER", 2, "SILVER"), (leagues.GetLeague(300).leagueName, leagues.GetLeagueID(300), leagues.GetNextLeague().leagueName));
         Assert.Equal("LEGEND", leagues.GetLeagueWithID(99).leagueName);
@@ -374,5 +376,22 @@ public class ChestTests : ServerTest
         JsonObject chest = (JsonObject)EconomyHelper.LatestResponse.GetArray("chests")[0];
         Assert.Equal(("dailychallenge", true), (chest.GetString("source"), chest.GetBool("isUpgraded")));
         Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), Server.Players.Values.Single().DailyChallengeDone);
+    }
+
+    [Fact]
+    public void ATimeTrialPostsItsHighscoreAndTellsANewWorldRecord()
+    {
+        RaceAfterLogin();
+        // Someone else's 60 s on this board before.
+        lock (Server.Sync) Server.Scores.Add(new GameServer.Server.Score { Id = 1, Board = RaceScene.Track, Car = RaceScene.Mini, Player = new GameServer.PlayerRecord(), Value = 60 });
+        GameManager.TimeTrial();
+        EngineLoop.Step();
+        RankSystem ranks = new GameObject("RankSystem").AddComponent<RankSystem>();
+        DriveLaps(3);
+
+        Assert.True(EngineLoop.RunUntil(() => ranks.HighscorePosted, 5f));
+        Assert.True(ranks.IsNewWorldRecord && ranks.IsNewLocalRecord);
+        Assert.Equal(ranks.TotalTime, HighscoreHelper.GetBestTime(RaceScene.Track));
+        Assert.Equal(2, Server.Scores.Count);
     }
 }
