@@ -15,7 +15,7 @@ public static class InitScene
         GameObject singletons = EngineLoop.CreatePrefab("Singletons");
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
-        singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
@@ -37,7 +37,21 @@ public static class InitScene
         singletons.AddComponent<LayerHelper>();
         singletons.AddComponent<LoginCheck>();
         singletons.AddComponent<NetHandlerDriver>();
+        singletons.AddComponent<MultiplayerHelper>();
+        singletons.AddComponent<MultiplayerTransport>();
+        singletons.AddComponent<MatchmakingHelper>();
+        singletons.AddComponent<VallaNex.ChatClient>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
+        singletons.AddComponent<CheetahPerformance>();
+        singletons.AddComponent<MyAdManager>();
+        singletons.AddComponent<IronSourceHelper>();
+
+        // The analytics object stays inactive until InfocDisabler hears the shared cloud config.
+        GameObject infoC = new GameObject("InfoC");
+        infoC.transform.SetParent(singletons.transform, false);
+        infoC.SetActive(false);
+        infoC.AddComponent<InfocNativeUtil>();
+        singletons.AddComponent<InfocDisabler>().InfoC = infoC;
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
