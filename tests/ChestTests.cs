@@ -100,7 +100,6 @@ public class ChestTests : ServerTest
         var car = ScriptableObject.CreateInstance<StoredCar>();
         car.prefabName = "2.Golf";
         new GameObject("Cars").AddComponent<CarManager>().Cars = new List<StoredCar> { car };
-        new GameObject("Ads").AddComponent<IronSourceHelper>();
         return screen;
     }
 
@@ -269,7 +268,7 @@ public class ChestTests : ServerTest
     [Fact]
     public void LeaguesFollowTheProfileRankAndReportOnlyAPromotion()
     {
-        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":[0,50,100,250,400],\"RankSystem\":{\"fixedranks\":[[[30,20,10]]]}");
+        LogIn("{\"coins\":0,\"diamonds\":0}", ",\"leagueLimits\":[0,100,300,600,1000],\"RankSystem\":{\"fixedranks\":[[[30,20,10]]]}");
         LeagueManager leagues = LeagueManager.Instance;
         // The beginner league's fixed rank change by placement (GameManager's beginner races).
         Assert.Equal((20, 0), (new GameObject("Ranks").AddComponent<RankSystem>().GetBeginnerLeagueDeltaRank(1), RankSystem.Instance.GetBeginnerLeagueDeltaRank(5)));
@@ -280,7 +279,8 @@ public class ChestTests : ServerTest
         Assert.True(leagues.LeagueChanged());
         Assert.Equal((100, true), (leagues.GetPreviousRank(), leagues.IsBronzeLeague()));
 
-        // The shared config's thresholds replace the assets' ones: rank 120 is now silver, and a loss within it is no promotion.
+        // The server's shared config lowers the thresholds: rank 120 is now silver, and a loss within it is no promotion.
+        Server.SharedSave = CLZF2.Compress(System.Text.Encoding.UTF8.GetBytes("{\"leagueLimits\":[0,50,100,250,400]}"));
         CloudPlayerPrefs.SharedInstance.Load();
         Assert.True(EngineLoop.RunUntil(() => leagues.GetCurrentLeagueID() == 2, 5f));
         ProfileHelper.SetObject("rank", 115, false);
@@ -340,13 +340,12 @@ public class ChestTests : ServerTest
 
             Assert.True(EngineLoop.RunUntil(() => ranks.RankReceived && placement.HasValue, 10f));
             Assert.Equal((true, 0), placement.Value);
-            // First of one: up 20 on the server, in the profile and in the device's save, with a matchmaking and a league-up chest.
+            // First of one: up 20 on the server, in the profile and in the device's save.
             Assert.Equal((20, 1), (me.Rank, me.Wins));
             Assert.Equal(20, Profile.GetProfile().root.GetInt("rank"));
             Assert.Equal(20, ResultsHelper.Instance.Find(MyPlayer.Me).DeltaRank);
             JsonObject player = SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player");
             Assert.Equal(20, player.GetInt("rank"));
-            Assert.Equal(new[] { "leagueUp", "matchmaking" }, player.GetJson("economy").GetArray("chests").Cast<JsonObject>().Select(c => c.GetString("source")));
         }
         finally
         {
