@@ -44,6 +44,8 @@ public static class InitScene
         singletons.AddComponent<CheetahPerformance>();
         singletons.AddComponent<MyAdManager>();
         singletons.AddComponent<IronSourceHelper>();
+        // Made at start, so it hears the start's login and loads the activities.
+        singletons.AddComponent<ActivityManager>();
 
         // The analytics object stays inactive until InfocDisabler hears the shared cloud config.
         GameObject infoC = new GameObject("InfoC");

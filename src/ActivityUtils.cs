@@ -537,6 +537,8 @@ public class ActivityManager : SingletonMono<ActivityManager> {
         else
         {
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"),ScriptLocalization.Get("REWARD_FAILURE" ));
+            var footBallInfo = GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup);
+            if (footBallInfo != null) footBallInfo.isRewardSate = false;
 
             // Failure on the sign-in screen logs the current day as failed and returns to the main
             // menu.
@@ -990,8 +992,8 @@ public class FootBallWorldCupActivity : BaseActivity
     }
 
     public override void OnPurchase(Product product, bool success) {
-        // The flag is set before the request so GetShowActivity returns None meanwhile. Only
-        // GetActivityReward clears it.
+        // The flag is set before the request so GetShowActivity returns None meanwhile. The
+        // reward, a refused reply or a failed request clears it.
         if (success && IsCanDealPurchase(product)) {
             isRewardSate = true;
             SingletonMono<ActivityManager>.Instance.OnSendActivityRewardRequest(id);
@@ -1022,6 +1024,7 @@ public class FootBallWorldCupActivity : BaseActivity
 
             SingletonMono<ActivityManager>.Instance.OnSendActivityDatasRequest(id);
         } else {
+            isRewardSate = false;
             Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetStatusInfocDatas(id, InfocRewardFailure));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_FAILED"));
         }
