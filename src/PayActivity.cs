@@ -150,7 +150,7 @@ public class PayActivity : BaseActivity
                             // The skin is applied to the stored car only when the car found
                             // carries exactly this name. It has already been added to the cache
                             // either way.
-                            if (car.name == carNameCarSkin)
+                            if (car != null && car.name == carNameCarSkin)
                             {
                                 car.SetSkin(car.GetSkinId(carSkinId));
                             }

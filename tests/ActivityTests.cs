@@ -51,6 +51,7 @@ public class ActivityTests : ServerTest
         LocalDataManager.Instance.itemDataList = ScriptableObject.CreateInstance<ItemDataList>();
         LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 1, resourcesId = 1, itemType = ItemType.Diamond, itemValue = "100", nameId1 = "DIAMONDS" });
         LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 2, resourcesId = 1, itemType = ItemType.Key, itemValue = "60", nameId1 = "KEYS" });
+        LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 3, resourcesId = 1, itemType = ItemType.CarSkin, itemValue = "1.Mini#1", nameId1 = "SKIN" });
         LocalDataManager.Instance.resourceDataList = ScriptableObject.CreateInstance<ResourceDataList>();
         LocalDataManager.Instance.resourceDataList.dataList.Add(new ResourceData { id = 1, path = "icon" });
         return Server.Players.Values.Single();
@@ -167,13 +168,14 @@ public class ActivityTests : ServerTest
         UIPayActivity popup = PayPopup();
         Assert.True(popup.buttonPay.gameObject.activeSelf);
         Assert.False(popup.buttonReward.gameObject.activeSelf);
-        Assert.Equal(new[] { "DIAMONDS", "KEYS" }, popup.rewardParent.GetComponentsInChildren<UIRewardItem>().Select(r => r.name1Text.text));
+        Assert.Equal(new[] { "DIAMONDS", "KEYS", "SKIN" }, popup.rewardParent.GetComponentsInChildren<UIRewardItem>().Select(r => r.name1Text.text));
         Wait(() => InappHelper.Instance.IsInitialized);
 
         PurchasingStandIn.SucceedNextPurchase();
         popup.buttonPay.onClick.Invoke();
         Wait(() => Saved().GetInt("diamonds") == 100 && !HttpHelper.Instance.HasActiveRequests());
         Assert.True(Saved().GetJson("chestBoost").GetBool("infiniteValue", false));
+        Assert.Contains("1", Saved().GetJson("cars").GetJson("1.Mini").GetArray("skins").Select(o => o.ToString()));
         Assert.Contains(Server.PayActivityId, player.ActivitiesRewarded);
         Assert.Equal(ActivityStatus.Finished, Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).status);
     }

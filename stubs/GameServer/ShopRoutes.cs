@@ -21,7 +21,7 @@ namespace GameServer
     public sealed partial class Server
     {
         // Activity ids, and the client's numbers: ActivityType Pay 1; ActivityStatus Finished 0,
-        // CanPurchase 1, CanReceive 2; ItemType Gold 1, Diamond 2, Key 5.
+        // CanPurchase 1, CanReceive 2; ItemType Gold 1, Diamond 2, CarSkin 4, Key 5.
         public const int PayActivityId = 1, SignInActivityId = 2, SpecialOfferActivityId = 3, FootBallActivityId = 4;
 
         /// <summary>The purchase-bonus activity: its window (unix s), product and rewards {item (the client's item table id), type, num}.</summary>
@@ -29,7 +29,7 @@ namespace GameServer
         public long PayEnd = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds();
         public string PayProduct = "bundlepack2";
         public int PayOpenLevel = 3;
-        public JsonArray PayRewards = new JsonArray(Reward(1, 2, 1), Reward(2, 5, 1));
+        public JsonArray PayRewards = new JsonArray(Reward(1, 2, 1), Reward(2, 5, 1), Reward(3, 4, 1));
 
         /// <summary>The sign-in days in turn, one claim a UTC day, starting again after the last.</summary>
         public JsonArray SignInRewards = new JsonArray(Reward(0, 2, 10), Reward(0, 1, 200), Reward(0, 2, 20), Reward(0, 1, 400), Reward(0, 2, 50));
