@@ -18,8 +18,24 @@ public static class InitScene
         singletons.AddComponent<CommandLineHelper>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
-        return new GameObject[] { singletons };
+        singletons.AddComponent<UnityThreadDispatcher>();
+        singletons.AddComponent<LocalDataManager>();
+        singletons.AddComponent<ExperienceManager>();
+        singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        singletons.AddComponent<PopupController>();
+        singletons.AddComponent<InfocNativeUtil>();
+        singletons.AddComponent<CurrencyManager>();
+
+        // The backend's inspector fields, then the account logic that logs in at start-up.
+        GameObject backend = EngineLoop.CreatePrefab("Backend");
+        Backend server = backend.AddComponent<Backend>();
+        if (ServerUrl != null) server.ServerUrl = ServerUrl;
+        backend.AddComponent<AccountHelper>();
+        return new GameObject[] { singletons, backend };
     }
+
+    /// <summary>The backend address the host sets on Backend (null keeps the inspector default).</summary>
+    public static string ServerUrl;
 
     /// <summary>The project's layers (its tag manager): the ones LayerHelper looks up.</summary>
     public static void NameLayers()
