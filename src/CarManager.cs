@@ -31,6 +31,18 @@ public class CarManager : SingletonMono<CarManager>
 
     private int unlockedCarID = -1;
 
+    /// <summary>Gives each car's skins their car (CarSkinDef.car is not serialized), for their prices.</summary>
+    public override void OnSingletonInit()
+    {
+        foreach (StoredCar car in Cars.FindAll(c => c != null))
+        {
+            foreach (CarSkinDef skin in car.Skins)
+            {
+                skin.car = car;
+            }
+        }
+    }
+
     /// <summary>The car with this prefab name, or null.</summary>
     public StoredCar FindCar(string prefabName)
     {

@@ -126,7 +126,7 @@ public class GarageController : BaseMenuController
 			// is unlocked at once.
 			if ((nFinishLevel > 5) &&
 				(privilegePosition >= 0) && 
-			    (econ.careerLevelInfo.Count >= privilegePosition - 1) && 
+			    (econ.careerLevelInfo.Count > privilegePosition) && 
 			    (econ.careerLevelInfo[privilegePosition] > 0))
 			{
 				//unlock All

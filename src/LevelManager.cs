@@ -529,6 +529,8 @@ public class LevelManager : MonoBehaviour
         // calling back end
         if (stars > 0)
         {
+            // A scoring finish completes the track in the cup menu, which unlocks the next one.
+            CupMenuController.CompleteTrack(track);
             // Only scoring results are reported. A failure is only logged, and the local record is
             // already updated either way.
             Backend.Instance.FinishCareerRace(track.GetTrackID(), stars, (response) =>

@@ -4,8 +4,8 @@ using UnityEngine;
 using VallaNex.Easing;
 
 /// <summary>
-/// Switches the main menu screens and keeps the history for PreviousMenu. Opening the custom race
-/// lobby raises OnCustomRaceBegin.
+/// Switches the main menu screens and keeps the history for PreviousMenu: the open menu's screen
+/// (menus) is active, the others inactive. Opening the custom race lobby raises OnCustomRaceBegin.
 /// </summary>
 public class MenuStateController : ActionBehaviour
 {
@@ -26,6 +26,21 @@ public class MenuStateController : ActionBehaviour
     public GameObject fadeOverlay;
 
     public float fadeTime = 0.3f;
+
+    /// <summary>
+    /// A menu state's screen object.
+    /// </summary>
+    [Serializable]
+    public class Menu
+    {
+        public MenuState state;
+        public GameObject root;
+    }
+
+    /// <summary>
+    /// The screens of the menu states; a state without one has no screen of its own.
+    /// </summary>
+    public List<Menu> menus = new List<Menu>();
 
     public MenuState CurrentMenuState { get; private set; }
 
@@ -115,6 +130,21 @@ public class MenuStateController : ActionBehaviour
         if (state == MenuState.CUSTOMRACE_LOBBY && OnCustomRaceBegin != null)
         {
             OnCustomRaceBegin();
+        }
+        // The old screen closes before the new one opens, both after the state has changed.
+        foreach (Menu menu in menus)
+        {
+            if (menu.root != null && menu.state != state)
+            {
+                menu.root.SetActive(false);
+            }
+        }
+        foreach (Menu menu in menus)
+        {
+            if (menu.root != null && menu.state == state)
+            {
+                menu.root.SetActive(true);
+            }
         }
     }
 }
