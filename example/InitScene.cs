@@ -15,9 +15,10 @@ public static class InitScene
         GameObject singletons = EngineLoop.CreatePrefab("Singletons");
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
-        singletons.AddComponent<CommandLineHelper>();
+        singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
+        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
@@ -25,6 +26,10 @@ public static class InitScene
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<InfocNativeUtil>();
         singletons.AddComponent<CurrencyManager>();
+        singletons.AddComponent<MultiplayerHelper>();
+        singletons.AddComponent<MultiplayerTransport>();
+        singletons.AddComponent<MatchmakingHelper>();
+        singletons.AddComponent<VallaNex.ChatClient>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
