@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -22,7 +23,9 @@ public static class InitScene
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
-        singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        LevelManager levels = singletons.AddComponent<LevelManager>();
+        levels.levels = new List<Level>(Levels);
+        levels.careerCup = CareerCup != null ? CareerCup : ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<InfocNativeUtil>();
         singletons.AddComponent<CurrencyManager>();
@@ -30,6 +33,9 @@ public static class InitScene
         singletons.AddComponent<MultiplayerTransport>();
         singletons.AddComponent<MatchmakingHelper>();
         singletons.AddComponent<VallaNex.ChatClient>();
+        // The room chat's connection and the custom race's state, kept from the lobby into the race.
+        singletons.AddComponent<ChatController>();
+        singletons.AddComponent<CustomRaceHelper>();
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
@@ -41,6 +47,10 @@ public static class InitScene
 
     /// <summary>The backend address the host sets on Backend (null keeps the inspector default).</summary>
     public static string ServerUrl;
+
+    /// <summary>LevelManager's inspector data the host sets: the tracks and the career cup (none: an empty cup).</summary>
+    public static List<Level> Levels = new List<Level>();
+    public static CupDef CareerCup;
 
     /// <summary>The project's layers (its tag manager): the ones LayerHelper looks up.</summary>
     public static void NameLayers()

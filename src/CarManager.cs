@@ -32,7 +32,7 @@ public class CarManager : SingletonMono<CarManager>
     private int unlockedCarID = -1;
 
     /// <summary>Gives each car's skins their car (CarSkinDef.car is not serialized), for their prices.</summary>
-    public override void OnSingletonInit()
+    private void Awake()
     {
         foreach (StoredCar car in Cars.FindAll(c => c != null))
         {

@@ -162,8 +162,9 @@ public class CustomRaceHelper : MonoBehaviour {
             botsCreated = false;
             StartGameTimer = 0;
 
-            // Send room settings to server if room settings update is needed.
-            if (MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster && !GameRoom.CurrentRoom.IsOpen) {
+            // Send room settings to server if room settings update is needed: a closed room, or a
+            // new room without its track yet.
+            if (MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster && (!GameRoom.CurrentRoom.IsOpen || !GameRoom.CurrentRoom.Metadata.ContainsKey("scene"))) {
                 SetRoomSettings();
             }
         }
