@@ -60,6 +60,7 @@ public class MenuTests : ServerTest
     {
         EngineLoop.OnLog -= OnLog;
         EngineLoop.RealTime = false;
+        EngineLoop.FrameDeltaTime = 1f / 60f;
         InitScene.Levels.Clear();
         InitScene.CareerCup = null;
         NetHandler.Instance.onAppQuit();
@@ -507,6 +508,38 @@ public class MenuTests : ServerTest
         Assert.Equal(GameManager.RaceType.CUSTOMRACE, GameManager.GlobalSettings.raceType);
         Assert.Equal(3, GameManager.GlobalSettings.LapCount);
         Assert.False(GameRoom.CurrentRoom.IsOpen);
+        ann.Abort();
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void ANonMasterTakesTheMastersSettingsAndIsReadiedByTheLobbyCountdown()
+    {
+        Boot("{}");
+        // Ann's room: she is its master, with her track, laps and password, and ready.
+        ClientWebSocket ann = JoinAsOther(77, "devA");
+        Send(ann, 1, "{\"name\":\"Ann's room\",\"maxPlayers\":6,\"scene\":\"track4\",\"isRandom\":false,\"laps\":5,\"password\":\"abc\"}");
+        Send(ann, 3, "{\"username\":\"Ann\",\"device\":\"devA\",\"isReadyCustomRace\":true}");
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => Row("Ann") != null && Row("Ann").readyIcon.activeSelf && GameRoom.CurrentRoom.Metadata.ContainsKey("scene"), 10f));
+        EngineLoop.Step();
+        Assert.False(MyPlayer.Me.IsMaster || lobby.settingsButton.interactable);
+        Assert.Equal("Ann's room", lobby.infoText.text);
+        Assert.Equal("TRACK4", lobby.customSettingsButton.settingsText.text);
+        Assert.Equal(5, GameManager.GlobalSettings.LapCount);
+        Assert.Equal(6, SettingsManager.GetInt("customRaceMaxPlayers"));
+        Assert.Equal("abc", CloudPlayerPrefs.Instance.GetString("roomPassword", string.Empty));
+        Assert.Equal("track4", LevelManager.Instance.GetSelectedLevel().SceneName);
+
+        // Nothing more comes from outside: the lobby's own seconds (getRoomPlayCountDown, 10) ready the player.
+        EngineLoop.RealTime = false;
+        EngineLoop.FrameDeltaTime = 0.1f;
+        EngineLoop.RunFor(8f);
+        Assert.False(MyPlayer.Me.IsReadyForCustomRace);
+        Assert.Contains("s</color>", lobby.readyImgText.text);
+        Assert.True(EngineLoop.RunUntil(() => MyPlayer.Me.IsReadyForCustomRace, 3f));
+        Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "track4", 4f));
+        Assert.Equal(GameManager.RaceType.CUSTOMRACE, GameManager.GlobalSettings.raceType);
         ann.Abort();
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
