@@ -36,6 +36,8 @@ public static class InitScene
         // The room chat's connection and the custom race's state, kept from the lobby into the race.
         singletons.AddComponent<ChatController>();
         singletons.AddComponent<CustomRaceHelper>();
+        singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
