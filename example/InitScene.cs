@@ -38,6 +38,16 @@ public static class InitScene
         singletons.AddComponent<CustomRaceHelper>();
         singletons.AddComponent<LoginCheck>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
+        singletons.AddComponent<CheetahPerformance>();
+        singletons.AddComponent<MyAdManager>();
+        singletons.AddComponent<IronSourceHelper>();
+
+        // The analytics object stays inactive until InfocDisabler hears the shared cloud config.
+        GameObject infoC = new GameObject("InfoC");
+        infoC.transform.SetParent(singletons.transform, false);
+        infoC.SetActive(false);
+        infoC.AddComponent<InfocNativeUtil>();
+        singletons.AddComponent<InfocDisabler>().InfoC = infoC;
 
         // The backend's inspector fields, then the account logic that logs in at start-up.
         GameObject backend = EngineLoop.CreatePrefab("Backend");
