@@ -27,7 +27,6 @@ public static class InitScene
         levels.levels = new List<Level>(Levels);
         levels.careerCup = CareerCup != null ? CareerCup : ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
-        singletons.AddComponent<InfocNativeUtil>();
         singletons.AddComponent<CurrencyManager>();
         singletons.AddComponent<MultiplayerHelper>();
         singletons.AddComponent<MultiplayerTransport>();
