@@ -17,17 +17,28 @@ public static class InitScene
         singletons.AddComponent<Singleton>();
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
-        // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
-        singletons.AddComponent<LayerHelper>();
-        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<UnityThreadDispatcher>();
         singletons.AddComponent<LocalDataManager>();
         singletons.AddComponent<ExperienceManager>();
+        // The leagues, with thresholds until the shared config's "leagueLimits" replace them.
+        LeagueManager leagues = singletons.AddComponent<LeagueManager>();
+        foreach (var (name, trophies) in new[] { ("BEGINNER", 0), ("BRONZE", 100), ("SILVER", 300), ("GOLD", 600), ("LEGEND", 1000) })
+        {
+            LeagueDef league = ScriptableObject.CreateInstance<LeagueDef>();
+            league.leagueName = league.leagueID = name;
+            league.requiredTrophies = trophies;
+            leagues.leagues.Add(league);
+        }
+        singletons.AddComponent<DailyChallengeHelper>();
         LevelManager levels = singletons.AddComponent<LevelManager>();
         levels.levels = new List<Level>(Levels);
         levels.careerCup = CareerCup != null ? CareerCup : ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<CurrencyManager>();
+        // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
+        singletons.AddComponent<LayerHelper>();
+        singletons.AddComponent<LoginCheck>();
+        singletons.AddComponent<NetHandlerDriver>();
         singletons.AddComponent<MultiplayerHelper>();
         singletons.AddComponent<MultiplayerTransport>();
         singletons.AddComponent<MatchmakingHelper>();
@@ -35,7 +46,6 @@ public static class InitScene
         // The room chat's connection and the custom race's state, kept from the lobby into the race.
         singletons.AddComponent<ChatController>();
         singletons.AddComponent<CustomRaceHelper>();
-        singletons.AddComponent<LoginCheck>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
         singletons.AddComponent<CheetahPerformance>();
         singletons.AddComponent<MyAdManager>();

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using SimpleJson;
@@ -17,9 +16,6 @@ using Xunit;
 /// <summary>Rooms, room chat and the soak-test bot against the stand-in servers on loopback.</summary>
 public class RoomTests : ServerTest
 {
-    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] private static extern int unsetenv(string name);
-
     private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
 
     public RoomTests()
@@ -28,8 +24,7 @@ public class RoomTests : ServerTest
         VallaNex.Server.chatHost = "127.0.0.1";
         VallaNex.Server.chatPort = Server.ChatPort;
         // The game's room hosts reach the stand-in through the proxy (the net SDK reads libc's copy).
-        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
-        setenv("http_proxy", Server.Url, 1);
+        ProxyToServer();
         // A new process's network and player statics.
         var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
         (handler.GetValue(null) as NetHandler)?.onAppQuit();
@@ -41,7 +36,6 @@ public class RoomTests : ServerTest
     public override void Dispose()
     {
         NetHandler.Instance.onAppQuit();
-        unsetenv("http_proxy");
         base.Dispose();
     }
 
@@ -57,21 +51,28 @@ public class RoomTests : ServerTest
             root.AddComponent<MultiplayerTransport>();
             root.AddComponent<PopupController>();
             root.AddComponent<MenuStateController>();
-            root.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
-            StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
-            car.prefabName = CarManager.startingCar;
-            car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
-            root.AddComponent<CarManager>().Cars.Add(car);
+            AddCarsAndLeagues(root);
             root.SetActive(true);
         });
         UnityEngine.SceneManagement.SceneManager.LoadScene(Singleton.mainmenuScene);
         EngineLoop.Step();
     }
 
-    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
-    private ClientWebSocket JoinAsOther(int userId, out int code)
+    /// <summary>The menu's car list (the starting car, one skin) and leagues, as the inspector sets them.</summary>
+    private static void AddCarsAndLeagues(GameObject menu)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"userId\":" + userId + "}") };
+        menu.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
+        StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+        car.prefabName = CarManager.startingCar;
+        car.maxValues = new CarProperties.Values();
+        car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
+        menu.AddComponent<CarManager>().Cars.Add(car);
+    }
+
+    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
+    private ClientWebSocket JoinAsOther(int userId, out int code, int maxPlayers = 8)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"maxPlayers\":" + maxPlayers + ",\"userId\":" + userId + "}") };
         request.Headers.Host = "us.skidstorm.game.example";
         code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
         if (code != 0) return null;
@@ -160,5 +161,62 @@ public class RoomTests : ServerTest
         while ((line = reader.ReadLine()) != null && !line.Contains("INFO")) { }
         Assert.DoesNotContain("dev1", line);
         Assert.Contains("dev2", line);
+    }
+
+    [Theory]
+    [InlineData("{\"open\":false}", 8, "CANNOT_JOIN_ROOM_REASON6")]
+    [InlineData("{}", 1, "CANNOT_JOIN_ROOM_REASON4")]
+    public void ARefusedJoinShowsWhyAndLeavesNoRoom(string roomData, int maxPlayers, string reason)
+    {
+        LoadMainMenu();
+        ClientWebSocket master = JoinAsOther(77, out int code, maxPlayers);
+        Send(master, 1, roomData);
+        Assert.True(Received(master, 1, "\u0001"));
+
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => PopupController.Instance.IsOpen, 10f));
+        Assert.Equal(I2.Loc.ScriptLocalization.Get(reason), PopupController.Instance.Content);
+        Assert.False(MultiplayerHelper.IsInRoom || MultiplayerHelper.IsJoiningRoom);
+    }
+
+    [Fact]
+    public void TestBotLogsInAndMatchmakesIntoARace()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
+        {
+            GameObject menu = new GameObject("MainMenu");
+            menu.SetActive(false);
+            menu.AddComponent<MenuStateController>();
+            AddCarsAndLeagues(menu);
+            menu.SetActive(true);
+        });
+        EngineLoop.RegisterScene("track1", () => { });
+        InitScene.Load();
+        EngineLoop.Step();
+        // The init scene's level list holds the track.
+        Level track = new Level { SceneName = "track1" };
+        LevelManager.Instance.levels.Add(track);
+        ((Dictionary<string, Level>)typeof(LevelManager).GetField("levelsDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LevelManager.Instance))["track1"] = track;
+        // What the "testclient" argument makes CommandLineHelper start.
+        UnityEngine.Object.Instantiate(UnityEngine.Object.FindObjectOfType<CommandLineHelper>().botClient);
+
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom, 30f));
+        Assert.True(MyPlayer.Me.Metadata.GetBool("isBot", false));
+        Assert.Equal(MatchmakingHelper.Instance.GameId, GameRoom.CurrentRoom.ID);
+        Assert.True(EngineLoop.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "track1", 10f));
+        Assert.Equal(GameManager.RaceType.RACINGLEAGUE, GameManager.GlobalSettings.raceType);
+    }
+
+    [Fact]
+    public void TheTestClientArgumentStartsTheBot()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Example.dll testclient --seconds 1") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        using var process = System.Diagnostics.Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Contains("MultiplayerTestClient: set Backend.UseTestDeviceID = true", output);
+        Assert.Contains("Using test device id!", output);
     }
 }
