@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -29,7 +30,9 @@ public static class InitScene
             leagues.leagues.Add(league);
         }
         singletons.AddComponent<DailyChallengeHelper>();
-        singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        LevelManager levels = singletons.AddComponent<LevelManager>();
+        levels.levels = new List<Level>(Levels);
+        levels.careerCup = CareerCup != null ? CareerCup : ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
         singletons.AddComponent<CurrencyManager>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
@@ -40,6 +43,9 @@ public static class InitScene
         singletons.AddComponent<MultiplayerTransport>();
         singletons.AddComponent<MatchmakingHelper>();
         singletons.AddComponent<VallaNex.ChatClient>();
+        // The room chat's connection and the custom race's state, kept from the lobby into the race.
+        singletons.AddComponent<ChatController>();
+        singletons.AddComponent<CustomRaceHelper>();
         singletons.AddComponent<ProfanityFilter>().source.Add(Resources.Load<TextAsset>("profanity"));
         singletons.AddComponent<CheetahPerformance>();
         singletons.AddComponent<MyAdManager>();
@@ -64,6 +70,10 @@ public static class InitScene
 
     /// <summary>The backend address the host sets on Backend (null keeps the inspector default).</summary>
     public static string ServerUrl;
+
+    /// <summary>LevelManager's inspector data the host sets: the tracks and the career cup (none: an empty cup).</summary>
+    public static List<Level> Levels = new List<Level>();
+    public static CupDef CareerCup;
 
     /// <summary>The project's layers (its tag manager): the ones LayerHelper looks up.</summary>
     public static void NameLayers()

@@ -126,11 +126,12 @@ public class GarageController : BaseMenuController
 			// is unlocked at once.
 			if ((nFinishLevel > 5) &&
 				(privilegePosition >= 0) && 
-			    (econ.careerLevelInfo.Count >= privilegePosition - 1) && 
+			    (econ.careerLevelInfo.Count > privilegePosition) && 
 			    (econ.careerLevelInfo[privilegePosition] > 0))
 			{
 				//unlock All
 				Singleton<NetCacheDataManager>.Instance.unlockCarByName(TargetCar);
+				Singleton<NetCacheDataManager>.Instance.writeJson(false, "unlockCareerPart");
 			}
 			else
 			{
