@@ -739,6 +739,8 @@ public class AccountHelper : MonoBehaviour
         Debug.Log("AccountHelper.BackendLogin");
         StartupHelper.Instance.BackendLogin(delegate (bool success)
         {
+            // Synced: later refreshes read the device's save (/login), keeping local grants.
+            if (success) AccountHelper.OnRealLogin = false;
             if (callback != null)
             {
                 callback(success);

@@ -40,10 +40,7 @@ public class StartupHelper : SingletonMono<StartupHelper>
             }
             if (success && markSynced)
             {
-                // Synced: from here on the player's data lives on the device, so refreshes (and
-                // the grants made locally before them) go through the local /login.
                 LocalDataManager.Instance.SetSyncedOffline(true);
-                AccountHelper.OnRealLogin = false;
             }
             if (success)
             {
