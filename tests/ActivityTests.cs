@@ -113,6 +113,24 @@ public class ActivityTests : ServerTest
     }
 
     [Fact]
+    public void OfflineTheLoginLoadsTheActivitiesSavedFromTheServer()
+    {
+        Boot();
+        // The next start, without a network: the activities come from the device's copy (sign-in is not kept).
+        UnityEngine.Object.DestroyImmediate(Manager);
+        // The next start's manager, empty.
+        Assert.Null(Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay));
+        Application.internetReachability = NetworkReachability.NotReachable;
+        bool? loggedIn = null;
+        Backend.Instance.Login(ok => loggedIn = ok);
+        Wait(() => loggedIn == true);
+        Assert.Equal(Server.PayActivityId, Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).id);
+        Assert.Equal("bundlepack2", Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).conditions.productId);
+        Assert.Equal(Server.FootBallActivityId, Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup).id);
+        Assert.Null(Manager.GetActivityInfoByType<SignInActivity>(ActivityType.SignIn));
+    }
+
+    [Fact]
     public void TheDailySignInGrantsTodaysRewardOnce()
     {
         PlayerRecord player = Boot();
