@@ -13,6 +13,9 @@ public class AdsTests : EngineTest
         IronSourceStandIn.Reset();
         MyAdManager.Instance = null;
         IronSourceHelper.Instance = null;
+        // A new player: no saved economy (no stars, no bonus chest) and no cup race running.
+        Singleton<NetCacheDataManager>.Instance.readJson("AdsTests");
+        typeof(GameManager).GetProperty("currentCupTrack").SetValue(null, null);
     }
 
     /// <summary>What a menu scene holds for the ad rules: the custom race state and a career cup of one track.</summary>
