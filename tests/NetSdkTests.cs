@@ -111,10 +111,12 @@ public class NetSdkTests : ServerTest
     }
 
     [Theory]
-    [InlineData("http://us.skidstorm.game.example:80/report", true, 404L)]
-    [InlineData("http://127.0.0.1:1/report", false, -1L)]
-    public void HttpTasksGoThroughTheProxyOrReportTheirFailure(string url, bool success, long code)
+    [InlineData(true, 404L)]
+    [InlineData(false, -1L)]
+    public void HttpTasksGoThroughTheProxyOrReportTheirFailure(bool success, long code)
     {
+        // A region host the game names reaches the stand-in through the proxy; a closed port fails.
+        string url = success ? GameConfig.GetHttpUrl("us") + "/report" : "http://127.0.0.1:1/report";
         if (success) ProxyToServer();
         StartDriver();
         HttpResponse answer = null;

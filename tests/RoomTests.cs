@@ -73,7 +73,7 @@ public class RoomTests : ServerTest
     private ClientWebSocket JoinAsOther(int userId, out int code, int maxPlayers = 8)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"maxPlayers\":" + maxPlayers + ",\"userId\":" + userId + "}") };
-        request.Headers.Host = "us.skidstorm.game.example";
+        request.Headers.Host = new Uri(GameConfig.GetHttpUrl("us")).Host;
         code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
         if (code != 0) return null;
         var socket = new ClientWebSocket();
