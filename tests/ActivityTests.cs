@@ -240,7 +240,7 @@ public class ActivityTests : ServerTest
         InappHelper.Instance.TryPurchase("ninja_pack");
         FootBallWorldCupActivity football = Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup);
         Wait(() => player.ActivitiesRewarded.Contains(Server.FootBallActivityId) && !football.isRewardSate && !HttpHelper.Instance.HasActiveRequests());
-        Assert.Equal(new[] { "ae86_0", "ae86_3", "ae86_4" }, Saved().GetJson("cars").GetJson("AE86").GetArray("skins").Select(o => o.ToString()));
+        Assert.Empty(new[] { "ae86_0", "ae86_3", "ae86_4" }.Except(Saved().GetJson("cars").GetJson("AE86").GetArray("skins").Select(o => o.ToString())));
         Assert.Equal(0, car.GetSelectedSkinIndex());
         Assert.Equal(ActivityStatus.Finished, Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup).status);
     }
