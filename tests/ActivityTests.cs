@@ -203,11 +203,11 @@ public class ActivityTests : ServerTest
     {
         PlayerRecord player = Boot();
         // The store leaves the purchase unpaid: nothing is asked of the activity.
-        InappHelper.Instance.TryPurchase("bundlepack2");
         Wait(() => InappHelper.Instance.IsInitialized);
         InappHelper.Instance.TryPurchase("bundlepack2");
         EngineLoop.RunFor(1f);
-        Assert.Empty(player.ActivitiesRewarded);
+        Assert.Equal(0, Saved().GetInt("diamonds"));
+        Assert.Equal(ActivityStatus.CanPurchase, Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).status);
 
         // Bought before (the reward request was lost): the popup offers the claim.
         player.Economy["purchases"] = new System.Text.Json.Nodes.JsonArray("bundlepack2");
