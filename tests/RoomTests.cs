@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using SimpleJson;
+using UnityEngine;
+using VallaNex;
+using Xunit;
+
+/// <summary>Rooms, room chat and the soak-test bot against the stand-in servers on loopback.</summary>
+public class RoomTests : ServerTest
+{
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
+
+    private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
+
+    public RoomTests()
+    {
+        EngineLoop.RealTime = true;
+        VallaNex.Server.chatHost = "127.0.0.1";
+        VallaNex.Server.chatPort = Server.ChatPort;
+        // The game's room hosts reach the stand-in through the proxy (the net SDK reads libc's copy).
+        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
+        setenv("http_proxy", Server.Url, 1);
+        // A new process's network and player statics.
+        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+        (handler.GetValue(null) as NetHandler)?.onAppQuit();
+        handler.SetValue(null, null);
+        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
+        GameRoom.CurrentRoom = null;
+    }
+
+    public override void Dispose()
+    {
+        NetHandler.Instance.onAppQuit();
+        unsetenv("http_proxy");
+        // The game's clock is anchored to the player loop's time, which the next test starts again.
+        typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
+        base.Dispose();
+    }
+
+    /// <summary>The main menu as a scene holds it: the multiplayer parts, the menus, cars and leagues.</summary>
+    private static void LoadMainMenu()
+    {
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
+        {
+            GameObject root = new GameObject("Menu");
+            root.SetActive(false);
+            root.AddComponent<NetHandlerDriver>();
+            root.AddComponent<MultiplayerHelper>();
+            root.AddComponent<MultiplayerTransport>();
+            root.AddComponent<PopupController>();
+            root.AddComponent<MenuStateController>();
+            AddCarsAndLeagues(root);
+            root.SetActive(true);
+        });
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Step();
+    }
+
+    /// <summary>The menu's car list (the starting car, one skin) and leagues, as the inspector sets them.</summary>
+    private static void AddCarsAndLeagues(GameObject menu)
+    {
+        menu.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());
+        StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+        car.prefabName = CarManager.startingCar;
+        car.maxValues = new CarProperties.Values();
+        car.Skins.Add(ScriptableObject.CreateInstance<CarSkinDef>());
+        menu.AddComponent<CarManager>().Cars.Add(car);
+    }
+
+    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
+    private ClientWebSocket JoinAsOther(int userId, out int code, int maxPlayers = 8)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"maxPlayers\":" + maxPlayers + ",\"userId\":" + userId + "}") };
+        request.Headers.Host = "us.skidstorm.game.example";
+        code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
+        if (code != 0) return null;
+        var socket = new ClientWebSocket();
+        socket.Options.Proxy = null;
+        socket.ConnectAsync(new Uri("ws://127.0.0.1:" + Server.Port + "/?userId=" + userId), CancellationToken.None).Wait();
+        Send(socket, 6, "");
+        return socket;
+    }
+
+    private static void Send(ClientWebSocket socket, short code, string text)
+    {
+        byte[] frame = BitConverter.GetBytes(code).Concat(Encoding.UTF8.GetBytes(text)).ToArray();
+        socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
+    }
+
+    private readonly List<(short code, string text)> frames = new List<(short, string)>();
+
+    /// <summary>Whether a frame with this code and text came (or comes within 5 s).</summary>
+    private bool Received(ClientWebSocket socket, short code, string text)
+    {
+        var buffer = new byte[65536];
+        while (!frames.Any(f => f.code == code && f.text.Contains(text)))
+        {
+            var read = socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token).Result;
+            frames.Add((BitConverter.ToInt16(buffer, 0), Encoding.UTF8.GetString(buffer, 2, read.Count - 2)));
+        }
+        return true;
+    }
+
+    [Fact]
+    public void MultiplayerHelperJoinsSeesASecondPlayerSyncsMetadataKicksAndLeaves()
+    {
+        LoadMainMenu();
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster, 10f));
+        Assert.Equal(MenuState.CUSTOMRACE_LOBBY, MenuStateController.Instance.CurrentMenuState);
+
+        ClientWebSocket other = JoinAsOther(77, out int code);
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) != null, 5f));
+        Send(other, 3, "{\"username\":\"Second\",\"device\":\"dev2\"}");
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer("dev2")?.Username == "Second", 5f));
+        // The master's room data (its grid order) and its own data reach the other player.
+        EngineLoop.RunFor(1.1f);
+        Assert.True(Received(other, 2, "spawnOrder"));
+        Assert.True(Received(other, 4, "\"userId\":1,"));
+
+        MultiplayerHelper.GetRoomList();
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Any(r => r.ID == "lobby"), 5f));
+
+        MultiplayerHelper.KickPlayer(GameRoom.CurrentRoom.FindPlayer(77));
+        Assert.True(Received(other, 2, "\"kicked\":[77]"));
+        other.Abort();
+        Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) == null, 5f));
+        Assert.Contains(GameRoom.CurrentRoom.DisconnectedPlayers, p => p.ID == 77);
+        Assert.Null(JoinAsOther(78, out code));
+        Assert.Equal(-7, code);
+
+        MultiplayerHelper.Disconnect();
+        Assert.False(MultiplayerHelper.IsInRoom);
+        MultiplayerHelper.GetRoomList();
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Count == 0, 5f));
+    }
+
+    [Fact]
+    public void ChatMessagesGoBothWays()
+    {
+        ChatClient chat = new GameObject("Chat").AddComponent<ChatClient>();
+        chat.SetUserData("room1", new JsonObject { { "device", "dev1" } });
+        Assert.True(EngineLoop.RunUntil(() => chat.IsPlayerOnline("room1", "dev1"), 5f));
+
+        using TcpClient other = new TcpClient("127.0.0.1", Server.ChatPort);
+        StreamReader reader = new StreamReader(other.GetStream(), Encoding.UTF8);
+        other.GetStream().ReadTimeout = 5000;
+        byte[] frames = Encoding.UTF8.GetBytes("{\"room\":\"room1\",\"message\":{\"command\":\"PROP\",\"device\":\"dev2\"}}\n{\"room\":\"room1\",\"message\":{\"text\":\"hi\"}}\n");
+        other.GetStream().Write(frames, 0, frames.Length);
+        Assert.True(EngineLoop.RunUntil(() => chat.IsPlayerOnline("room1", "dev2") && chat.GetMessages("room1").Count == 1, 5f));
+        Assert.Equal("hi", chat.GetMessages("room1")[0].MessageJson.GetString("text", null));
+
+        chat.SendChatMessage(new ChatMessage("room1", new JsonObject { { "text", "hello" } }));
+        string line;
+        while ((line = reader.ReadLine()) != null && !line.Contains("hello")) { }
+        Assert.Contains("\"room\":\"room1\"", line);
+
+        chat.LeaveRoom("room1");
+        while ((line = reader.ReadLine()) != null && !line.Contains("INFO")) { }
+        Assert.DoesNotContain("dev1", line);
+        Assert.Contains("dev2", line);
+    }
+
+    [Theory]
+    [InlineData("{\"open\":false}", 8, "CANNOT_JOIN_ROOM_REASON6")]
+    [InlineData("{}", 1, "CANNOT_JOIN_ROOM_REASON4")]
+    public void ARefusedJoinShowsWhyAndLeavesNoRoom(string roomData, int maxPlayers, string reason)
+    {
+        LoadMainMenu();
+        ClientWebSocket master = JoinAsOther(77, out int code, maxPlayers);
+        Send(master, 1, roomData);
+        Assert.True(Received(master, 1, "\u0001"));
+
+        MultiplayerHelper.JoinRoom("us", "lobby");
+        Assert.True(EngineLoop.RunUntil(() => PopupController.Instance.IsOpen, 10f));
+        Assert.Equal(I2.Loc.ScriptLocalization.Get(reason), PopupController.Instance.Content);
+        Assert.False(MultiplayerHelper.IsInRoom || MultiplayerHelper.IsJoiningRoom);
+    }
+
+    [Fact]
+    public void TestBotLogsInAndMatchmakesIntoARace()
+    {
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        EngineLoop.RegisterScene(Singleton.mainmenuScene, () =>
+        {
+            GameObject menu = new GameObject("MainMenu");
+            menu.SetActive(false);
+            menu.AddComponent<MenuStateController>();
+            AddCarsAndLeagues(menu);
+            menu.SetActive(true);
+        });
+        EngineLoop.RegisterScene("track1", () => { });
+        InitScene.Load();
+        EngineLoop.Step();
+        // The init scene's level list holds the track.
+        Level track = new Level { SceneName = "track1" };
+        LevelManager.Instance.levels.Add(track);
+        ((Dictionary<string, Level>)typeof(LevelManager).GetField("levelsDict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LevelManager.Instance))["track1"] = track;
+        // What the "testclient" argument makes CommandLineHelper start.
+        UnityEngine.Object.Instantiate(UnityEngine.Object.FindObjectOfType<CommandLineHelper>().botClient);
+
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom, 30f));
+        Assert.True(MyPlayer.Me.Metadata.GetBool("isBot", false));
+        Assert.Equal(MatchmakingHelper.Instance.GameId, GameRoom.CurrentRoom.ID);
+        Assert.True(EngineLoop.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "track1", 10f));
+        Assert.Equal(GameManager.RaceType.RACINGLEAGUE, GameManager.GlobalSettings.raceType);
+    }
+
+    [Fact]
+    public void TheTestClientArgumentStartsTheBot()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Example.dll testclient --seconds 1") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        using var process = System.Diagnostics.Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Contains("MultiplayerTestClient: set Backend.UseTestDeviceID = true", output);
+        Assert.Contains("Using test device id!", output);
+    }
+}
