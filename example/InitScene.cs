@@ -21,7 +21,6 @@ public static class InitScene
         singletons.AddComponent<ExperienceManager>();
         singletons.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
         singletons.AddComponent<PopupController>();
-        singletons.AddComponent<InfocNativeUtil>();
         singletons.AddComponent<CurrencyManager>();
         // Reads the project's layer numbers into LayerHelper's statics for the cars' ground and collision masks.
         singletons.AddComponent<LayerHelper>();
