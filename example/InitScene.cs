@@ -17,7 +17,12 @@ public static class InitScene
         singletons.AddComponent<AsyncSceneManager>();
         singletons.AddComponent<CommandLineHelper>().botClient = EngineLoop.CreatePrefab("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         singletons.AddComponent<UnityThreadDispatcher>();
-        singletons.AddComponent<LocalDataManager>();
+        // The item and resource tables, as their assets hold them (parsed from the JSON tables in Resources).
+        LocalDataManager tables = singletons.AddComponent<LocalDataManager>();
+        tables.itemDataList = ScriptableObject.CreateInstance<ItemDataList>();
+        tables.itemDataList.ParseRawManual(Resources.Load<TextAsset>("ItemData").text);
+        tables.resourceDataList = ScriptableObject.CreateInstance<ResourceDataList>();
+        tables.resourceDataList.ParseRawManual(Resources.Load<TextAsset>("ResourceData").text);
         singletons.AddComponent<ExperienceManager>();
         // The leagues, with thresholds until the shared config's "leagueLimits" replace them.
         LeagueManager leagues = singletons.AddComponent<LeagueManager>();

@@ -31,6 +31,8 @@ public class CloudPlayerPrefs
     public bool IsShared { get; private set; }
 
     private JsonObject data = new JsonObject();
+    /// <summary>The shared configuration the game ships (Resources "SharedConfig"): what a key holds until the server's sets it.</summary>
+    private JsonObject defaults = new JsonObject();
     private int version;
 
     private string PrefsKey { get { return IsShared ? "CloudPlayerPrefs_shared" : "CloudPlayerPrefs"; } }
@@ -38,6 +40,8 @@ public class CloudPlayerPrefs
     private CloudPlayerPrefs(bool shared)
     {
         IsShared = shared;
+        TextAsset bundled = shared ? Resources.Load<TextAsset>("SharedConfig") : null;
+        if (bundled != null) defaults = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(bundled.text);
         SetJson(PlayerPrefs.GetString(PrefsKey, string.Empty));
         version = PlayerPrefs.GetInt(PrefsKey + "_version", 0);
     }
@@ -57,10 +61,15 @@ public class CloudPlayerPrefs
         }
     }
 
+    private bool TryGet(string key, out object value)
+    {
+        return data.TryGetValue(key, out value) || defaults.TryGetValue(key, out value);
+    }
+
     public int GetInt(string key, int def)
     {
         object value;
-        if (!data.TryGetValue(key, out value) || value == null) return def;
+        if (!TryGet(key, out value) || value == null) return def;
         try
         {
             return Convert.ToInt32(value);
@@ -74,7 +83,7 @@ public class CloudPlayerPrefs
     public float GetFloat(string key, float def)
     {
         object value;
-        if (!data.TryGetValue(key, out value) || value == null) return def;
+        if (!TryGet(key, out value) || value == null) return def;
         try
         {
             return Convert.ToSingle(value, System.Globalization.CultureInfo.InvariantCulture);
@@ -88,7 +97,7 @@ public class CloudPlayerPrefs
     public string GetString(string key, string def)
     {
         object value;
-        if (!data.TryGetValue(key, out value) || value == null) return def;
+        if (!TryGet(key, out value) || value == null) return def;
         return value.ToString();
     }
 
@@ -96,7 +105,7 @@ public class CloudPlayerPrefs
     public JsonObject GetJson(string key)
     {
         object value;
-        if (data.TryGetValue(key, out value) && value is JsonObject json) return json;
+        if (TryGet(key, out value) && value is JsonObject json) return json;
         return new JsonObject();
     }
 
@@ -105,7 +114,7 @@ public class CloudPlayerPrefs
     {
         var list = new List<ObscuredInt>();
         object value;
-        if (data.TryGetValue(key, out value) && value is JsonArray array)
+        if (TryGet(key, out value) && value is JsonArray array)
         {
             foreach (var item in array) list.Add(Convert.ToInt32(item));
         }
@@ -116,7 +125,7 @@ public class CloudPlayerPrefs
     {
         var list = new List<ObscuredString>();
         object value;
-        if (data.TryGetValue(key, out value) && value is JsonArray array)
+        if (TryGet(key, out value) && value is JsonArray array)
         {
             foreach (var item in array) list.Add(item == null ? null : item.ToString());
         }

@@ -115,17 +115,17 @@ public class InappItemHelper : MonoBehaviour
                         {
                             if (!result.success)
                             {
-                                if (OnCoinConversion != null)
-                                {
-                                    OnCoinConversion(price, reward);
-                                }
-
                                 PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("ERROR_GENERIC"), null, true, true);
 
                                 Debug.LogError(result.json.ToString());
                             }
                             else
                             {
+                                if (OnCoinConversion != null)
+                                {
+                                    OnCoinConversion(price, reward);
+                                }
+
                                 SoundManager.Instance.PlaySound("PURCHASE");
                             }
                         });

@@ -86,14 +86,14 @@ public class SpecialOfferCacheController
     }
 
     /// <summary>
-    /// Steps one arena level down and wraps to maxArenaLevel below 2. For example, 5 gives 4, and 2
+    /// Steps one arena level down and wraps to maxArenaLevel below 1. For example, 5 gives 4, and 1
     /// gives maxArenaLevel.
     /// </summary>
     private SpecialOfferInfo GetNextSpecialOfferInfo(int arenaLevel, int maxArenaLevel)
     {
         int index = arenaLevel;//当前竞技等级
         index = index - 1;   //上一等级
-        if (index < 2) index = maxArenaLevel;
+        if (index < 1) index = maxArenaLevel;
         return LocalDataManager.Instance.GetSpecialOfferInfoByArenaLevel(index);
     }
 
@@ -172,9 +172,8 @@ public class SpecialOfferCacheController
 
                 }
                 _specialOfferCache.OnReset(_specialOfferInfoInCurrentStage.id, specialOfferInfo);
-                // The reset cache is checked again. This stops once its new reopen time is in the
-                // future.
-                CheckSpecialOfferCache();
+                // The reset cache is checked again at the next query (with intervals of 0 it is
+                // useless at once, so checking it here again would never end).
             }
             else
             {

@@ -1,0 +1,137 @@
+using System;
+using System.Reflection;
+using SimpleJson;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Purchasing;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>Jobs D1, D5 and D6: the shop entry, special-offer packs, the data tables.</summary>
+public class ShopTests : ServerTest
+{
+    public ShopTests()
+    {
+        PlayerPrefs.DeleteAll();
+        foreach (string name in new[] { "_instance", "_sharedInstance" })
+            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
+            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        AccountHelper.OnRealLogin = false;
+        AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
+        AccountHelper.CurLoggedID = string.Empty;
+        Backend.HasLoggedIn = false;
+        InappItemHelper.OnCoinConversion = null;
+        PurchasingStandIn.Reset();
+    }
+
+    /// <summary>The start: the init scene with Backend pointed at the server; with a device save (economy) the login is the device's.</summary>
+    private void Boot(string economy = null, string config = "")
+    {
+        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{\"coinConversion_price\":10,\"coinConversion_reward\":1000,\"keyConversionTimed_reward\":30" + config + "}");
+        if (economy != null)
+        {
+            SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
+            SystemSafety.SetValue("Key_Sync_Offline", true);
+        }
+        InitScene.ServerUrl = Server.Url;
+        InitScene.Register();
+        InitScene.Load();
+        Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && !HttpHelper.Instance.HasActiveRequests() && !SceneManager.GetSceneByName(Singleton.initScene).isLoaded, 10f));
+    }
+
+    /// <summary>A shop button as its prefab holds it.</summary>
+    private static InappItemHelper ShopItem(string id, bool realMoney)
+    {
+        var go = new GameObject(id, typeof(Button), typeof(ButtonHelper), typeof(Image));
+        go.SetActive(false);
+        InappItemHelper item = go.AddComponent<InappItemHelper>();
+        item.itemId = id;
+        item.isRealMoney = realMoney;
+        item.fakeNonConsumable = true;
+        item.receiveCurrency = CurrencyManager.CurrencyType.SOFT;
+        item.alreadyPurchasedState = new ButtonState();
+        item.titleText = new GameObject("Title").AddComponent<TextMeshProUGUI>();
+        item.priceText = new GameObject("Price").AddComponent<TextMeshProUGUI>();
+        item.itemImage = go.GetComponent<Image>();
+        go.SetActive(true);
+        return item;
+    }
+
+    private static JsonObject Saved()
+    {
+        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
+    }
+
+    [Fact]
+    public void DiamondPricedItemConvertsAndTheKeyLabelShowsMinutes()
+    {
+        Boot("{\"coins\":5,\"diamonds\":15}");
+        InappItemHelper item = ShopItem("coinConversion", false);
+        int[] converted = null;
+        InappItemHelper.OnCoinConversion = (price, reward) => converted = new[] { price, reward };
+        EngineLoop.Step();
+        Assert.Equal("10", item.priceText.text);
+
+        item.TryPurchase();
+        PopupController.Instance.OnOkButton();
+        Assert.True(EngineLoop.RunUntil(() => converted != null, 5f));
+        Assert.Equal(new[] { 10, 1000 }, converted);
+        Assert.Equal(1005, EconomyHelper.LatestResponse.GetInt("coins"));
+        Assert.Equal(5, Saved().GetInt("diamonds"));
+
+        // Short of diamonds: no conversion.
+        converted = null;
+        item.TryPurchase();
+        PopupController.Instance.OnOkButton();
+        EngineLoop.RunFor(0.5f);
+        Assert.Null(converted);
+        Assert.Equal(5, Saved().GetInt("diamonds"));
+
+        var keys = new GameObject("Keys", typeof(TextMeshProUGUI));
+        keys.SetActive(false);
+        keys.AddComponent<KeyIAPHelper>().text = keys.GetComponent<TextMeshProUGUI>();
+        keys.SetActive(true);
+        Assert.Equal("30 min", keys.GetComponent<TextMeshProUGUI>().text);
+    }
+
+    [Fact]
+    public void RealMoneyItemIsLeftUnpaidByTheStoreThenAPaidOneIsGrantedOnce()
+    {
+        Server.EconomyConfig["bundlepack2_reward"] = 300;
+        Boot();
+        InappItemHelper item = ShopItem("bundlepack2", true);
+        Assert.True(EngineLoop.RunUntil(() => InappHelper.Instance.IsInitialized, 2f));
+        EngineLoop.Step();
+        Assert.Equal(PurchasingStandIn.PriceString, item.priceText.text);
+        Assert.True(item.GetComponent<Button>().interactable);
+        var purchases = new System.Collections.Generic.List<bool>();
+        Action<Product, bool> listen = (product, success) => purchases.Add(success);
+        InappHelper.OnPurchase += listen;
+        try
+        {
+            item.TryPurchase();
+            Assert.True(EngineLoop.RunUntil(() => purchases.Count == 1, 5f));
+            Assert.False(purchases[0]);
+            Assert.False(InappItemHelper.CheckIfPurchased("bundlepack2"));
+            Assert.Equal(0, EconomyHelper.LatestResponse.GetInt("diamonds"));
+
+            PurchasingStandIn.SucceedNextPurchase();
+            item.TryPurchase();
+            Assert.True(EngineLoop.RunUntil(() => purchases.Count == 2, 5f));
+            Assert.True(purchases[1]);
+            Assert.True(InappItemHelper.CheckIfPurchased("bundlepack2"));
+            Assert.Equal(300, EconomyHelper.LatestResponse.GetInt("diamonds"));
+            Assert.Empty(PurchasingStandIn.PendingPurchases);
+            EngineLoop.Step();
+            Assert.Equal("SOLD_OUT", item.priceText.text);
+            Assert.False(item.GetComponent<Button>().interactable);
+        }
+        finally
+        {
+            InappHelper.OnPurchase -= listen;
+        }
+    }
+}
