@@ -134,4 +134,44 @@ public class ShopTests : ServerTest
             InappHelper.OnPurchase -= listen;
         }
     }
+
+    [Fact]
+    public void TablesFillARewardItemAndLockContentByLevel()
+    {
+        Boot("{\"xp\":{\"level\":2}}", ",\"contentUnlock\":{\"multiplayer\":{\"level\":3},\"friends\":{\"level\":2}}");
+        Assert.Equal("arctic_arena_gift", LocalDataManager.Instance.GetSpecialOfferInfoByCup(0).productId);
+        Assert.Equal(2, LocalDataManager.Instance.GetChestInfoById(1).GetPartsInfosByPartsPool().Count);
+
+        var go = new GameObject("Reward");
+        UIRewardItem reward = go.AddComponent<UIRewardItem>();
+        reward.name1Text = go.AddComponent<Text>();
+        reward.name2Obj = new GameObject("Name2");
+        reward.name2Text = reward.name2Obj.AddComponent<Text>();
+        reward.name3Obj = new GameObject("Name3");
+        reward.name3Text = reward.name3Obj.AddComponent<Text>();
+        reward.itemIcon = new GameObject("Icon").AddComponent<Image>();
+        ItemData skin = LocalDataManager.Instance.GetItemDataById(3);
+        reward.OnInitialized(skin);
+        Assert.Equal(new[] { "SKIN", "1.Mini" }, new[] { reward.name1Text.text, reward.name2Text.text });
+        Assert.True(reward.name2Obj.activeSelf);
+        Assert.False(reward.name3Obj.activeSelf);
+        Assert.Equal("skin", reward.itemIcon.overrideSprite.name);
+        string car = null, skinId = null;
+        skin.GetItemValueByType(ref car, ref skinId);
+        Assert.Equal(("1.Mini", "1"), (car, skinId));
+
+        foreach (var (content, locked) in new[] { ("multiplayer", true), ("friends", false) })
+        {
+            var lockGo = new GameObject(content, typeof(TextMeshProUGUI));
+            lockGo.SetActive(false);
+            ContentLocker locker = lockGo.AddComponent<ContentLocker>();
+            locker.contentKey = content;
+            locker.localizationKey = "UNLOCKS_AT {0}";
+            locker.lockRoot = new GameObject("Lock");
+            locker.text = lockGo.GetComponent<TextMeshProUGUI>();
+            lockGo.SetActive(true);
+            Assert.Equal(locked, locker.lockRoot.activeSelf);
+            Assert.Equal("UNLOCKS_AT <color=green>LEVEL " + (locked ? 3 : 2) + "</color>", locker.text.text);
+        }
+    }
 }
