@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using SimpleJson;
 using TMPro;
@@ -25,6 +26,7 @@ public class ShopTests : ServerTest
         Backend.HasLoggedIn = false;
         InappItemHelper.OnCoinConversion = null;
         PurchasingStandIn.Reset();
+        RaceRewardsMenuController.openState = RewardState.Race;
     }
 
     /// <summary>The start: the init scene with Backend pointed at the server; with a device save (economy) the login is the device's.</summary>
@@ -173,5 +175,51 @@ public class ShopTests : ServerTest
             Assert.Equal(locked, locker.lockRoot.activeSelf);
             Assert.Equal("UNLOCKS_AT <color=green>LEVEL " + (locked ? 3 : 2) + "</color>", locker.text.text);
         }
+    }
+
+    [Fact]
+    public void ABoughtSpecialOfferPackGivesItsCoinsDiamondsAndChest()
+    {
+        Boot();
+        Assert.True(EngineLoop.RunUntil(() => ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer) != null, 5f));
+        SpecialOfferActivity offer = ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer);
+        // A new player (0 trophies) is offered the first arena's pack, and the offer is kept on the device.
+        Assert.True(offer.SpecialOfferCacheController.IsSpecialOfferShow());
+        Assert.Equal("arctic_arena_gift", offer.SpecialOfferCacheController.SpecialOfferCache.SpecialOfferInfo.productId);
+        Assert.Equal(1, ActivityManager.Instance.GetSpecialOfferCache().ToJson().GetInt("id"));
+        new GameObject("Menus").AddComponent<MenuStateController>();
+        JsonObject before = Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetJson("economy");
+
+        PurchasingStandIn.SucceedNextPurchase();
+        ShopItem("arctic_arena_gift", true);
+        Assert.True(EngineLoop.RunUntil(() => InappHelper.Instance.IsInitialized, 2f));
+        Component.FindObjectOfType<InappItemHelper>().TryPurchase();
+        Assert.True(EngineLoop.RunUntil(() => RaceRewardsMenuController.openState == RewardState.SpecialOffer, 5f));
+
+        Assert.True(MenuStateController.Instance.isOpen(MenuState.REWARDS));
+        JsonObject eco = Saved();
+        Assert.Equal(before.GetInt("coins") + 2000, eco.GetInt("coins"));
+        Assert.Equal(before.GetInt("diamonds") + 50, eco.GetInt("diamonds"));
+        JsonObject chest = (JsonObject)eco.GetArray("chests")[eco.GetArray("chests").Count - 1];
+        Assert.Equal("specialoffer", chest.GetString("source"));
+        Assert.Equal(2, chest.GetArray("parts").Cast<JsonObject>().Count(part => part.GetString("car") == "1.Mini"));
+        Assert.Equal(new[] { 1 }, Server.Players.Values.Single().PacksBought);
+        // The next activities reply has the pack bought: the offer closes no later than its window.
+        Assert.True(EngineLoop.RunUntil(() => !HttpHelper.Instance.HasActiveRequests(), 5f));
+        offer = ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer);
+        Assert.True(offer.SpecialOfferCacheController.SpecialOfferCache.IsBuy);
+    }
+
+    /// <summary>Offers that once never ended: a window of 0 s (no miss interval), and the only unbought pack at arena level 1.</summary>
+    [Theory]
+    [InlineData("\"1\":{\"id\":1,\"arenaLevel\":1,\"cupRange\":\"0_99\",\"productId\":\"arctic_arena_gift\"}", "[]", 1, false)]
+    [InlineData("\"1\":{\"id\":1,\"arenaLevel\":1,\"cupRange\":\"500_599\",\"purchaseInterval\":60},\"2\":{\"id\":2,\"arenaLevel\":2,\"cupRange\":\"0_99\",\"purchaseInterval\":60}", "[2]", 1, true)]
+    public void AnOfferIsChosenWithoutLoopingForEver(string packs, string records, int offered, bool shown)
+    {
+        Boot("{\"coins\":0}", ",\"SuperDiscountPackTable\":{" + packs + "}");
+        var offer = new SpecialOfferActivity();
+        offer.Parse(("{\"id\":3,\"Records\":" + records + "}").ToJson());
+        Assert.Equal(shown, offer.SpecialOfferCacheController.IsSpecialOfferShow());
+        Assert.Equal(offered, ActivityManager.Instance.GetSpecialOfferCache().ToJson().GetInt("id"));
     }
 }
