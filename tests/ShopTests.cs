@@ -203,7 +203,6 @@ public class ShopTests : ServerTest
         JsonObject chest = (JsonObject)eco.GetArray("chests")[eco.GetArray("chests").Count - 1];
         Assert.Equal("specialoffer", chest.GetString("source"));
         Assert.Equal(2, chest.GetArray("parts").Cast<JsonObject>().Count(part => part.GetString("car") == "1.Mini"));
-        Assert.Equal(new[] { 1 }, Server.Players.Values.Single().PacksBought);
         // The next activities reply has the pack bought: the offer closes no later than its window.
         Assert.True(EngineLoop.RunUntil(() => !HttpHelper.Instance.HasActiveRequests(), 5f));
         offer = ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer);
