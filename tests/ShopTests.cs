@@ -100,7 +100,7 @@ public class ShopTests : ServerTest
     }
 
     [Fact]
-    public void RealMoneyItemIsLeftUnpaidByTheStoreThenAPaidOneIsGrantedOnce()
+    public void RealMoneyItemIsLeftUnpaidByTheStoreAndAPaidOneIsGranted()
     {
         Server.EconomyConfig["bundlepack2_reward"] = 300;
         Boot();
