@@ -38,7 +38,7 @@ public class ActivityTests : ServerTest
 
     private static ActivityManager Manager { get { return ActivityManager.Instance; } }
 
-    /// <summary>The start: the init scene logs in on the server; then the main menu, and the item tables the rewards name.</summary>
+    /// <summary>The start: the init scene logs in on the server; then the main menu.</summary>
     private PlayerRecord Boot()
     {
         InitScene.ServerUrl = Server.Url;
@@ -48,12 +48,6 @@ public class ActivityTests : ServerTest
         Assert.NotNull(Manager.GetActivityInfoByType<SignInActivity>(ActivityType.SignIn));
         new GameObject("MainMenu").AddComponent<MenuStateController>();
         new GameObject("SubMenus").AddComponent<SubMenuStateController>();
-        LocalDataManager.Instance.itemDataList = ScriptableObject.CreateInstance<ItemDataList>();
-        LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 1, resourcesId = 1, itemType = ItemType.Diamond, itemValue = "100", nameId1 = "DIAMONDS" });
-        LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 2, resourcesId = 1, itemType = ItemType.Key, itemValue = "60", nameId1 = "KEYS" });
-        LocalDataManager.Instance.itemDataList.dataList.Add(new ItemData { id = 3, resourcesId = 1, itemType = ItemType.CarSkin, itemValue = "1.Mini#1", nameId1 = "SKIN" });
-        LocalDataManager.Instance.resourceDataList = ScriptableObject.CreateInstance<ResourceDataList>();
-        LocalDataManager.Instance.resourceDataList.dataList.Add(new ResourceData { id = 1, path = "icon" });
         return Server.Players.Values.Single();
     }
 
