@@ -15,12 +15,10 @@ public class AccountTests : ServerTest
 {
     public AccountTests()
     {
-        PlayerPrefs.DeleteAll();
         AccountHelper.OnRealLogin = true;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.CurLoggedID = string.Empty;
         Backend.AccountStates = AccountState.Normal;
-        Backend.HasLoggedIn = false;
         FBStandIn.Reset();
         SocialStandIn.Reset();
     }
@@ -29,21 +27,6 @@ public class AccountTests : ServerTest
     {
         InitScene.ServerUrl = null;
         base.Dispose();
-    }
-
-    /// <summary>What the init scene's persistent objects give the backend: Backend pointed at the server, and its helpers.</summary>
-    protected Backend Host(string serverUrl = null)
-    {
-        GameObject go = new GameObject("Backend");
-        go.SetActive(false);
-        go.AddComponent<UnityThreadDispatcher>();
-        go.AddComponent<LocalDataManager>();
-        go.AddComponent<ExperienceManager>();
-        go.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
-        go.AddComponent<PopupController>();
-        go.AddComponent<Backend>().ServerUrl = serverUrl ?? Server.Url;
-        go.SetActive(true);
-        return Backend.Instance;
     }
 
     protected bool LogIn(Backend backend)

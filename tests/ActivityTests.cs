@@ -14,17 +14,10 @@ public class ActivityTests : ServerTest
 {
     public ActivityTests()
     {
-        PlayerPrefs.DeleteAll();
-        foreach (string name in new[] { "_instance", "_sharedInstance" })
-            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
-            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         AccountHelper.OnRealLogin = true;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.CurLoggedID = string.Empty;
         Backend.AccountStates = AccountState.Normal;
-        Backend.HasLoggedIn = false;
         PurchasingStandIn.Reset();
         // The shared config: activities open from level 1 (a new player's).
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{\"ActivityOpeningLevel_Pay\":1,\"ActivityOpeningLevel_FootBall\":1}");

@@ -25,14 +25,7 @@ public class ChestTests : ServerTest
 
     public ChestTests()
     {
-        PlayerPrefs.DeleteAll();
-        foreach (string name in new[] { "_instance", "_sharedInstance" })
-            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
-            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         AccountHelper.OnRealLogin = false;
-        Backend.HasLoggedIn = false;
         EngineLoop.RealTime = true;
     }
 

@@ -16,16 +16,9 @@ public class EconomyTests : ServerTest
 
     public EconomyTests()
     {
-        PlayerPrefs.DeleteAll();
-        foreach (string name in new[] { "_instance", "_sharedInstance" })
-            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
-            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         AccountHelper.OnRealLogin = false;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.CurLoggedID = string.Empty;
-        Backend.HasLoggedIn = false;
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Cars + ",\"coinConversion_price\":10,\"coinConversion_reward\":1000,"
             + "\"keyConversion_price\":5,\"keyConversion_reward\":3,\"keyConversionTimed_price\":7,\"keyConversionTimed_reward\":30,\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
             + "\"careerChestsNew01\":[\"{\\\"coins\\\":100}\"],\"careerSpecialChestsNew01\":[\"{\\\"diamonds\\\":5}\"],\"careerExperience\":60,\"levelExperience\":[50,200]}");

@@ -20,6 +20,14 @@ public abstract class EngineTest : IDisposable
         EngineLoop.Reset();
         typeof(SingletonInstanceController).GetField("init", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         SplashMenuController.initFade = false;
+        // No saved player, cloud values, economy cache or login.
+        PlayerPrefs.DeleteAll();
+        foreach (string name in new[] { "_instance", "_sharedInstance" })
+            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
+            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Backend.HasLoggedIn = false;
         // Utils' clock counts on from the player's start, which a reset player starts again.
         typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
     }

@@ -33,14 +33,7 @@ public class MenuTests : ServerTest
 
     public MenuTests()
     {
-        PlayerPrefs.DeleteAll();
-        foreach (string name in new[] { "_instance", "_sharedInstance" })
-            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
-            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         AccountHelper.OnRealLogin = false;
-        Backend.HasLoggedIn = false;
         MenuStateController.ResetMenu();
         CupMenuController.SelectedCup = 0;
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };

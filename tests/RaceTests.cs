@@ -18,7 +18,6 @@ public class RaceTests : EngineTest
         typeof(GameManager).GetProperty("currentCupTrack").SetValue(null, null);
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
         GameRoom.CurrentRoom = null;
-        PlayerPrefs.DeleteAll();
         EngineLoop.OnLog += OnLog;
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using GameServer;
+using UnityEngine;
 
 /// <summary>A test with the stand-in game server running on a free loopback port for the test's length.</summary>
 public abstract class ServerTest : EngineTest
@@ -18,6 +19,25 @@ public abstract class ServerTest : EngineTest
     {
         Environment.SetEnvironmentVariable("http_proxy", Server.Url);
         setenv("http_proxy", Server.Url, 1);
+    }
+
+    /// <summary>
+    /// What the init scene's persistent objects give the backend: Backend pointed at the server, and its
+    /// helpers (more, added before they wake, for the test's own screens).
+    /// </summary>
+    protected Backend Host(string serverUrl = null, Action<GameObject> more = null)
+    {
+        GameObject go = new GameObject("Backend");
+        go.SetActive(false);
+        go.AddComponent<UnityThreadDispatcher>();
+        go.AddComponent<LocalDataManager>();
+        go.AddComponent<ExperienceManager>();
+        go.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
+        go.AddComponent<PopupController>();
+        more?.Invoke(go);
+        go.AddComponent<Backend>().ServerUrl = serverUrl ?? Server.Url;
+        go.SetActive(true);
+        return Backend.Instance;
     }
 
     public override void Dispose()

@@ -14,16 +14,9 @@ public class ShopTests : ServerTest
 {
     public ShopTests()
     {
-        PlayerPrefs.DeleteAll();
-        foreach (string name in new[] { "_instance", "_sharedInstance" })
-            typeof(CloudPlayerPrefs).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (Type single in new[] { typeof(Singleton<NetCheckCommand>), typeof(Singleton<NetCacheDataManager>) })
-            single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         AccountHelper.OnRealLogin = false;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.CurLoggedID = string.Empty;
-        Backend.HasLoggedIn = false;
         InappItemHelper.OnCoinConversion = null;
         PurchasingStandIn.Reset();
         RaceRewardsMenuController.openState = RewardState.Race;

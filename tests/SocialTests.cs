@@ -15,7 +15,6 @@ public class SocialTests : ServerTest
 {
     public SocialTests()
     {
-        PlayerPrefs.DeleteAll();
         AccountHelper.OnRealLogin = true;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         SocialStandIn.Reset();
@@ -34,20 +33,10 @@ public class SocialTests : ServerTest
         base.Dispose();
     }
 
-    /// <summary>The init scene's persistent objects that the backend needs, Backend pointed at the server.</summary>
+    /// <summary>The init scene's persistent objects that the backend needs, with the toast sub-menu.</summary>
     private Backend Host(string serverUrl = null)
     {
-        GameObject go = new GameObject("Backend");
-        go.SetActive(false);
-        go.AddComponent<UnityThreadDispatcher>();
-        go.AddComponent<LocalDataManager>();
-        go.AddComponent<ExperienceManager>();
-        go.AddComponent<LevelManager>().careerCup = ScriptableObject.CreateInstance<CupDef>();
-        go.AddComponent<PopupController>();
-        go.AddComponent<SubMenuStateController>().subMenus.Add(new SubMenuStateController.SubMenu { state = SubMenuState.TOAST, root = new GameObject("Toast") });
-        go.AddComponent<Backend>().ServerUrl = serverUrl ?? Server.Url;
-        go.SetActive(true);
-        return Backend.Instance;
+        return Host(serverUrl, go => go.AddComponent<SubMenuStateController>().subMenus.Add(new SubMenuStateController.SubMenu { state = SubMenuState.TOAST, root = new GameObject("Toast") }));
     }
 
     /// <summary>Logs the device in and waits for the reply (and what the login sends after it).</summary>
