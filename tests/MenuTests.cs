@@ -417,36 +417,11 @@ public class MenuTests : ServerTest
         Assert.Equal("\"muscle_gold\",\n", File.ReadAllText(Path.Combine(folder, "Assets", "rareskins.txt")));
     }
 
-    private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
-
-    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
-    private ClientWebSocket JoinAsOther(int userId, string device)
+    private RoomClient JoinAsOther(int userId, string device)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"" + device + "\",\"userId\":" + userId + "}") };
-        request.Headers.Host = new Uri(GameConfig.GetHttpUrl("us")).Host;
-        Assert.Equal(0, (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"]);
-        var socket = new ClientWebSocket();
-        socket.Options.Proxy = null;
-        socket.ConnectAsync(new Uri("ws://127.0.0.1:" + Server.Port + "/?userId=" + userId), CancellationToken.None).Wait();
-        Send(socket, 6, "");
-        return socket;
-    }
-
-    private static void Send(ClientWebSocket socket, short code, string text)
-    {
-        byte[] frame = BitConverter.GetBytes(code).Concat(Encoding.UTF8.GetBytes(text)).ToArray();
-        socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
-    }
-
-    /// <summary>Whether a frame with this code and text comes to the socket within 5 s.</summary>
-    private static bool Received(ClientWebSocket socket, short code, string text)
-    {
-        var buffer = new byte[65536];
-        while (true)
-        {
-            var read = socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token).Result;
-            if (BitConverter.ToInt16(buffer, 0) == code && Encoding.UTF8.GetString(buffer, 2, read.Count - 2).Contains(text)) return true;
-        }
+        RoomClient client = RoomClient.Join(Server, userId, device, out int code);
+        Assert.Equal(0, code);
+        return client;
     }
 
     private CustomRacePlayerItem Row(string name)
@@ -467,9 +442,9 @@ public class MenuTests : ServerTest
         EngineLoop.Step();
         Assert.Equal("Laps:\n<size=30>3</size>", lobby.customSettingsButton.lapCount.text);
 
-        ClientWebSocket ann = JoinAsOther(77, "devA"), bob = JoinAsOther(78, "devB");
-        Send(ann, 3, "{\"username\":\"<color=red>[X]</color>Ann\",\"device\":\"devA\"}");
-        Send(bob, 3, "{\"username\":\"Bob\",\"device\":\"devB\"}");
+        RoomClient ann = JoinAsOther(77, "devA"), bob = JoinAsOther(78, "devB");
+        ann.Send(3, "{\"username\":\"<color=red>[X]</color>Ann\",\"device\":\"devA\"}");
+        bob.Send(3, "{\"username\":\"Bob\",\"device\":\"devB\"}");
         Assert.True(EngineLoop.RunUntil(() => Row("Ann") != null && Row("Bob") != null, 5f));
         Assert.True(lobby.items[0].homeOwnerImage.gameObject.activeSelf && lobby.items[0].ownImage.activeSelf && !lobby.items[0].kickObject.activeSelf);
         Assert.Equal("<color=red>[X]</color>", Row("Ann").tag.text);
@@ -480,7 +455,7 @@ public class MenuTests : ServerTest
         // The master kicks Bob: confirm, and the room tells Bob.
         Row("Bob").kickButton.onClick.Invoke();
         PopupController.Instance.OnOkButton();
-        Assert.True(Received(bob, 2, "\"kicked\":[78]"));
+        Assert.True(bob.Received(2, "\"kicked\":[78]"));
         bob.Abort();
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 2, 5f));
 
@@ -489,7 +464,7 @@ public class MenuTests : ServerTest
         Assert.Equal(Enumerable.Range(1, 5).Select(i => "ROOM_WORDS" + i), lobby.chatPanel.GetComponentsInChildren<CustomRaceQuickLanaguageItem>().Select(p => p.qucikLanaguageText.text));
 
         // Both ready: the countdown runs, then the race starts on the room's track.
-        Send(ann, 3, "{\"username\":\"Ann\",\"device\":\"devA\",\"isReadyCustomRace\":true}");
+        ann.Send(3, "{\"username\":\"Ann\",\"device\":\"devA\",\"isReadyCustomRace\":true}");
         Assert.True(EngineLoop.RunUntil(() => Row("Ann") != null && Row("Ann").readyIcon.activeSelf, 5f));
         Assert.Equal(0f, CustomRaceHelper.Instance.StartGameTimer);
         lobby.OnReadyButton();
@@ -510,9 +485,9 @@ public class MenuTests : ServerTest
     {
         Boot("{}");
         // Ann's room: she is its master, with her track, laps and password, and ready.
-        ClientWebSocket ann = JoinAsOther(77, "devA");
-        Send(ann, 1, "{\"name\":\"Ann's room\",\"maxPlayers\":6,\"scene\":\"track4\",\"isRandom\":false,\"laps\":5,\"password\":\"abc\"}");
-        Send(ann, 3, "{\"username\":\"Ann\",\"device\":\"devA\",\"isReadyCustomRace\":true}");
+        RoomClient ann = JoinAsOther(77, "devA");
+        ann.Send(1, "{\"name\":\"Ann's room\",\"maxPlayers\":6,\"scene\":\"track4\",\"isRandom\":false,\"laps\":5,\"password\":\"abc\"}");
+        ann.Send(3, "{\"username\":\"Ann\",\"device\":\"devA\",\"isReadyCustomRace\":true}");
         MultiplayerHelper.JoinRoom("us", "lobby");
         Assert.True(EngineLoop.RunUntil(() => Row("Ann") != null && Row("Ann").readyIcon.activeSelf && GameRoom.CurrentRoom.Metadata.ContainsKey("scene"), 10f));
         EngineLoop.Step();

@@ -16,8 +16,6 @@ using Xunit;
 /// <summary>Rooms, room chat and the soak-test bot against the stand-in servers on loopback.</summary>
 public class RoomTests : ServerTest
 {
-    private readonly HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false });
-
     public RoomTests()
     {
         EngineLoop.RealTime = true;
@@ -69,40 +67,6 @@ public class RoomTests : ServerTest
         menu.AddComponent<CarManager>().Cars.Add(car);
     }
 
-    /// <summary>Another player's client: the room service's join, then its WebSocket session.</summary>
-    private ClientWebSocket JoinAsOther(int userId, out int code, int maxPlayers = 8)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/room") { Content = new StringContent("{\"codeId\":6,\"roomId\":\"lobby\",\"device\":\"dev2\",\"maxPlayers\":" + maxPlayers + ",\"userId\":" + userId + "}") };
-        request.Headers.Host = new Uri(GameConfig.GetHttpUrl("us")).Host;
-        code = (int)System.Text.Json.Nodes.JsonNode.Parse(http.Send(request).Content.ReadAsStringAsync().Result)["code"];
-        if (code != 0) return null;
-        var socket = new ClientWebSocket();
-        socket.Options.Proxy = null;
-        socket.ConnectAsync(new Uri("ws://127.0.0.1:" + Server.Port + "/?userId=" + userId), CancellationToken.None).Wait();
-        Send(socket, 6, "");
-        return socket;
-    }
-
-    private static void Send(ClientWebSocket socket, short code, string text)
-    {
-        byte[] frame = BitConverter.GetBytes(code).Concat(Encoding.UTF8.GetBytes(text)).ToArray();
-        socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
-    }
-
-    private readonly List<(short code, string text)> frames = new List<(short, string)>();
-
-    /// <summary>Whether a frame with this code and text came (or comes within 5 s).</summary>
-    private bool Received(ClientWebSocket socket, short code, string text)
-    {
-        var buffer = new byte[65536];
-        while (!frames.Any(f => f.code == code && f.text.Contains(text)))
-        {
-            var read = socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token).Result;
-            frames.Add((BitConverter.ToInt16(buffer, 0), Encoding.UTF8.GetString(buffer, 2, read.Count - 2)));
-        }
-        return true;
-    }
-
     [Fact]
     public void MultiplayerHelperJoinsSeesASecondPlayerSyncsMetadataKicksAndLeaves()
     {
@@ -111,24 +75,24 @@ public class RoomTests : ServerTest
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster, 10f));
         Assert.Equal(MenuState.CUSTOMRACE_LOBBY, MenuStateController.Instance.CurrentMenuState);
 
-        ClientWebSocket other = JoinAsOther(77, out int code);
+        RoomClient other = RoomClient.Join(Server, 77, "dev2", out int code);
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) != null, 5f));
-        Send(other, 3, "{\"username\":\"Second\",\"device\":\"dev2\"}");
+        other.Send(3, "{\"username\":\"Second\",\"device\":\"dev2\"}");
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer("dev2")?.Username == "Second", 5f));
         // The master's room data (its grid order) and its own data reach the other player.
         EngineLoop.RunFor(1.1f);
-        Assert.True(Received(other, 2, "spawnOrder"));
-        Assert.True(Received(other, 4, "\"userId\":1,"));
+        Assert.True(other.Received(2, "spawnOrder"));
+        Assert.True(other.Received(4, "\"userId\":1,"));
 
         MultiplayerHelper.GetRoomList();
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Any(r => r.ID == "lobby"), 5f));
 
         MultiplayerHelper.KickPlayer(GameRoom.CurrentRoom.FindPlayer(77));
-        Assert.True(Received(other, 2, "\"kicked\":[77]"));
+        Assert.True(other.Received(2, "\"kicked\":[77]"));
         other.Abort();
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) == null, 5f));
         Assert.Contains(GameRoom.CurrentRoom.DisconnectedPlayers, p => p.ID == 77);
-        Assert.Null(JoinAsOther(78, out code));
+        Assert.Null(RoomClient.Join(Server, 78, "dev2", out code));
         Assert.Equal(-7, code);
 
         MultiplayerHelper.Disconnect();
@@ -169,9 +133,9 @@ public class RoomTests : ServerTest
     public void ARefusedJoinShowsWhyAndLeavesNoRoom(string roomData, int maxPlayers, string reason)
     {
         LoadMainMenu();
-        ClientWebSocket master = JoinAsOther(77, out int code, maxPlayers);
-        Send(master, 1, roomData);
-        Assert.True(Received(master, 1, "\u0001"));
+        RoomClient master = RoomClient.Join(Server, 77, "dev2", out int code, maxPlayers);
+        master.Send(1, roomData);
+        Assert.True(master.Received(1, "\u0001"));
 
         MultiplayerHelper.JoinRoom("us", "lobby");
         Assert.True(EngineLoop.RunUntil(() => PopupController.Instance.IsOpen, 10f));
