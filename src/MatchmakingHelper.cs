@@ -109,8 +109,7 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
             IsMatchmaking = false;
             MatchFound = true;
             IsMatchmakingMode = true;
-            // GameConfig puts its own scheme in front of the domain.
-            TcpServerDomain = server.Contains("://") ? new Uri(server).Authority : server;
+            TcpServerDomain = server;
             HttpServerDomain = TcpServerDomain;
             GameId = match.GetString("game_id", string.Empty);
             LastJoinedRoom = GameId;

@@ -277,7 +277,7 @@ public class AccountTests : ServerTest
             JsonObject match = Answer<Backend.JsonResponse>(cb => backend.Matchmaking(cb)).json.GetJson("match");
             Assert.Equal("g1", match.GetString("game_id", ""));
             Assert.Equal(new object[] { "other", me.Device }, match.GetArray("players").ToArray());
-            Assert.Equal(Server.Url, roomServer);
+            Assert.Equal("127.0.0.1:" + Server.Port, roomServer);
         }
         finally
         {

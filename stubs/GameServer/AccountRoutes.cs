@@ -325,7 +325,7 @@ namespace GameServer
             game.Players.Add(player);
             var players = new JsonArray();
             foreach (PlayerRecord p in game.Players) players.Add(p.Device);
-            return Ok(new JsonObject { ["match"] = new JsonObject { ["game_id"] = game.Id, ["server"] = Url, ["players"] = players } });
+            return Ok(new JsonObject { ["match"] = new JsonObject { ["game_id"] = game.Id, ["server"] = new Uri(Url).Authority, ["players"] = players } });
         }
 
         private Reply MatchState(PlayerRecord player, JsonObject body)
