@@ -115,10 +115,11 @@ public class RaceTests : EngineTest
         }
         if (mode == "SingleRace")
         {
-            // Bots on the player's own car never wear the player's skin while other skins are left.
-            var own = settings.BotCars.Where(b => b.car == RaceScene.Muscle).Select(b => b.skin).ToList();
-            Assert.Equal(Math.Min(own.Count, 3), own.Distinct().Count());
-            if (own.Count <= 3) Assert.DoesNotContain(RaceScene.Muscle + "_skin0", own);
+            // Bots on the player's own car take distinct skins, never the player's, while the pool of the
+            // other three lasts; later ones take any skin.
+            var own = settings.BotCars.Where(b => b.car == RaceScene.Muscle).Select(b => b.skin).Take(3).ToList();
+            Assert.Equal(own.Count, own.Distinct().Count());
+            Assert.DoesNotContain(RaceScene.Muscle + "_skin0", own);
         }
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
