@@ -200,7 +200,6 @@ public class CarTests : EngineTest
     public CarTests()
     {
         typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
     }
 
     private static ArcadeCarController StartRace(bool bot = false)

@@ -28,6 +28,12 @@ public abstract class EngineTest : IDisposable
             single.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(EconomyHelper).GetField("CachedResponse", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Backend.HasLoggedIn = false;
+        // No network handler or bridge, the first player and no room.
+        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+        (handler.GetValue(null) as NetHandler)?.onAppQuit();
+        handler.SetValue(null, null);
+        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
+        GameRoom.CurrentRoom = null;
         // Utils' clock counts on from the player's start, which a reset player starts again.
         typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
     }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using SVGImporter;
@@ -18,9 +17,6 @@ using Xunit;
 /// <summary>Jobs H1-H4: the cup menu, the garage, car skins and the custom race lobby, in the main menu of the started game.</summary>
 public class MenuTests : ServerTest
 {
-    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] private static extern int unsetenv(string name);
-
     private const string Mini = "1.Mini";
     private const string Muscle = "2.Muscle";
 
@@ -36,15 +32,9 @@ public class MenuTests : ServerTest
         AccountHelper.OnRealLogin = false;
         MenuStateController.ResetMenu();
         CupMenuController.SelectedCup = 0;
-        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
-        GameRoom.CurrentRoom = null;
-        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
-        (handler.GetValue(null) as NetHandler)?.onAppQuit();
-        handler.SetValue(null, null);
         VallaNex.Server.chatHost = "127.0.0.1";
         VallaNex.Server.chatPort = Server.ChatPort;
-        Environment.SetEnvironmentVariable("http_proxy", Server.Url);
-        setenv("http_proxy", Server.Url, 1);
+        ProxyToServer();
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{\"cars\":{\"" + Muscle + "\":{\"upgradePrices\":[1,2,3,4,5],\"skinPrices\":{\"muscle_gold\":40}}}}");
         EngineLoop.OnLog += OnLog;
     }
@@ -57,7 +47,6 @@ public class MenuTests : ServerTest
         InitScene.Levels.Clear();
         InitScene.CareerCup = null;
         NetHandler.Instance.onAppQuit();
-        unsetenv("http_proxy");
         base.Dispose();
     }
 

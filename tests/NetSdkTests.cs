@@ -19,10 +19,7 @@ public class NetSdkTests : ServerTest
 
     public NetSdkTests()
     {
-        // A new process's network statics: no handler, no bridge, no message handlers.
-        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
-        (handler.GetValue(null) as NetHandler)?.onAppQuit();
-        handler.SetValue(null, null);
+        // No message handlers either, as in a new process.
         typeof(NetManager).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         EngineLoop.RealTime = true;
         NetHandler.OnConnected += OnConnected;

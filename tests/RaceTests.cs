@@ -16,8 +16,6 @@ public class RaceTests : EngineTest
     {
         typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(GameManager).GetProperty("currentCupTrack").SetValue(null, null);
-        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
-        GameRoom.CurrentRoom = null;
         EngineLoop.OnLog += OnLog;
     }
 

@@ -23,12 +23,6 @@ public class RoomTests : ServerTest
         VallaNex.Server.chatPort = Server.ChatPort;
         // The game's room hosts reach the stand-in through the proxy (the net SDK reads libc's copy).
         ProxyToServer();
-        // A new process's network and player statics.
-        var handler = typeof(NetHandler).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
-        (handler.GetValue(null) as NetHandler)?.onAppQuit();
-        handler.SetValue(null, null);
-        MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
-        GameRoom.CurrentRoom = null;
     }
 
     public override void Dispose()

@@ -18,7 +18,6 @@ public class SocialTests : ServerTest
         AccountHelper.OnRealLogin = true;
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         SocialStandIn.Reset();
-        GameRoom.CurrentRoom = null;
         PopupController.ForceKeepOpen = false;
         typeof(Backend).GetProperty("IsOldVersion").SetValue(null, false);
         typeof(Backend).GetProperty("ForceUpdate").SetValue(null, false);
