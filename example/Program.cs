@@ -7,8 +7,8 @@ using UnityEngine.UI;
 /// <summary>
 /// Starts the game: loads the "init" scene as the Unity player would, then runs the player loop.
 /// Arguments: --seconds N (how long to run, default 5), --no-consent (the GDPR stand-in answers
-/// that the player has not agreed, so crash reporting and analytics stay off), --server (starts the
-/// stand-in game server in this process and points the game at it).
+/// that the player has not agreed, so Crasheye and Umeng stay off; InfoC follows the cloud config),
+/// --server (starts the stand-in game server in this process and points the game at it).
 /// </summary>
 public static class Program
 {
