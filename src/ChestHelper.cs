@@ -125,8 +125,8 @@ public class ChestHelper
         var items = new List<ChestItem>();
         int coins = chest.GetInt("coins");
         int diamonds = chest.GetInt("diamonds");
-        if (coins > 0) items.Add(new ChestItem { type = ChestItemType.GOLD, value = coins });
-        if (diamonds > 0) items.Add(new ChestItem { type = ChestItemType.PREMIUM, value = diamonds });
+        if (coins > 0) items.Add(new ChestItem { type = ChestItemType.GOLD, value = coins, isNew = true });
+        if (diamonds > 0) items.Add(new ChestItem { type = ChestItemType.PREMIUM, value = diamonds, isNew = true });
         foreach (object item in chest.GetArray("parts"))
         {
             var part = (JsonObject)item;

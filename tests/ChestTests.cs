@@ -83,6 +83,7 @@ public class ChestTests : ServerTest
             }
             else if (typeof(UnityEngine.Object).IsAssignableFrom(type)) field.SetValue(screen, Part(type, field.Name));
         }
+        screen.duplicateRoots.ForEach(d => d.SetActive(false));
         screen.trophyRender.AddComponent<Button>();
         screen.trophyRender.AddComponent<CanvasGroup>();
         foreach (ChestItemDisplayController display in screen.itemDisplays)
@@ -129,6 +130,8 @@ public class ChestTests : ServerTest
         Assert.False(items[1].isNew);
         EngineLoop.RunFor(2.3f);
         Assert.Equal("50", screen.itemDisplays[1].amountText.text);
+        // Coins are no duplicate: no sell panel on their slot.
+        Assert.Equal(new[] { false, true }, screen.duplicateRoots.Take(2).Select(d => d.activeSelf));
 
         screen.OnExitButton();
         Assert.True(EngineLoop.RunUntil(() => closed.HasValue, 2f));
@@ -359,6 +362,11 @@ public class ChestTests : ServerTest
         Assert.Equal((5, RaceScene.Mini, RaceScene.Track, 2, 30f, false), (daily.ID, daily.CarName, daily.LevelName, daily.Laps, daily.TargetTime, daily.HasCompleted));
         Assert.Equal(0.5f, daily.CarUpgrades.normalMaxSpeed);
         Assert.InRange(daily.SecondsLeft, 0, 24 * 3600);
+        // A time over the day's target completes nothing.
+        bool? slow = null;
+        EconomyHelper.DailyChallenge(9999f, r => slow = r.json.GetJson("economy").GetBool("dailyChallengeCompleted"));
+        Assert.True(EngineLoop.RunUntil(() => slow.HasValue, 5f));
+        Assert.False(slow.Value || daily.HasCompleted);
 
         daily.OpenGame();
         EngineLoop.Step();

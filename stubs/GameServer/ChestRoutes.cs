@@ -101,12 +101,9 @@ namespace GameServer
         /// </summary>
         private Reply DailyChallenge(PlayerRecord player)
         {
-            int difficulty = player.Rank < 1000 ? 0 : player.Rank < 2500 ? 1 : player.Rank < 4000 ? 2 : 3;
-            List<Challenge> bucket = Challenges.Where(c => c.Difficulty == difficulty).ToList();
-            if (bucket.Count == 0) bucket = Challenges;
-            if (bucket.Count == 0) return Error("no challenge");
+            Challenge c = TodaysChallenge(player);
+            if (c == null) return Error("no challenge");
             DateTime now = DateTime.UtcNow;
-            Challenge c = bucket[(int)(now.Date.Ticks / TimeSpan.TicksPerDay % bucket.Count)];
             byte[] upgrades = c.Upgrades.SelectMany(BitConverter.GetBytes).ToArray();
             var challenge = new JsonObject
             {
@@ -115,6 +112,15 @@ namespace GameServer
                 ["timeleft"] = (int)(now.Date.AddDays(1) - now).TotalSeconds
             };
             return Ok(new JsonObject { ["challenge"] = challenge });
+        }
+
+        /// <summary>Today's challenge (UTC day) for the player's difficulty by rank; null when there is none.</summary>
+        private Challenge TodaysChallenge(PlayerRecord player)
+        {
+            int difficulty = player.Rank < 1000 ? 0 : player.Rank < 2500 ? 1 : player.Rank < 4000 ? 2 : 3;
+            List<Challenge> bucket = Challenges.Where(c => c.Difficulty == difficulty).ToList();
+            if (bucket.Count == 0) bucket = Challenges;
+            return bucket.Count == 0 ? null : bucket[(int)(DateTime.UtcNow.Date.Ticks / TimeSpan.TicksPerDay % bucket.Count)];
         }
     }
 }

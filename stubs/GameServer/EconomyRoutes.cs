@@ -104,9 +104,9 @@ namespace GameServer
                     return null;
                 case "dailychallenge":
                 {
-                    // One completion a day (UTC) counts.
+                    // One completion a day (UTC) counts, with a time within the day's target (the device's rule).
                     string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-                    bool completed = player.DailyChallengeDone != today;
+                    bool completed = player.DailyChallengeDone != today && Seconds(input["time"]) <= TodaysChallenge(player)?.TargetTime;
                     if (completed)
                     {
                         player.DailyChallengeDone = today;
