@@ -14,9 +14,9 @@ using JsonResponse = Backend.JsonResponse;
 public class ChestTests : ServerTest
 {
     /// <summary>The shared configuration the device keeps: cars with loot, chest tiers, chance bitmaps, parts pools.</summary>
-    private const string Config = "\"cars\":{\"1.Mini\":{\"unlockPartPrice\":10},\"2.Golf\":{\"loot\":1,\"requiredLevel\":0,\"pitytimer\":3,\"unlockPartPrice\":10},"
-        + "\"3.Audi\":{\"loot\":1,\"requiredLevel\":2,\"pitytimer\":3,\"unlockPartPrice\":20}},"
-        + "\"ChestRandomizationManager\":{\"goldChest\":{\"goldMin\":40,\"goldMax\":40,\"premiumMin\":2,\"premiumMax\":2},\"bestGoldChest\":{\"goldMin\":80,\"goldMax\":80,\"premiumMin\":2,\"premiumMax\":2},"
+    private const string Cars = "\"cars\":{\"1.Mini\":{\"unlockPartPrice\":10},\"2.Golf\":{\"loot\":1,\"requiredLevel\":0,\"pitytimer\":3,\"unlockPartPrice\":10},"
+        + "\"3.Audi\":{\"loot\":1,\"requiredLevel\":2,\"pitytimer\":3,\"unlockPartPrice\":20}},";
+    private const string Config = "\"ChestRandomizationManager\":{\"goldChest\":{\"goldMin\":40,\"goldMax\":40,\"premiumMin\":2,\"premiumMax\":2},\"bestGoldChest\":{\"goldMin\":80,\"goldMax\":80,\"premiumMin\":2,\"premiumMax\":2},"
         + "\"goldChestBoosted\":{\"goldMin\":100,\"goldMax\":100},\"bestGoldChestBoosted\":{\"goldMin\":100,\"goldMax\":100}},"
         + "\"leagueExperience\":[40,30,20,10],\"levelExperience\":[50,200],\"chestChancesGOLDBoosted\":[-1],\"bonusChestValues\":{\"diamonds\":{\"min\":4,\"max\":5}},"
         + "\"PartsTable\":{\"1\":{\"id\":1,\"carName\":\"2.Golf\",\"carPartIndex\":0},\"2\":{\"id\":2,\"carName\":\"2.Golf\",\"carPartIndex\":1}},"
@@ -36,9 +36,9 @@ public class ChestTests : ServerTest
     }
 
     /// <summary>The start: for a player whose progress is saved on the device (economy) the init scene logs in on the device, else on the server.</summary>
-    private void LogIn(string economy, string config = "")
+    private void LogIn(string economy, string config = "", string cars = Cars)
     {
-        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + Config + config + "}");
+        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + cars + Config + config + "}");
         if (economy != null)
         {
             SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
@@ -174,6 +174,17 @@ public class ChestTests : ServerTest
         command.giveChest(4, false, "matchmaking", false);
         command.giveChest(1, false, "matchmaking", false);
         Assert.Equal(4, Eco.chests.Count);
+    }
+
+    [Fact]
+    public void WithTheShippedCarsAGoldChestHoldsAPartAndThePityTimerCounts()
+    {
+        // The Mini owned and the Golf, the next car, with a part left; the pity timer at its last step.
+        LogIn("{\"coins\":0,\"diamonds\":0,\"currentPityTimer\":2,\"cars\":{" + Car("1.Mini", "true,true,true,true,true") + "," + Car("2.Golf", "true,false,true,true,true") + "}}",
+            ",\"chestChancesGOLD\":[-1]", "");
+        Singleton<NetOparateChestCommand>.Instance.giveChest(0, false, "matchmaking", false);
+        chestpart part = Eco.chests.Single().chests.Single();
+        Assert.Equal(("2.Golf", 1, false, 100, 0), (part.partscar, part.partindex, part.partsisDuplicate, part.partscoins, Eco.currentPityTimer));
     }
 
     [Theory]
