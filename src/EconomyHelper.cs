@@ -88,6 +88,10 @@ public static class EconomyHelper
                 // it.
                 economy["timestamp"]          = Utils.TimestampInt();
 
+                // Answered by the server (neednetwork): the device's save takes it too.
+                if (!Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/login", null)) {
+                    Singleton<NetCacheDataManager>.Instance.setEconomyJsonObject(economy, "Refresh");
+                }
                 LatestResponse = economy;
             }
 
@@ -220,7 +224,8 @@ public static class EconomyHelper
         if (PopupController.Instance != null && showPopup) {
             PopupController.Instance.ShowWaitForServer(popupHeader, popupContent);
         }
-        Backend.Instance.BackendPurchase(input, delegate(Backend.JsonResponse json) {
+        bool local = Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/economy/purchase", input);
+        Action<JsonResponse> onReply = delegate(Backend.JsonResponse json) {
             if (PopupController.Instance != null && showPopup) {
                 PopupController.Instance.Hide();
             }
@@ -230,7 +235,7 @@ public static class EconomyHelper
                 JsonObject test = null;
                 // When the command is not handled locally, the economy is rebuilt through the
                 // economy type and re-parsed from its text form; keys it does not model are kept.
-                if (!Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/economy/purchase", input))
+                if (!local)
                 {
                     test = new JsonObject();
                     economy e = new economy();
@@ -239,6 +244,8 @@ public static class EconomyHelper
 
                     test = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(test.ToString());
                     foreach (var kv in json.json.GetJson("economy")) { if (!test.ContainsKey(kv.Key)) test[kv.Key] = kv.Value; }
+                    // The server answered on the device's save, so its economy becomes the save.
+                    Singleton<NetCacheDataManager>.Instance.setEconomyJsonObject(test, "/economy/purchase");
                 }else{
                     test = json.json.GetJson("economy");
                 }
@@ -261,6 +268,18 @@ public static class EconomyHelper
 
             if (callback != null) {
                 callback(json);
+            }
+        };
+        if (local) {
+            Backend.Instance.BackendPurchase(input, onReply);
+            return;
+        }
+        // The server answers on the save it last got, so the device's save goes first.
+        Backend.Instance.SyncAccountData(delegate(bool synced) {
+            if (synced) {
+                Backend.Instance.BackendPurchase(input, onReply);
+            } else {
+                onReply(new JsonResponse("sync failed"));
             }
         });
     }

@@ -131,7 +131,6 @@ public class GarageController : BaseMenuController
 			{
 				//unlock All
 				Singleton<NetCacheDataManager>.Instance.unlockCarByName(TargetCar);
-				Singleton<NetCacheDataManager>.Instance.writeJson(false, "unlockCareerPart");
 			}
 			else
 			{

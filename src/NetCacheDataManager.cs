@@ -65,7 +65,13 @@ public class NetCacheDataManager : Singleton<NetCacheDataManager>
         };
         rank = player.GetInt("rank", 0);
         dailyChallengeInfo = player.GetString("dailyChallenge", string.Empty);
-        JsonObject eco = player.ContainsKey("economy") ? player["economy"] as JsonObject : null;
+        readEconomy(player.ContainsKey("economy") ? player["economy"] as JsonObject : null);
+        needWrite = false;
+        UnityEngine.Debug.Log("NetCacheDataManager.readJson " + tag);
+    }
+
+    private void readEconomy(JsonObject eco)
+    {
         economyData = new economy();
         economyData.initWithJsonObject(eco ?? new JsonObject());
         cars = new Dictionary<string, carinfo>();
@@ -79,8 +85,18 @@ public class NetCacheDataManager : Singleton<NetCacheDataManager>
                 cars[kv.Key] = car;
             }
         }
-        needWrite = false;
-        UnityEngine.Debug.Log("NetCacheDataManager.readJson " + tag);
+    }
+
+    /// <summary>
+    /// Stores an economy the server answered as the save's; its messages are shown once, not kept.
+    /// </summary>
+    public void setEconomyJsonObject(JsonObject eco, string tag)
+    {
+        readJson(tag);
+        // A copy, so the save shares no objects with the caller's reply.
+        readEconomy(SimpleJson.SimpleJson.DeserializeObject<JsonObject>(eco.ToString()));
+        economyData.messages.Clear();
+        writeJson(true, tag);
     }
 
     /// <summary>
@@ -233,9 +249,13 @@ public class NetCacheDataManager : Singleton<NetCacheDataManager>
         return cars[name];
     }
 
+    /// <summary>
+    /// Unlocks every part of the car and stores the save.
+    /// </summary>
     public void unlockCarByName(string name)
     {
         OwnCar(name).unlockAllPart();
+        writeJson(false, "unlockCarByName");
     }
 
     public void unlockPart(string car, int index)

@@ -4,6 +4,7 @@ using System.Reflection;
 using SimpleJson;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Purchasing;
 using UnityEngine.SceneManagement;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
@@ -204,26 +205,31 @@ public class EconomyTests : ServerTest
     }
 
     [Fact]
-    public void StartLoginFillsTheCacheAndServerOnlyTransactionsGoToTheServer()
+    public void ServerAnsweredTransactionsAndTheDeviceSaveKeepEveryGrant()
     {
-        Server.EconomyConfig["ninja_pack_reward"] = 250;
+        Server.EconomyConfig["ninja_car_reward"] = 250;
         Boot();
         Assert.Equal(Server.Players.Values.Single().Economy["xp"]["requiredXP"].ToJsonString(), EconomyHelper.LatestResponse.GetJson("xp").GetInt("requiredXP").ToString());
         TextMeshProUGUI diamonds = Label(CurrencyManager.CurrencyType.HARD);
         Assert.Equal("0", diamonds.text);
 
-        string receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"tx1\",\"Payload\":\"\"}";
-        Assert.True(Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).success);
-        Assert.Equal("250", diamonds.text);
-        Assert.True(InappItemHelper.CheckIfPurchased("ninja_pack"));
-        Assert.Equal("INVALID_RECEIPT", Run(cb => EconomyHelper.Inapp("ninja_pack", receipt, cb)).message);
-
+        // A grant on the device, then the server's: a paid store item, a key, a beginner-league chest.
+        Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.True(EngineLoop.RunUntil(() => InappHelper.Instance.IsInitialized, 2f));
+        PurchasingStandIn.SucceedNextPurchase();
+        InappHelper.Instance.TryPurchase("ninja_car");
+        Assert.True(EngineLoop.RunUntil(() => diamonds.text == "265", 5f));
         Assert.True(Run(EconomyHelper.ConsumeChestBoost).success);
         Assert.Equal("4", Label(CurrencyManager.CurrencyType.KEY).text);
         Assert.True(Run(cb => EconomyHelper.BeginnerLeague(1, cb)).success);
-        Assert.Equal("matchmaking", ((JsonObject)EconomyHelper.LatestResponse.GetArray("chests")[0]).GetString("source"));
-        // Answered by the server: the device's save did not change.
-        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCacheJson().GetJson("player").GetJson("economy").GetInt("diamonds"));
+
+        // Refresh and the next transaction, both on the device, keep them.
+        EconomyHelper.Refresh(null);
+        Assert.True(Run(EconomyHelper.FreeDiamonds).success);
+        Assert.Equal("280", diamonds.text);
+        Assert.True(InappItemHelper.CheckIfPurchased("ninja_car"));
+        Assert.Equal("matchmaking", ((JsonObject)Saved().GetArray("chests")[0]).GetString("source"));
+        Assert.Equal(4, EconomyHelper.GetChestBoost().getValue());
     }
 
     [Fact]
@@ -255,7 +261,7 @@ public class EconomyTests : ServerTest
         GameServer.PlayerRecord player = Server.Players.Values.Single();
         Assert.Equal("[0,0,0,0,1]", player.Economy["cars"]["1.Mini"]["upgrades"].ToJsonString());
         Assert.Empty(player.Economy["chests"].AsArray());
-        Assert.Equal(0, Singleton<NetCacheDataManager>.Instance.getCoins());
+        Assert.Equal(EconomyHelper.LatestResponse.GetInt("coins"), Singleton<NetCacheDataManager>.Instance.getCoins());
     }
 
     private static TextMeshProUGUI Label(CurrencyManager.CurrencyType type)
