@@ -197,7 +197,7 @@ public class ActivityTests : ServerTest
         Assert.Equal(ActivityStatus.CanPurchase, Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).status);
 
         // Bought before (the reward request was lost): the popup offers the claim.
-        player.Economy["purchases"] = new System.Text.Json.Nodes.JsonArray("bundlepack2");
+        player.StorePurchases["lost"] = "bundlepack2";
         Reload();
         UIPayActivity popup = PayPopup();
         Assert.True(popup.buttonReward.gameObject.activeSelf);
@@ -229,6 +229,7 @@ public class ActivityTests : ServerTest
         Wait(() => player.ActivitiesRewarded.Contains(Server.FootBallActivityId) && !football.isRewardSate && !HttpHelper.Instance.HasActiveRequests());
         Assert.Empty(new[] { "ae86_0", "ae86_3", "ae86_4" }.Except(Saved().GetJson("cars").GetJson("AE86").GetArray("skins").Select(o => o.ToString())));
         Assert.Equal(0, car.GetSelectedSkinIndex());
+        Assert.All(Saved().GetJson("cars").GetJson("AE86").GetArray("parts"), part => Assert.True((bool)part));
         Assert.Equal(ActivityStatus.Finished, Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup).status);
     }
 

@@ -120,6 +120,14 @@ public class ShopTests : ServerTest
             Assert.True(InappItemHelper.CheckIfPurchased("bundlepack2"));
             Assert.Equal(300, EconomyHelper.LatestResponse.GetInt("diamonds"));
             Assert.Empty(PurchasingStandIn.PendingPurchases);
+            // Only a receipt the store issued counts, and once.
+            foreach (string receipt in new[] { "{\"Store\":\"GooglePlay\",\"TransactionID\":\"tx1\",\"Payload\":\"\"}", InappHelper.Instance.GetProduct("bundlepack2").receipt })
+            {
+                Backend.JsonResponse reply = null;
+                EconomyHelper.Inapp("bundlepack2", receipt, r => reply = r);
+                Assert.True(EngineLoop.RunUntil(() => reply != null, 5f));
+                Assert.Equal("INVALID_RECEIPT", reply.message);
+            }
             EngineLoop.Step();
             Assert.Equal("SOLD_OUT", item.priceText.text);
             Assert.False(item.GetComponent<Button>().interactable);
@@ -200,6 +208,11 @@ public class ShopTests : ServerTest
         Assert.True(EngineLoop.RunUntil(() => !HttpHelper.Instance.HasActiveRequests(), 5f));
         offer = ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer);
         Assert.True(offer.SpecialOfferCacheController.SpecialOfferCache.IsBuy);
+
+        // Another pack needs a store purchase of its own product: the purchases the save lists count for nothing.
+        lock (Server.Sync) Server.Players.Values.Single().Economy["purchases"] = new System.Text.Json.Nodes.JsonArray("arctic_arena_gift", "desert_run_gift");
+        ActivityManager.Instance.OnSendActivityRewardRequest(offer.id, 3);
+        Assert.True(EngineLoop.RunUntil(() => PopupController.Instance.Content == "PURCHASE_BONUS_STATUS0", 5f));
     }
 
     /// <summary>Offers that once never ended: a window of 0 s (no miss interval), and the only unbought pack at arena level 1.</summary>

@@ -18,8 +18,8 @@ namespace GameServer
         /// </summary>
         public JsonObject EconomyConfig = new JsonObject();
 
-        /// <summary>Store transactions already granted.</summary>
-        private readonly HashSet<string> grantedTransactions = new HashSet<string>();
+        /// <summary>The billing stand-in's signing key (PurchasingStandIn.SigningKey): a receipt counts only when signed with it.</summary>
+        public string StoreKey = "racegame-store-standin";
 
         private readonly Random economyRandom = new Random();
 
@@ -58,7 +58,7 @@ namespace GameServer
             switch (Text(input, "action"))
             {
                 case "inapp":
-                    return Inapp(eco, Text(input, "item"), Text(input, "receipt"), messages);
+                    return Inapp(player, eco, Text(input, "item"), Text(input, "receipt"), messages);
                 case "useChestBoost":
                     return Use(Counter(eco, "chestBoost")) ? null : "NO_KEYS";
                 case "beginnerleague":
@@ -121,21 +121,34 @@ namespace GameServer
             }
         }
 
-        /// <summary>A store receipt ({Store, TransactionID}) is granted once: the item joins purchases, with its configured diamonds.</summary>
-        private string Inapp(JsonObject eco, string item, string receipt, JsonArray messages)
+        /// <summary>
+        /// A store receipt {Store, TransactionID, Payload{json{orderId, productId}, signature}} whose json the store signed,
+        /// for this item, is granted once: the player's store purchases keep the order's product, and the item joins
+        /// purchases with its configured diamonds.
+        /// </summary>
+        private string Inapp(PlayerRecord player, JsonObject eco, string item, string receipt, JsonArray messages)
         {
-            JsonObject parsed;
-            try { parsed = JsonNode.Parse(receipt ?? string.Empty) as JsonObject; }
-            catch (System.Text.Json.JsonException) { parsed = null; }
-            string transaction = Text(parsed, "TransactionID");
-            if (string.IsNullOrEmpty(item) || string.IsNullOrEmpty(Text(parsed, "Store")) || string.IsNullOrEmpty(transaction) || !grantedTransactions.Add(transaction))
+            JsonObject payload = ParseObject(Text(ParseObject(receipt), "Payload"));
+            string json = Text(payload, "json");
+            JsonObject order = ParseObject(json);
+            string transaction = Text(order, "orderId");
+            string signature = json == null ? null : Convert.ToBase64String(System.Security.Cryptography.HMACSHA256.HashData(System.Text.Encoding.UTF8.GetBytes(StoreKey), System.Text.Encoding.UTF8.GetBytes(json)));
+            if (string.IsNullOrEmpty(item) || signature == null || signature != Text(payload, "signature") || Text(order, "productId") != item
+                || string.IsNullOrEmpty(transaction) || Players.Values.Any(p => p.StorePurchases.ContainsKey(transaction)))
                 return "INVALID_RECEIPT";
+            player.StorePurchases[transaction] = item;
             if (!(eco["purchases"] is JsonArray purchases)) eco["purchases"] = purchases = new JsonArray();
             purchases.Add(item);
             int diamonds = Config(item + "_reward", 0);
             Add(eco, "diamonds", diamonds);
             if (diamonds > 0) messages.Add(Message("diamonds", diamonds, "inapp"));
             return null;
+        }
+
+        private static JsonObject ParseObject(string text)
+        {
+            try { return JsonNode.Parse(text ?? string.Empty) as JsonObject; }
+            catch (System.Text.Json.JsonException) { return null; }
         }
 
         /// <summary>The device's rules: upgrade for coins, skin and missing part for diamonds.</summary>

@@ -16,6 +16,8 @@ namespace GameServer
         public HashSet<int> ActivitiesRewarded = new HashSet<int>();
         /// <summary>The special-offer packs given, in order.</summary>
         public List<int> PacksBought = new List<int>();
+        /// <summary>The store purchases /economy/purchase granted: the order id of each, with its product id.</summary>
+        public Dictionary<string, string> StorePurchases = new Dictionary<string, string>();
     }
 
     public sealed partial class Server
@@ -37,6 +39,13 @@ namespace GameServer
         /// <summary>The football activity: its product and the moment (unix s) its countdown reaches.</summary>
         public string FootBallProduct = "ninja_pack";
         public long FootBallTime = DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeSeconds();
+
+        /// <summary>The special-offer packs' products, by pack id (the game's SuperDiscountPackTable).</summary>
+        public Dictionary<int, string> PackProducts = new Dictionary<int, string>
+        {
+            [1] = "arctic_arena_gift", [2] = "countryside_cruising_gift", [3] = "desert_run_gift", [4] = "dirt_track_derby_gift", [5] = "raceway_rumble_gift",
+            [6] = "offroad_trials_gift", [7] = "harbor_cup_gift", [8] = "champion_league_gift", [9] = "hall_of_legends_gift"
+        };
 
         partial void MapShopRoutes()
         {
@@ -79,9 +88,10 @@ namespace GameServer
             return Purchases(p).Contains(product) ? 2 : 1;
         }
 
+        /// <summary>The products of the player's store purchases, as the server recorded them (not the save's purchases, which the client sends).</summary>
         private static List<string> Purchases(PlayerRecord p)
         {
-            return (p.Economy?["purchases"] as JsonArray)?.Select(n => n?.ToString()).ToList() ?? new List<string>();
+            return p.StorePurchases.Values.ToList();
         }
 
         /// <summary>res 1 given; 0 nothing to give (not bought, or signed in today); -1 already given; -2 over or no such activity.</summary>
@@ -118,10 +128,10 @@ namespace GameServer
                 }
                 case SpecialOfferActivityId:
                 {
-                    // A pack is given once, for a special-offer store purchase not yet given.
+                    // A pack is given once, for a store purchase of the pack's own product.
                     int pack = Num(body, "packId");
                     if (p.PacksBought.Contains(pack)) return -1;
-                    if (Purchases(p).Count(id => id != null && id.EndsWith("_gift")) <= p.PacksBought.Count) return 0;
+                    if (!PackProducts.TryGetValue(pack, out string product) || !Purchases(p).Contains(product)) return 0;
                     p.PacksBought.Add(pack);
                     return 1;
                 }

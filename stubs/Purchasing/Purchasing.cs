@@ -205,7 +205,7 @@ namespace UnityEngine.Purchasing
                 return;
             }
             product.transactionID = PurchasingStandIn.NextTransactionId();
-            product.receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"" + product.transactionID + "\",\"Payload\":\"\"}";
+            product.receipt = PurchasingStandIn.Receipt(product.definition.id, product.transactionID);
             Debug.Log("[Purchasing] purchased " + product.definition.id);
             PurchasingStandIn.Post(() =>
             {

@@ -1,6 +1,9 @@
 // Stand-in for Unity IAP (UnityEngine.Purchasing): the stand-in-only controls a test's own call sets, and the frame-later delivery of store callbacks.
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
 
 namespace UnityEngine.Purchasing
 {
@@ -11,8 +14,13 @@ namespace UnityEngine.Purchasing
         public const decimal Price = 0.99m;
         public const string CurrencyCode = "USD";
 
+        /// <summary>
+        /// The store's signing key. The game's server checks a receipt with the same key (its StoreKey), as a game
+        /// server checks Google Play's signature with the app's licence key.
+        /// </summary>
+        public const string SigningKey = "racegame-store-standin";
+
         static int purchasesToAllow;
-        static int transactions;
         static Runner runner;
         static readonly Queue<Action> pending = new Queue<Action>();
 
@@ -29,7 +37,6 @@ namespace UnityEngine.Purchasing
         public static void Reset()
         {
             purchasesToAllow = 0;
-            transactions = 0;
             pending.Clear();
             PendingPurchases.Clear();
         }
@@ -42,9 +49,19 @@ namespace UnityEngine.Purchasing
             return true;
         }
 
+        /// <summary>Unique across runs, as a store's order ids are.</summary>
         internal static string NextTransactionId()
         {
-            return "standin." + (++transactions);
+            return "standin." + Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>Google Play's form: {Store, TransactionID, Payload{json, signature}}, json naming the order and product, signed with SigningKey (Base64 HMAC-SHA256).</summary>
+        internal static string Receipt(string productId, string transactionId)
+        {
+            string json = new JsonObject { ["orderId"] = transactionId, ["productId"] = productId, ["purchaseState"] = 0 }.ToJsonString();
+            string signature = Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes(SigningKey), Encoding.UTF8.GetBytes(json)));
+            string payload = new JsonObject { ["json"] = json, ["signature"] = signature }.ToJsonString();
+            return new JsonObject { ["Store"] = "GooglePlay", ["TransactionID"] = transactionId, ["Payload"] = payload }.ToJsonString();
         }
 
         internal static void Post(Action callback)
