@@ -48,8 +48,9 @@ public class SceneComponentTests : EngineTest
         EngineLoop.RunFor(0.5f);
         Assert.Null(shadow.transform.parent);
         Assert.True(shadow.transform.position == new Vector3(3f, 0.2f, 0f) && shadow.transform.forward == Vector3.down);
-        float y = body.transform.position.y;
-        Assert.True(y < 9f && smooth.transform.position.y >= y && smooth.transform.position.y < y + 0.2f);
+        // The visual lies between the last two physics poses, short of the newer one.
+        float y = body.transform.position.y, before = y - body.GetComponent<Rigidbody>().velocity.y * Time.fixedDeltaTime;
+        Assert.True(y < 9f && smooth.transform.position.y > y && smooth.transform.position.y <= before + 1e-4f);
         Assert.True(camera.transform.forward == label.transform.forward);
         Assert.InRange(fade.GetComponent<Image>().color.a, 0.3f, 0.7f);
         EngineLoop.RunFor(0.6f);

@@ -14,7 +14,7 @@ namespace UnityEngine
         public static float FrameDeltaTime { get; set; } = 1f / 60f;
         /// <summary>When true, Step also sleeps so frames are paced in real time.</summary>
         public static bool RealTime { get; set; }
-        /// <summary>Raised at each fixed step before FixedUpdate (physics subscribes).</summary>
+        /// <summary>Raised at each fixed step after FixedUpdate (physics subscribes).</summary>
         public static event Action OnPhysicsStep;
         /// <summary>Every line Debug writes, as printed.</summary>
         public static event Action<string> OnLog;
@@ -55,8 +55,8 @@ namespace UnityEngine
                 Time.s_FixedTime += Time.fixedDeltaTime;
                 Time.s_InFixedStep = true;
                 RunStarts();
-                try { OnPhysicsStep?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
                 CallAll("FixedUpdate");
+                try { OnPhysicsStep?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
                 Coroutines.Resume(Coroutines.Wait.FixedUpdate);
                 Time.s_InFixedStep = false;
             }
