@@ -363,13 +363,16 @@ public class CarTests : EngineTest
         EngineLoop.Step();
         Assert.False(engine.engineSources[1].mute || music.musicSource.mute);
 
-        // A drift smokes; a hit sparks.
+        // A drift smokes; a wall hit sparks and shakes the camera off its place behind the car.
         Input.SetAxis("Horizontal", -1f);
         Assert.True(EngineLoop.RunUntil(car.IsDrifting, 2f));
         EngineLoop.RunFor(0.2f);
         Assert.True(particles.smokeParticles.particleCount > 0);
-        particles.HitParticles(car.transform.position, car.transform.forward, car.velocity);
-        Assert.Equal(1, particles.collisionParticles.particleCount);
+        Assert.Equal(0, particles.collisionParticles.particleCount);
+        RaceTrack.Box("Wall", car.transform.position + car.velocity.normalized * 4f, new Vector3(4f, 4f, 4f), 0);
+        Assert.True(EngineLoop.RunUntil(() => particles.collisionParticles.particleCount > 0, 0.5f));
+        Vector3 back = Vector3.Scale(car.transform.forward, new Vector3(1f, 0f, 1f)).normalized;
+        Assert.True(Vector3.Distance(CameraController.Instance.transform.position, car.transform.position - back * 7f + Vector3.up * 3f) > 0.5f);
 
         // Pause, then restart: the race goes back to its countdown with the car on the grid.
         pause.Show();

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Collider, BoxCollider, SphereCollider, MeshCollider, RaycastHit, Collision, ContactPoint): shapes for raycasts and triggers, no contact solving.
+// Stand-in for the Unity engine (UnityEngine.Collider, BoxCollider, SphereCollider, MeshCollider, RaycastHit, Collision, ContactPoint): shapes for raycasts, triggers and collisions, no contact solving.
 namespace UnityEngine
 {
     public class Collider : Component
@@ -169,7 +169,7 @@ namespace UnityEngine
         public Collider otherCollider { get; internal set; }
     }
 
-    // Only the shape of Unity's type: with no contact solving, no collision messages are raised.
+    // Built by the physics step for OnCollisionEnter / Stay / Exit.
     public class Collision
     {
         internal Collider m_Collider;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Physics): gravity, raycasts and linecasts against Box, Sphere and Mesh colliders, the fixed-step body update and trigger messages.
+// Stand-in for the Unity engine (UnityEngine.Physics): gravity, raycasts and linecasts against Box, Sphere and Mesh colliders, the fixed-step body update, trigger and collision messages.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -51,11 +51,12 @@ namespace UnityEngine
         static void Step()
         {
             foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>()) rb.Step(Time.fixedDeltaTime);
-            UpdateTriggers();
+            UpdateContacts();
         }
 
-        // A pair touches when one is a trigger, a Rigidbody moves at least one, and their bounds overlap.
-        static void UpdateTriggers()
+        // A pair touches when a Rigidbody moves at least one and their bounds overlap: with a trigger
+        // among them it raises OnTrigger*, otherwise OnCollision*.
+        static void UpdateContacts()
         {
             Collider[] cols = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).OrderBy(c => c.GetInstanceID()).ToArray();
             Rigidbody[] bodies = cols.Select(c => c.attachedRigidbody).ToArray();
@@ -64,7 +65,7 @@ namespace UnityEngine
             {
                 for (int j = i + 1; j < cols.Length; j++)
                 {
-                    if (!(cols[i].isTrigger || cols[j].isTrigger) || (bodies[i] == null && bodies[j] == null) || bodies[i] == bodies[j]) continue;
+                    if ((bodies[i] == null && bodies[j] == null) || bodies[i] == bodies[j]) continue;
                     if (cols[i].bounds.Intersects(cols[j].bounds)) now.Add((cols[i], cols[j]));
                 }
             }
@@ -73,27 +74,48 @@ namespace UnityEngine
             {
                 if (now.Contains(pair)) continue;
                 s_Touching.Remove(pair);
-                if (pair.Item1 != null && pair.Item2 != null && cols.Contains(pair.Item1) && cols.Contains(pair.Item2)) Send("OnTriggerExit", pair);
+                if (pair.Item1 != null && pair.Item2 != null && cols.Contains(pair.Item1) && cols.Contains(pair.Item2)) Send("Exit", pair);
             }
             foreach (var pair in now)
             {
-                Send(s_Touching.Add(pair) ? "OnTriggerEnter" : "OnTriggerStay", pair);
+                Send(s_Touching.Add(pair) ? "Enter" : "Stay", pair);
             }
         }
 
-        static void Send(string message, (Collider a, Collider b) pair)
+        static void Send(string stage, (Collider a, Collider b) pair)
         {
-            Notify(pair.a, pair.b, message);
-            Notify(pair.b, pair.a, message);
+            Notify(pair.a, pair.b, stage);
+            Notify(pair.b, pair.a, stage);
         }
 
         // To the collider's object, and to its Rigidbody's object when that is another one.
-        static void Notify(Collider self, Collider other, string message)
+        static void Notify(Collider self, Collider other, string stage)
         {
             if (self == null || other == null) return;
-            self.gameObject.SendMessage(message, other, SendMessageOptions.DontRequireReceiver);
+            bool trigger = self.isTrigger || other.isTrigger;
+            string message = (trigger ? "OnTrigger" : "OnCollision") + stage;
+            object arg = trigger ? (object)other : Meet(self, other);
+            self.gameObject.SendMessage(message, arg, SendMessageOptions.DontRequireReceiver);
             Rigidbody rb = self.attachedRigidbody;
-            if (rb != null && rb.gameObject != self.gameObject) rb.gameObject.SendMessage(message, other, SendMessageOptions.DontRequireReceiver);
+            if (rb != null && rb.gameObject != self.gameObject) rb.gameObject.SendMessage(message, arg, SendMessageOptions.DontRequireReceiver);
+        }
+
+        // What self meets of other: one contact at the middle of their bounds' overlap, its normal along
+        // the axis of least overlap, pointing from other to self (none once they have parted); and
+        // other's velocity relative to self's.
+        static Collision Meet(Collider self, Collider other)
+        {
+            Rigidbody mine = self.attachedRigidbody, theirs = other.attachedRigidbody;
+            var col = new Collision { m_Collider = other };
+            col.relativeVelocity = (theirs != null ? theirs.velocity : Vector3.zero) - (mine != null ? mine.velocity : Vector3.zero);
+            Bounds a = self.bounds, b = other.bounds;
+            if (!a.Intersects(b)) return col;
+            Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max), normal = Vector3.zero;
+            int axis = 0;
+            for (int i = 1; i < 3; i++) if (hi[i] - lo[i] < hi[axis] - lo[axis]) axis = i;
+            normal[axis] = a.center[axis] >= b.center[axis] ? 1f : -1f;
+            col.contacts = new[] { new ContactPoint { point = (lo + hi) * 0.5f, normal = normal, otherCollider = other } };
+            return col;
         }
     }
 }
