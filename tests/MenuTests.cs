@@ -26,6 +26,7 @@ public class MenuTests : ServerTest
     private CupMenuController cupMenu;
     private GarageController garage;
     private CustomRaceController lobby;
+    private RoomCreateController roomSettings;
 
     public MenuTests()
     {
@@ -183,6 +184,9 @@ public class MenuTests : ServerTest
             lobby.items.Add(item);
         }
         menu.menus.Add(new MenuStateController.Menu { state = MenuState.CUSTOMRACE_LOBBY, root = l });
+        roomSettings = Child<RoomCreateController>(root, "RoomSettings");
+        roomSettings.gameObject.SetActive(false);
+        menu.menus.Add(new MenuStateController.Menu { state = MenuState.CREATE_ROOM, root = roomSettings.gameObject });
         root.SetActive(true);
     }
 
@@ -430,6 +434,11 @@ public class MenuTests : ServerTest
         string scene = GameRoom.CurrentRoom.Metadata.GetString("scene");
         EngineLoop.Step();
         Assert.Equal("Laps:\n<size=30>3</size>", lobby.customSettingsButton.lapCount.text);
+        // The settings screen opens over the lobby; closing it returns to the lobby.
+        lobby.OnSettingsButton();
+        Assert.True(roomSettings.isActiveAndEnabled && !lobby.isActiveAndEnabled);
+        roomSettings.OnCloseButton();
+        Assert.True(menu.CurrentMenuState == MenuState.CUSTOMRACE_LOBBY && lobby.isActiveAndEnabled && !roomSettings.isActiveAndEnabled);
 
         RoomClient ann = JoinAsOther(77, "devA"), bob = JoinAsOther(78, "devB");
         ann.Send(3, "{\"username\":\"<color=red>[X]</color>Ann\",\"device\":\"devA\"}");
