@@ -7,7 +7,8 @@ using ALRALOR;
 /// Wraps one received packet. Decode (on the bridge's worker thread for websocket data) reads the
 /// code and its fields; Execute (on the main thread) raises OnReceivedData with the loop name, raw
 /// bytes and receive timestamp, then hands a coded websocket message to its listeners: the outside
-/// socket's event and NetManager's handler for the code.
+/// socket's event and NetManager's handler for the code. A message shorter than its code's layout
+/// is not handed on.
 /// </summary>
 public class ReceiveSocketData : ISocketRecvData {
     public static event System.Action<string, byte[], long> OnReceivedData;
@@ -46,7 +47,12 @@ public class ReceiveSocketData : ISocketRecvData {
 
     public void Decode() {
         Clear();
-        debugLog();
+        try {
+            debugLog();
+        } catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException) {
+            Debugger.Log("error==== receive msg too short for its code  m_szTaskLoopName==" + m_szTaskLoopName);
+            Clear();
+        }
     }
 
     public void Execute() {
