@@ -7,8 +7,9 @@ using UnityEngine;
 
 /// <summary>
 /// The network side of MultiplayerHelper: it answers its *Func events through NetHandler (the room
-/// service's HTTP codes, then the room's WebSocket session on the OutSide loop) and reports back
-/// through the _On* methods. One lives with the persistent objects of the init scene.
+/// service's HTTP codes, then the room's WebSocket session on the OutSide loop and, once in the
+/// room, its UDP session) and reports back through the _On* methods. One lives with the persistent
+/// objects of the init scene.
 /// </summary>
 public class MultiplayerTransport : MonoBehaviour
 {
@@ -136,6 +137,21 @@ public class MultiplayerTransport : MonoBehaviour
         Post(GameConfig.HTTP_ExitRoom, roomId, reply => { });
         userId = 0;
         NetHandler.Instance.DisconnectWs(Loop);
+        NetHandler.Instance.disconnectUdp(GameConfig.UDP_Skidstorm);
+    }
+
+    /// <summary>
+    /// Asks the room service for the room's UDP address and connects the UDP loop to it.
+    /// </summary>
+    private void ConnectUdp()
+    {
+        Post(GameConfig.HTTP_GetUDPUrl, roomId, reply =>
+        {
+            if (reply.GetInt("code", -1) == 0 && userId != 0)
+            {
+                NetHandler.Instance.connectUdp(reply.GetString("udpHost", string.Empty), reply.GetInt("udpPort", 0), GameConfig.UDP_Skidstorm);
+            }
+        });
     }
 
     private void GetRoomList()
@@ -220,6 +236,7 @@ public class MultiplayerTransport : MonoBehaviour
         if (loop == Loop && userId != 0)
         {
             userId = 0;
+            NetHandler.Instance.disconnectUdp(GameConfig.UDP_Skidstorm);
             MultiplayerHelper._OnConnectionDropped();
             MultiplayerHelper._OnDisconnected();
         }
@@ -246,6 +263,7 @@ public class MultiplayerTransport : MonoBehaviour
                     break;
                 }
                 MultiplayerHelper._OnJoinedRoom();
+                ConnectUdp();
                 if (MultiplayerHelper.JoinRoomType == 2)
                 {
                     MultiplayerHelper._OnJoinCustomLobby(true, 0);

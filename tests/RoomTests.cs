@@ -28,6 +28,7 @@ public class RoomTests : ServerTest
     public override void Dispose()
     {
         NetHandler.Instance.onAppQuit();
+        EngineLoop.RealTime = false;
         base.Dispose();
     }
 
@@ -62,12 +63,14 @@ public class RoomTests : ServerTest
     }
 
     [Fact]
-    public void MultiplayerHelperJoinsSeesASecondPlayerSyncsMetadataKicksAndLeaves()
+    public void MultiplayerHelperJoinsOpensUdpSeesASecondPlayerSyncsMetadataKicksAndLeaves()
     {
         LoadMainMenu();
         MultiplayerHelper.JoinRoom("us", "lobby");
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && MyPlayer.Me.IsMaster, 10f));
         Assert.Equal(MenuState.CUSTOMRACE_LOBBY, MenuStateController.Instance.CurrentMenuState);
+        // The room's UDP session, at the address the room service names, reaches its UDP service.
+        Assert.True(EngineLoop.RunUntil(() => { NetHandler.Instance.postUdpTask(GameConfig.UDP_Skidstorm, new byte[] { 0x10, 0x27 }, 2); lock (Server.Sync) return Server.UdpPeers.Count == 1; }, 5f));
 
         RoomClient other = RoomClient.Join(Server, 77, "dev2", out int code);
         Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.FindPlayer(77) != null, 5f));
@@ -91,6 +94,7 @@ public class RoomTests : ServerTest
 
         MultiplayerHelper.Disconnect();
         Assert.False(MultiplayerHelper.IsInRoom);
+        Assert.False(ALRALOR.NetDllWrapper.u2_isTaskLoopActive(GameConfig.UDP_Skidstorm));
         MultiplayerHelper.GetRoomList();
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.Rooms.Count == 0, 5f));
     }
