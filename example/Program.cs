@@ -12,6 +12,8 @@ using UnityEngine.UI;
 /// </summary>
 public static class Program
 {
+    [System.Runtime.InteropServices.DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+
     public static int Main(string[] args)
     {
         float seconds = 5f;
@@ -25,6 +27,7 @@ public static class Program
             server = GameServer.Server.Start();
             InitScene.ServerUrl = server.Url;
             Environment.SetEnvironmentVariable("http_proxy", server.Url);
+            setenv("http_proxy", server.Url, 1); // the native net library reads libc's copy of the environment
             Console.WriteLine("[Host] game server stand-in on " + server.Url);
         }
         Backend.OnLogin += success => Console.WriteLine("[Host] backend login " + (success ? "succeeded: player " + MyPlayer.Me.ID + ", token " + (Backend.Instance.Token ?? "") : "failed: " + Backend.Message));

@@ -126,7 +126,7 @@ public class NetSdkTests : ServerTest
     }
 
     [Fact]
-    public void WebSocketSessionDecodesHeartbeatsAndReconnectsAfterADrop()
+    public void WebSocketSessionDecodesDropsShortFramesAndReconnectsAfterADrop()
     {
         StartDriver();
         var byCode = new List<NetData>();
@@ -134,8 +134,11 @@ public class NetSdkTests : ServerTest
         ProxyToServer();
         ConnectOutside(GameConfig.GetSocketUrl("us"));
 
+        // Code 9 carries an 8-byte id: a one-byte payload is dropped, and the session goes on.
+        lock (Server.Sync) Server.SocketSessions.Single().Send(9, new byte[] { 1 });
         AskNetTime();
         Assert.True(NetTimeArrived(1));
+        Assert.DoesNotContain(outside, d => d.codeId == 9);
         Assert.Equal(8, byCode.Single()._byte.Length);
         Assert.True(EngineLoop.RunUntil(() => { lock (Server.Sync) return Server.SocketSessions.Single().Heartbeats >= 2; }, 5f));
 
@@ -148,6 +151,18 @@ public class NetSdkTests : ServerTest
         Assert.True(NetTimeArrived(2));
         Assert.Empty(dropped);
         Assert.Single(connected);
+    }
+
+    [Fact]
+    public void TheStartsServerOptionSendsTheNetSdkToTheStandIn()
+    {
+        // During the start's own run, a net SDK request to a region host the game names.
+        HttpResponse answer = null;
+        Action<bool> ask = ok => NetHandler.Instance.postHttpTask(GameConfig.Http_Skidstorm, EHttpType.POST, GameConfig.GetHttpUrl("us") + "/room", "{\"codeId\":3}", r => answer = r);
+        Backend.OnLogin += ask;
+        try { Program.Main(new[] { "--server", "--no-consent", "--seconds", "3" }); }
+        finally { Backend.OnLogin -= ask; InitScene.ServerUrl = null; }
+        Assert.Equal(200L, answer?.lResultCode);
     }
 
     [Fact]
