@@ -22,7 +22,8 @@ public static class Program
         GameServer.Server server = null;
         if (args.Contains("--server"))
         {
-            server = GameServer.Server.Start();
+            // The server's state is kept beside the device's data, so a saved login is known next start.
+            server = GameServer.Server.Start(0, System.IO.Path.Combine(Application.persistentDataPath, "gameserver.json"));
             InitScene.ServerUrl = server.Url;
             Environment.SetEnvironmentVariable("http_proxy", server.Url);
             Console.WriteLine("[Host] game server stand-in on " + server.Url);

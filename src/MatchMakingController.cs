@@ -7,4 +7,19 @@ using UnityEngine;
 public class MatchMakingController : MonoBehaviour
 {
     public static event Action OnLeftMatchmaking;
+
+    /// <summary>Leaving the screen while the search runs cancels it.</summary>
+    private void OnDisable()
+    {
+        MatchmakingHelper helper = FindObjectOfType<MatchmakingHelper>();
+        if (helper == null || !helper.IsMatchmaking)
+        {
+            return;
+        }
+        helper.CancelMatchmaking();
+        if (OnLeftMatchmaking != null)
+        {
+            OnLeftMatchmaking();
+        }
+    }
 }

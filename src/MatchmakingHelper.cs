@@ -91,6 +91,16 @@ public class MatchmakingHelper : SingletonMono<MatchmakingHelper>
         RequestMatch();
     }
 
+    /// <summary>
+    /// Stops the search: no more requests, and the server takes the player out of its game.
+    /// </summary>
+    public void CancelMatchmaking()
+    {
+        IsMatchmaking = false;
+        CancelInvoke("RequestMatch");
+        Backend.Instance.CancelMatchmaking(null);
+    }
+
     private void RequestMatch()
     {
         Backend.Instance.Matchmaking(response =>

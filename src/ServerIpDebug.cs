@@ -23,11 +23,15 @@ public class ServerIpDebug : MonoBehaviour {
 		{
             ErrorMessage.text = "checking...";
 			Backend.Instance.ServerUrl = IpAddress.text;
+			// A real login (/newlogin), so the entered server itself answers.
+			AccountHelper.OnRealLogin = true;
 			StartupHelper.Instance.BackendLogin(delegate(bool success)
 				{
                     if (success)
                     {
-                        // Kept as the debug server of the next start (Backend reads it under GameConfig.DevelopOption).
+                        AccountHelper.OnRealLogin = false;
+                        // Under GameConfig.DevelopOption the next start resolves this address's host and puts
+                        // its IP into Backend's own ServerUrl (scheme and port stay Backend's).
                         SystemSafety.SetValue<string>("DIY_SERVER_IP", IpAddress.text);
                         Destroy(this.gameObject);
                     }

@@ -19,6 +19,16 @@ public class SplashMenuController : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        // Back after a kick-out: the account popup closes and the login starts again.
+        if (isKickOut)
+        {
+            PopupController.Instance.Hide();
+            AccountHelper.InitLogin();
+        }
+    }
+
     void OnDestroy()
     {
         if (Instance == this)

@@ -26,6 +26,7 @@ public class AccountTests : ServerTest
     public override void Dispose()
     {
         InitScene.ServerUrl = null;
+        SplashMenuController.isKickOut = false;
         base.Dispose();
     }
 
@@ -113,7 +114,9 @@ public class AccountTests : ServerTest
     [Fact]
     public void ServerIpDebugLogsInToTheChosenServerAndTheNextStartResolvesIt()
     {
-        Host("http://127.0.0.1:1");
+        // On the splash after the start's login, which leaves the device synced (later logins are answered on it).
+        StartUp();
+        Wait(() => SplashMenuController.initFade && SceneManager.sceneCount == 1);
         GameObject panel = new GameObject("ServerIpDebug");
         ServerIpDebug debug = panel.AddComponent<ServerIpDebug>();
         debug.IpAddress = panel.AddComponent<InputField>();
@@ -144,13 +147,13 @@ public class AccountTests : ServerTest
     public void RefusedRepliesSetTheAccountStateAndTheModalPopupLeadsBackToTheStart(bool banned, AccountState state, string content)
     {
         StartUp();
+        PlayerRecord player = Server.Players.Values.Single();
         int raised = 0;
         Action count = () => raised++;
         AccountHelper.OnAccountBanned += count;
         AccountHelper.OnAccountInUse += count;
         try
         {
-            PlayerRecord player = Server.Players.Values.Single();
             if (banned) player.Banned = true;
             else player.Session = "another device's login";
             Answer<object>(cb => Backend.Instance.SyncAccountData(ok => cb(ok)));
@@ -176,6 +179,10 @@ public class AccountTests : ServerTest
         Assert.True(SplashMenuController.isKickOut);
         Assert.Equal(AccountState.Normal, Backend.AccountStates);
         Assert.False(LocalDataManager.Instance.GetSyncedOffline());
+
+        // The splash closes the popup and logs in for real: refused again when banned, else the account is taken back.
+        if (banned) Wait(() => Backend.AccountStates == AccountState.Banned);
+        else Wait(() => player.Session == Backend.Instance.SessionToken && !popup.IsOpen);
     }
 
     [Fact]
@@ -294,6 +301,60 @@ public class AccountTests : ServerTest
         me.Cheater = true;
         Assert.False(Answer<Backend.JsonResponse>(cb => backend.Matchmaking(cb)).success);
         Assert.True(Backend.YouAreCheat);
+    }
+
+    [Fact]
+    public void LeavingTheMatchmakingScreenWhileSearchingCancelsTheSearch()
+    {
+        Backend backend = Host(null, go => go.AddComponent<MatchmakingHelper>());
+        StoredCar car = ScriptableObject.CreateInstance<StoredCar>();
+        new GameObject("Cars").AddComponent<CarManager>().Cars.Add(car);
+        GameObject screen = new GameObject("Matchmaking");
+        screen.SetActive(false);
+        screen.AddComponent<MatchMakingController>();
+        MenuStateController menus = new GameObject("MainMenu").AddComponent<MenuStateController>();
+        menus.menus.Add(new MenuStateController.Menu { state = MenuState.MATCHMAKING, root = screen });
+        Assert.True(LogIn(backend));
+        PlayerRecord me = Server.Players.Values.Single();
+        int left = 0;
+        Action onLeft = () => left++;
+        MatchMakingController.OnLeftMatchmaking += onLeft;
+        try
+        {
+            menus.OpenMenu(MenuState.MATCHMAKING);
+            EngineLoop.Step();
+            // The server has put the player in a game; the reply is not read yet when the player leaves.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (Server.Sync) return Server.Games.Any(g => g.Players.Contains(me)); }, 10000));
+            menus.PreviousMenu();
+            EngineLoop.RunFor(GameConfig.MatchMakingTime + 1f);
+            Wait(() => !HttpHelper.Instance.HasActiveRequests());
+        }
+        finally
+        {
+            MatchMakingController.OnLeftMatchmaking -= onLeft;
+        }
+        Assert.Equal(1, left);
+        Assert.Empty(Server.Games);
+        Assert.False(MatchmakingHelper.Instance.IsMatchmaking || MatchmakingHelper.Instance.MatchFound);
+    }
+
+    [Fact]
+    public void TheServerKeepsItsStateInItsFileSoTheNextStartKnowsTheSavedLogin()
+    {
+        string file = System.IO.Path.Combine(Application.persistentDataPath, "gameserver.json");
+        Backend backend;
+        using (Server first = Server.Start(0, file))
+        {
+            backend = Host(first.Url);
+            Assert.True(LogIn(backend));
+            Wait(() => !HttpHelper.Instance.HasActiveRequests());
+        }
+        using (Server next = Server.Start(0, file))
+        {
+            backend.ServerUrl = next.Url;
+            Assert.True(Answer<object>(cb => backend.SyncAccountData(ok => cb(ok))) is true);
+            Assert.Equal(backend.Token, Assert.Single(next.Players.Values).Token);
+        }
     }
 
     [Fact]

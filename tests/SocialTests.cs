@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GameServer;
 using TMPro;
+using SimpleJson;
 using U2Social;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -267,6 +268,52 @@ public class SocialTests : ServerTest
 
         Assert.True(EngineLoop.RunUntil(() => cache.Players.Count == 1, 10f));
         Assert.Equal("Beatrix", cache.Players[0].userName);
+    }
+
+    [Fact]
+    public void FriendListsScoresProfilesInvitesAndPlayersMetInRoomsComeFromTheServersState()
+    {
+        Host();
+        PlayerRecord bea = OtherPlayer("dev-bea", "Beatrix"), cid = OtherPlayer("dev-cid", "Cid");
+        PlayerRecord me = LogInAs("dev-me");
+        foreach (PlayerRecord friend in new[] { bea, cid })
+        {
+            me.Friends.Add(friend.Number);
+            friend.Friends.Add(me.Number);
+        }
+        bea.Rank = 50;
+        cid.LegendaryTrophies = 9;
+        Server.Scores.Add(new Server.Score { Id = 1, Board = "track1", Car = "1.Mini", Player = me, Value = 50 });
+        Server.Scores.Add(new Server.Score { Id = 2, Board = "track1", Car = "1.Mini", Player = bea, Value = 60 });
+        me.RoomInvites.Add(new System.Text.Json.Nodes.JsonObject { ["from"] = bea.Number, ["roomId"] = "room-7" });
+        me.Economy["messages"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["message"] = "hi" });
+        RoomClient beaInRoom = RoomClient.Join(Server, bea.Number, "dev-bea", out _);
+        RoomClient.Join(Server, me.Number, "dev-me", out _).Abort();
+        beaInRoom.Abort();
+
+        Backend backend = Backend.Instance;
+        JsonObject Get(Action<Action<Backend.JsonResponse>> request)
+        {
+            Backend.JsonResponse reply = null;
+            request(r => reply = r);
+            Assert.True(EngineLoop.RunUntil(() => reply != null, 10f));
+            Assert.True(reply.success);
+            return reply.json;
+        }
+        IEnumerable<int> Ids(JsonObject json) => json.GetArray("data").Select(o => ((JsonObject)o).GetInt("id", 0));
+        Assert.Equal(new[] { bea.Number, cid.Number }, Ids(Get(cb => backend.GetFriends(false, cb))));
+        Assert.Equal(new[] { cid.Number, bea.Number }, Ids(Get(cb => backend.GetFriends(true, cb))));
+        JsonObject score = (JsonObject)Assert.Single(Get(cb => backend.GetFriendScores("track1", cb)).GetArray("scores"));
+        Assert.Equal(bea.Number, score.GetInt("playerId", 0));
+        Profile profile = new Profile();
+        profile.SetRoot(Get(cb => backend.GetPlayerProfile("dev-bea", cb)).GetJson("player"));
+        Assert.Equal("Beatrix", profile.GetUsername());
+        Assert.Equal(new[] { bea.Number }, Ids(Get(cb => backend.Social_GetInvite(0, 10, cb))));
+        Get(cb => backend.Social_IgnoreInvite(cb));
+        Assert.Empty(me.RoomInvites);
+        Assert.Equal(new[] { bea.Number }, Ids(Get(cb => backend.Social_RoomCurPlayers(0, 10, cb))));
+        Get(cb => backend.ClearMessages(cb));
+        Assert.Empty(me.Economy["messages"].AsArray());
     }
 
     [Fact]

@@ -179,6 +179,7 @@ namespace GameServer
             public int Id;
             public string Board;
             public string Car;
+            [System.Text.Json.Serialization.JsonIgnore]
             public PlayerRecord Player;
             public double Value;
             public JsonNode Metadata;
@@ -227,8 +228,8 @@ namespace GameServer
         private Reply ListScores(Call call)
         {
             string[] parts = call.Path.Substring("/highscores/list/".Length).Split('/');
+            if (parts[0] == "friends" && parts.Length == 2) return AsCaller(call, p => FriendScores(p, parts[1]));
             if (parts.Length < 3) return Error("bad list");
-            if (parts[0] == "friends") return Error("bad list");
             int dash = parts[1].IndexOf('-');
             string country = dash < 0 ? parts[1] : parts[1].Substring(0, dash), car = dash < 0 ? string.Empty : parts[1].Substring(dash + 1);
             string[] range = parts[2].Split('-');
@@ -237,6 +238,15 @@ namespace GameServer
             var scores = new JsonArray();
             for (int i = Math.Max(0, from); i <= to && i < board.Count; i++) scores.Add(board[i].ToJson(i));
             return Ok(new JsonObject { ["scores"] = scores, ["total"] = board.Count });
+        }
+
+        /// <summary>/highscores/list/friends/{board}: the caller's friends' scores on the board, positions among them.</summary>
+        private Reply FriendScores(PlayerRecord player, string board)
+        {
+            List<Score> friends = Board(board, string.Empty).Where(s => player.Friends.Contains(s.Player.Number)).ToList();
+            var scores = new JsonArray();
+            for (int i = 0; i < friends.Count; i++) scores.Add(friends[i].ToJson(i));
+            return Ok(new JsonObject { ["scores"] = scores, ["total"] = friends.Count });
         }
 
         /// <summary>The best time on the board with that car, to race against.</summary>

@@ -96,6 +96,7 @@ namespace GameServer
                     var player = new RoomPlayer { UserId = userId > 0 ? userId : ++nextUserId, Device = device, Room = room };
                     while (room.Players.Any(p => p.Slot == player.Slot)) player.Slot++;
                     if (room.Players.Count == 0) room.Master = player.UserId;
+                    MeetInRoom(room.Players.Select(p => p.UserId), player.UserId);
                     room.Players.Add(player);
                     roomPlayers[player.UserId] = player;
                     reply["roomId"] = room.Id;

@@ -1,5 +1,6 @@
-// Plain stand-in for the game's servers: one process bound to 127.0.0.1 only, state kept in memory,
-// every answer computed from the request and that state. Each area of routes is a file of its own
+// Plain stand-in for the game's servers: one process bound to 127.0.0.1 only, state kept in memory
+// (and, when given a state file, kept there across starts), every answer computed from the request
+// and that state. Each area of routes is a file of its own
 // (a part of this partial class) that fills one of the Map*Routes methods below.
 using System;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -83,6 +85,10 @@ namespace GameServer
         public int Port { get; private set; }
         public string Url => "http://127.0.0.1:" + Port;
 
+        /// <summary>The file the state is kept in across starts; null keeps it in memory only.</summary>
+        public string StateFile { get; private set; }
+        private string savedState;
+
         partial void MapAccountRoutes();
         partial void MapSocialRoutes();
         partial void MapEconomyRoutes();
@@ -92,13 +98,13 @@ namespace GameServer
         partial void MapRoomRoutes();
         partial void MapSocketRoutes();
 
-        /// <summary>Starts the servers on 127.0.0.1; port 0 takes a free one.</summary>
-        public static Server Start(int port = 0)
+        /// <summary>Starts the servers on 127.0.0.1; port 0 takes a free one. A state file's state is loaded, and kept up to date.</summary>
+        public static Server Start(int port = 0, string stateFile = null)
         {
-            return new Server(port);
+            return new Server(port, stateFile);
         }
 
-        private Server(int port)
+        private Server(int port, string stateFile)
         {
             MapAccountRoutes();
             MapSocialRoutes();
@@ -108,6 +114,8 @@ namespace GameServer
             MapChestRoutes();
             MapRoomRoutes();
             MapSocketRoutes();
+            StateFile = stateFile;
+            if (stateFile != null && File.Exists(stateFile)) LoadState();
 
             WebApplicationBuilder builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
@@ -170,11 +178,45 @@ namespace GameServer
                 lock (Sync)
                 {
                     reply = route.handler(call);
+                    SaveState();
                 }
             }
             context.Response.StatusCode = reply.Status;
             context.Response.ContentType = reply.ContentType;
             await context.Response.Body.WriteAsync(reply.Body);
+        }
+
+        /// <summary>What is kept across starts: every player with all its public fields, the scores (their players by id) and the shared save.</summary>
+        private sealed class State
+        {
+            public List<PlayerRecord> Players;
+            public List<Score> Scores;
+            public Dictionary<int, string> ScorePlayers;
+            public byte[] SharedSave;
+        }
+
+        private static readonly JsonSerializerOptions StateOptions = new JsonSerializerOptions { IncludeFields = true };
+
+        /// <summary>Writes the state file when a route changed the state.</summary>
+        private void SaveState()
+        {
+            if (StateFile == null) return;
+            string text = JsonSerializer.Serialize(new State { Players = Players.Values.ToList(), Scores = Scores, ScorePlayers = Scores.ToDictionary(s => s.Id, s => s.Player.Id), SharedSave = SharedSave }, StateOptions);
+            if (text == savedState) return;
+            File.WriteAllText(StateFile, text);
+            savedState = text;
+        }
+
+        private void LoadState()
+        {
+            State state = JsonSerializer.Deserialize<State>(savedState = File.ReadAllText(StateFile), StateOptions);
+            foreach (PlayerRecord player in state.Players) Players[player.Id] = player;
+            foreach (Score score in state.Scores)
+            {
+                score.Player = Players[state.ScorePlayers[score.Id]];
+                Scores.Add(score);
+            }
+            SharedSave = state.SharedSave;
         }
 
         private static bool Matches(string pattern, string path)

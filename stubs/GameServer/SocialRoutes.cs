@@ -1,5 +1,5 @@
-// Stand-in for the game's backend, social area: profile updates, friends (friend graph, search, delete,
-// room invites), complaints against players and cheater reports.
+// Stand-in for the game's backend, social area: profiles, friends (friend graph, lists, search, delete,
+// room invites, players met in rooms), complaints against players and cheater reports.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,8 @@ namespace GameServer
         public HashSet<int> Friends = new HashSet<int>();
         /// <summary>Room invites received: {from, roomId, time}.</summary>
         public List<JsonObject> RoomInvites = new List<JsonObject>();
+        /// <summary>The numbers of the players met in rooms, the latest first, each once.</summary>
+        public List<int> MetInRooms = new List<int>();
     }
 
     public sealed partial class Server
@@ -23,8 +25,15 @@ namespace GameServer
         partial void MapSocialRoutes()
         {
             Map("POST", "/profile/update", call => WithCaller(call, p => UpdateProfile(p, call.Json as JsonObject)));
+            Map("GET", "/profile/*", call => WithCaller(call, p => PlayerProfile(call.Path.Substring("/profile/".Length))));
             Map("POST", "/friends/update", call => WithCaller(call, p => UpdateFriendGraph(p, call.Json?["friends"] as JsonObject)));
+            Map("GET", "/friends", call => WithCaller(call, p => Page(call, p.Friends.Select(ByNumber).Where(f => f != null).OrderByDescending(f => f.Rank))));
+            Map("GET", "/friends/true", call => WithCaller(call, p => Page(call, p.Friends.Select(ByNumber).Where(f => f != null).OrderByDescending(f => f.LegendaryTrophies))));
             Map("GET", "/friend/list", call => WithCaller(call, p => Page(call, p.Friends.Select(n => ByNumber(n)))));
+            Map("GET", "/friend/inviteList", call => WithCaller(call, p => Page(call, p.RoomInvites.Select(i => Number(i["from"])).Reverse().Distinct().Select(ByNumber))));
+            Map("GET", "/friend/inviteClear", call => WithCaller(call, p => { p.RoomInvites.Clear(); return Ok(); }));
+            Map("GET", "/room/recentlyPlayer/list", call => WithCaller(call, p => Page(call, p.MetInRooms.Select(ByNumber))));
+            Map("GET", "/messages/clear", call => WithCaller(call, p => { p.Economy["messages"] = new JsonArray(); return Ok(); }));
             Map("POST", "/friend/searchByName", call => WithCaller(call, p => SearchByName(call, p)));
             Map("GET", "/friend/userInfo/*", call => WithCaller(call, p => Page(call, call.Path.Substring("/friend/userInfo/".Length).Split(',')
                 .Select(s => int.TryParse(s, out int n) ? ByNumber(n) : null))));
@@ -49,6 +58,32 @@ namespace GameServer
         private static int Number(JsonNode node)
         {
             return node is JsonValue v && v.TryGetValue(out int n) ? n : -1;
+        }
+
+        /// <summary>Another player's profile, as the login gives the player (id, username, rank, profile ...) with "exp" for its economy.</summary>
+        private Reply PlayerProfile(string device)
+        {
+            PlayerRecord other = Players.Values.FirstOrDefault(p => p.Device == device);
+            if (other == null) return Error("unknown player");
+            JsonObject info = PlayerJson(other);
+            info.Remove("economy");
+            info["exp"] = other.Economy?["xp"]?.DeepClone();
+            return Ok(new JsonObject { ["player"] = info });
+        }
+
+        /// <summary>The account players of a room and the one who joined it meet each other.</summary>
+        private void MeetInRoom(IEnumerable<int> members, int joined)
+        {
+            PlayerRecord player = ByNumber(joined);
+            if (player == null) return;
+            foreach (PlayerRecord other in members.Select(ByNumber).Where(p => p != null && p != player))
+            {
+                foreach (var (a, b) in new[] { (player, other), (other, player) })
+                {
+                    a.MetInRooms.Remove(b.Number);
+                    a.MetInRooms.Insert(0, b.Number);
+                }
+            }
         }
 
         /// <summary>"username" is the player's name; every other key is kept in the profile object.</summary>
