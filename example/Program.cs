@@ -24,7 +24,8 @@ public static class Program
         GameServer.Server server = null;
         if (args.Contains("--server"))
         {
-            server = GameServer.Server.Start();
+            // The server's state is kept beside the device's data, so a saved login is known next start.
+            server = GameServer.Server.Start(0, System.IO.Path.Combine(Application.persistentDataPath, "gameserver.json"));
             InitScene.ServerUrl = server.Url;
             Environment.SetEnvironmentVariable("http_proxy", server.Url);
             setenv("http_proxy", server.Url, 1); // the native net library reads libc's copy of the environment
