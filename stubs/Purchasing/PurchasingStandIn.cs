@@ -15,8 +15,8 @@ namespace UnityEngine.Purchasing
         public const string CurrencyCode = "USD";
 
         /// <summary>
-        /// The store's signing key. The game's server checks a receipt with the same key (its StoreKey), as a game
-        /// server checks Google Play's signature with the app's licence key.
+        /// The store's signing key. The game's server checks a receipt's signature with the same key (its StoreKey),
+        /// so only a receipt this stand-in issued for a paid purchase passes.
         /// </summary>
         public const string SigningKey = "racegame-store-standin";
 
