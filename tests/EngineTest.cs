@@ -34,6 +34,7 @@ public abstract class EngineTest : IDisposable
         handler.SetValue(null, null);
         MyPlayer.Me = new MyPlayer(MyPlayer.Type.PLAYER) { ID = 1 };
         GameRoom.CurrentRoom = null;
+        MultiplayerHelper.JoinRoomType = 0;
         // Utils' clock counts on from the player's start, which a reset player starts again.
         typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
     }
