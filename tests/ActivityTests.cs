@@ -59,11 +59,6 @@ public class ActivityTests : ServerTest
         ActivityManager.OnRefresh -= refreshed;
     }
 
-    private static JsonObject Saved()
-    {
-        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
-    }
-
     /// <summary>Claims an activity's reward; true when OnReward named it.</summary>
     private static bool Claim(int id)
     {

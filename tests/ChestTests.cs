@@ -41,8 +41,7 @@ public class ChestTests : ServerTest
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + cars + Config + config + "}");
         if (economy != null)
         {
-            SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-            SystemSafety.SetValue("Key_Sync_Offline", true);
+            SavedLogin(economy);
         }
         InitScene.ServerUrl = Server.Url;
         InitScene.Register();
@@ -58,11 +57,6 @@ public class ChestTests : ServerTest
     private static string Car(string name, string parts)
     {
         return "\"" + name + "\":{\"name\":\"" + name + "\",\"parts\":[" + parts + "],\"upgradePrices\":[0,0,0,0,0],\"upgrades\":[0,0,0,0,0],\"skins\":[],\"listIndex\":2}";
-    }
-
-    private static JsonObject Saved()
-    {
-        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
     }
 
     private static economy Eco { get { return Singleton<NetCacheDataManager>.Instance.getEconomy(); } }

@@ -38,8 +38,7 @@ public class EconomyTests : ServerTest
     /// <summary>A player whose progress is saved on the device (synced before), so the start logs in on the device.</summary>
     private void LogIn(string economy)
     {
-        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-        SystemSafety.SetValue("Key_Sync_Offline", true);
+        SavedLogin(economy);
         Boot();
     }
 
@@ -49,11 +48,6 @@ public class EconomyTests : ServerTest
         transaction(r => reply = r);
         Assert.True(EngineLoop.RunUntil(() => reply != null, 2f));
         return reply;
-    }
-
-    private static JsonObject Saved()
-    {
-        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
     }
 
     [Fact]

@@ -59,8 +59,7 @@ public class MenuTests : ServerTest
     /// <summary>The start, logged in on the device with this economy, then the splash's play button into the main menu.</summary>
     private void Boot(string economy)
     {
-        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-        SystemSafety.SetValue("Key_Sync_Offline", true);
+        SavedLogin(economy);
         // Replies from the stand-in servers come over real sockets: frames are paced in real time while waiting.
         EngineLoop.RealTime = true;
         InitScene.ServerUrl = Server.Url;

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using GameServer;
+using SimpleJson;
 using UnityEngine;
 
 /// <summary>A test with the stand-in game server running on a free loopback port for the test's length.</summary>
@@ -38,6 +39,19 @@ public abstract class ServerTest : EngineTest
         go.AddComponent<Backend>().ServerUrl = serverUrl ?? Server.Url;
         go.SetActive(true);
         return Backend.Instance;
+    }
+
+    /// <summary>A device that logged in and synced before (player 7, token t1): the start logs in on the device with this economy.</summary>
+    protected static void SavedLogin(string economy)
+    {
+        SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
+        SystemSafety.SetValue("Key_Sync_Offline", true);
+    }
+
+    /// <summary>The economy in the device's save.</summary>
+    protected static JsonObject Saved()
+    {
+        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
     }
 
     public override void Dispose()

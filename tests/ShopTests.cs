@@ -28,8 +28,7 @@ public class ShopTests : ServerTest
         PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{\"coinConversion_price\":10,\"coinConversion_reward\":1000,\"keyConversionTimed_reward\":30" + config + "}");
         if (economy != null)
         {
-            SystemSafety.SetValue("playerarchiving", "{\"status\":\"ok\",\"token\":\"t1\",\"player\":{\"id\":7,\"device\":\"d7\",\"economy\":" + economy + "}}");
-            SystemSafety.SetValue("Key_Sync_Offline", true);
+            SavedLogin(economy);
         }
         InitScene.ServerUrl = Server.Url;
         InitScene.Register();
@@ -53,11 +52,6 @@ public class ShopTests : ServerTest
         item.itemImage = go.GetComponent<Image>();
         go.SetActive(true);
         return item;
-    }
-
-    private static JsonObject Saved()
-    {
-        return SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player").GetJson("economy");
     }
 
     [Fact]
