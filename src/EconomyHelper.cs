@@ -72,7 +72,8 @@ public static class EconomyHelper
             PopupController.Instance.ShowWaitForServer(popupHeader, popupContent);
         }
 
-        Backend.Instance.RefreshManual(delegate(Backend.JsonResponse json) 
+        bool local = Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/login", null);
+        Action<Backend.JsonResponse> onReply = delegate(Backend.JsonResponse json) 
         {
             if (PopupController.Instance != null) {
                 PopupController.Instance.Hide();
@@ -88,8 +89,8 @@ public static class EconomyHelper
                 // it.
                 economy["timestamp"]          = Utils.TimestampInt();
 
-                // Answered by the server (neednetwork): the device's save takes it too.
-                if (!Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/login", null)) {
+                // Answered by the server (neednetwork), on the save synced below: the device's save takes it too.
+                if (!local) {
                     Singleton<NetCacheDataManager>.Instance.setEconomyJsonObject(economy, "Refresh");
                 }
                 LatestResponse = economy;
@@ -97,8 +98,19 @@ public static class EconomyHelper
 
             if(callback != null)
                 callback();
-        },3);
-        
+        };
+        if (local) {
+            Backend.Instance.RefreshManual(onReply, 3);
+            return;
+        }
+        // The server answers on the save it last got, so the device's save goes first.
+        Backend.Instance.SyncAccountData(delegate(bool synced) {
+            if (synced) {
+                Backend.Instance.RefreshManual(onReply, 3);
+            } else {
+                onReply(new JsonResponse("sync failed"));
+            }
+        });
     }
 
     public static void CurrencyConversion(string id, Action<JsonResponse> callback) {

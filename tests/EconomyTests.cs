@@ -234,11 +234,17 @@ public class EconomyTests : ServerTest
         Server.EconomyConfig["coinConversion_reward"] = 1000;
         Server.EconomyConfig["cars"] = System.Text.Json.Nodes.JsonNode.Parse("{" + Cars + "}")["cars"].DeepClone();
         Boot();
-        lock (Server.Sync) Server.Players.Values.Single().Economy["diamonds"] = 50;
+        // 40 diamonds in the device's save; the sign-in day's 10 are claimed on the device, and a Refresh answered by the server keeps them.
+        NetCacheDataManager cache = Singleton<NetCacheDataManager>.Instance;
+        cache.readJson("test");
+        cache.setDiamond(40);
+        cache.writeJson(false, "test");
+        ActivityManager.Instance.OnSendActivityRewardRequest(GameServer.Server.SignInActivityId);
+        Assert.True(EngineLoop.RunUntil(() => Saved().GetInt("diamonds") == 50, 10f));
         bool refreshed = false;
         EconomyHelper.Refresh(() => refreshed = true);
         Assert.True(EngineLoop.RunUntil(() => refreshed, 10f));
-        Assert.Equal(50, EconomyHelper.LatestResponse.GetInt("diamonds"));
+        Assert.Equal((50, 50), (EconomyHelper.LatestResponse.GetInt("diamonds"), Saved().GetInt("diamonds")));
 
         Assert.True(Run(cb => EconomyHelper.CurrencyConversion("coinConversion", cb)).success);
         Assert.True(Run(EconomyHelper.FreeDiamonds).success);
