@@ -35,10 +35,13 @@ public class ChestTests : ServerTest
         base.Dispose();
     }
 
-    /// <summary>The start: for a player whose progress is saved on the device (economy) the init scene logs in on the device, else on the server.</summary>
+    /// <summary>
+    /// The start: for a player whose progress is saved on the device (economy) the init scene logs in on the device, else on the server.
+    /// A null config keeps the game's shipped shared config.
+    /// </summary>
     private void LogIn(string economy, string config = "", string cars = Cars)
     {
-        PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + cars + Config + config + "}");
+        if (config != null) PlayerPrefs.SetString("CloudPlayerPrefs_shared", "{" + cars + Config + config + "}");
         if (economy != null)
         {
             SavedLogin(economy);
@@ -294,9 +297,9 @@ public class ChestTests : ServerTest
     }
 
     /// <summary>Logged in on the server, then the race's persistent objects and menus; the player's car is the Mini.</summary>
-    private void RaceAfterLogin()
+    private void RaceAfterLogin(string config = ",\"leagueLimits\":[0,10,300]")
     {
-        LogIn(null, ",\"leagueLimits\":[0,10,300]");
+        LogIn(null, config);
         RaceScene.Build(true, 3);
         typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         CarManager.Instance.SelectCar(CarManager.Instance.FindCar(RaceScene.Mini));
@@ -319,9 +322,10 @@ public class ChestTests : ServerTest
     }
 
     [Fact]
-    public void ARankedRaceEndsWithTheServersResult()
+    public void ARankedRaceEndsWithTheServersResultAndItsChestOpensWithAKey()
     {
-        RaceAfterLogin();
+        // The game's shipped shared config on the device and on the server.
+        RaceAfterLogin(null);
         GameServer.PlayerRecord me = Server.Players.Values.Single();
         lock (Server.Sync) Server.Games.Add(new GameServer.Server.Game { Id = "g1", Players = { me } });
         MatchmakingHelper.Instance.GameId = "g1";
@@ -347,6 +351,19 @@ public class ChestTests : ServerTest
             Assert.Equal(20, ResultsHelper.Instance.Find(MyPlayer.Me).DeltaRank);
             JsonObject player = SystemSafety.GetValue<string>("playerarchiving", null).ToJson().GetJson("player");
             Assert.Equal(20, player.GetInt("rank"));
+            // The winner's gold chest and experience (leagueExperience [40, ...]).
+            Assert.Equal(40, Saved().GetJson("xp").GetInt("totalXP"));
+            EconomyHelper.Refresh(() => { });
+            var chest = new ChestHelper((title, text) => Assert.Fail(text));
+            Assert.True(EngineLoop.RunUntil(() => chest.LoadChest(new[] { ChestHelper.MatchmakingChest }), 5f));
+            Assert.Equal((ChestType.GOLD, false), (chest.Chest.type, chest.Chest.isUpgraded));
+            // Opened with a key: the boosted gold chest's coins (200 to 400 at the lowest league).
+            chest.Chest.isUpgraded = true;
+            bool opened = false;
+            chest.ClaimChest(() => opened = true);
+            Assert.True(EngineLoop.RunUntil(() => opened, 5f));
+            Assert.InRange(chest.Chest.chestItems.Single(i => i.type == ChestItemType.GOLD).value, 200, 400);
+            Assert.Equal(4, EconomyHelper.GetChestBoost().getValue());
         }
         finally
         {

@@ -3,6 +3,7 @@
 // "neednetwork" flag is set), on the player's economy kept here.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -14,9 +15,9 @@ namespace GameServer
         /// The game configuration the economy reads, under the client's shared config keys: "cars"
         /// (upgradePrices, skinPrices, unlockPartPrice), "&lt;type&gt;_price" / "&lt;type&gt;_reward",
         /// "&lt;item&gt;_reward" (diamonds of a store item), videoReward, sellChestReward,
-        /// dailyChallengeExp, leagueExperience, levelExperience.
+        /// dailyChallengeExp, leagueExperience, levelExperience. It starts as the game's shipped shared config.
         /// </summary>
-        public JsonObject EconomyConfig = new JsonObject();
+        public JsonObject EconomyConfig = ShippedConfig();
 
         /// <summary>The billing stand-in's signing key (PurchasingStandIn.SigningKey): a receipt counts only when signed with it.</summary>
         public string StoreKey = "racegame-store-standin";
@@ -333,6 +334,13 @@ namespace GameServer
             if (Num(eco, currency) < price) return false;
             Add(eco, currency, -price);
             return true;
+        }
+
+        /// <summary>The game's shipped shared config (Resources/SharedConfig.json beside the server), or an empty one.</summary>
+        private static JsonObject ShippedConfig()
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", "SharedConfig.json");
+            return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) as JsonObject : new JsonObject();
         }
 
         private int Config(string key, int def)
