@@ -103,10 +103,17 @@ public static class EconomyHelper
             Backend.Instance.RefreshManual(onReply, 3);
             return;
         }
-        // The server answers on the save it last got, so the device's save goes first.
+        AfterSync(() => Backend.Instance.RefreshManual(onReply, 3), onReply);
+    }
+
+    /// <summary>
+    /// For a request the server answers: the server answers on the save it last got, so the device's
+    /// save goes first, then send runs; a failed sync answers onReply with "sync failed".
+    /// </summary>
+    private static void AfterSync(Action send, Action<JsonResponse> onReply) {
         Backend.Instance.SyncAccountData(delegate(bool synced) {
             if (synced) {
-                Backend.Instance.RefreshManual(onReply, 3);
+                send();
             } else {
                 onReply(new JsonResponse("sync failed"));
             }
@@ -286,14 +293,7 @@ public static class EconomyHelper
             Backend.Instance.BackendPurchase(input, onReply);
             return;
         }
-        // The server answers on the save it last got, so the device's save goes first.
-        Backend.Instance.SyncAccountData(delegate(bool synced) {
-            if (synced) {
-                Backend.Instance.BackendPurchase(input, onReply);
-            } else {
-                onReply(new JsonResponse("sync failed"));
-            }
-        });
+        AfterSync(() => Backend.Instance.BackendPurchase(input, onReply), onReply);
     }
 
     /// <summary>
