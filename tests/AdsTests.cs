@@ -22,13 +22,7 @@ public class AdsTests : EngineTest
     private static void MenuScene()
     {
         new GameObject("CustomRace").AddComponent<CustomRaceHelper>();
-        GameObject levels = new GameObject("LevelManager");
-        levels.SetActive(false);
-        CupDef career = ScriptableObject.CreateInstance<CupDef>();
-        career.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
-        career.showPosition.Add(0);
-        levels.AddComponent<LevelManager>().careerCup = career;
-        levels.SetActive(true);
+        CareerCupOfOneTrack();
     }
 
     private static MyAdManager AdManager(bool enabled)

@@ -71,13 +71,7 @@ public static class RaceTrack
         var music = new GameObject("Music").AddComponent<MusicManager>();
         music.musicSource = music.gameObject.AddComponent<AudioSource>();
         new GameObject("LocalData").AddComponent<LocalDataManager>();
-        var levels = new GameObject("Levels");
-        levels.SetActive(false);
-        var cup = ScriptableObject.CreateInstance<CupDef>();
-        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
-        cup.showPosition.Add(0);
-        levels.AddComponent<LevelManager>().careerCup = cup;
-        levels.SetActive(true);
+        EngineTest.CareerCupOfOneTrack();
         var leagues = new GameObject("Leagues");
         leagues.SetActive(false);
         leagues.AddComponent<LeagueManager>().leagues.Add(ScriptableObject.CreateInstance<LeagueDef>());

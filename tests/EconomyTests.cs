@@ -179,13 +179,7 @@ public class EconomyTests : ServerTest
     public void CareerFinishStoresTheRatingChestAndExperience()
     {
         LogIn("{\"coins\":0,\"diamonds\":0}");
-        var levels = new GameObject("Levels");
-        levels.SetActive(false);
-        var cup = ScriptableObject.CreateInstance<CupDef>();
-        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
-        cup.showPosition.Add(0);
-        levels.AddComponent<LevelManager>().careerCup = cup;
-        levels.SetActive(true);
+        CareerCupOfOneTrack();
 
         Assert.True(Run(cb => Backend.Instance.FinishCareerRace(0, 2, cb)).success);
         JsonObject eco = Saved();

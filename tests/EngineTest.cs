@@ -39,6 +39,18 @@ public abstract class EngineTest : IDisposable
         typeof(Utils).GetField("firstTimestamp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
     }
 
+    /// <summary>A scene's LevelManager whose career cup holds one track, shown first.</summary>
+    internal static void CareerCupOfOneTrack()
+    {
+        var levels = new GameObject("Levels");
+        levels.SetActive(false);
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.tracks.Add(ScriptableObject.CreateInstance<TrackDef>());
+        cup.showPosition.Add(0);
+        levels.AddComponent<LevelManager>().careerCup = cup;
+        levels.SetActive(true);
+    }
+
     public virtual void Dispose()
     {
         EngineLoop.Reset();
