@@ -74,14 +74,16 @@ public class AsyncSceneManager : MonoBehaviour
             else
             {
                 // An operation counts as finished when progress reaches 1.0. OnSceneLoadFinished
-                // fires only for loads, before the item leaves the queue.
-                if (asyncOperation.progress >= 1.0f)
+                // fires only for loads, before the item leaves the queue. A scene the engine can't
+                // load or unload (not loaded, wrong name) gives no operation: its item just leaves.
+                if (asyncOperation == null || asyncOperation.progress >= 1.0f)
                 {
-                    if (asyncItems[0].type == ActionType.LOAD && OnSceneLoadFinished != null)
+                    if (asyncOperation != null && asyncItems[0].type == ActionType.LOAD && OnSceneLoadFinished != null)
                     {
                         OnSceneLoadFinished(asyncItems[0].sceneName);
                     }
-                    asyncOperation.allowSceneActivation = true;
+                    if (asyncOperation != null)
+                        asyncOperation.allowSceneActivation = true;
                     asyncItems.RemoveAt(0);
                     delayTimer = delayTime;
                 }

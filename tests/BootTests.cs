@@ -39,6 +39,13 @@ public class BootTests : EngineTest
         Assert.NotNull(Object.FindObjectOfType<SplashMenuController>());
         Assert.Equal("ok", Crasheye.ExtraData["init"]);
         Assert.True(Umeng.Analytics.Started);
+
+        // An unload of a scene that isn't loaded leaves the queue; the load after it still runs.
+        var scenes = new GameObject("Scenes").AddComponent<AsyncSceneManager>();
+        scenes.AsyncLoad("race", AsyncSceneManager.ActionType.UNLOAD);
+        scenes.AsyncLoad("race", AsyncSceneManager.ActionType.LOAD);
+        Assert.True(EngineLoop.RunUntil(() => scenes.ItemCount() == 0, 1f));
+        Assert.True(SceneManager.GetSceneByName("race").isLoaded);
     }
 
     [Theory]
