@@ -383,11 +383,17 @@ public static class MyExtensions
                 else
                 {
                     // Any other field type is treated as a nested object and parsed into the
-                    // field's current value. An empty or non-object entry leaves the field
-                    // unchanged, and so does a field holding null.
+                    // field's current value; a struct is parsed into a boxed copy, which is then
+                    // stored back. An empty or non-object entry leaves the field unchanged, and so
+                    // does a field holding null.
                     var subJson = json.GetJson(field.Name);
-                    if (subJson != null && subJson.Keys.Count > 0 && field.GetValue(obj) != null)
-                        field.GetValue(obj).ParseFromJson(json.GetJson(field.Name));
+                    var subValue = field.GetValue(obj);
+                    if (subJson != null && subJson.Keys.Count > 0 && subValue != null)
+                    {
+                        subValue.ParseFromJson(subJson);
+                        if (field.FieldType.IsValueType)
+                            field.SetValue(obj, subValue);
+                    }
                 }
             }
         }
