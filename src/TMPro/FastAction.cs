@@ -32,16 +32,17 @@ namespace TMPro
         }
 
         /// <summary>
-        /// Calls delegates in the order they were added. Removing the running node inside its own
-        /// callback clears its Next, and the loop stops there.
+        /// Calls delegates in the order they were added. A delegate that removes itself in its own
+        /// callback loses its Next, so the loop goes on from the node saved before the call.
         /// </summary>
         public void Call()
         {
             var node = delegates.First;
             while (node != null)
             {
+                var next = node.Next;
                 node.Value();
-                node = node.Next;
+                node = node.List != null ? node.Next : next;
             }
         }
     }
