@@ -51,7 +51,7 @@ namespace ALRALOR
         {
             if (null != root)
             {
-                var childrenTranss = root.GetComponentsInChildren<Transform>();
+                var childrenTranss = root.GetComponentsInChildren<Transform>(true);
                 for (int i = 0; i < childrenTranss.Length; i++)
                 {
                     var transform = childrenTranss[i];
