@@ -68,8 +68,7 @@ public class LocalDataManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Returns null for an empty name or a missing Resources asset. Splitting on '\r' alone leaves
-	/// the '\n' of a CRLF file at the start of every line after the first.
+	/// Returns null for an empty name or a missing Resources asset. Lines may end in CRLF, LF or CR.
 	/// </summary>
 	public string[] GetLocalTxt(string file)
 	{
@@ -82,7 +81,7 @@ public class LocalDataManager : MonoBehaviour
 		{
 			return null;
 		}
-		string[] lines = asset.text.Split('\r');
+		string[] lines = asset.text.Split(new string[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
 		return lines;
 	}
 

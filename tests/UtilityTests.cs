@@ -21,11 +21,12 @@ public class UtilityTests : EngineTest
         public double factor;
         public Limits limits = new Limits();
         public Limits unset;
+        public Vector3 start;
     }
 
     const string Reply = "{\"name\":\"\",\"coins\":2.5,\"gems\":7,\"ids\":[1,2,3],\"tags\":[\"a\",1],\"vip\":true,\"none\":null,"
         + "\"laps\":3,\"boost\":1.5,\"track\":\"city\",\"ghosts\":true,\"seed\":12345678901,\"factor\":0.75,"
-        + "\"limits\":{\"maxSpeed\":120},\"unset\":{\"maxSpeed\":1}}";
+        + "\"limits\":{\"maxSpeed\":120},\"unset\":{\"maxSpeed\":1},\"start\":{\"x\":1,\"y\":2,\"z\":3}}";
 
     [Fact]
     public void JsonGettersAndParseFromJsonReadAServerReply()
@@ -47,6 +48,7 @@ public class UtilityTests : EngineTest
         Assert.Equal((3, 1.5f, "city", true, 12345678901L, 0.75), (config.laps, config.boost, config.track, config.ghosts, config.seed, config.factor));
         Assert.Equal(120, config.limits.maxSpeed);
         Assert.Null(config.unset);
+        Assert.Equal(new Vector3(1f, 2f, 3f), config.start);
     }
 
     [Fact]
@@ -124,5 +126,27 @@ public class UtilityTests : EngineTest
         Assert.Equal(2, new StringBuilder("ab,c").IndexOf(','));
         Assert.Equal("name", FieldAliasAttribute.GetFieldInfoByAliasName(new Row(), "名称").Name);
         Assert.Null(FieldAliasAttribute.GetFieldInfoByAliasName(new Row(), "name"));
+
+        GameObject root = new GameObject("Car");
+        GameObject lights = new GameObject("Lights");
+        lights.transform.SetParent(root.transform);
+        lights.SetActive(false);
+        ALRALOR.Utils.SetAllChildrenLayer(root, 9);
+        Assert.Equal((9, 9), (root.layer, lights.layer));
+
+        // A delegate that removes itself while called leaves the later ones to be called.
+        var calls = new List<string>();
+        var actions = new TMPro.FastAction();
+        Action once = null;
+        once = () => { calls.Add("once"); actions.Remove(once); };
+        actions.Add(once);
+        actions.Add(() => calls.Add("every"));
+        actions.Call();
+        actions.Call();
+        Assert.Equal(new[] { "once", "every", "every" }, calls);
+
+        // The shipped whitelist has LF line ends.
+        string[] lines = new GameObject("Data").AddComponent<LocalDataManager>().GetLocalTxt("whitelist");
+        Assert.Equal(new[] { "id,encoded", "1,tester" }, lines.Take(2));
     }
 }
