@@ -201,5 +201,57 @@ public class NetSdkTests : ServerTest
         EngineLoop.RunFor(0.5f);
         Assert.Equal(new[] { loop }, failed);
         Assert.Empty(connected);
+
+        // The plain bridge too, for the loop made again after its destroy and after a quit and a new start.
+        NetHandler.Instance.onAppQuit();
+        var bridge = new NetSDKBridge();
+        string kind = websocket ? "Ws" : "Udp";
+        string[] once = { "Pre" + kind + "TryReconnect", "On" + kind + "ConnectError" };
+        bridge.Start("com.vallanex.skidstorm", "skidstorm");
+        List<string> first = FailedCalls(bridge, loop, websocket);
+        Assert.Equal(once, first);
+        bridge.DestroyTaskLoop(loop);
+        bridge.Update();
+        Assert.Equal(once, FailedCalls(bridge, loop, websocket));
+        bridge.OnApplicationQuit();
+        bridge.Start("com.vallanex.skidstorm", "skidstorm");
+        Assert.Equal(once, FailedCalls(bridge, loop, websocket));
+        Assert.Equal(once, first);
+        bridge.OnApplicationQuit();
+    }
+
+    /// <summary>The calls a new listener of the loop gets when it connects to where nothing answers.</summary>
+    private static List<string> FailedCalls(NetSDKBridge bridge, string loop, bool websocket)
+    {
+        object listener;
+        if (websocket)
+        {
+            bridge.CreateTaskLoop(NetSDKBridge.BridgeWsTaskLoop, loop);
+            bridge.SetWsUrl(loop, "ws://127.0.0.1:1");
+            bridge.SetWsCallBackListener(loop, (IWsListener)(listener = DispatchProxy.Create<IWsListener, LoopListener>()));
+        }
+        else
+        {
+            bridge.CreateTaskLoop(NetSDKBridge.UdpTaskLoop, loop);
+            bridge.SetUdpUrl(loop, "no-such-host.invalid", 9);
+            bridge.SetUdpCallBackListener(loop, (IUdpListener)(listener = DispatchProxy.Create<IUdpListener, LoopListener>()));
+        }
+        List<string> calls = ((LoopListener)listener).Calls;
+        bridge.RunTaskLoop(loop);
+        EngineLoop.RunUntil(() => { bridge.Update(); return calls.Count >= 2; }, 5f);
+        EngineLoop.RunUntil(() => { bridge.Update(); return false; }, 0.5f);
+        return calls;
+    }
+}
+
+/// <summary>A loop's listener that records the calls it gets and agrees to each retry.</summary>
+public class LoopListener : DispatchProxy
+{
+    public readonly List<string> Calls = new List<string>();
+
+    protected override object Invoke(MethodInfo method, object[] args)
+    {
+        Calls.Add(method.Name);
+        return method.ReturnType == typeof(bool) ? true : null;
     }
 }

@@ -89,9 +89,10 @@ namespace ALRALOR
             string packageName , 
             string gameName)
         {
-            // Runs only from Uninited, so repeat calls are ignored. OnApplicationQuit returns the
-            // state to Uninited, after which Start can initialise again.
-            if (_EMgrState == EManagerState.MgrState_Uninited)
+            // Runs only from Null (a new bridge) or Uninited, so repeat calls are ignored.
+            // OnApplicationQuit returns the state to Uninited, after which Start can initialise
+            // again.
+            if (_EMgrState == EManagerState.MgrState_Null || _EMgrState == EManagerState.MgrState_Uninited)
             {
                 NetDllWrapper.u2_init(packageName, gameName);
 
@@ -156,6 +157,16 @@ namespace ALRALOR
             if (_EMgrState == EManagerState.MgrState_Inited)
             {
                 NetDllWrapper.u2_destroy();
+
+                // The native loops are gone, so their names, queued destroys, reconnect state and
+                // listeners go too; a later Start creates them anew.
+                _TaskLoopMap.Clear();
+                _RemovedTaskLoops.Clear();
+                _ReconnectCounts.Clear();
+                _ReconnectReason.Clear();
+                _ReconnectReasonInfos.Clear();
+                _WsListenerMap.Clear();
+                _UdpListenerMap.Clear();
 
                 _EMgrState = EManagerState.MgrState_Uninited;
 
@@ -253,6 +264,8 @@ namespace ALRALOR
                 _ReconnectCounts.Remove(taskLoopName);
                 _ReconnectReason.Remove(taskLoopName);
                 _ReconnectReasonInfos.Remove(taskLoopName);
+                _WsListenerMap.Remove(taskLoopName);
+                _UdpListenerMap.Remove(taskLoopName);
             }
         }
 
@@ -588,7 +601,7 @@ namespace ALRALOR
 
         /// <summary>
         /// The first listener wins. A second registration for the same name is logged and ignored,
-        /// never replacing it.
+        /// never replacing it, until the loop is destroyed.
         /// </summary>
         public void SetWsCallBackListener(string taskLoopName, IWsListener listener)
         {
@@ -826,6 +839,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start ws {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = WsConnectError");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }
@@ -902,6 +916,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start ws {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = {reason}");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }
@@ -933,6 +948,7 @@ namespace ALRALOR
                                     Debugger.Log($"[u2] start ws {taskLoopName} reconnect, times = {_ReconnectCounts[taskLoopName]}, reason = {reason}");
 
                                     RerunTaskLoop(taskLoopName);
+                                    NetDllWrapper.u2_popRecvTask(taskLoopName);
                                     continue;
                                 }
                             }
