@@ -105,6 +105,9 @@ public class NetSdkTests : ServerTest
         Assert.Equal(404, answers[queued].lResultCode);
         Assert.Contains("no route POST /nowhere", answers[queued].szErrorStr);
         Assert.Contains("no route GET /elsewhere", answers[immediate].szErrorStr);
+        // An answered task's callback is let go.
+        object bridge = typeof(NetHandler).GetField("_NetSdkBridge", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(NetHandler.Instance);
+        Assert.Empty((System.Collections.IDictionary)typeof(NetSDKBridge).GetField("_CallbackMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bridge));
     }
 
     [Theory]

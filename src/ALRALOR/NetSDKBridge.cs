@@ -515,6 +515,7 @@ namespace ALRALOR
             if (_CallbackMap.ContainsKey(resp.szReqTaskGuid))
             {
                 var callback = _CallbackMap[resp.szReqTaskGuid];
+                _RemoveHttpCallback(resp.szReqTaskGuid);
 
                 if (callback == null)
                 {
