@@ -559,9 +559,10 @@ namespace ALRALOR
 
         public string GetThreadId()
         {
-            if (m_Thread != null)
+            Thread thread = m_Thread;
+            if (thread != null)
             {
-                return m_Thread.Name;
+                return thread.Name;
             }
             Debugger.Assert(false, string.Empty);
             return string.Empty;
