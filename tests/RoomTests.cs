@@ -123,6 +123,22 @@ public class RoomTests : ServerTest
         while ((line = reader.ReadLine()) != null && !line.Contains("INFO")) { }
         Assert.DoesNotContain("dev1", line);
         Assert.Contains("dev2", line);
+
+        // A message to the room left goes out on a new connection that joins it again.
+        chat.SendChatMessage(new ChatMessage("room1", new JsonObject { { "text", "again" } }));
+        Assert.True(EngineLoop.RunUntil(() => chat.GetMessages("room1").Any(m => m.MessageJson.GetString("text", null) == "again"), 5f));
+        while ((line = reader.ReadLine()) != null && !line.Contains("again")) { }
+        Assert.Contains("\"room\":\"room1\"", line);
+
+        // Two connections each deliver a message split in two, one between the other's parts.
+        var deliver = (Action<TcpConnection, byte[]>)typeof(TcpConnection).GetField("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        TcpConnection a = new TcpConnection(), b = new TcpConnection();
+        deliver(a, Encoding.UTF8.GetBytes("{\"room\":\"room2\",\"message\":{\"text\":\"fir"));
+        deliver(b, Encoding.UTF8.GetBytes("{\"room\":\"room3\",\"message\":{\"text\":\"sec"));
+        deliver(a, Encoding.UTF8.GetBytes("st\"}}\n"));
+        deliver(b, Encoding.UTF8.GetBytes("ond\"}}\n"));
+        Assert.Equal("first", chat.GetMessages("room2").Single().MessageJson.GetString("text", null));
+        Assert.Equal("second", chat.GetMessages("room3").Single().MessageJson.GetString("text", null));
     }
 
     [Theory]

@@ -23,9 +23,10 @@ namespace VallaNex
         Dictionary<string, JsonArray> clients = new Dictionary<string, JsonArray>();
         Dictionary<string, List<ChatMessage>> messages = new Dictionary<string, List<ChatMessage>>();
         /// <summary>
-        /// Passed by ref to ParseMessages on every receive, from every connection.
+        /// Each connection's unfinished tail, passed by ref to ParseMessages on that connection's
+        /// next receive.
         /// </summary>
-        Byte[] overflow = null;
+        Dictionary<TcpConnection, Byte[]> overflow = new Dictionary<TcpConnection, Byte[]>();
 
         /// <summary>
         /// An unknown room gets an empty list that is stored and reused. An empty room name gets a
@@ -147,6 +148,7 @@ namespace VallaNex
             }
             SendChatMessage(ChatMessage.CreateCommand(room, "LVE", null));
             Server.RemoveRoom(room);
+            connections.Remove(room);
         }
 
         /// <summary>
@@ -179,7 +181,10 @@ namespace VallaNex
         /// </summary>
         void OnDataReceived(TcpConnection conn, byte[] data)
         {
-            var messages = ChatMessage.ParseMessages(data, ref overflow);
+            Byte[] rest;
+            overflow.TryGetValue(conn, out rest);
+            var messages = ChatMessage.ParseMessages(data, ref rest);
+            overflow[conn] = rest;
             foreach (var msg in messages)
             {
                 var json = msg.MessageJson;
