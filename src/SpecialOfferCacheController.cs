@@ -197,7 +197,7 @@ public class SpecialOfferCacheController
         else
         {
             CheckSpecialOfferCache();
-            return _specialOfferCache.IsShow();
+            return _specialOfferCache != null && _specialOfferCache.IsShow();
         }
     }
 
@@ -208,7 +208,7 @@ public class SpecialOfferCacheController
         else
         {
             CheckSpecialOfferCache();
-            return _specialOfferCache.IsTips();
+            return _specialOfferCache != null && _specialOfferCache.IsTips();
         }
     }
 

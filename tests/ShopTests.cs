@@ -202,6 +202,16 @@ public class ShopTests : ServerTest
         Assert.True(EngineLoop.RunUntil(() => !HttpHelper.Instance.HasActiveRequests(), 5f));
         offer = ActivityManager.Instance.GetActivityInfoByType<SpecialOfferActivity>(ActivityType.SpecialOffer);
         Assert.True(offer.SpecialOfferCacheController.SpecialOfferCache.IsBuy);
+        // Once the bought pack's window is over, with no pack of the first arena left, the offer is dropped at the next query.
+        string cached = ActivityManager.Instance.GetSpecialOfferCache();
+        FieldInfo close = typeof(SpecialOfferCache).GetField("_closeTimeStamp", BindingFlags.NonPublic | BindingFlags.Instance);
+        close.SetValue(offer.SpecialOfferCacheController.SpecialOfferCache, 0L);
+        Assert.False(offer.SpecialOfferCacheController.IsSpecialOfferTips());
+        ActivityManager.Instance.SetSpecialOfferCache(cached);
+        offer.Parse((JsonObject)offer.WriteToJson());
+        close.SetValue(offer.SpecialOfferCacheController.SpecialOfferCache, 0L);
+        Assert.False(offer.SpecialOfferCacheController.IsSpecialOfferShow());
+        Assert.Null(offer.SpecialOfferCacheController.SpecialOfferCache);
 
         // Another pack needs a store purchase of its own product: the purchases the save lists count for nothing.
         lock (Server.Sync) Server.Players.Values.Single().Economy["purchases"] = new System.Text.Json.Nodes.JsonArray("arctic_arena_gift", "desert_run_gift");
