@@ -75,7 +75,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
             {
                 if (param != null && param.ContainsKey("action"))
                 {
-                    for (int iNum = 0; iNum < kvp.Value.Count; ++iNum)
+                    for (int iNum = 0; kvp.Value != null && iNum < kvp.Value.Count; ++iNum)
                     {
                         if (kvp.Value[iNum] == param.GetString("action"))
                         {
@@ -110,7 +110,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
             {
                 if (param != null && param.ContainsKey("action"))
                 {
-                    for (int iNum = 0; iNum < kvp.Value.Count; ++iNum)
+                    for (int iNum = 0; kvp.Value != null && iNum < kvp.Value.Count; ++iNum)
                     {
                         if (kvp.Value[iNum] == param.GetString("action"))
                         {

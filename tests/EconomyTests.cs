@@ -97,6 +97,11 @@ public class EconomyTests : ServerTest
         Assert.False(Run(cb => EconomyHelper.DailyChallenge(30f, cb)).json.GetJson("economy").GetBool("dailyChallengeCompleted", true));
         Assert.Empty(Saved().GetArray("chests"));
         Assert.Empty(Saved().GetArray("messages"));
+
+        // A route the device answers only without an action goes to the server when the request names one.
+        JsonObject named = new JsonObject { { "track", 1 }, { "stars", 3 }, { "action", "finish" } };
+        Assert.False(Singleton<NetCheckCommand>.Instance.isCommandBeOperatedAtLocal("/career/finish", named));
+        Assert.False(Singleton<NetCheckCommand>.Instance.checkCommand("/career/finish", named, r => { }));
     }
 
     [Theory]
