@@ -176,7 +176,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         else if (prizeType == "part")
         {
             chestpart part = getRandomPart();
-            if (part != null)
+            if (part.partscar != string.Empty)
             {
                 ct.chests.Add(part);
             }
@@ -825,10 +825,11 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             result.chests.Add(choicechestpartx);
         }
         // chestchance here!
-        else if (guaranteedPart || checkChestChance(index))
+        else if (source != "bounstemp" && (guaranteedPart || checkChestChance(index)))
         {
             // Reached when the guarantee holds or the chance bit is set. The guarantee is tested
-            // first, so a guaranteed part does not advance the chance counter.
+            // first, so a guaranteed part does not advance the chance counter. A "bounstemp" roll
+            // keeps only its coins, so it takes no part (nor the pity timer's).
             chestpart part = getRandomPart();
 
             // With no part available the chest keeps only its coins and gets no diamonds either.

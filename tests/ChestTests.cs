@@ -166,11 +166,24 @@ public class ChestTests : ServerTest
         command.giveBonusChest();
         chestinfo bonus = Eco.chests.Last();
         Assert.Equal(("bonus", 4, false), (bonus.source, bonus.diamonds, bonus.isUpgraded));
+        // A coins prize, one roll before the pity part: the roll for its coins leaves the pity timer alone.
+        JsonObject prizes = CloudPlayerPrefs.SharedInstance.GetJson("bonusChestValues");
+        prizes.Clear();
+        prizes["coins"] = new JsonObject();
+        Eco.currentPityTimer = 2;
+        command.giveBonusChest();
+        Assert.Equal((100, 0, 2), (Eco.chests.Last().coins, Eco.chests.Last().chests.Count, Eco.currentPityTimer));
+        // A part prize when no car's parts are within the player's level: the chest holds no part.
+        prizes.Clear();
+        prizes["part"] = new JsonObject();
+        foreach (string car in new[] { "2.Golf", "3.Audi" }) CloudPlayerPrefs.SharedInstance.GetJson("cars").GetJson(car)["requiredLevel"] = 3;
+        command.giveBonusChest();
+        Assert.Empty(Eco.chests.Last().chests);
 
         // A placement past the last tier, or a tier without configuration, gives no chest.
         command.giveChest(4, false, "matchmaking", false);
         command.giveChest(1, false, "matchmaking", false);
-        Assert.Equal(4, Eco.chests.Count);
+        Assert.Equal(6, Eco.chests.Count);
     }
 
     [Fact]
