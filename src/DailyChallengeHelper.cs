@@ -126,6 +126,8 @@ public class DailyChallengeHelper : MonoBehaviour {
 			// refetch.
 			if (GameManager.Instance == null) {
 				if (SecondsLeft <= 0) {
+					// Once per expiry: a failed refetch is retried (or not) by Fetch itself.
+					this.FetchCompleted = false;
 					this.Fetch();
 				}
 			} else if (IsDailyChallenge && Race.Instance.RaceState == Race.State.STARTED) {

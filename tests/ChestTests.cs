@@ -397,6 +397,18 @@ public class ChestTests : ServerTest
         Assert.Equal((5, RaceScene.Mini, RaceScene.Track, 2, 30f, false), (daily.ID, daily.CarName, daily.LevelName, daily.Laps, daily.TargetTime, daily.HasCompleted));
         Assert.Equal(0.5f, daily.CarUpgrades.normalMaxSpeed);
         Assert.InRange(daily.SecondsLeft, 0, 24 * 3600);
+        // The challenge ends in the menus while the server has none: it is asked for again once a second, not every frame.
+        List<GameServer.Server.Challenge> challenges = Server.Challenges;
+        Server.Challenges = new List<GameServer.Server.Challenge>();
+        int fetches = 0;
+        Action<WebRequest> count = r => fetches += r.Url.EndsWith("/challenge/daily") ? 1 : 0;
+        HttpHelper.OnRequestCompleted += count;
+        typeof(DailyChallengeHelper).GetProperty("EndsOn").SetValue(daily, DateTime.Now);
+        EngineLoop.RunFor(1.5f);
+        HttpHelper.OnRequestCompleted -= count;
+        Assert.InRange(fetches, 1, 2);
+        Server.Challenges = challenges;
+        Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5f));
         // A time over the day's target completes nothing.
         bool? slow = null;
         EconomyHelper.DailyChallenge(9999f, r => slow = r.json.GetJson("economy").GetBool("dailyChallengeCompleted"));
