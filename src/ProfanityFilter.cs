@@ -94,12 +94,13 @@ public class ProfanityFilter : MonoBehaviour
 	}
 		
 	/// <summary>
-	/// The text is compared as given, without lowercasing, against the lowercase list. With no
-	/// words loaded this always returns true.
+	/// The text is lowercased, as in Filter, before it is compared with the lowercase list. With
+	/// no words loaded this always returns true.
 	/// </summary>
 	public bool IsAcceptable (string text)
 	{
 		bool isClean = true;
+		text = text.ToLower ();
 		for (int i = 0; i < bannedWords.Count; ++i)
 		{
 			if (text.Contains (bannedWords [i]))

@@ -87,7 +87,7 @@ public class SocialTests : ServerTest
         ProfanityFilter filter = Scene<ProfanityFilter>("Chat", f => f.source.Add(Resources.Load<TextAsset>("profanity")));
 
         Assert.Equal(filtered, filter.Filter(text));
-        Assert.Equal(text == filtered, filter.IsAcceptable(text.ToLower()));
+        Assert.Equal(text == filtered, filter.IsAcceptable(text));
     }
 
     [Fact]
