@@ -142,8 +142,8 @@ public class IronSourceHelper : MonoBehaviour
 
     public void ShowRewardedVideo(Action<AdResult> callBack)
     {
-        // The callback is stored even when no video is ready. Nothing is reported in that case,
-        // and the callback waits for a later result or the next call.
+        // When no video is ready the callback gets FAILED at once, inside this call, and is not
+        // kept for a later result.
         videoCallBack = callBack;
         Debug.Log("ShowRewardedVideoButtonClicked");
         // This asks the SDK directly rather than the cached videoAvailable flag.
@@ -156,6 +156,10 @@ public class IronSourceHelper : MonoBehaviour
         }
         else
         {
+            videoCallBack = null;
+            if (callBack != null)
+                callBack(AdResult.FAILED);
+
             Debug.Log("IronSource.Agent.isRewardedVideoAvailable - False");
         }
     }

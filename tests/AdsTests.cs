@@ -132,7 +132,7 @@ public class AdsTests : EngineTest
         helper.ShowOfferwall(r => offer = r);
         Assert.Equal(IronSourceHelper.AdOfferResult.FAILED, offer);
         EngineLoop.Run(10);
-        Assert.Equal(IronSourceHelper.AdResult.NONE, video);
+        Assert.Equal(IronSourceHelper.AdResult.FAILED, video);
     }
 
     [Fact]
