@@ -269,7 +269,8 @@ public class IronSourceHelper : MonoBehaviour
     //Invoked when the method 'showOfferWall' is called and the OfferWall fails to load.
     void OfferwallShowFailedEvent(IronSourceError error)
     {
-        // A show failure sets no result, so the stored offer wall callback is not called here.
+        // The stored offer wall callback gets FAILED on the next Update, and OnCloseOffer follows.
+        offerwallCallbackResult = AdOfferResult.FAILED;
         Debug.Log("I got OfferwallShowFailedEvent, code :  " + error.getCode() + ", description : " + error.getDescription());
     }
 
