@@ -27,8 +27,8 @@ public class CheetahPerformance : MonoBehaviour
     }
 
     /// <summary>
-    /// Pending events per protocol code. An entry is removed only after its upload succeeds, so a
-    /// failed upload is sent again with any events added later.
+    /// Pending events per protocol code. Events are removed only after an upload that carried them
+    /// succeeds, so a failed upload is sent again with any events added later.
     /// </summary>
     static Dictionary<int, List<SimpleJson.JsonObject>> events = new Dictionary<int, List<SimpleJson.JsonObject>>();
 
@@ -115,7 +115,7 @@ public class CheetahPerformance : MonoBehaviour
             var hash = Utils.MD5(urlContent).ToUpper();
             var content = urlContent + "&Sign=" + hash;
 
-            var req = new Request() {content = content, protocol =  p};
+            var req = new Request() {content = content, protocol =  p, list = new List<SimpleJson.JsonObject>(events[p])};
             requests.Enqueue(req);
         }
 
@@ -149,7 +149,12 @@ public class CheetahPerformance : MonoBehaviour
                 if(r.Success)
                 {
                     Debug.Log("Performance API HTTP send ok!");
-                    events.Remove(req.protocol);
+                    // Only the events this request carried; those added while it was on its way stay.
+                    if (events.ContainsKey(req.protocol))
+                    {
+                        events[req.protocol].RemoveAll(req.list.Contains);
+                        if (events[req.protocol].Count == 0) events.Remove(req.protocol);
+                    }
                 }
 
                 SendLoop();
@@ -414,5 +419,6 @@ public class CheetahPerformance : MonoBehaviour
     {
         public int protocol;
         public string content;
+        public List<SimpleJson.JsonObject> list;
     }
 }
