@@ -366,7 +366,8 @@ public class InfocNativeUtil : MonoBehaviour
 
 	void OnApplicationPause(bool isPause)
 	{
-        if (Instance == null)
+        // Only the instance that initialised infoc_unity reports.
+        if (Instance != this)
             return;
 
 		if(isPause)
@@ -377,7 +378,7 @@ public class InfocNativeUtil : MonoBehaviour
 
     void OnApplicationQuit()
     {
-        if (Instance == null)
+        if (Instance != this)
             return;
 
         Event("onGameExit");
