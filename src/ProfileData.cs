@@ -368,7 +368,7 @@ public class ProfileData : MonoBehaviour
         {
             Username.text = GetShowName(
                 profile.GetUsername(),
-                hasClanTag ? profile.root.GetString("clanTag", string.Empty) : string.Empty);
+                hasClanTag ? clanTag : string.Empty);
         }
 
         if (null != ChangeNameButton)
@@ -536,7 +536,7 @@ public class ProfileData : MonoBehaviour
                 profile.profile.GetString("social", string.Empty),
                 sprite =>
                 {
-                    if (this.gameObject != null && PlayerIcon != null && sprite != null)
+                    if (this != null && PlayerIcon != null && sprite != null)
                     {
                         PlayerIcon.sprite = sprite;
                     }
