@@ -244,7 +244,7 @@ public class IntervalHandler
 
         // Example: max 3, value 1, 100 s to the next unit, 28800 s interval gives now + 100 +
         // 28800.
-        long countToFull = (maxValue - value) - 1;
+        long countToFull = Math.Max((maxValue - value) - 1, 0);
         result += countToFull * intervalSeconds;
 
         return result;
