@@ -595,9 +595,8 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
 
-        // The chest is stored only if it holds coins or diamonds; parts alone do not get it
-        // stored.
-        if ((ct.coins > 0) || (ct.diamonds > 0))
+        // The chest is stored only if it holds coins, diamonds or parts.
+        if ((ct.coins > 0) || (ct.diamonds > 0) || (ct.chests.Count > 0))
         {
             eco.chests.Add(ct);
         }
