@@ -101,7 +101,7 @@ public class FriendScrollItemInvitation : FriendScrollItemBase
 		// One tick per second. The cooldown ends on the tick that reaches zero, which restores the
 		// idle or status view.
 		m_invitationCoolDownTime--;
-		statusText.text = string.Format("{0}s", m_invitationCoolDownTime);
+		statusText.text = string.Format(I2.Loc.ScriptLocalization.Get("FRIENDS_INVITE_COUNTDOWN"), m_invitationCoolDownTime);
 		if (m_invitationCoolDownTime <= 0)
 		{
 			m_invitationInCoolDownState = false;
