@@ -43,15 +43,15 @@ public class LevelManager : MonoBehaviour
     {
         Instance = this;
 
-        // Track IDs are set from the unfiltered showPosition, before the copy and before
-        // FilterDisable renumbers positions.
+        // Track IDs are the tracks' indices in the unfiltered list, set before the copy and before
+        // FilterDisable removes tracks.
         for(int i = 0; i < careerCup.tracks.Count; i++)
         {
-            int pos = careerCup.showPosition[i];
-            careerCup.tracks[i].SetTrackID(pos);
+            careerCup.tracks[i].SetTrackID(i);
         }
 
-        // This snapshot is taken before filtering, so GetLevelNames still lists disabled levels.
+        // This snapshot is taken before filtering, so GetLevelNames and isDisableTrack still see
+        // disabled levels.
         OriLevels = new List<Level>(levels);
 
         // FilterDisable removes entries from careerCup's lists, so it works on this copy and not
@@ -78,10 +78,10 @@ public class LevelManager : MonoBehaviour
 
     public bool isDisableTrack(string trackName)
     {
-        for(int i = 0; i < levels.Count; i++)
+        for(int i = 0; i < OriLevels.Count; i++)
         {
             // SceneName is compared exactly, so case matters here.
-            if(levels[i].SceneName == trackName && levels[i].Disable)
+            if(OriLevels[i].SceneName == trackName && OriLevels[i].Disable)
             {
                 return true;
             }

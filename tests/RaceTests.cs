@@ -384,12 +384,15 @@ public class RaceTests : EngineTest
         levels.careerCup = cup;
         go.SetActive(true);
 
-        // The disabled level and its cup track are gone; track IDs keep the original positions.
+        // The disabled level and its cup track are gone, yet still known as disabled; track IDs keep
+        // the tracks' original indices.
         Assert.Equal(new[] { "A", "B", "C", "D" }, levels.GetLevelNames());
         Assert.Equal(new[] { a, c, d }, levels.levels);
+        Assert.True(levels.isDisableTrack("B"));
+        Assert.False(levels.isDisableTrack("A"));
         Assert.Equal(new[] { tracks[0], tracks[2] }, levels.careerCup.tracks);
         Assert.Equal(new[] { 1, 0 }, levels.careerCup.showPosition);
-        Assert.Equal((2, 1), (tracks[0].GetTrackID(), tracks[2].GetTrackID()));
+        Assert.Equal((0, 2), (tracks[0].GetTrackID(), tracks[2].GetTrackID()));
 
         var selected = new List<Level>();
         Action<Level> onSelected = selected.Add;
@@ -418,15 +421,15 @@ public class RaceTests : EngineTest
             LevelManager.OnLevelSelected -= onSelected;
         }
 
-        // Track A (ID 2, shown at position 1): 2nd place with a crown, then a win with two crowns,
+        // Track A (ID 0, shown at position 1): 2nd place with a crown, then a win with two crowns,
         // then a worse finish that keeps the record. Values above 3 are crowns.
         levels.CompleteTrack(tracks[0], 2, 1);
-        Assert.Equal(3, CloudPlayerPrefs.Instance.GetInt("career_track2_stars", 0));
+        Assert.Equal(3, CloudPlayerPrefs.Instance.GetInt("career_track0_stars", 0));
         levels.CompleteTrack(tracks[0], 1, 2);
         levels.CompleteTrack(tracks[0], 3, 0);
         Singleton<NetCacheDataManager>.Instance.readJson("test");
-        Assert.Equal(new[] { 0, 0, 5 }, Singleton<NetCacheDataManager>.Instance.getEconomy().careerLevelInfo);
-        Assert.Equal((3, 2), (levels.GetTrackStars(2), levels.GetTrackCrowns(2)));
+        Assert.Equal(new[] { 5 }, Singleton<NetCacheDataManager>.Instance.getEconomy().careerLevelInfo);
+        Assert.Equal((3, 2), (levels.GetTrackStars(0), levels.GetTrackCrowns(0)));
         Assert.Equal((3, 2, 6), (levels.GetCollectedStars(), levels.GetCollectedCrowns(), levels.GetTotalStars()));
         Assert.Equal((3, 2, 0), (levels.GetCollectedStars(0), levels.GetCollectedCrowns(0), levels.GetCollectedStars(1)));
         Assert.True(levels.isHasShowedFormThisID(0));
