@@ -688,9 +688,9 @@ public class GameManager : MonoBehaviour
         //Destroy old ghost
         if (ghostCars.Count > 0 && removeOld)
         {
-            // Only the first ghost's object is destroyed; the new ghost is still appended to
-            // ghostCars.
+            // The first ghost is destroyed and dropped from ghostCars.
             Destroy(ghostCars[0].gameObject);
+            ghostCars.RemoveAt(0);
         }
 
         //highscore

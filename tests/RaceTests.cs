@@ -310,6 +310,55 @@ public class RaceTests : EngineTest
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
+    [Fact]
+    public void TimeTrialRacesTheServersGhostAndANewerGhostReplacesIt()
+    {
+        // The backend of the init scene, pointed at the stand-in server, after the start's login.
+        using GameServer.Server server = GameServer.Server.Start();
+        RaceScene.Build(true);
+        GameObject go = new GameObject("Backend");
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        go.SetActive(false);
+        go.AddComponent<UnityThreadDispatcher>();
+        go.AddComponent<ExperienceManager>();
+        go.AddComponent<PopupController>();
+        go.AddComponent<Backend>().ServerUrl = server.Url;
+        go.SetActive(true);
+        bool? loggedIn = null;
+        AccountHelper.OnRealLogin = true;
+        Backend.Instance.Login(ok => loggedIn = ok);
+        Assert.True(EngineLoop.RunUntil(() => loggedIn == true, 10f));
+
+        // A recorded run becomes two players' times on the board, the second one better.
+        StartedRace(GameManager.TimeTrial);
+        EngineLoop.RunFor(1f);
+        string car = CarManager.Instance.GetSelectedCar().prefabName;
+        System.Text.Json.Nodes.JsonNode metadata = System.Text.Json.Nodes.JsonNode.Parse(GM.PlayerCar.GetMetadata().ToString());
+        void Posted(int id, string name, double time)
+        {
+            var player = new GameServer.PlayerRecord { Id = id.ToString(), Number = id, Username = name };
+            server.Scores.Add(new GameServer.Server.Score { Id = id, Board = RaceScene.Track, Car = car, Player = player, Value = time, Metadata = metadata.DeepClone() });
+        }
+        ArcadeCarController Fetched(string name)
+        {
+            GM.GetNewGhost();
+            Assert.True(EngineLoop.RunUntil(() => GM.ghostData != null && GM.ghostData.player == name, 10f));
+            EngineLoop.Step();
+            return GM.GetGhost();
+        }
+
+        // Fetching a ghost while one races replaces it: the old car goes, the new one is the ghost.
+        Posted(50, "Ann", 30);
+        ArcadeCarController first = Fetched("Ann");
+        Assert.Equal("Ann", first.multiplayerCar.playerName.playerName.text);
+        Posted(51, "Bo", 20);
+        ArcadeCarController second = Fetched("Bo");
+        Assert.True(first == null && second != null);
+        Assert.Equal("Bo", second.multiplayerCar.playerName.playerName.text);
+        Assert.Equal(new[] { second }, GM.ghostCars);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
     private static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
     {
         Vector3 ab = b - a;
