@@ -167,6 +167,7 @@ public class MusicManager : MonoBehaviour
           this.musicSource.loop = false;
           break;
         }
+        this.musicSource.Stop();
         break;
       }
     }

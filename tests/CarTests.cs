@@ -343,6 +343,12 @@ public class CarTests : EngineTest
         EngineLoop.RunFor(1.1f);
         Assert.Equal("loop", music.musicSource.clip.name);
         Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
+        // A track without an intro takes over at once with its loop.
+        music.music.Add(new MusicManager.MusicTrackDef { ID = "RACE_MUSIC2", loop = RaceTrack.Clip("loop2") });
+        music.PlayMusic("RACE_MUSIC2");
+        EngineLoop.Step();
+        Assert.Equal("loop2", music.musicSource.clip.name);
+        Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
 
         // Idle on the grid the low sample sounds; at speed the high one takes over.
         Assert.True(engine.engineSources[0].isPlaying && engine.engineSources[0].volume > 0f);

@@ -64,6 +64,8 @@ namespace UnityEngine
             m_Playing = clip != null;
             m_Start = Time.unscaledTime;
         }
+
+        public void Stop() { m_Playing = false; }
     }
 
     public class AudioListener : Behaviour { }
