@@ -120,7 +120,7 @@ public class EngineSoundController : MonoBehaviour
         // Example: lowRPM 1000, highRPM 6000, gearT 0.5 gives 3500 RPM.
         rpm = Mathf.Lerp ( gearData.lowRPM, gearData.highRPM, gearT);
 
-        for(int i = 0; i < engineSamples.Count; i++)
+        for(int i = 0; i < engineSources.Count; i++)
         {
             AudioSource currentAudioSource = engineSources[i];
             EngineSoundSample currentSample = engineSamples[i];

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -336,6 +337,11 @@ public class CarTests : EngineTest
         EngineLoop.Step();
         var car = GameManager.Instance.PlayerCar;
         var engine = car.carSounds.GetComponentInChildren<EngineSoundController>();
+        // A sample more than there are sources, as Start allows, is never played and breaks nothing.
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = RaceTrack.Clip("top"), rpm = 8000f, rpmStart = 7000f, rpmEnd = 9000f });
+        var errors = new List<string>();
+        Action<string> onLog = line => { if (line.Contains("Exception")) errors.Add(line); };
+        EngineLoop.OnLog += onLog;
 
         // Music: the race's track plays its intro once, then its loop.
         music.PlayMusic("RACE_MUSIC1");
@@ -356,6 +362,8 @@ public class CarTests : EngineTest
         EngineLoop.RunFor(3f);
         Assert.Equal(0f, engine.engineSources[0].volume);
         Assert.True(engine.engineSources[1].volume > 0.5f && engine.engineSources[1].pitch > 1f && engine.engineSources[1].isPlaying);
+        EngineLoop.OnLog -= onLog;
+        Assert.Empty(errors);
         music.OnMusicWillEnterBackground();
         EngineLoop.Step();
         Assert.True(engine.engineSources[1].mute && music.musicSource.mute);
