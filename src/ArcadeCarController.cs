@@ -1066,11 +1066,11 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         velocityXZ = velocity;
         velocityXZ.y = 0;
         velocityMagnitudeXZ = velocityXZ.magnitude;
-        velocityXZNormalized = (velocityXZ) / velocityMagnitudeXZ;
+        velocityXZNormalized = velocityXZ.normalized;
         transformUp = transform.up;
         transformForward = transform.forward;
         transformRight = transform.right;
-        sidewaysSpeed = Vector3.Project(velocity, transformRight).magnitude / velocityMagnitude;
+        sidewaysSpeed = Vector3.Project(velocity.normalized, transformRight).magnitude;
     }
 
     /// <summary>

@@ -214,7 +214,13 @@ public class CarTests : EngineTest
     public void PlayerInputDrivesSteersDriftsAndBoostsThenTheAiFollowsTheTrack()
     {
         var car = StartRace();
+        // It starts from rest: its wheels keep a valid steering angle (a NaN pose is refused with an error).
+        var invalid = new List<string>();
+        Action<string> onLog = line => { if (line.Contains("is not valid")) invalid.Add(line); };
+        EngineLoop.OnLog += onLog;
         EngineLoop.RunFor(2f);
+        EngineLoop.OnLog -= onLog;
+        Assert.Empty(invalid);
         Assert.True(car.velocityMagnitude > 15f, "accelerates: " + car.velocityMagnitude);
         Assert.True(car.IsGrounded());
 
