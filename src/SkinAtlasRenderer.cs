@@ -43,8 +43,8 @@ public class SkinAtlasRenderer : MonoBehaviour
 
     private Dictionary<string, AtlasSkin> skins = new Dictionary<string,AtlasSkin>();
     /// <summary>
-    /// atlasDirty means the texture must be rendered again. uvDirty means a car was added since the
-    /// last UV pass.
+    /// atlasDirty means the texture must be rendered again. uvDirty means a car was added, or the
+    /// texture rendered again, since the last UV pass.
     /// </summary>
     private bool atlasDirty=true;
     private bool uvDirty=true;
@@ -119,6 +119,7 @@ public class SkinAtlasRenderer : MonoBehaviour
             UpdateTexture(textureSize);
             DoRender();
             atlasDirty = false;
+            uvDirty = true;
 
             foreach (KeyValuePair<string, AtlasCarDef> kvp in cars)
             {

@@ -315,6 +315,12 @@ public class CarTests : EngineTest
         Assert.Equal(new Vector2(0.5f, 0.5f), mesh.uv[1] - mesh.uv[0]);
         Assert.Equal(new Vector2(0.5f, 0.5f), otherMesh.uv[1] - otherMesh.uv[0]);
         Assert.Equal(new Vector2(0.5f, 0f), mesh.uv[0] + otherMesh.uv[0]);
+        // Three more skins make a 3x3 grid: the cells move, and so do the cars' UVs.
+        foreach (CarSkinDef skin in RaceTrack.StoredCar("More", "m1", "m2", "m3").Skins)
+            SkinAtlasRenderer.Instance.AddSkin(car.storedCar.carSkin, skin);
+        SkinAtlasRenderer.Instance.Pack();
+        mesh = car.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(1f / 3f, (mesh.uv[1] - mesh.uv[0]).x, 4);
 
         car.SetAlpha(0f);
         Assert.False(car.model.gameObject.activeSelf || car.tires[0].gameObject.activeSelf || car.carSounds.gameObject.activeSelf);
