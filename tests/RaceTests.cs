@@ -405,6 +405,11 @@ public class RaceTests : EngineTest
             Assert.InRange(Quaternion.Angle(Quaternion.Euler(euler), car.transform.rotation), 0f, 1f);
             Assert.Equal((car.IsBoosting(), car.IsDrifting()), (boost, drift));
         }
+
+        // Put back at the start, the player's car takes its own grid slot again.
+        GM.PlayerCar.Reset();
+        GM.PlayerCar.SetToStartPosition();
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(1).x, Slot(1).z), new Vector2(GM.PlayerCar.transform.position.x, GM.PlayerCar.transform.position.z)), 0f, 1f);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
