@@ -292,7 +292,9 @@ public class GhostRecorder : MonoBehaviour
 
                 car.InitMaterials();
 
-                UpdateGhost(0, 0);
+                // UpdateGhost reads the next position too, so a lone position is not placed.
+                if(positionData.Count > 1)
+                    UpdateGhost(0, 0);
             }
             else
             {
@@ -312,7 +314,7 @@ public class GhostRecorder : MonoBehaviour
             Debug.Log("ghost: on player finished");
             Debug.Log("<color=red>totalTime: " + totalTime + "</color>");
             Debug.Log("<color=green>ghost time: " + debugTimer + "</color>");
-            Debug.Log("<color=white>ghost time (from data): " + (positionData.Count * Time.fixedDeltaTime) + "</color>");
+            Debug.Log("<color=white>ghost time (from data): " + (positionData.Count * frameTime) + "</color>");
             started = false;
             writeDataToLocal();
         }
