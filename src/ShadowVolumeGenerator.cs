@@ -106,6 +106,7 @@ public class ShadowVolumeGenerator : MonoBehaviour
 
         Vector3[] vertices = mesh.vertices;
         int[] indices = mesh.triangles;
+        Destroy(mesh);
 
         Vector3 lightDirection = lightSource.forward;
 
@@ -422,6 +423,7 @@ public class ShadowVolumeGenerator : MonoBehaviour
         Mesh targetGeometry = GetMesh(targetMesh.gameObject, UnityEngine.Rendering.ShadowCastingMode.On);
         Vector3[] targetVertices = targetGeometry.vertices;
         int[] targetIndices = targetGeometry.triangles;
+        Destroy(targetGeometry);
 
         Plane plane = new Plane();
         Ray ray = new Ray();
@@ -472,6 +474,7 @@ public class ShadowVolumeGenerator : MonoBehaviour
         Mesh targetGeometry = GetMesh(targetMesh.gameObject, UnityEngine.Rendering.ShadowCastingMode.On);
         int[] targetIndices = targetGeometry.triangles;
         Vector3[] targetVertices = targetGeometry.vertices;
+        Destroy(targetGeometry);
 
         for (int i = 0; i < targetIndices.Length; i+=3)
         {
