@@ -297,9 +297,9 @@ public class SkinAtlasRenderer : MonoBehaviour
         bool inGame = SceneManager.GetActiveScene().name != Singleton.mainmenuScene ;
 
         Material _ghostMaterial = null;
-        if(atlasCar.ghost)
+        if(atlasCar.ghost && atlasCar.uvDirty)
         {
-            // Each ghost car gets its own copy of the ghost material.
+            // Each ghost car gets its own copy of the ghost material when it is remapped.
             _ghostMaterial = new Material(ghostMaterial);
         }
         if (atlasCar.uvDirty)
