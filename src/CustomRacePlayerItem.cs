@@ -106,8 +106,8 @@ public class CustomRacePlayerItem : MonoBehaviour
 			currentPlayer = player;
 			Profile.GetProfilePic(player.Facebook, player.Social, (Sprite sprite) =>
 			{
-				// The callback may arrive after this item is destroyed, hence the check.
-				if (playerIcon != null)
+				// The callback may arrive after this item is destroyed or given another player, hence the checks.
+				if (playerIcon != null && player == currentPlayer)
 				{
 					if (sprite != null)
 					{
