@@ -429,7 +429,7 @@ public class GameManager : MonoBehaviour
                 {
                     break;
                 }
-                int id = new System.Random().Next(0, usableNames.Count);
+                int id = UnityEngine.Random.Range(0, usableNames.Count);
                 randomBotNames.Add(usableNames[id]);
                 usableNames.RemoveAt(id);
             }
