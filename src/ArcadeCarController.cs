@@ -822,7 +822,7 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
     private float GetTrackAcceleration(TrackData trackData)
     {
         float acceleration = trackData.acceleration;
-        if (trackData.type == TrackType.NONE)
+        if (trackData.type == TrackType.NONE || trackData.type == TrackType.SNOW_OFFROAD)
         {
             if (offroadValue > 0)
             {
