@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -213,7 +214,13 @@ public class CarTests : EngineTest
     public void PlayerInputDrivesSteersDriftsAndBoostsThenTheAiFollowsTheTrack()
     {
         var car = StartRace();
+        // It starts from rest: its wheels keep a valid steering angle (a NaN pose is refused with an error).
+        var invalid = new List<string>();
+        Action<string> onLog = line => { if (line.Contains("is not valid")) invalid.Add(line); };
+        EngineLoop.OnLog += onLog;
         EngineLoop.RunFor(2f);
+        EngineLoop.OnLog -= onLog;
+        Assert.Empty(invalid);
         Assert.True(car.velocityMagnitude > 15f, "accelerates: " + car.velocityMagnitude);
         Assert.True(car.IsGrounded());
 
@@ -308,6 +315,12 @@ public class CarTests : EngineTest
         Assert.Equal(new Vector2(0.5f, 0.5f), mesh.uv[1] - mesh.uv[0]);
         Assert.Equal(new Vector2(0.5f, 0.5f), otherMesh.uv[1] - otherMesh.uv[0]);
         Assert.Equal(new Vector2(0.5f, 0f), mesh.uv[0] + otherMesh.uv[0]);
+        // Three more skins make a 3x3 grid: the cells move, and so do the cars' UVs.
+        foreach (CarSkinDef skin in RaceTrack.StoredCar("More", "m1", "m2", "m3").Skins)
+            SkinAtlasRenderer.Instance.AddSkin(car.storedCar.carSkin, skin);
+        SkinAtlasRenderer.Instance.Pack();
+        mesh = car.storedCar.CarMesh.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(1f / 3f, (mesh.uv[1] - mesh.uv[0]).x, 4);
 
         car.SetAlpha(0f);
         Assert.False(car.model.gameObject.activeSelf || car.tires[0].gameObject.activeSelf || car.carSounds.gameObject.activeSelf);
@@ -336,12 +349,23 @@ public class CarTests : EngineTest
         EngineLoop.Step();
         var car = GameManager.Instance.PlayerCar;
         var engine = car.carSounds.GetComponentInChildren<EngineSoundController>();
+        // A sample more than there are sources, as Start allows, is never played and breaks nothing.
+        engine.engineSamples.Add(new EngineSoundController.EngineSoundSample { sound = RaceTrack.Clip("top"), rpm = 8000f, rpmStart = 7000f, rpmEnd = 9000f });
+        var errors = new List<string>();
+        Action<string> onLog = line => { if (line.Contains("Exception")) errors.Add(line); };
+        EngineLoop.OnLog += onLog;
 
         // Music: the race's track plays its intro once, then its loop.
         music.PlayMusic("RACE_MUSIC1");
         Assert.Equal("intro", music.musicSource.clip.name);
         EngineLoop.RunFor(1.1f);
         Assert.Equal("loop", music.musicSource.clip.name);
+        Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
+        // A track without an intro takes over at once with its loop.
+        music.music.Add(new MusicManager.MusicTrackDef { ID = "RACE_MUSIC2", loop = RaceTrack.Clip("loop2") });
+        music.PlayMusic("RACE_MUSIC2");
+        EngineLoop.Step();
+        Assert.Equal("loop2", music.musicSource.clip.name);
         Assert.True(music.musicSource.loop && music.musicSource.isPlaying);
 
         // Idle on the grid the low sample sounds; at speed the high one takes over.
@@ -350,6 +374,8 @@ public class CarTests : EngineTest
         EngineLoop.RunFor(3f);
         Assert.Equal(0f, engine.engineSources[0].volume);
         Assert.True(engine.engineSources[1].volume > 0.5f && engine.engineSources[1].pitch > 1f && engine.engineSources[1].isPlaying);
+        EngineLoop.OnLog -= onLog;
+        Assert.Empty(errors);
         music.OnMusicWillEnterBackground();
         EngineLoop.Step();
         Assert.True(engine.engineSources[1].mute && music.musicSource.mute);

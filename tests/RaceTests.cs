@@ -310,6 +310,55 @@ public class RaceTests : EngineTest
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
+    [Fact]
+    public void TimeTrialRacesTheServersGhostAndANewerGhostReplacesIt()
+    {
+        // The backend of the init scene, pointed at the stand-in server, after the start's login.
+        using GameServer.Server server = GameServer.Server.Start();
+        RaceScene.Build(true);
+        GameObject go = new GameObject("Backend");
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        go.SetActive(false);
+        go.AddComponent<UnityThreadDispatcher>();
+        go.AddComponent<ExperienceManager>();
+        go.AddComponent<PopupController>();
+        go.AddComponent<Backend>().ServerUrl = server.Url;
+        go.SetActive(true);
+        bool? loggedIn = null;
+        AccountHelper.OnRealLogin = true;
+        Backend.Instance.Login(ok => loggedIn = ok);
+        Assert.True(EngineLoop.RunUntil(() => loggedIn == true, 10f));
+
+        // A recorded run becomes two players' times on the board, the second one better.
+        StartedRace(GameManager.TimeTrial);
+        EngineLoop.RunFor(1f);
+        string car = CarManager.Instance.GetSelectedCar().prefabName;
+        System.Text.Json.Nodes.JsonNode metadata = System.Text.Json.Nodes.JsonNode.Parse(GM.PlayerCar.GetMetadata().ToString());
+        void Posted(int id, string name, double time)
+        {
+            var player = new GameServer.PlayerRecord { Id = id.ToString(), Number = id, Username = name };
+            server.Scores.Add(new GameServer.Server.Score { Id = id, Board = RaceScene.Track, Car = car, Player = player, Value = time, Metadata = metadata.DeepClone() });
+        }
+        ArcadeCarController Fetched(string name)
+        {
+            GM.GetNewGhost();
+            Assert.True(EngineLoop.RunUntil(() => GM.ghostData != null && GM.ghostData.player == name, 10f));
+            EngineLoop.Step();
+            return GM.GetGhost();
+        }
+
+        // Fetching a ghost while one races replaces it: the old car goes, the new one is the ghost.
+        Posted(50, "Ann", 30);
+        ArcadeCarController first = Fetched("Ann");
+        Assert.Equal("Ann", first.multiplayerCar.playerName.playerName.text);
+        Posted(51, "Bo", 20);
+        ArcadeCarController second = Fetched("Bo");
+        Assert.True(first == null && second != null);
+        Assert.Equal("Bo", second.multiplayerCar.playerName.playerName.text);
+        Assert.Equal(new[] { second }, GM.ghostCars);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
     private static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
     {
         Vector3 ab = b - a;
@@ -356,6 +405,11 @@ public class RaceTests : EngineTest
             Assert.InRange(Quaternion.Angle(Quaternion.Euler(euler), car.transform.rotation), 0f, 1f);
             Assert.Equal((car.IsBoosting(), car.IsDrifting()), (boost, drift));
         }
+
+        // Put back at the start, the player's car takes its own grid slot again.
+        GM.PlayerCar.Reset();
+        GM.PlayerCar.SetToStartPosition();
+        Assert.InRange(Vector2.Distance(new Vector2(Slot(1).x, Slot(1).z), new Vector2(GM.PlayerCar.transform.position.x, GM.PlayerCar.transform.position.z)), 0f, 1f);
         Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
@@ -384,12 +438,15 @@ public class RaceTests : EngineTest
         levels.careerCup = cup;
         go.SetActive(true);
 
-        // The disabled level and its cup track are gone; track IDs keep the original positions.
+        // The disabled level and its cup track are gone, yet still known as disabled; track IDs keep
+        // the tracks' original indices.
         Assert.Equal(new[] { "A", "B", "C", "D" }, levels.GetLevelNames());
         Assert.Equal(new[] { a, c, d }, levels.levels);
+        Assert.True(levels.isDisableTrack("B"));
+        Assert.False(levels.isDisableTrack("A"));
         Assert.Equal(new[] { tracks[0], tracks[2] }, levels.careerCup.tracks);
         Assert.Equal(new[] { 1, 0 }, levels.careerCup.showPosition);
-        Assert.Equal((2, 1), (tracks[0].GetTrackID(), tracks[2].GetTrackID()));
+        Assert.Equal((0, 2), (tracks[0].GetTrackID(), tracks[2].GetTrackID()));
 
         var selected = new List<Level>();
         Action<Level> onSelected = selected.Add;
@@ -418,15 +475,15 @@ public class RaceTests : EngineTest
             LevelManager.OnLevelSelected -= onSelected;
         }
 
-        // Track A (ID 2, shown at position 1): 2nd place with a crown, then a win with two crowns,
+        // Track A (ID 0, shown at position 1): 2nd place with a crown, then a win with two crowns,
         // then a worse finish that keeps the record. Values above 3 are crowns.
         levels.CompleteTrack(tracks[0], 2, 1);
-        Assert.Equal(3, CloudPlayerPrefs.Instance.GetInt("career_track2_stars", 0));
+        Assert.Equal(3, CloudPlayerPrefs.Instance.GetInt("career_track0_stars", 0));
         levels.CompleteTrack(tracks[0], 1, 2);
         levels.CompleteTrack(tracks[0], 3, 0);
         Singleton<NetCacheDataManager>.Instance.readJson("test");
-        Assert.Equal(new[] { 0, 0, 5 }, Singleton<NetCacheDataManager>.Instance.getEconomy().careerLevelInfo);
-        Assert.Equal((3, 2), (levels.GetTrackStars(2), levels.GetTrackCrowns(2)));
+        Assert.Equal(new[] { 5 }, Singleton<NetCacheDataManager>.Instance.getEconomy().careerLevelInfo);
+        Assert.Equal((3, 2), (levels.GetTrackStars(0), levels.GetTrackCrowns(0)));
         Assert.Equal((3, 2, 6), (levels.GetCollectedStars(), levels.GetCollectedCrowns(), levels.GetTotalStars()));
         Assert.Equal((3, 2, 0), (levels.GetCollectedStars(0), levels.GetCollectedCrowns(0), levels.GetCollectedStars(1)));
         Assert.True(levels.isHasShowedFormThisID(0));
