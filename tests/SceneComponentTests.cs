@@ -75,7 +75,7 @@ public class SceneComponentTests : EngineTest
     [InlineData(1, ArcadeCarController.CarType.BOT, false)]
     public void CareerArrowShowsOnThePlayersCarOnTheFirstThreeTracksByPosition(int track, ArcadeCarController.CarType type, bool shown)
     {
-        // Track IDs are the career positions (3, 0, 1), not the list indices.
+        // The arrow follows the tracks' career positions (3, 0, 1), not their list indices.
         var cup = ScriptableObject.CreateInstance<CupDef>();
         foreach (int position in new[] { 3, 0, 1 })
         {
