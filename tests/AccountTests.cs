@@ -10,7 +10,7 @@ using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Backend and account jobs (B1-B9) against the stand-in game server.</summary>
+/// <summary>Backend and account jobs against the stand-in game server.</summary>
 public class AccountTests : ServerTest
 {
     public AccountTests()

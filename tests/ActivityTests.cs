@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs D2-D4: activities at login and the launch popup, the daily sign-in, the purchase-bonus and football activities.</summary>
+/// <summary>Activities at login and the launch popup, the daily sign-in, the purchase-bonus and football activities.</summary>
 public class ActivityTests : ServerTest
 {
     public ActivityTests()

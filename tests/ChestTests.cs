@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
 
-/// <summary>Jobs F1, F2, F4 and F5: opening a chest, rolling chests and parts, ranks and leagues, XP and level up.</summary>
+/// <summary>Opening a chest, rolling chests and parts, ranks and leagues, XP and level up.</summary>
 public class ChestTests : ServerTest
 {
     /// <summary>The shared configuration the device keeps: cars with loot, chest tiers, chance bitmaps, parts pools.</summary>

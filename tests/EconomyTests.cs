@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using JsonResponse = Backend.JsonResponse;
 
-/// <summary>Jobs C1-C4: the economy cache, the transactions answered on the device, timed counters, currency labels.</summary>
+/// <summary>The economy cache, the transactions answered on the device, timed counters, currency labels.</summary>
 public class EconomyTests : ServerTest
 {
     private const string Cars = "\"cars\":{\"1.Mini\":{\"upgradePrices\":[100,200,300,400,500],\"skinPrices\":{\"mini_red\":20},\"unlockPartPrice\":10},"

@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs H1-H4: the cup menu, the garage, car skins and the custom race lobby, in the main menu of the started game.</summary>
+/// <summary>The cup menu, the garage, car skins and the custom race lobby, in the main menu of the started game.</summary>
 public class MenuTests : ServerTest
 {
     private const string Mini = "1.Mini";

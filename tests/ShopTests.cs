@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs D1, D5 and D6: the shop entry, special-offer packs, the data tables.</summary>
+/// <summary>The shop entry, special-offer packs, the data tables.</summary>
 public class ShopTests : ServerTest
 {
     public ShopTests()

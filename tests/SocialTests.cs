@@ -11,7 +11,7 @@ using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Profile screen, friends, complaints and the login checks (jobs B10-B13).</summary>
+/// <summary>Profile screen, friends, complaints and the login checks.</summary>
 public class SocialTests : ServerTest
 {
     public SocialTests()
