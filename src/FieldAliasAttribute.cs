@@ -16,12 +16,12 @@ public class FieldAliasAttribute : Attribute {
     public static FieldInfo GetFieldInfoByAliasName(object obj, string aliasName) {
         Type type = obj.GetType();
         FieldInfo[] fields = type.GetFields();
-        foreach (FieldInfo filed in fields) {
-            FieldAliasAttribute[] arr = filed.GetCustomAttributes(typeof(FieldAliasAttribute), true) as FieldAliasAttribute[];
-            if (arr.Length > 0) {
-                FieldAliasAttribute attr = arr[0];
+        foreach (FieldInfo field in fields) {
+            FieldAliasAttribute[] aliases = field.GetCustomAttributes(typeof(FieldAliasAttribute), true) as FieldAliasAttribute[];
+            if (aliases.Length > 0) {
+                FieldAliasAttribute attr = aliases[0];
                 if (attr.AliasName == aliasName) {
-                    return filed;
+                    return field;
                 }
             }
         }
