@@ -153,21 +153,21 @@ public static class MyExtensions
     {
         if (obj.ContainsKey(key))
         {
-            var obj2 = obj[key];
-            if (obj2 != null)
+            var value = obj[key];
+            if (value != null)
             {
                 try
                 {
-                    return (T[])obj2;
+                    return (T[])value;
                 }
                 catch (Exception e)
                 {
-                    var type = obj2.GetType().Name;
+                    var type = value.GetType().Name;
                     if (type == "JsonArray")
                     {
                         return GetArray(obj, key).GetArray<T>();
                     }
-                    Debug.LogError(obj2.ToString());
+                    Debug.LogError(value.ToString());
                     Debug.LogError(e.Message);
                 }
             }
@@ -195,22 +195,22 @@ public static class MyExtensions
     {
         if (obj.ContainsKey(key))
         {
-            var obj2 = obj[key];
-            if (obj2 != null)
+            var value = obj[key];
+            if (value != null)
             {
                 try
                 {
-                    return (int[])obj2;
+                    return (int[])value;
                 }
                 catch(Exception e)
                 {
-                    var type = obj2.GetType().Name;
+                    var type = value.GetType().Name;
                     if(type == "JsonArray") {
                         // Goes through Convert.ToInt32 so numeric elements of any stored type are
                         // accepted.
                         return GetIntList(GetArray(obj,key)).ToArray();
                     }
-                    Debug.LogError(obj2.ToString());
+                    Debug.LogError(value.ToString());
                     Debug.LogError(e.Message);
                 }
             }
@@ -224,20 +224,20 @@ public static class MyExtensions
     {
         if (obj.ContainsKey(key))
         {
-            var obj2 = obj[key];
-            if (obj2 != null)
+            var value = obj[key];
+            if (value != null)
             {
                 try
                 {
-                    return (string[])obj2;
+                    return (string[])value;
                 }
                 catch (Exception e)
                 {
-                    var type = obj2.GetType().Name;
+                    var type = value.GetType().Name;
                     if(type == "JsonArray") {
                         return GetStringList(GetArray(obj,key)).ToArray();
                     }
-                    Debug.LogError(obj2.ToString());
+                    Debug.LogError(value.ToString());
                     Debug.LogError(e.Message);
                 }
             }
