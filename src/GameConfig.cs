@@ -129,7 +129,7 @@ public class GameConfig
 		if (MatchmakingHelper.Instance.IsMatchmakingMode)
 		{
 			string hostname = MatchmakingHelper.Instance.TcpServerDomain;
-			hostname = (hostname = "ws://" + CheetahImplementation.Instance.GetIPByDomain(hostname));
+			hostname = "ws://" + CheetahImplementation.Instance.GetIPByDomain(hostname);
 			if (!Backend.IsIpAddress(hostname))
 			{
 				hostname = Backend.GetIPFromDns(hostname);
@@ -150,7 +150,7 @@ public class GameConfig
 		if (MatchmakingHelper.Instance.IsMatchmakingMode)
 		{
 			string hostname = MatchmakingHelper.Instance.HttpServerDomain;
-			hostname = (hostname = "http://" + CheetahImplementation.Instance.GetIPByDomain(hostname));
+			hostname = "http://" + CheetahImplementation.Instance.GetIPByDomain(hostname);
 			if (!Backend.IsIpAddress(hostname))
 			{
 				hostname = Backend.GetIPFromDns(hostname);
