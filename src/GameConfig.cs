@@ -136,13 +136,13 @@ public class GameConfig
 			}
 			return hostname;
 		}
-		string text = ParseRegion(region);
-		string text2 = "ws://" + text + "ws";
-		if (text == "eu")
+		string regionCode = ParseRegion(region);
+		string url = "ws://" + regionCode + "ws";
+		if (regionCode == "eu")
 		{
-			text2 += "tt";
+			url += "tt";
 		}
-		return text2 + ".skidstorm.game.example:80";
+		return url + ".skidstorm.game.example:80";
 	}
 
 	public static string GetHttpUrl(string region)
@@ -157,13 +157,13 @@ public class GameConfig
 			}
 			return hostname;
 		}
-		string text = ParseRegion(region);
-		string text2 = "http://" + text;
-		if (text == "eu")
+		string regionCode = ParseRegion(region);
+		string url = "http://" + regionCode;
+		if (regionCode == "eu")
 		{
-			text2 += "tt";
+			url += "tt";
 		}
-		return text2 + ".skidstorm.game.example:80";
+		return url + ".skidstorm.game.example:80";
 	}
 
 	/// <summary>
