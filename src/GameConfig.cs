@@ -173,7 +173,7 @@ public class GameConfig
 	{
 		if (region == null)
 		{
-			return "us";
+			return defaultRegion;
 		}
 		region = region.ToLower();
 		if (region == "asia")
@@ -182,7 +182,7 @@ public class GameConfig
 		}
 		if (!regions.Contains(region))
 		{
-			return "us";
+			return defaultRegion;
 		}
 		return region;
 	}
