@@ -452,13 +452,13 @@ public static class Utils
     public static string GetUrlPath(string url)
     {
         var parts = url.Split(new []{ '/' }, StringSplitOptions.RemoveEmptyEntries);
-        string text = string.Empty;
+        string path = string.Empty;
         for (int i = 2; i < parts.Length; i++)
         {
-            text += "/" + parts[i];
+            path += "/" + parts[i];
         }
 
-        return text;
+        return path;
     }
 
     public static Dictionary<string, GameObject> CollectAllGameObjects(GameObject rootGameObject)
