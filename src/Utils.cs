@@ -100,8 +100,7 @@ public static class Utils
 
     public static TimeSpan TimestampSpan()
     {
-        TimeSpan t = DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-        return t;
+        return DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
     }
 
     /// <summary>
@@ -319,8 +318,7 @@ public static class Utils
             // The gzip stream is disposed before ToArray so its trailer is written to the
             // MemoryStream. ToArray still works on a closed MemoryStream.
             zipStream.Dispose();
-            var compressedData = compressedStream.ToArray();
-            return compressedData;
+            return compressedStream.ToArray();
         }
     }
 
