@@ -72,8 +72,8 @@ public class SingletonMono<T> : MonoBehaviour where T : MonoBehaviour {
                     // 做一些初始化的工作
                     if (_instance != null) {
                         // 更换调用上层OnSingletonInit方法
-                        Type type2 = _instance.GetType();
-                        MethodInfo method = type2.GetMethod("OnSingletonInit");
+                        Type instanceType = _instance.GetType();
+                        MethodInfo method = instanceType.GetMethod("OnSingletonInit");
                         if (method != null) {
                             method.Invoke(_instance, null);
                         }
