@@ -50,10 +50,10 @@ public class CommandLineHelper : MonoBehaviour
 		string[] commandLineArgs = System.Environment.GetCommandLineArgs();
 		for (int i = 0; i < commandLineArgs.Length; i++)
 		{
-			string text = commandLineArgs[i];
-			if (text.StartsWith(arg))
+			string argument = commandLineArgs[i];
+			if (argument.StartsWith(arg))
 			{
-				value = text.Split(new char[]
+				value = argument.Split(new char[]
 				{
 					':'
 				}).Last<string>();
