@@ -56,7 +56,7 @@ public class CommandLineHelper : MonoBehaviour
 				value = argument.Split(new char[]
 				{
 					':'
-				}).Last<string>();
+				}).Last();
 				return true;
 			}
 		}
