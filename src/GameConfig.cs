@@ -129,20 +129,20 @@ public class GameConfig
 		if (MatchmakingHelper.Instance.IsMatchmakingMode)
 		{
 			string hostname = MatchmakingHelper.Instance.TcpServerDomain;
-			hostname = (hostname = "ws://" + CheetahImplementation.Instance.GetIPByDomain(hostname));
+			hostname = "ws://" + CheetahImplementation.Instance.GetIPByDomain(hostname);
 			if (!Backend.IsIpAddress(hostname))
 			{
 				hostname = Backend.GetIPFromDns(hostname);
 			}
 			return hostname;
 		}
-		string text = ParseRegion(region);
-		string text2 = "ws://" + text + "ws";
-		if (text == "eu")
+		string regionCode = ParseRegion(region);
+		string url = "ws://" + regionCode + "ws";
+		if (regionCode == "eu")
 		{
-			text2 += "tt";
+			url += "tt";
 		}
-		return text2 + ".skidstorm.game.example:80";
+		return url + ".skidstorm.game.example:80";
 	}
 
 	public static string GetHttpUrl(string region)
@@ -150,20 +150,20 @@ public class GameConfig
 		if (MatchmakingHelper.Instance.IsMatchmakingMode)
 		{
 			string hostname = MatchmakingHelper.Instance.HttpServerDomain;
-			hostname = (hostname = "http://" + CheetahImplementation.Instance.GetIPByDomain(hostname));
+			hostname = "http://" + CheetahImplementation.Instance.GetIPByDomain(hostname);
 			if (!Backend.IsIpAddress(hostname))
 			{
 				hostname = Backend.GetIPFromDns(hostname);
 			}
 			return hostname;
 		}
-		string text = ParseRegion(region);
-		string text2 = "http://" + text;
-		if (text == "eu")
+		string regionCode = ParseRegion(region);
+		string url = "http://" + regionCode;
+		if (regionCode == "eu")
 		{
-			text2 += "tt";
+			url += "tt";
 		}
-		return text2 + ".skidstorm.game.example:80";
+		return url + ".skidstorm.game.example:80";
 	}
 
 	/// <summary>
@@ -173,7 +173,7 @@ public class GameConfig
 	{
 		if (region == null)
 		{
-			return "us";
+			return defaultRegion;
 		}
 		region = region.ToLower();
 		if (region == "asia")
@@ -182,7 +182,7 @@ public class GameConfig
 		}
 		if (!regions.Contains(region))
 		{
-			return "us";
+			return defaultRegion;
 		}
 		return region;
 	}
