@@ -147,9 +147,9 @@ public class AccountMenuItem : MonoBehaviour
 
         for (int i = 0; i < parts.Count; i++)
         {
-            bool isLocked = (bool)parts[i];
+            bool isUnlocked = (bool)parts[i];
 
-            if (!isLocked)
+            if (!isUnlocked)
             {
                 return false;
             }
