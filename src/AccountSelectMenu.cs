@@ -73,7 +73,7 @@ public class AccountSelectMenu : BaseMenuController
             for (int i = 0; i < AccountHelper.Accounts.Count; ++i)
             {
                 JsonObject accJson = (JsonObject)AccountHelper.Accounts[i];
-                AccountMenuItem item = (Instantiate(accountItemPrefab) as GameObject).GetComponent<AccountMenuItem>();
+                AccountMenuItem item = Instantiate(accountItemPrefab).GetComponent<AccountMenuItem>();
                 item.transform.SetParent(accountRoot, false);
                 item.SetInfo(accJson);
             }

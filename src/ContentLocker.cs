@@ -26,7 +26,7 @@ public class ContentLocker : MonoBehaviour {
     {
         // Without a saved contentUnlock table, the requirement keeps its previous value, starting
         // at level 1.
-        string contentUnlock = (string)CloudPlayerPrefs.SharedInstance.GetString("contentUnlock", string.Empty);
+        string contentUnlock = CloudPlayerPrefs.SharedInstance.GetString("contentUnlock", string.Empty);
 
         if (!string.IsNullOrEmpty(contentUnlock))
         {

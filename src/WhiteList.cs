@@ -24,7 +24,7 @@ public class WhiteList : Singleton<WhiteList> {
                 }
                 string[] data = lines[i].Split(',');
 
-                int id = int.Parse(data[0].ToString());
+                int id = int.Parse(data[0]);
                 string encoded = data[1];
                 if (!list.ContainsKey(id))
                 {
