@@ -218,11 +218,11 @@ public class Backend : UnityEngine.MonoBehaviour
         {
             if (string.IsNullOrEmpty(this._dev))
             {
-                long num = Utils.TimestampMillis();
+                long millis = Utils.TimestampMillis();
                 if (CommandLineHelper.HasCommandlineArgument("testclient"))
                 {
                     Debug.Log("Using test device id!");
-                    this._dev = "client_test" + Utils.GetRandomString(10) + num.ToString();
+                    this._dev = "client_test" + Utils.GetRandomString(10) + millis.ToString();
                 }
                 else if (!string.IsNullOrEmpty(this.OverrideDeviceId))
                 {
@@ -507,8 +507,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		}
 		if (CheckAccountInUse(jsonObject) && req.Token.IndexOf("~~") != -1)
 		{
-			string text = req.Token.Substring(0, req.Token.IndexOf("~~"));
-			if (text == SessionToken)
+			string requestSessionToken = req.Token.Substring(0, req.Token.IndexOf("~~"));
+			if (requestSessionToken == SessionToken)
 			{
 				AccountStates = AccountState.InUse;
 				Debug.LogException(new Exception("Account in use for " + Utils.GetUrlPath(req.Url) + " in " + SceneManager.GetActiveScene().name));
@@ -529,8 +529,8 @@ public class Backend : UnityEngine.MonoBehaviour
 			return;
 		}
 
-        bool ret = Singleton<NetCheckCommand>.Instance.checkCommand(url, parameters, callback);
-        if (ret)
+        bool handled = Singleton<NetCheckCommand>.Instance.checkCommand(url, parameters, callback);
+        if (handled)
         {
             return;
         }
@@ -822,8 +822,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		{
 			country = "ALL";
 		}
-		string text = rangeStart + "-" + (rangeStart + scoreCount - 1);
-		RequestJSON("/highscores/list/" + leaderboardName + "/" + country + "-" + filterData + "/" + text, null, callback);
+		string range = rangeStart + "-" + (rangeStart + scoreCount - 1);
+		RequestJSON("/highscores/list/" + leaderboardName + "/" + country + "-" + filterData + "/" + range, null, callback);
 	}
 
 	public void GetFriendScores(string leaderboardName, Action<JsonResponse> callback)
@@ -880,46 +880,46 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void Social_GetFriends(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetFriendsFilter(int offset, int limit, string rank, bool sameloacation, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/search?rank={0}&sameloacation={1}&offset={2}&limit={3}", rank, sameloacation, offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/search?rank={0}&sameloacation={1}&offset={2}&limit={3}", rank, sameloacation, offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_FindFriend(int offset, int limit, string name, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/searchByName?offset={0}&limit={1}", offset, limit);
+		string path = string.Format("/friend/searchByName?offset={0}&limit={1}", offset, limit);
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
 		jsonObject["username"] = name;
-		RequestJSON(text, jsonObject, callback, null);
+		RequestJSON(path, jsonObject, callback, null);
 	}
 
 	public void Social_GetRecommended(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/recommended?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/recommended?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetInvite(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/inviteList?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/inviteList?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_RoomCurPlayers(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/room/recentlyPlayer/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/room/recentlyPlayer/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_RoomClanPlayers(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/room/clan/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/room/clan/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetPlayersInfo(Array array, Action<JsonResponse> callback)
@@ -929,8 +929,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		{
 			list.Add(array.GetValue(i).ToString());
 		}
-		string text = string.Join(",", list.ToArray());
-		string path = "/friend/userInfo/" + text;
+		string ids = string.Join(",", list.ToArray());
+		string path = "/friend/userInfo/" + ids;
 		RequestJSON(path, null, callback, null);
 	}
 
@@ -1042,12 +1042,12 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void GetFriends(bool sortByLegendaryTrophies, Action<JsonResponse> callback)
 	{
-		string text = "/friends";
+		string path = "/friends";
 		if (sortByLegendaryTrophies)
 		{
-			text += "/true";
+			path += "/true";
 		}
-		RequestJSON(text, null, callback, null);
+		RequestJSON(path, null, callback, null);
 	}
 
     public void EndRankedGame(string game_id, float score, Action<JsonResponse> callback, SimpleJson.JsonObject botScores = null)
@@ -1085,12 +1085,12 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void GetRankings(string range, string country, bool useLegendaryTrophies, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/rank/list/{0}/{1}", range, country);
+		string path = string.Format("/rank/list/{0}/{1}", range, country);
 		if (useLegendaryTrophies)
 		{
-			text += "/true";
+			path += "/true";
 		}
-		RequestJSON(text, null, callback, null);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void GetPlayerProfile(string device, Action<JsonResponse> callback)
@@ -1105,9 +1105,9 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void OpenWebFacebookLogin()
 	{
-		string text = WebFacebookLoginURL + "?device=" + myDevice + "&hash=" + Utils.MD5(myDevice + webFacebookSalt);
+		string url = WebFacebookLoginURL + "?device=" + myDevice + "&hash=" + Utils.MD5(myDevice + webFacebookSalt);
 		Debug.Log(WebFacebookLoginURL);
-		Application.OpenURL(text);
+		Application.OpenURL(url);
 	}
 
 	public void ChangeAccount(string facebook, string social, Action<JsonResponse> callback)
@@ -1121,12 +1121,12 @@ public class Backend : UnityEngine.MonoBehaviour
 	public void GetNews(Action<JsonResponse> callback, int iType = 0)
 	{
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
-		string text = LocalizationManager.CurrentLanguageCode;
-		if (string.IsNullOrEmpty(text))
+		string language = LocalizationManager.CurrentLanguageCode;
+		if (string.IsNullOrEmpty(language))
 		{
-			text = "en";
+			language = "en";
 		}
-		jsonObject["language"] = text;
+		jsonObject["language"] = language;
 		jsonObject["type"] = iType;
 		RequestJSON("/news", jsonObject, callback, null);
 	}
@@ -1155,7 +1155,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	public void Matchmaking(Action<JsonResponse> callback)
 	{
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
-		DateTime Start = DateTime.UtcNow;
+		DateTime start = DateTime.UtcNow;
 		jsonObject["version"] = MultiplayerVersion;
 		SimpleJson.JsonObject playerInfo = new SimpleJson.JsonObject();
 		StoredCar selectedCar = CarManager.Instance.GetSelectedCar();
@@ -1164,7 +1164,7 @@ public class Backend : UnityEngine.MonoBehaviour
         jsonObject["last_game"] = MatchmakingHelper.Instance.LastJoinedRoom;
 		RequestJSON("/matchmaking", jsonObject, delegate(JsonResponse response)
 		{
-			int elapsed = (int)(DateTime.UtcNow - Start).TotalMilliseconds;
+			int elapsed = (int)(DateTime.UtcNow - start).TotalMilliseconds;
 			string server = MyExtensions.GetString(MyExtensions.GetJson(response.json, "match"), "server", string.Empty);
 			if (OnMatchmakingRequest != null)
 			{
