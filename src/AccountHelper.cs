@@ -209,8 +209,8 @@ public class AccountHelper : MonoBehaviour
     {
         if (AccountHelper.Is3thAccountValid())
         {
-            string text = AccountHelper.Get3thAccoutID();
-            if (!string.IsNullOrEmpty(text) && !AccountHelper.CurLoggedID.Contains(text))
+            string accountId = AccountHelper.Get3thAccoutID();
+            if (!string.IsNullOrEmpty(accountId) && !AccountHelper.CurLoggedID.Contains(accountId))
             {
                 return true;
             }
@@ -464,19 +464,18 @@ public class AccountHelper : MonoBehaviour
             try
             {
                 JsonObject jsonObject = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(result.RawResult);
-                JsonArray array = jsonObject.GetArray("data");
-                Debug.Log("Facebook friends found: " + array.Count);
-                if (array.Count > 0)
+                JsonArray friends = jsonObject.GetArray("data");
+                Debug.Log("Facebook friends found: " + friends.Count);
+                if (friends.Count > 0)
                 {
-                    foreach (object obj in array)
+                    foreach (JsonObject friend in friends)
                     {
-                        JsonObject json = (JsonObject)obj;
-                        currentList.Add(json.GetString("id", string.Empty));
+                        currentList.Add(friend.GetString("id", string.Empty));
                     }
-                    JsonObject json2 = jsonObject.GetJson("paging").GetJson("cursors");
-                    if (json2.ContainsKey("after"))
+                    JsonObject cursors = jsonObject.GetJson("paging").GetJson("cursors");
+                    if (cursors.ContainsKey("after"))
                     {
-                        AccountHelper.GetFacebookFriends(callback, currentList, "?after=" + json2.GetString("after", string.Empty));
+                        AccountHelper.GetFacebookFriends(callback, currentList, "?after=" + cursors.GetString("after", string.Empty));
                     }
                     else
                     {
@@ -702,8 +701,8 @@ public class AccountHelper : MonoBehaviour
                 if (accountList.Count > 1)
                 {
                     string title = ScriptLocalization.Get("ACCOUNT_SELECT_HEADER");
-                    string content2 = ScriptLocalization.Get("ACCOUNT_SELECT_CONTENT");
-                    PopupController.Instance.ShowPlainText(title, content2, delegate (bool ok)
+                    string content = ScriptLocalization.Get("ACCOUNT_SELECT_CONTENT");
+                    PopupController.Instance.ShowPlainText(title, content, delegate (bool ok)
                     {
                         if (Utils.IsSplashScreen(null))
                         {
