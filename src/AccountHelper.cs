@@ -537,7 +537,7 @@ public class AccountHelper : MonoBehaviour
         AccountHelper.HasUsedFacebook = true;
         // The ID is published for the profile picture only while the setting is "On". The other
         // provider's field is cleared.
-        ProfileHelper.SetObject("facebook", (!(SettingsManager.GetString("profilePicture") == "On")) ? string.Empty : id, false);
+        ProfileHelper.SetObject("facebook", SettingsManager.GetString("profilePicture") != "On" ? string.Empty : id, false);
         ProfileHelper.SetObject("social", string.Empty, false);
         Debug.Log("Facebook ID: " + id);
         AccountHelper.CurLoggedID = id;
@@ -554,7 +554,7 @@ public class AccountHelper : MonoBehaviour
         {
             ProfileHelper.SetObject("username", Social.localUser.userName, true);
         }
-        ProfileHelper.SetObject("social", (!(SettingsManager.GetString("profilePicture") == "On")) ? string.Empty : id, false);
+        ProfileHelper.SetObject("social", SettingsManager.GetString("profilePicture") != "On" ? string.Empty : id, false);
         ProfileHelper.SetObject("facebook", string.Empty, false);
     }
 
