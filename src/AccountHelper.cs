@@ -931,11 +931,11 @@ public class AccountHelper : MonoBehaviour
     {
         Debug.Log("has used social: " + AccountHelper.HasUsedSocial);
         Debug.Log("has used facebook: " + AccountHelper.HasUsedFacebook);
-        AccountHelper.OnAccountInvalid += new Action(this._OnAccountInvalid);
-        AccountHelper.OnAccountSwitch += new Action(this._OnAccountSwitch);
-        AccountHelper.OnAccountInUse += new Action(this._OnAccountInUse);
-        AccountHelper.OnAccountBanned += new Action(this._OnAccountBanned);
-        SettingsManager.Setting.OnSettingChanged += new Action<string>(this.OnSettingsChanged);
+        AccountHelper.OnAccountInvalid += this._OnAccountInvalid;
+        AccountHelper.OnAccountSwitch += this._OnAccountSwitch;
+        AccountHelper.OnAccountInUse += this._OnAccountInUse;
+        AccountHelper.OnAccountBanned += this._OnAccountBanned;
+        SettingsManager.Setting.OnSettingChanged += this.OnSettingsChanged;
         HttpHelper.OnRequestCompleted += this.OnRequestCompleted;
 
         AccountHelper.ActivateGooglePlay();
@@ -953,12 +953,12 @@ public class AccountHelper : MonoBehaviour
     {
         // Unsubscribing mirrors Awake, because the events are static and would otherwise keep this
         // destroyed instance alive.
-        SettingsManager.Setting.OnSettingChanged -= new Action<string>(this.OnSettingsChanged);
+        SettingsManager.Setting.OnSettingChanged -= this.OnSettingsChanged;
         HttpHelper.OnRequestCompleted -= this.OnRequestCompleted;
-        AccountHelper.OnAccountInvalid -= new Action(this._OnAccountInvalid);
-        AccountHelper.OnAccountSwitch -= new Action(this._OnAccountSwitch);
-        AccountHelper.OnAccountInUse -= new Action(this._OnAccountInUse);
-        AccountHelper.OnAccountBanned -= new Action(this._OnAccountBanned);
+        AccountHelper.OnAccountInvalid -= this._OnAccountInvalid;
+        AccountHelper.OnAccountSwitch -= this._OnAccountSwitch;
+        AccountHelper.OnAccountInUse -= this._OnAccountInUse;
+        AccountHelper.OnAccountBanned -= this._OnAccountBanned;
     }
 
     /// <summary>
