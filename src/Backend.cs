@@ -137,8 +137,7 @@ public class Backend : UnityEngine.MonoBehaviour
 
     public static string GetSocialLocalUserId(string id = null)
     {
-        string localId = id == null ? Social.localUser.id : id;
-        return localId;
+        return id == null ? Social.localUser.id : id;
     }
 
     public DeviceType deviceType = DeviceType.NORMAL;

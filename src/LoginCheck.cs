@@ -20,9 +20,7 @@ public class LoginCheck : MonoBehaviour
     /// </summary>
     public static string GetMarketURL()
     {
-        string url = string.Empty;
-        url = "market://details?id=" + Application.bundleIdentifier;
-        return url;
+        return "market://details?id=" + Application.bundleIdentifier;
     }
 
     private void Awake()
