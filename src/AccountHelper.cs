@@ -603,7 +603,7 @@ public class AccountHelper : MonoBehaviour
     /// Sets the guest login state, then reports guest mode to the rest of the game only if the
     /// backend login succeeds.
     /// </summary>
-    public static void LoginGuset(Action<bool> callback = null)
+    public static void LoginGuest(Action<bool> callback = null)
     {
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.OnRealLogin = true;
@@ -813,7 +813,7 @@ public class AccountHelper : MonoBehaviour
         {
             if (suc)
             {
-                AccountHelper.LoginGuset(delegate (bool success)
+                AccountHelper.LoginGuest(delegate (bool success)
                 {
                     if (success)
                     {
