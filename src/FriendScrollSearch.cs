@@ -67,9 +67,9 @@ public class FriendScrollSearch : FriendScrollBase
 		if (jsonResponse.success)
 		{
 			loadingIcon.parent.gameObject.SetActive(false);
-			JsonArray array = jsonResponse.json.GetArray("data");
+			JsonArray users = jsonResponse.json.GetArray("data");
 			List<BasePlayer> friends = new List<BasePlayer>();
-			foreach (JsonObject userJson in array)
+			foreach (JsonObject userJson in users)
 			{
 				var player = new BasePlayer();
 				player.Parse(userJson, SearchType.Global);

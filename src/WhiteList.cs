@@ -4,7 +4,7 @@ using UnityEngine;
 public class WhiteList : Singleton<WhiteList> {
     public bool IsEnable { get; private set; }
 
-    private Dictionary<int, string> list = new Dictionary<int,string>();
+    private Dictionary<int, string> entries = new Dictionary<int,string>();
 
     public override void OnSingletonInit()
     {
@@ -26,9 +26,9 @@ public class WhiteList : Singleton<WhiteList> {
 
                 int id = int.Parse(data[0]);
                 string encoded = data[1];
-                if (!list.ContainsKey(id))
+                if (!entries.ContainsKey(id))
                 {
-                    list.Add(id, encoded);
+                    entries.Add(id, encoded);
                 }
             }
         }
@@ -41,7 +41,7 @@ public class WhiteList : Singleton<WhiteList> {
     {
         if (suc)
         {
-            IsEnable = list.ContainsKey(MyPlayer.Me.ID);
+            IsEnable = entries.ContainsKey(MyPlayer.Me.ID);
         }
     }
 }
