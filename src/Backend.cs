@@ -466,8 +466,8 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	private string ParseServerUrl(SimpleJson.JsonObject json)
 	{
-		string host = MyExtensions.GetString(json, "host", string.Empty);
-		int port = MyExtensions.GetInt(json, "port", 0);
+		string host = json.GetString("host", string.Empty);
+		int port = json.GetInt("port", 0);
 		string url = host + ":" + port;
 		if (!url.StartsWith("http"))
 		{
@@ -478,17 +478,17 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public static bool CheckAccountInUse(SimpleJson.JsonObject response)
 	{
-		return response != null && MyExtensions.GetString(response, "status", string.Empty) == "error" && MyExtensions.GetString(response, "message", string.Empty) == "ACCOUNT_IN_USE";
+		return response != null && response.GetString("status", string.Empty) == "error" && response.GetString("message", string.Empty) == "ACCOUNT_IN_USE";
 	}
 
 	public static bool CheckBanned(SimpleJson.JsonObject response)
 	{
-		return response != null && MyExtensions.GetString(response, "status", string.Empty) == "error" && MyExtensions.GetString(response, "message", string.Empty).IndexOf("You are banned") != -1;
+		return response != null && response.GetString("status", string.Empty) == "error" && response.GetString("message", string.Empty).IndexOf("You are banned") != -1;
 	}
 
 	public static bool CheckCheat(SimpleJson.JsonObject cheatResponse)
 	{
-		return cheatResponse != null && MyExtensions.GetString(cheatResponse, "status", string.Empty) == "error" && MyExtensions.GetString(cheatResponse, "message", string.Empty).IndexOf("you are cheat") != -1;
+		return cheatResponse != null && cheatResponse.GetString("status", string.Empty) == "error" && cheatResponse.GetString("message", string.Empty).IndexOf("you are cheat") != -1;
 	}
 
 	private void HandleResponse(WebRequest req, Action<JsonResponse> callback)
@@ -592,9 +592,9 @@ public class Backend : UnityEngine.MonoBehaviour
                 Debug.Log("dev /data/sync response : " + response);
                 if (response.success && response.json.ContainsKey("player"))
                 {
-                    SimpleJson.JsonObject playerInfo = MyExtensions.GetJson(response.json, "player");
-                    int rank = MyExtensions.GetInt(playerInfo, "rank", 0);
-                    int legendaryTrophies = MyExtensions.GetInt(playerInfo, "legendaryTrophies", 0);
+                    SimpleJson.JsonObject playerInfo = response.json.GetJson("player");
+                    int rank = playerInfo.GetInt("rank", 0);
+                    int legendaryTrophies = playerInfo.GetInt("legendaryTrophies", 0);
 
                     if (rank != Singleton<NetCacheDataManager>.Instance.getRank() ||
                         legendaryTrophies != Singleton<NetCacheDataManager>.Instance.getLegendaryTrophie())
@@ -671,18 +671,18 @@ public class Backend : UnityEngine.MonoBehaviour
 				}
 
 				Debug.Log("/login response received");
-				Token = MyExtensions.GetString(json.json, "token", string.Empty);
-				SimpleJson.JsonObject playerInfo = MyExtensions.GetJson(json.json, "player");
+				Token = json.json.GetString("token", string.Empty);
+				SimpleJson.JsonObject playerInfo = json.json.GetJson("player");
 
 				// fetch timestamp for when server was updated
 				// if no timestamp is returned, then we recover to old diff 0
 				int timeStamp = Utils.TimestampInt();
-				ServerTimeDifference = MyExtensions.GetInt(playerInfo, "serverTime", timeStamp) - timeStamp;
+				ServerTimeDifference = playerInfo.GetInt("serverTime", timeStamp) - timeStamp;
 
 				// parse / store player data
 				Profile.GetProfile().SetRoot(playerInfo);
-				MyPlayer.Me.ID = MyExtensions.GetInt(playerInfo, "id", 0);
-				SimpleJson.JsonObject economyJson = MyExtensions.GetJson(playerInfo, "economy");
+				MyPlayer.Me.ID = playerInfo.GetInt("id", 0);
+				SimpleJson.JsonObject economyJson = playerInfo.GetJson("economy");
 				playerInfo.Remove("economy");
 				economyJson["timestamp"] = Utils.TimestampInt();
 				EconomyHelper.LatestResponse = economyJson;
@@ -693,8 +693,8 @@ public class Backend : UnityEngine.MonoBehaviour
 				{
 					SessionToken = SessionTokenTmp;
 				}
-				IsOldVersion = MyExtensions.GetBool(playerInfo, "isOldVersion", false);
-				ForceUpdate = MyExtensions.GetBool(playerInfo, "forceUpdate", false);
+				IsOldVersion = playerInfo.GetBool("isOldVersion", false);
+				ForceUpdate = playerInfo.GetBool("forceUpdate", false);
 				ProfileHelper.Upload(null, null);
 
                 
@@ -754,7 +754,7 @@ public class Backend : UnityEngine.MonoBehaviour
 			if (result.success)
 			{
 				SimpleJson.JsonObject root = Profile.GetProfile().root;
-				PlayerPrefs.SetString("backend_password", MyExtensions.GetString(root, "id", string.Empty));
+				PlayerPrefs.SetString("backend_password", root.GetString("id", string.Empty));
 				Debug.Log(root);
 			}
 			if (OnLogin != null)
@@ -1134,7 +1134,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	{
 		RequestJSON("/checkVersion", null, delegate(JsonResponse result)
 		{
-			callback(result.success, MyExtensions.GetString(result.json, "update", string.Empty));
+			callback(result.success, result.json.GetString("update", string.Empty));
 		});
 	}
 
@@ -1142,7 +1142,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	{
 		RequestJSON("/status/check", null, delegate(JsonResponse result)
 		{
-			callback(result.success && MyExtensions.GetInt(result.json, "server_status", 0) >= 1);
+			callback(result.success && result.json.GetInt("server_status", 0) >= 1);
 		});
 	}
 
@@ -1164,7 +1164,7 @@ public class Backend : UnityEngine.MonoBehaviour
 		RequestJSON("/matchmaking", jsonObject, delegate(JsonResponse response)
 		{
 			int elapsed = (int)(DateTime.UtcNow - start).TotalMilliseconds;
-			string server = MyExtensions.GetString(MyExtensions.GetJson(response.json, "match"), "server", string.Empty);
+			string server = response.json.GetJson("match").GetString("server", string.Empty);
 			if (OnMatchmakingRequest != null)
 			{
 				OnMatchmakingRequest(response.success, elapsed, server);
