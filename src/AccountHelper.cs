@@ -209,8 +209,8 @@ public class AccountHelper : MonoBehaviour
     {
         if (AccountHelper.Is3thAccountValid())
         {
-            string text = AccountHelper.Get3thAccoutID();
-            if (!string.IsNullOrEmpty(text) && !AccountHelper.CurLoggedID.Contains(text))
+            string accountId = AccountHelper.Get3thAccoutID();
+            if (!string.IsNullOrEmpty(accountId) && !AccountHelper.CurLoggedID.Contains(accountId))
             {
                 return true;
             }
@@ -464,19 +464,18 @@ public class AccountHelper : MonoBehaviour
             try
             {
                 JsonObject jsonObject = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(result.RawResult);
-                JsonArray array = jsonObject.GetArray("data");
-                Debug.Log("Facebook friends found: " + array.Count);
-                if (array.Count > 0)
+                JsonArray friends = jsonObject.GetArray("data");
+                Debug.Log("Facebook friends found: " + friends.Count);
+                if (friends.Count > 0)
                 {
-                    foreach (object obj in array)
+                    foreach (JsonObject friend in friends)
                     {
-                        JsonObject json = (JsonObject)obj;
-                        currentList.Add(json.GetString("id", string.Empty));
+                        currentList.Add(friend.GetString("id", string.Empty));
                     }
-                    JsonObject json2 = jsonObject.GetJson("paging").GetJson("cursors");
-                    if (json2.ContainsKey("after"))
+                    JsonObject cursors = jsonObject.GetJson("paging").GetJson("cursors");
+                    if (cursors.ContainsKey("after"))
                     {
-                        AccountHelper.GetFacebookFriends(callback, currentList, "?after=" + json2.GetString("after", string.Empty));
+                        AccountHelper.GetFacebookFriends(callback, currentList, "?after=" + cursors.GetString("after", string.Empty));
                     }
                     else
                     {
@@ -538,7 +537,7 @@ public class AccountHelper : MonoBehaviour
         AccountHelper.HasUsedFacebook = true;
         // The ID is published for the profile picture only while the setting is "On". The other
         // provider's field is cleared.
-        ProfileHelper.SetObject("facebook", (!(SettingsManager.GetString("profilePicture") == "On")) ? string.Empty : id, false);
+        ProfileHelper.SetObject("facebook", SettingsManager.GetString("profilePicture") != "On" ? string.Empty : id, false);
         ProfileHelper.SetObject("social", string.Empty, false);
         Debug.Log("Facebook ID: " + id);
         AccountHelper.CurLoggedID = id;
@@ -555,7 +554,7 @@ public class AccountHelper : MonoBehaviour
         {
             ProfileHelper.SetObject("username", Social.localUser.userName, true);
         }
-        ProfileHelper.SetObject("social", (!(SettingsManager.GetString("profilePicture") == "On")) ? string.Empty : id, false);
+        ProfileHelper.SetObject("social", SettingsManager.GetString("profilePicture") != "On" ? string.Empty : id, false);
         ProfileHelper.SetObject("facebook", string.Empty, false);
     }
 
@@ -604,7 +603,7 @@ public class AccountHelper : MonoBehaviour
     /// Sets the guest login state, then reports guest mode to the rest of the game only if the
     /// backend login succeeds.
     /// </summary>
-    public static void LoginGuset(Action<bool> callback = null)
+    public static void LoginGuest(Action<bool> callback = null)
     {
         AccountHelper.NewLoggedInType = AccountHelper.LoginType.GUEST;
         AccountHelper.OnRealLogin = true;
@@ -702,8 +701,8 @@ public class AccountHelper : MonoBehaviour
                 if (accountList.Count > 1)
                 {
                     string title = ScriptLocalization.Get("ACCOUNT_SELECT_HEADER");
-                    string content2 = ScriptLocalization.Get("ACCOUNT_SELECT_CONTENT");
-                    PopupController.Instance.ShowPlainText(title, content2, delegate (bool ok)
+                    string content = ScriptLocalization.Get("ACCOUNT_SELECT_CONTENT");
+                    PopupController.Instance.ShowPlainText(title, content, delegate (bool ok)
                     {
                         if (Utils.IsSplashScreen(null))
                         {
@@ -814,7 +813,7 @@ public class AccountHelper : MonoBehaviour
         {
             if (suc)
             {
-                AccountHelper.LoginGuset(delegate (bool success)
+                AccountHelper.LoginGuest(delegate (bool success)
                 {
                     if (success)
                     {
@@ -932,11 +931,11 @@ public class AccountHelper : MonoBehaviour
     {
         Debug.Log("has used social: " + AccountHelper.HasUsedSocial);
         Debug.Log("has used facebook: " + AccountHelper.HasUsedFacebook);
-        AccountHelper.OnAccountInvalid += new Action(this._OnAccountInvalid);
-        AccountHelper.OnAccountSwitch += new Action(this._OnAccountSwitch);
-        AccountHelper.OnAccountInUse += new Action(this._OnAccountInUse);
-        AccountHelper.OnAccountBanned += new Action(this._OnAccountBanned);
-        SettingsManager.Setting.OnSettingChanged += new Action<string>(this.OnSettingsChanged);
+        AccountHelper.OnAccountInvalid += this._OnAccountInvalid;
+        AccountHelper.OnAccountSwitch += this._OnAccountSwitch;
+        AccountHelper.OnAccountInUse += this._OnAccountInUse;
+        AccountHelper.OnAccountBanned += this._OnAccountBanned;
+        SettingsManager.Setting.OnSettingChanged += this.OnSettingsChanged;
         HttpHelper.OnRequestCompleted += this.OnRequestCompleted;
 
         AccountHelper.ActivateGooglePlay();
@@ -954,12 +953,12 @@ public class AccountHelper : MonoBehaviour
     {
         // Unsubscribing mirrors Awake, because the events are static and would otherwise keep this
         // destroyed instance alive.
-        SettingsManager.Setting.OnSettingChanged -= new Action<string>(this.OnSettingsChanged);
+        SettingsManager.Setting.OnSettingChanged -= this.OnSettingsChanged;
         HttpHelper.OnRequestCompleted -= this.OnRequestCompleted;
-        AccountHelper.OnAccountInvalid -= new Action(this._OnAccountInvalid);
-        AccountHelper.OnAccountSwitch -= new Action(this._OnAccountSwitch);
-        AccountHelper.OnAccountInUse -= new Action(this._OnAccountInUse);
-        AccountHelper.OnAccountBanned -= new Action(this._OnAccountBanned);
+        AccountHelper.OnAccountInvalid -= this._OnAccountInvalid;
+        AccountHelper.OnAccountSwitch -= this._OnAccountSwitch;
+        AccountHelper.OnAccountInUse -= this._OnAccountInUse;
+        AccountHelper.OnAccountBanned -= this._OnAccountBanned;
     }
 
     /// <summary>

@@ -137,8 +137,7 @@ public class Backend : UnityEngine.MonoBehaviour
 
     public static string GetSocialLocalUserId(string id = null)
     {
-        string localId = id == null ? Social.localUser.id : id;
-        return localId;
+        return id == null ? Social.localUser.id : id;
     }
 
     public DeviceType deviceType = DeviceType.NORMAL;
@@ -218,11 +217,11 @@ public class Backend : UnityEngine.MonoBehaviour
         {
             if (string.IsNullOrEmpty(this._dev))
             {
-                long num = Utils.TimestampMillis();
+                long millis = Utils.TimestampMillis();
                 if (CommandLineHelper.HasCommandlineArgument("testclient"))
                 {
                     Debug.Log("Using test device id!");
-                    this._dev = "client_test" + Utils.GetRandomString(10) + num.ToString();
+                    this._dev = "client_test" + Utils.GetRandomString(10) + millis.ToString();
                 }
                 else if (!string.IsNullOrEmpty(this.OverrideDeviceId))
                 {
@@ -467,8 +466,8 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	private string ParseServerUrl(SimpleJson.JsonObject json)
 	{
-		string host = MyExtensions.GetString(json, "host", string.Empty);
-		int port = MyExtensions.GetInt(json, "port", 0);
+		string host = json.GetString("host", string.Empty);
+		int port = json.GetInt("port", 0);
 		string url = host + ":" + port;
 		if (!url.StartsWith("http"))
 		{
@@ -479,17 +478,17 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public static bool CheckAccountInUse(SimpleJson.JsonObject response)
 	{
-		return response != null && MyExtensions.GetString(response, "status", string.Empty) == "error" && MyExtensions.GetString(response, "message", string.Empty) == "ACCOUNT_IN_USE";
+		return response != null && response.GetString("status", string.Empty) == "error" && response.GetString("message", string.Empty) == "ACCOUNT_IN_USE";
 	}
 
 	public static bool CheckBanned(SimpleJson.JsonObject response)
 	{
-		return response != null && MyExtensions.GetString(response, "status", string.Empty) == "error" && MyExtensions.GetString(response, "message", string.Empty).IndexOf("You are banned") != -1;
+		return response != null && response.GetString("status", string.Empty) == "error" && response.GetString("message", string.Empty).IndexOf("You are banned") != -1;
 	}
 
 	public static bool CheckCheat(SimpleJson.JsonObject cheatResponse)
 	{
-		return cheatResponse != null && MyExtensions.GetString(cheatResponse, "status", string.Empty) == "error" && MyExtensions.GetString(cheatResponse, "message", string.Empty).IndexOf("you are cheat") != -1;
+		return cheatResponse != null && cheatResponse.GetString("status", string.Empty) == "error" && cheatResponse.GetString("message", string.Empty).IndexOf("you are cheat") != -1;
 	}
 
 	private void HandleResponse(WebRequest req, Action<JsonResponse> callback)
@@ -507,8 +506,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		}
 		if (CheckAccountInUse(jsonObject) && req.Token.IndexOf("~~") != -1)
 		{
-			string text = req.Token.Substring(0, req.Token.IndexOf("~~"));
-			if (text == SessionToken)
+			string requestSessionToken = req.Token.Substring(0, req.Token.IndexOf("~~"));
+			if (requestSessionToken == SessionToken)
 			{
 				AccountStates = AccountState.InUse;
 				Debug.LogException(new Exception("Account in use for " + Utils.GetUrlPath(req.Url) + " in " + SceneManager.GetActiveScene().name));
@@ -529,8 +528,8 @@ public class Backend : UnityEngine.MonoBehaviour
 			return;
 		}
 
-        bool ret = Singleton<NetCheckCommand>.Instance.checkCommand(url, parameters, callback);
-        if (ret)
+        bool handled = Singleton<NetCheckCommand>.Instance.checkCommand(url, parameters, callback);
+        if (handled)
         {
             return;
         }
@@ -593,9 +592,9 @@ public class Backend : UnityEngine.MonoBehaviour
                 Debug.Log("dev /data/sync response : " + response);
                 if (response.success && response.json.ContainsKey("player"))
                 {
-                    SimpleJson.JsonObject playerInfo = MyExtensions.GetJson(response.json, "player");
-                    int rank = MyExtensions.GetInt(playerInfo, "rank", 0);
-                    int legendaryTrophies = MyExtensions.GetInt(playerInfo, "legendaryTrophies", 0);
+                    SimpleJson.JsonObject playerInfo = response.json.GetJson("player");
+                    int rank = playerInfo.GetInt("rank", 0);
+                    int legendaryTrophies = playerInfo.GetInt("legendaryTrophies", 0);
 
                     if (rank != Singleton<NetCacheDataManager>.Instance.getRank() ||
                         legendaryTrophies != Singleton<NetCacheDataManager>.Instance.getLegendaryTrophie())
@@ -672,18 +671,18 @@ public class Backend : UnityEngine.MonoBehaviour
 				}
 
 				Debug.Log("/login response received");
-				Token = MyExtensions.GetString(json.json, "token", string.Empty);
-				SimpleJson.JsonObject playerInfo = MyExtensions.GetJson(json.json, "player");
+				Token = json.json.GetString("token", string.Empty);
+				SimpleJson.JsonObject playerInfo = json.json.GetJson("player");
 
 				// fetch timestamp for when server was updated
 				// if no timestamp is returned, then we recover to old diff 0
 				int timeStamp = Utils.TimestampInt();
-				ServerTimeDifference = MyExtensions.GetInt(playerInfo, "serverTime", timeStamp) - timeStamp;
+				ServerTimeDifference = playerInfo.GetInt("serverTime", timeStamp) - timeStamp;
 
 				// parse / store player data
 				Profile.GetProfile().SetRoot(playerInfo);
-				MyPlayer.Me.ID = MyExtensions.GetInt(playerInfo, "id", 0);
-				SimpleJson.JsonObject economyJson = MyExtensions.GetJson(playerInfo, "economy");
+				MyPlayer.Me.ID = playerInfo.GetInt("id", 0);
+				SimpleJson.JsonObject economyJson = playerInfo.GetJson("economy");
 				playerInfo.Remove("economy");
 				economyJson["timestamp"] = Utils.TimestampInt();
 				EconomyHelper.LatestResponse = economyJson;
@@ -694,8 +693,8 @@ public class Backend : UnityEngine.MonoBehaviour
 				{
 					SessionToken = SessionTokenTmp;
 				}
-				IsOldVersion = MyExtensions.GetBool(playerInfo, "isOldVersion", false);
-				ForceUpdate = MyExtensions.GetBool(playerInfo, "forceUpdate", false);
+				IsOldVersion = playerInfo.GetBool("isOldVersion", false);
+				ForceUpdate = playerInfo.GetBool("forceUpdate", false);
 				ProfileHelper.Upload(null, null);
 
                 
@@ -755,7 +754,7 @@ public class Backend : UnityEngine.MonoBehaviour
 			if (result.success)
 			{
 				SimpleJson.JsonObject root = Profile.GetProfile().root;
-				PlayerPrefs.SetString("backend_password", MyExtensions.GetString(root, "id", string.Empty));
+				PlayerPrefs.SetString("backend_password", root.GetString("id", string.Empty));
 				Debug.Log(root);
 			}
 			if (OnLogin != null)
@@ -822,8 +821,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		{
 			country = "ALL";
 		}
-		string text = rangeStart + "-" + (rangeStart + scoreCount - 1);
-		RequestJSON("/highscores/list/" + leaderboardName + "/" + country + "-" + filterData + "/" + text, null, callback);
+		string range = rangeStart + "-" + (rangeStart + scoreCount - 1);
+		RequestJSON("/highscores/list/" + leaderboardName + "/" + country + "-" + filterData + "/" + range, null, callback);
 	}
 
 	public void GetFriendScores(string leaderboardName, Action<JsonResponse> callback)
@@ -880,46 +879,46 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void Social_GetFriends(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetFriendsFilter(int offset, int limit, string rank, bool sameloacation, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/search?rank={0}&sameloacation={1}&offset={2}&limit={3}", rank, sameloacation, offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/search?rank={0}&sameloacation={1}&offset={2}&limit={3}", rank, sameloacation, offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_FindFriend(int offset, int limit, string name, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/searchByName?offset={0}&limit={1}", offset, limit);
+		string path = string.Format("/friend/searchByName?offset={0}&limit={1}", offset, limit);
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
 		jsonObject["username"] = name;
-		RequestJSON(text, jsonObject, callback, null);
+		RequestJSON(path, jsonObject, callback, null);
 	}
 
 	public void Social_GetRecommended(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/recommended?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/recommended?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetInvite(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/friend/inviteList?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/friend/inviteList?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_RoomCurPlayers(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/room/recentlyPlayer/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/room/recentlyPlayer/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_RoomClanPlayers(int offset, int limit, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/room/clan/list?offset={0}&limit={1}", offset, limit);
-		RequestJSON(text, null, callback, null);
+		string path = string.Format("/room/clan/list?offset={0}&limit={1}", offset, limit);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void Social_GetPlayersInfo(Array array, Action<JsonResponse> callback)
@@ -929,8 +928,8 @@ public class Backend : UnityEngine.MonoBehaviour
 		{
 			list.Add(array.GetValue(i).ToString());
 		}
-		string text = string.Join(",", list.ToArray());
-		string path = "/friend/userInfo/" + text;
+		string ids = string.Join(",", list.ToArray());
+		string path = "/friend/userInfo/" + ids;
 		RequestJSON(path, null, callback, null);
 	}
 
@@ -1042,12 +1041,12 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void GetFriends(bool sortByLegendaryTrophies, Action<JsonResponse> callback)
 	{
-		string text = "/friends";
+		string path = "/friends";
 		if (sortByLegendaryTrophies)
 		{
-			text += "/true";
+			path += "/true";
 		}
-		RequestJSON(text, null, callback, null);
+		RequestJSON(path, null, callback, null);
 	}
 
     public void EndRankedGame(string game_id, float score, Action<JsonResponse> callback, SimpleJson.JsonObject botScores = null)
@@ -1085,12 +1084,12 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void GetRankings(string range, string country, bool useLegendaryTrophies, Action<JsonResponse> callback)
 	{
-		string text = string.Format("/rank/list/{0}/{1}", range, country);
+		string path = string.Format("/rank/list/{0}/{1}", range, country);
 		if (useLegendaryTrophies)
 		{
-			text += "/true";
+			path += "/true";
 		}
-		RequestJSON(text, null, callback, null);
+		RequestJSON(path, null, callback, null);
 	}
 
 	public void GetPlayerProfile(string device, Action<JsonResponse> callback)
@@ -1105,9 +1104,9 @@ public class Backend : UnityEngine.MonoBehaviour
 
 	public void OpenWebFacebookLogin()
 	{
-		string text = WebFacebookLoginURL + "?device=" + myDevice + "&hash=" + Utils.MD5(myDevice + webFacebookSalt);
+		string url = WebFacebookLoginURL + "?device=" + myDevice + "&hash=" + Utils.MD5(myDevice + webFacebookSalt);
 		Debug.Log(WebFacebookLoginURL);
-		Application.OpenURL(text);
+		Application.OpenURL(url);
 	}
 
 	public void ChangeAccount(string facebook, string social, Action<JsonResponse> callback)
@@ -1121,12 +1120,12 @@ public class Backend : UnityEngine.MonoBehaviour
 	public void GetNews(Action<JsonResponse> callback, int iType = 0)
 	{
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
-		string text = LocalizationManager.CurrentLanguageCode;
-		if (string.IsNullOrEmpty(text))
+		string language = LocalizationManager.CurrentLanguageCode;
+		if (string.IsNullOrEmpty(language))
 		{
-			text = "en";
+			language = "en";
 		}
-		jsonObject["language"] = text;
+		jsonObject["language"] = language;
 		jsonObject["type"] = iType;
 		RequestJSON("/news", jsonObject, callback, null);
 	}
@@ -1135,7 +1134,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	{
 		RequestJSON("/checkVersion", null, delegate(JsonResponse result)
 		{
-			callback(result.success, MyExtensions.GetString(result.json, "update", string.Empty));
+			callback(result.success, result.json.GetString("update", string.Empty));
 		});
 	}
 
@@ -1143,7 +1142,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	{
 		RequestJSON("/status/check", null, delegate(JsonResponse result)
 		{
-			callback(result.success && MyExtensions.GetInt(result.json, "server_status", 0) >= 1);
+			callback(result.success && result.json.GetInt("server_status", 0) >= 1);
 		});
 	}
 
@@ -1155,7 +1154,7 @@ public class Backend : UnityEngine.MonoBehaviour
 	public void Matchmaking(Action<JsonResponse> callback)
 	{
 		SimpleJson.JsonObject jsonObject = new SimpleJson.JsonObject();
-		DateTime Start = DateTime.UtcNow;
+		DateTime start = DateTime.UtcNow;
 		jsonObject["version"] = MultiplayerVersion;
 		SimpleJson.JsonObject playerInfo = new SimpleJson.JsonObject();
 		StoredCar selectedCar = CarManager.Instance.GetSelectedCar();
@@ -1164,8 +1163,8 @@ public class Backend : UnityEngine.MonoBehaviour
         jsonObject["last_game"] = MatchmakingHelper.Instance.LastJoinedRoom;
 		RequestJSON("/matchmaking", jsonObject, delegate(JsonResponse response)
 		{
-			int elapsed = (int)(DateTime.UtcNow - Start).TotalMilliseconds;
-			string server = MyExtensions.GetString(MyExtensions.GetJson(response.json, "match"), "server", string.Empty);
+			int elapsed = (int)(DateTime.UtcNow - start).TotalMilliseconds;
+			string server = response.json.GetJson("match").GetString("server", string.Empty);
 			if (OnMatchmakingRequest != null)
 			{
 				OnMatchmakingRequest(response.success, elapsed, server);
