@@ -48,7 +48,7 @@ public class ReceiveSocketData : ISocketRecvData {
     public void Decode() {
         Clear();
         try {
-            debugLog();
+            ReadFields();
         } catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException) {
             Debugger.Log("error==== receive msg too short for its code  m_szTaskLoopName==" + m_szTaskLoopName);
             Clear();
@@ -77,7 +77,7 @@ public class ReceiveSocketData : ISocketRecvData {
     /// Layout: a two-byte code, read by BitConverter in platform byte order, followed by a payload
     /// starting at offset 2.
     /// </summary>
-    private void debugLog() {
+    private void ReadFields() {
         if (m_content.Length < 2)
         {
             Debugger.Log("error==== receive msg Length < 2  m_szTaskLoopName==" + m_szTaskLoopName);
