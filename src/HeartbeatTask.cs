@@ -10,7 +10,7 @@ public class HeartbeatTask
 {
 	private byte[] _codeByte;
 
-	private short codeId = 10000;
+	private short codeId = GameConfig.WS_Heart;
 
 	private string _taskLoopName;
 

@@ -319,7 +319,7 @@ public class MultiplayerHelper : MonoBehaviour
     /// The -1001 and -1002 codes reach OnJoinCustomLobby only for room type 2. JoinCustomLobby
     /// turns them into messages.
     /// </summary>
-    public static void JoinRoom(string region, string room, int iRoomType = 2, int keyType = 6)
+    public static void JoinRoom(string region, string room, int iRoomType = 2, int keyType = GameConfig.HTTP_JoinOrCreateRoom)
     {
         if (MultiplayerHelper.IsInRoom)
         {
@@ -347,7 +347,7 @@ public class MultiplayerHelper : MonoBehaviour
         // The room object exists before JoinRoomFunc, so join callbacks can find it.
         GameRoom.CurrentRoom = new GameRoom(room);
         // Key type 7 forces an 8-player limit in both the setting and the room.
-        if (keyType == 7)
+        if (keyType == GameConfig.HTTP_QuickJoinOrCreateRoom)
         {
             SettingsManager.Instance.Find("customRaceMaxPlayers").SetValue(8);
             GameRoom.CurrentRoom.MaxPlayers = 8;

@@ -88,46 +88,46 @@ public class ReceiveSocketData : ISocketRecvData {
             short key = BitConverter.ToInt16(m_content, 0);
             int off = 2;
             // Code 10000 is skipped and never dispatched.
-            if (key == 10000)
+            if (key == GameConfig.WS_Heart)
             {
                 return;
             }
 
             socketData.codeId = key;
-            if (key == 2 || key == 4)
+            if (key == GameConfig.WS_GetRoomData || key == GameConfig.WS_GetPlayerData)
             {
                 // Codes 2 and 4 carry the rest of the message as ASCII text.
                 string content = Encoding.ASCII.GetString(m_content, off, m_content.Length - off);
                 socketData.content = content;
             }
-            else if (key == 5)
+            else if (key == GameConfig.WS_GetNetTime)
             {
                 // Needs at least 10 bytes: two for the code plus eight for the value.
                 long content = BitConverter.ToInt64(m_content, off);
                 socketData.time = content;
             }
-            else if (key == 6)
+            else if (key == GameConfig.WS_GetPlayerId)
             {
                 byte content = m_content[off];
                 socketData.playerId = content;
             }
-            else if (key == 1 || key == 3 || key == 7)
+            else if (key == GameConfig.WS_WriteRoomData || key == GameConfig.WS_WritePlayerData || key == GameConfig.WS_ChangeMaster)
             {
                 int content = m_content[off];
                 socketData.isSuccess = (content == 1 ? true : false);
             }
-            else if (key == 8)
+            else if (key == GameConfig.WS_PlayerIn)
             {
                 // The cast keeps the low 32 bits of the 64-bit id.
                 int content = (int)BitConverter.ToInt64(m_content, off);
                 socketData.userId = content;
             }
-            else if (key == 9)
+            else if (key == GameConfig.WS_PlayerOut)
             {
                 int content = (int)BitConverter.ToInt64(m_content, off);
                 socketData.userId = content;
             }
-            else if (key == 10)
+            else if (key == GameConfig.WS_OnMasterChanged)
             {
                 // Code 10 has a one-byte status first, so the id starts at offset 3. The status is
                 // read but not stored.
@@ -141,7 +141,7 @@ public class ReceiveSocketData : ISocketRecvData {
         if (m_szTaskLoopName == "WS_Skidstorm_Game")
         {
             short key = BitConverter.ToInt16(m_content, 0);
-            if (key == 10000)
+            if (key == GameConfig.WS_Heart)
             {
                 return;
             }
