@@ -97,35 +97,29 @@ public class ReceiveSocketData : ISocketRecvData {
             if (key == GameConfig.WS_GetRoomData || key == GameConfig.WS_GetPlayerData)
             {
                 // Codes 2 and 4 carry the rest of the message as ASCII text.
-                string content = Encoding.ASCII.GetString(m_content, off, m_content.Length - off);
-                socketData.content = content;
+                socketData.content = Encoding.ASCII.GetString(m_content, off, m_content.Length - off);
             }
             else if (key == GameConfig.WS_GetNetTime)
             {
                 // Needs at least 10 bytes: two for the code plus eight for the value.
-                long content = BitConverter.ToInt64(m_content, off);
-                socketData.time = content;
+                socketData.time = BitConverter.ToInt64(m_content, off);
             }
             else if (key == GameConfig.WS_GetPlayerId)
             {
-                byte content = m_content[off];
-                socketData.playerId = content;
+                socketData.playerId = m_content[off];
             }
             else if (key == GameConfig.WS_WriteRoomData || key == GameConfig.WS_WritePlayerData || key == GameConfig.WS_ChangeMaster)
             {
-                int content = m_content[off];
-                socketData.isSuccess = (content == 1 ? true : false);
+                socketData.isSuccess = m_content[off] == 1;
             }
             else if (key == GameConfig.WS_PlayerIn)
             {
                 // The cast keeps the low 32 bits of the 64-bit id.
-                int content = (int)BitConverter.ToInt64(m_content, off);
-                socketData.userId = content;
+                socketData.userId = (int)BitConverter.ToInt64(m_content, off);
             }
             else if (key == GameConfig.WS_PlayerOut)
             {
-                int content = (int)BitConverter.ToInt64(m_content, off);
-                socketData.userId = content;
+                socketData.userId = (int)BitConverter.ToInt64(m_content, off);
             }
             else if (key == GameConfig.WS_OnMasterChanged)
             {
@@ -133,8 +127,7 @@ public class ReceiveSocketData : ISocketRecvData {
                 // read but not stored.
                 byte isSucess = m_content[off];
                 off++;
-                int content = (int)BitConverter.ToInt64(m_content, off);
-                socketData.userId = content;
+                socketData.userId = (int)BitConverter.ToInt64(m_content, off);
             }
         }
 
