@@ -118,12 +118,12 @@ public class GameRoom : MultiplayerMetadata
         {
             order.Insert(Random.Range(0, order.Count + 1), i);
         }
-        JsonArray array = new JsonArray();
+        JsonArray slots = new JsonArray();
         foreach (int slot in order)
         {
-            array.Add(slot);
+            slots.Add(slot);
         }
-        SetMetadataItem("spawnOrder", array);
+        SetMetadataItem("spawnOrder", slots);
     }
 
     public MyPlayer FindPlayer(int id)

@@ -616,8 +616,8 @@ public class MultiplayerHelper : MonoBehaviour
     /// </summary>
     public static void _OnPingUpdated(int ping)
     {
-        float num = Time.realtimeSinceStartup - MultiplayerHelper.lastPingTime;
-        if (num >= 1f)
+        float sinceLastSample = Time.realtimeSinceStartup - MultiplayerHelper.lastPingTime;
+        if (sinceLastSample >= 1f)
         {
             MultiplayerHelper.pingHistory.Add(ping);
             MultiplayerHelper.lastPingTime = Time.realtimeSinceStartup;
@@ -655,11 +655,11 @@ public class MultiplayerHelper : MonoBehaviour
     /// </summary>
     public static void CreateCustomRaceBots()
     {
-        int num = GameRoom.CurrentRoom.MaxPlayers - GameRoom.CurrentRoom.Players.Count;
-        if (num > 0)
+        int freeSeats = GameRoom.CurrentRoom.MaxPlayers - GameRoom.CurrentRoom.Players.Count;
+        if (freeSeats > 0)
         {
-            CustomConsole.Log("Creating " + num + " multiplayer bots.", false);
-            for (int i = 1; i <= num; i++)
+            CustomConsole.Log("Creating " + freeSeats + " multiplayer bots.", false);
+            for (int i = 1; i <= freeSeats; i++)
             {
                 GameRoom.CurrentRoom.Players.Add(MyPlayer.CreateMultiplayerBot(i * 100, ScriptLocalization.Get("BOT") + " #" + i));
             }
@@ -676,9 +676,9 @@ public class MultiplayerHelper : MonoBehaviour
         CustomConsole.Log("Creating " + botDefinitions.Count + " multiplayer bots.", false);
         for (int i = 0; i < botDefinitions.Count; i++)
         {
-            JsonObject jsonObject = (JsonObject)botDefinitions[i];
-            StoredCar storedCarData = CarManager.Instance.FindCar(MyExtensions.GetString(jsonObject, "car", CarManager.startingCar));
-            GameRoom.CurrentRoom.Players.Add(MyPlayer.CreateMultiplayerBot(MyExtensions.GetInt(jsonObject, "id", (i + 1) * -10), MyExtensions.GetString(jsonObject, "username", "Player"), MyExtensions.GetInt(jsonObject, "rank", 0), storedCarData, MyExtensions.GetFloat(jsonObject, "difficulty", 1f)));
+            JsonObject botDefinition = (JsonObject)botDefinitions[i];
+            StoredCar storedCarData = CarManager.Instance.FindCar(MyExtensions.GetString(botDefinition, "car", CarManager.startingCar));
+            GameRoom.CurrentRoom.Players.Add(MyPlayer.CreateMultiplayerBot(MyExtensions.GetInt(botDefinition, "id", (i + 1) * -10), MyExtensions.GetString(botDefinition, "username", "Player"), MyExtensions.GetInt(botDefinition, "rank", 0), storedCarData, MyExtensions.GetFloat(botDefinition, "difficulty", 1f)));
         }
         MyPlayer.UpdateMasterBotMetadata();
     }
@@ -688,26 +688,26 @@ public class MultiplayerHelper : MonoBehaviour
     /// </summary>
     public static JsonObject GetMultiplayerBotScores()
     {
-        JsonObject jsonObject = new JsonObject();
+        JsonObject scores = new JsonObject();
         if (MyPlayer.Me.IsMaster)
         {
             foreach (MyPlayer myPlayer in GameRoom.CurrentRoom.Players)
             {
                 if (myPlayer.PlayerType == MyPlayer.Type.ONLINE_BOT)
                 {
-                    jsonObject[myPlayer.ID.ToString()] = myPlayer.TotalTime;
+                    scores[myPlayer.ID.ToString()] = myPlayer.TotalTime;
                 }
             }
         }
-        return jsonObject;
+        return scores;
     }
 
     public static Stats GetAveragePingMs()
     {
         Stats stats = new Stats();
-        foreach (int val in MultiplayerHelper.pingHistory)
+        foreach (int ping in MultiplayerHelper.pingHistory)
         {
-            stats.AddValue(val);
+            stats.AddValue(ping);
         }
         return stats.Calculate();
     }

@@ -27,18 +27,18 @@ public abstract class MultiplayerMetadata
     public void SetMetadata(JsonObject metadata)
     {
         this.changedKeysCache.Clear();
-        foreach (KeyValuePair<string, object> keyValuePair in this.Metadata)
+        foreach (KeyValuePair<string, object> current in this.Metadata)
         {
-            if (!metadata.ContainsKey(keyValuePair.Key))
+            if (!metadata.ContainsKey(current.Key))
             {
-                this.changedKeysCache.Add(keyValuePair.Key);
+                this.changedKeysCache.Add(current.Key);
             }
         }
-        foreach (KeyValuePair<string, object> keyValuePair2 in metadata)
+        foreach (KeyValuePair<string, object> incoming in metadata)
         {
-            if (!this.Metadata.IsSameValue(keyValuePair2.Key, keyValuePair2.Value))
+            if (!this.Metadata.IsSameValue(incoming.Key, incoming.Value))
             {
-                this.changedKeysCache.Add(keyValuePair2.Key);
+                this.changedKeysCache.Add(incoming.Key);
             }
         }
         // Replaced before notifying, so handlers read the new values.

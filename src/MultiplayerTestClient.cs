@@ -67,8 +67,8 @@ public class MultiplayerTestClient : MonoBehaviour {
 			//randomize numbers
 			for(int i = 0; i < Random.Range(3,6); i++)
 			{
-				int val = Random.Range(0, 99);
-				if(val >= 50)
+				int roll = Random.Range(0, 99);
+				if(roll >= 50)
 					randName += Random.Range(1, 10);
 			}
 
@@ -132,14 +132,14 @@ public class MultiplayerTestClient : MonoBehaviour {
 
 	}
 
-	private void OnCarInstantiated(ArcadeCarController obj)
+	private void OnCarInstantiated(ArcadeCarController car)
 	{
 		// Only the local player's car switches to AI, at difficulty 1.0.
-		if(obj.IsPlayer())
+		if(car.IsPlayer())
 		{
 			Debug.Log("Set test client controltype to AI");
-            obj.input.controlType = ControlType.AI;
-			obj.GetComponent<CarAIController>().SetBotDifficulty(1.0f);
+            car.input.controlType = ControlType.AI;
+			car.GetComponent<CarAIController>().SetBotDifficulty(1.0f);
 		}
 	}
 }

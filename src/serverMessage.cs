@@ -13,13 +13,13 @@ public class serverMessage
 	{
 	}
 
-    public void addMessage(string type, int mount, string sour, string msg = "") {
+    public void addMessage(string type, int amount, string source, string msg = "") {
         // The id is the timestamp divided by 1000, so two messages created within the same unit
         // share an id.
         _id = (TimeUtils.GetTimeStamp() / 1000).ToString();
         _type = type;
-        _amount = mount;
-        _source = sour;
+        _amount = amount;
+        _source = source;
         _msg = msg;
     }
 

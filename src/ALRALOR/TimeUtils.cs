@@ -168,23 +168,23 @@ namespace ALRALOR
         //获取下一天的时间
         public static string GetNextDayDawnTime(DateTime time)
         {
-            DateTime nextDay2= GetNextDay(time);
-            return GetFormatTime( nextDay2);
+            DateTime nextDay= GetNextDay(time);
+            return GetFormatTime( nextDay);
         }
 
         //获取下一天的时间
         public static string GetNextDayDawnTime()
         {
-            DateTime nextDay2 = DateTime.Now.AddDays(1);
-            return GetFormatTime(nextDay2);
+            DateTime nextDay = DateTime.Now.AddDays(1);
+            return GetFormatTime(nextDay);
         }
 
 
         //获取下一天凌晨的时间
         public static long GetNextDayDawnTimeLong()
         {
-            DateTime nextDay2 = DateTime.Now.AddDays(1);
-            return GetDawnTimeLong(nextDay2);
+            DateTime nextDay = DateTime.Now.AddDays(1);
+            return GetDawnTimeLong(nextDay);
         }
 
         //获取格式化时间
@@ -218,8 +218,8 @@ namespace ALRALOR
         public static long GetDawnTimeLong(DateTime time)
         {
             // Midnight of time's date, in the same milliseconds as ConvertDateTimeToInt.
-            DateTime timeDay2 = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0, 0);
-            return ConvertDateTimeToInt(timeDay2);
+            DateTime midnight = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0, 0);
+            return ConvertDateTimeToInt(midnight);
         }
 
         //获取凌晨时间
@@ -227,8 +227,8 @@ namespace ALRALOR
         {
             DateTime time = DateTime.Now;
 
-            DateTime timeDay2 = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0,0);
-            return ConvertDateTimeToInt(timeDay2);
+            DateTime midnight = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0,0);
+            return ConvertDateTimeToInt(midnight);
         }
 
 
