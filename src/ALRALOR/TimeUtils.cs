@@ -89,7 +89,7 @@ namespace ALRALOR
             // UTC+8 zone, startTime is 08:00 on Begin's date.
             System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(TimeUtils.Begin);
             // One second after startTime gives 10,000,000 ticks / 10,000 = 1000.
-            long t = (time.Ticks - startTime.Ticks) / (long)10000;   //除10000调整为13位
+            long t = (time.Ticks - startTime.Ticks) / TimeSpan.TicksPerMillisecond;   //除10000调整为13位
             return t;
         }
 
@@ -107,7 +107,7 @@ namespace ALRALOR
         public static DateTime ConvertLongToDateTime(long timeStamp)
         {
             DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(TimeUtils.Begin);
-            long lTime = timeStamp * ((long)10000);
+            long lTime = timeStamp * TimeSpan.TicksPerMillisecond;
             TimeSpan toNow = new TimeSpan(lTime);
             return dtStart.Add(toNow);
         }
@@ -137,7 +137,7 @@ namespace ALRALOR
             // Returns 0 when time falls on today's local date. Otherwise it gives the milliseconds
             // from today's midnight to time, e.g. 06:00 tomorrow gives 108,000,000 (30 h). Earlier
             // days give negative values.
-            return  ( time.Ticks - today.Ticks) / (long)10000;
+            return  ( time.Ticks - today.Ticks) / TimeSpan.TicksPerMillisecond;
 
         }
 
