@@ -210,9 +210,9 @@ public class NetHandler : IWsListener, IUdpListener, IStatListener {
         }
     }
 
-    public void onAppFocus(bool isPause) {
+    public void onAppFocus(bool hasFocus) {
         if(_NetSdkBridge != null) {
-            _NetSdkBridge.OnApplicationFocus(isPause);
+            _NetSdkBridge.OnApplicationFocus(hasFocus);
         }
     }
     #endregion

@@ -191,7 +191,7 @@ namespace ALRALOR
                 NetDllWrapper.u2_resume();
 
         }
-        public void OnApplicationFocus(bool isPause)
+        public void OnApplicationFocus(bool hasFocus)
         {
             if (_EMgrState != EManagerState.MgrState_Inited)
                 return;
