@@ -754,8 +754,8 @@ namespace ALRALOR
 
                     byte[] errorStrCache = new byte[STRINGBUILDER_MAX];
                     int errorStrLen = NetDllWrapper.u2_frontHttpRecvTask_error(taskLoopName, taskId, errorStrCache, STRINGBUILDER_MAX);
-                    string Str = System.Text.Encoding.ASCII.GetString(errorStrCache);
-                    bridgeResp.szErrorStr = Str.Substring(0, errorStrLen); ;
+                    string errorStr = System.Text.Encoding.ASCII.GetString(errorStrCache);
+                    bridgeResp.szErrorStr = errorStr.Substring(0, errorStrLen); ;
                 }
 
                 // Popped before the callback runs, so the record is consumed even if the callback
