@@ -755,7 +755,7 @@ namespace ALRALOR
                     byte[] errorStrCache = new byte[STRINGBUILDER_MAX];
                     int errorStrLen = NetDllWrapper.u2_frontHttpRecvTask_error(taskLoopName, taskId, errorStrCache, STRINGBUILDER_MAX);
                     string errorStr = System.Text.Encoding.ASCII.GetString(errorStrCache);
-                    bridgeResp.szErrorStr = errorStr.Substring(0, errorStrLen); ;
+                    bridgeResp.szErrorStr = errorStr.Substring(0, errorStrLen);
                 }
 
                 // Popped before the callback runs, so the record is consumed even if the callback
