@@ -102,11 +102,11 @@ namespace ALRALOR
 		public static extern int u2_postHttpTask( string taskLoopName, int httpType, string url, string content, byte[] outbuffer, int len );
 
         /// <summary>
-        /// Byte-array form for bodies that are not text; conntenLen must not exceed content.Length,
+        /// Byte-array form for bodies that are not text; contentLen must not exceed content.Length,
         /// and len must not exceed outbuffer.Length.
         /// </summary>
         [DllImport( dllFileName, CallingConvention = CallingConvention.Cdecl )]
-		public static extern int u2_postHttpTask_Array( string taskLoopName, int httpType, string url, byte[] content, int conntenLen, byte[] outbuffer, int len );
+		public static extern int u2_postHttpTask_Array( string taskLoopName, int httpType, string url, byte[] content, int contentLen, byte[] outbuffer, int len );
 
 
 		[DllImport(dllFileName, CallingConvention = CallingConvention.Cdecl)]
@@ -114,7 +114,7 @@ namespace ALRALOR
 
 
 		[DllImport( dllFileName, CallingConvention = CallingConvention.Cdecl )]
-		public static extern int u2_postImmediateHttpTask_Array( string taskLoopName, int httpType, string url, byte[] content, int conntenLen, byte[] outbuffer, int len );
+		public static extern int u2_postImmediateHttpTask_Array( string taskLoopName, int httpType, string url, byte[] content, int contentLen, byte[] outbuffer, int len );
 
 
 		/// <summary>
