@@ -89,7 +89,7 @@ namespace ALRALOR
             // UTC+8 zone, startTime is 08:00 on Begin's date.
             System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(TimeUtils.Begin);
             // One second after startTime gives 10,000,000 ticks / 10,000 = 1000.
-            long t = (time.Ticks - startTime.Ticks) / (long)10000;   //除10000调整为13位
+            long t = (time.Ticks - startTime.Ticks) / TimeSpan.TicksPerMillisecond;   //除10000调整为13位
             return t;
         }
 
@@ -107,7 +107,7 @@ namespace ALRALOR
         public static DateTime ConvertLongToDateTime(long timeStamp)
         {
             DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(TimeUtils.Begin);
-            long lTime = timeStamp * ((long)10000);
+            long lTime = timeStamp * TimeSpan.TicksPerMillisecond;
             TimeSpan toNow = new TimeSpan(lTime);
             return dtStart.Add(toNow);
         }
@@ -137,7 +137,7 @@ namespace ALRALOR
             // Returns 0 when time falls on today's local date. Otherwise it gives the milliseconds
             // from today's midnight to time, e.g. 06:00 tomorrow gives 108,000,000 (30 h). Earlier
             // days give negative values.
-            return  ( time.Ticks - today.Ticks) / (long)10000;
+            return  ( time.Ticks - today.Ticks) / TimeSpan.TicksPerMillisecond;
 
         }
 
@@ -168,23 +168,23 @@ namespace ALRALOR
         //获取下一天的时间
         public static string GetNextDayDawnTime(DateTime time)
         {
-            DateTime nextDay2= GetNextDay(time);
-            return GetFormatTime( nextDay2);
+            DateTime nextDay= GetNextDay(time);
+            return GetFormatTime( nextDay);
         }
 
         //获取下一天的时间
         public static string GetNextDayDawnTime()
         {
-            DateTime nextDay2 = DateTime.Now.AddDays(1);
-            return GetFormatTime(nextDay2);
+            DateTime nextDay = DateTime.Now.AddDays(1);
+            return GetFormatTime(nextDay);
         }
 
 
         //获取下一天凌晨的时间
         public static long GetNextDayDawnTimeLong()
         {
-            DateTime nextDay2 = DateTime.Now.AddDays(1);
-            return GetDawnTimeLong(nextDay2);
+            DateTime nextDay = DateTime.Now.AddDays(1);
+            return GetDawnTimeLong(nextDay);
         }
 
         //获取格式化时间
@@ -218,8 +218,8 @@ namespace ALRALOR
         public static long GetDawnTimeLong(DateTime time)
         {
             // Midnight of time's date, in the same milliseconds as ConvertDateTimeToInt.
-            DateTime timeDay2 = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0, 0);
-            return ConvertDateTimeToInt(timeDay2);
+            DateTime midnight = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0, 0);
+            return ConvertDateTimeToInt(midnight);
         }
 
         //获取凌晨时间
@@ -227,8 +227,8 @@ namespace ALRALOR
         {
             DateTime time = DateTime.Now;
 
-            DateTime timeDay2 = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0,0);
-            return ConvertDateTimeToInt(timeDay2);
+            DateTime midnight = new DateTime(time.Year, time.Month, time.Day, 0, 0, 0,0);
+            return ConvertDateTimeToInt(midnight);
         }
 
 
