@@ -511,21 +511,21 @@ public class GameManager : MonoBehaviour
     #region Car Management
     public ArcadeCarController SpawnCar(string carName, int skin, Vector3 pos, Quaternion rot, ArcadeCarController.CarType carType)
     {
-        ArcadeCarController htmlCarController = CarManager.Instance.SpawnCar(carName, skin, pos, rot, carType);
+        ArcadeCarController spawnedCar = CarManager.Instance.SpawnCar(carName, skin, pos, rot, carType);
 
         // Keeps Cars free of duplicates when the same controller is returned again.
-        if (!Cars.Contains(htmlCarController))
+        if (!Cars.Contains(spawnedCar))
         {
-            Cars.Add(htmlCarController);
+            Cars.Add(spawnedCar);
         }
 
         // Fire off the event
         if (OnCarInstantiated != null)
         {
-            OnCarInstantiated(htmlCarController);
+            OnCarInstantiated(spawnedCar);
         }
 
-        return htmlCarController;
+        return spawnedCar;
     }
 
     public void StartCars()
@@ -837,7 +837,7 @@ public class GameManager : MonoBehaviour
         }
         else
         {
-            var toRemove = new List<int>();
+            var otherPlayerIds = new List<int>();
             // Iterating from the end keeps the remaining indices valid if the disconnect handler
             // removes the player from Players.
             for (int i = GameRoom.CurrentRoom.Players.Count - 1; i >= 0; i--)
@@ -856,13 +856,13 @@ public class GameManager : MonoBehaviour
                 {
                     // Collects the IDs of every other player with a car for the lately-played
                     // record.
-                    toRemove.Add(player.ID);
+                    otherPlayerIds.Add(player.ID);
                 }
             }
 
-            if (toRemove.Count > 0)
+            if (otherPlayerIds.Count > 0)
             {
-                SocialCacheManager.Instance.SetLatelyPlayedRecord(toRemove);
+                SocialCacheManager.Instance.SetLatelyPlayedRecord(otherPlayerIds);
             }
         }
 
@@ -903,7 +903,7 @@ public class GameManager : MonoBehaviour
                 continue;
             }
 
-            ArcadeCarController htmlCar = null;
+            ArcadeCarController spawnedCar = null;
 
             // Offline, extra cars beyond the spawn points share the last one. With 6 points, i = 7
             // uses point 5.
@@ -932,27 +932,27 @@ public class GameManager : MonoBehaviour
                 Debug.LogError("No car info: " + info.Metadata.ToString());
             }
             Debug.Log("yufan car info: " + info.Metadata.ToString());
-            htmlCar = SpawnCar(info.CarName, skinId, spawnPos, spawnRot, carType);
-            htmlCar.SetPlayer(info);
-            htmlCar.SetUpgrades(info.Upgrades);
-            htmlCar.name = info.Username;
+            spawnedCar = SpawnCar(info.CarName, skinId, spawnPos, spawnRot, carType);
+            spawnedCar.SetPlayer(info);
+            spawnedCar.SetUpgrades(info.Upgrades);
+            spawnedCar.name = info.Username;
             if (info.PlayerType == MyPlayer.Type.BOT)
             {
-                htmlCar.GetComponent<CarInputController>().controlType = ControlType.AI;
-                htmlCar.tag = "BotCar";
-                htmlCar.GetComponent<CarAIController>().SetBotDifficulty(info.botDef);
+                spawnedCar.GetComponent<CarInputController>().controlType = ControlType.AI;
+                spawnedCar.tag = "BotCar";
+                spawnedCar.GetComponent<CarAIController>().SetBotDifficulty(info.botDef);
             }
             else if (info.PlayerType == MyPlayer.Type.PLAYER)
             {
-                htmlCar.name = "PlayerCar";
-                PlayerCar = htmlCar;
+                spawnedCar.name = "PlayerCar";
+                PlayerCar = spawnedCar;
                 CameraController.Instance.SetTarget(PlayerCar);
             }
 
             // Only the master drives online bots, with the difficulty taken from their metadata.
             if (info.IsMultiplayerBot && MyPlayer.Me.IsMaster)
             {
-                htmlCar.ActivateBot(info.Metadata.GetFloat("difficulty"));
+                spawnedCar.ActivateBot(info.Metadata.GetFloat("difficulty"));
             }
 
             // Destroy original car
@@ -981,20 +981,20 @@ public class GameManager : MonoBehaviour
     //spawn a bot at the first position
     public void SpawnTestBot()
     {
-        ArcadeCarController item;
+        ArcadeCarController bot;
 
         var pos = SceneReferences.Instance.GetSpawnPosition(0);
         var rot = SceneReferences.Instance.GetSpawnOrientation(0);
         var skin = 0;
 
         // Needs Settings.BotCars to hold at least one entry for the difficulty set below.
-        item = SpawnCar("1.Mini", skin, pos, rot, ArcadeCarController.CarType.BOT);
-        item.SetUpgrades(CarManager.Instance.GetUpgrades("1.Mini", 0));
-        item.name = "Bot #" + (1);
-        item.tag = "BotCar";
-        item.GetComponent<CarInputController>().controlType = ControlType.AI;
-        item.GetComponent<CarAIController>().SetBotDifficulty(Settings.BotCars[0]);
-        item.GetComponent<MultiplayerCar>().playerName.SetActive(false);
+        bot = SpawnCar("1.Mini", skin, pos, rot, ArcadeCarController.CarType.BOT);
+        bot.SetUpgrades(CarManager.Instance.GetUpgrades("1.Mini", 0));
+        bot.name = "Bot #" + (1);
+        bot.tag = "BotCar";
+        bot.GetComponent<CarInputController>().controlType = ControlType.AI;
+        bot.GetComponent<CarAIController>().SetBotDifficulty(Settings.BotCars[0]);
+        bot.GetComponent<MultiplayerCar>().playerName.SetActive(false);
 
     }
 
@@ -1012,13 +1012,13 @@ public class GameManager : MonoBehaviour
 
         if (!bIsDisconnect)
         {
-            foreach (var report in GameRoom.CurrentRoom.Players)
-                active.Add(report);
+            foreach (var roomPlayer in GameRoom.CurrentRoom.Players)
+                active.Add(roomPlayer);
         }
         else
         {
-            foreach (var report in GameRoom.CurrentRoom.DisconnectedPlayers)
-                active.Add(report);
+            foreach (var roomPlayer in GameRoom.CurrentRoom.DisconnectedPlayers)
+                active.Add(roomPlayer);
         }
 
         //serialize list in order of game participants we can set them in their real order
@@ -1130,7 +1130,7 @@ public class GameManager : MonoBehaviour
         // Taken before the loop, so bot ranks use the player's rank before DeltaRank is added.
         int maxRank = MyPlayer.Me.Rank;
         // Random ranks apply only in league 0 on a cup track started through GrandPrix.
-        var  careerCups = MyPlayer.Me.LeagueNumber == 0 && currentCupTrack != null;
+        var  beginnerCupRace = MyPlayer.Me.LeagueNumber == 0 && currentCupTrack != null;
         for (int i = 0; i < Cars.Count; i++)
         {
             ArcadeCarController Opponent = Cars[i];
@@ -1146,7 +1146,7 @@ public class GameManager : MonoBehaviour
          }
 
         //in case of career mode we need random ranks
-         if (careerCups)
+         if (beginnerCupRace)
          {
              for (int i = 0; i < Cars.Count; i++)
              {
