@@ -569,18 +569,18 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
 
         if (IsVisible())
         {
-            float val = Time.fixedDeltaTime * 3;
+            float turnLerp = Time.fixedDeltaTime * 3;
             if (drifting)
             {
-                val = Time.fixedDeltaTime * 5;
+                turnLerp = Time.fixedDeltaTime * 5;
             }
 
             float maxAngle = 45;
             float steeringAngle = Mathf.Clamp(GetSteeringAngle(), -maxAngle, maxAngle);
             // Steered wheels must sit at tires indices 2 and 3. This is only visual and is skipped
             // when not visible.
-            tires[2].SetTireTurnAngle(steeringAngle, val);
-            tires[3].SetTireTurnAngle(steeringAngle, val);
+            tires[2].SetTireTurnAngle(steeringAngle, turnLerp);
+            tires[3].SetTireTurnAngle(steeringAngle, turnLerp);
         }
 
         // Grip recovers toward 1 on the ground and decays toward 0 in the air, so it returns
@@ -604,9 +604,9 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
     {
         // Uses the direction of travel, not input: a 40-degree slide gives 28 degrees, clamped
         // later to 45.
-        Vector3 up = transformForward;
-        up.y = 0;
-        float angle = Vector3.Angle(velocityXZNormalized, up) * 0.7f;
+        Vector3 forward = transformForward;
+        forward.y = 0;
+        float angle = Vector3.Angle(velocityXZNormalized, forward) * 0.7f;
         float dir = Mathf.Sign(Vector3.Dot(transformRight, velocityXZNormalized));
         return angle * dir;
     }
