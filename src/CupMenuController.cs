@@ -92,13 +92,13 @@ public class CupMenuController : BaseMenuController
 	/// </summary>
 	public int GetCompletedTracks(int cup)
 	{
-		int num = 0;
+		int completed = 0;
 		foreach (var track in cups[cup].tracks)
 		{
 			if (IsTrackCompleted(track))
-				num++;
+				completed++;
 		}
-		return num;
+		return completed;
 	}
 
 	/// <summary>

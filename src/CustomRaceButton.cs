@@ -14,10 +14,10 @@ public class CustomRaceButton : MonoBehaviour
 	private void Update()
 	{
 		// Stays disabled while the local player is readied for a custom race.
-		bool isValid = MyPlayer.Me.IsReadyForCustomRace && CustomRaceHelper.Instance.IsCustomRace;
+		bool isReady = MyPlayer.Me.IsReadyForCustomRace && CustomRaceHelper.Instance.IsCustomRace;
 		if (button != null)
 		{
-			button.interactable = !isValid;
+			button.interactable = !isReady;
 		}
 	}
 }

@@ -35,13 +35,13 @@ public class GarageController : BaseMenuController
 		carSelector.UpdateCarMenu(CarManager.Instance.GetPreviousCarID());
 	}
 	//unlock Reward by cup level
-	private void unlockCareerPart(string carName, int nType)
+	private void unlockCareerPart(string carName, int finishedTracks)
 	{
 		// Parts unlock cumulatively by finished-track count: 2 gives part 0, 3 adds 2, 4 adds 1, 5
 		// adds 4, 6 adds 3. Any other count unlocks nothing, but the data is still written back.
 		Singleton<NetCacheDataManager>.Instance.readJson("unlockCareerPart");
 
-		switch (nType)
+		switch (finishedTracks)
 		{
 			case 2:
 				Singleton<NetCacheDataManager>.Instance.unlockPart(carName, 0);

@@ -52,9 +52,9 @@ public class GarageLightController : MonoBehaviour
     void LateUpdate()
     {
         // True when no collider lies between the light and the target.
-        var linecast = !Physics.Linecast(transform.position, target.position);
+        var inSight = !Physics.Linecast(transform.position, target.position);
 
-        if (linecast)
+        if (inSight)
         {
             var angle = GetAngle();
             // Maps 0° to 1 and 120° or more to 0, so 60° gives 0.5 before the curves.

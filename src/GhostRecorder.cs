@@ -16,7 +16,7 @@ public class GhostRecorder : MonoBehaviour
         Playback
     }
 
-    private float SaveRaveTimer;
+    private float raceDataTimer;
 
 
     /// <summary>
@@ -59,17 +59,17 @@ public class GhostRecorder : MonoBehaviour
         // Only the local player's own car caches data.
         if (MyPlayer.Me.Car != null && MyPlayer.Me.Car == car)
         {
-            SaveRaveTimer += Time.fixedDeltaTime;
-            if (SaveRaveTimer >= SendRate)
+            raceDataTimer += Time.fixedDeltaTime;
+            if (raceDataTimer >= SendRate)
             {
                 // Subtracting keeps the leftover time, so the average send rate holds even when
                 // steps do not divide SendRate evenly.
-                SaveRaveTimer -= SendRate;
-                byte[] sendRaveData = MyPlayer.Me.Car.multiplayerCar.GetWriteData();
+                raceDataTimer -= SendRate;
+                byte[] writeData = MyPlayer.Me.Car.multiplayerCar.GetWriteData();
 
-                for (int i = 0; i < sendRaveData.Length; i++)
+                for (int i = 0; i < writeData.Length; i++)
                 {
-                    cacheRaceData.Add(sendRaveData[i]);
+                    cacheRaceData.Add(writeData[i]);
                 }
             }
         }

@@ -396,10 +396,10 @@ public class LevelManager : MonoBehaviour
     /// </summary>
     public int GetTrackStars(int trackID)
     {
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
-        if (ecl.careerLevelInfo.Count > trackID)
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        if (econ.careerLevelInfo.Count > trackID)
         {
-            return Mathf.Clamp(ecl.careerLevelInfo[trackID], 0, 3);
+            return Mathf.Clamp(econ.careerLevelInfo[trackID], 0, 3);
         }
         else
         {
@@ -409,11 +409,11 @@ public class LevelManager : MonoBehaviour
 
     public int GetTrackCrowns(int trackID)
     {
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
-        if (ecl.careerLevelInfo.Count > trackID)
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        if (econ.careerLevelInfo.Count > trackID)
         {
             // Crowns are the stored value minus 3, kept within 0 to 3.
-            return Mathf.Clamp(ecl.careerLevelInfo[trackID]-3, 0, 3);
+            return Mathf.Clamp(econ.careerLevelInfo[trackID]-3, 0, 3);
         }
         else
         {
@@ -453,11 +453,11 @@ public class LevelManager : MonoBehaviour
         // entry is the previous best. Otherwise a worse result is raised to the local best, so it
         // is rewritten unchanged.
         int oldscore = (int)CloudPlayerPrefs.Instance.GetInt("career_track" + track.GetTrackID() + "_stars", 0);
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
 
-        if (ecl.careerLevelInfo.Count > track.GetTrackID())
+        if (econ.careerLevelInfo.Count > track.GetTrackID())
         {
-            oldscore = ecl.careerLevelInfo[track.GetTrackID()];
+            oldscore = econ.careerLevelInfo[track.GetTrackID()];
         }
         else if(stars < oldscore)
         {
@@ -467,23 +467,23 @@ public class LevelManager : MonoBehaviour
         if (stars >= oldscore)
         {
             CloudPlayerPrefs.Instance.SetInt("career_track" + track.GetTrackID() + "_stars", stars);
-            if (ecl.careerLevelInfo.Count > track.GetTrackID())
+            if (econ.careerLevelInfo.Count > track.GetTrackID())
             {
-                ecl.careerLevelInfo[track.GetTrackID()] = stars;
+                econ.careerLevelInfo[track.GetTrackID()] = stars;
             }
-            else if (ecl.careerLevelInfo.Count == track.GetTrackID())
+            else if (econ.careerLevelInfo.Count == track.GetTrackID())
             {
-                ecl.careerLevelInfo.Add(stars);
+                econ.careerLevelInfo.Add(stars);
             }
             else
             {
                 // Pads with zeros so that list index equals track ID. For example, with count 2
                 // and ID 5, indices 2 to 5 are added and then 5 is set.
-                for (int i = ecl.careerLevelInfo.Count; i <= track.GetTrackID(); i++)
+                for (int i = econ.careerLevelInfo.Count; i <= track.GetTrackID(); i++)
                 {
-                    ecl.careerLevelInfo.Add(0);
+                    econ.careerLevelInfo.Add(0);
                 }
-                ecl.careerLevelInfo[track.GetTrackID()] = stars;
+                econ.careerLevelInfo[track.GetTrackID()] = stars;
             }
             Singleton<NetCacheDataManager>.Instance.writeJson(true, "CompleteTrack");
 

@@ -11,7 +11,7 @@ public class ShowOrHideArraw : MonoBehaviour {
 
 		if(car != null)
 		{
-			bool showArray  = false;
+			bool showArrow  = false;
 			if(GameManager.currentCupTrack != null)
 			{
 				CupDef cup = LevelManager.Instance.careerCup;
@@ -30,11 +30,11 @@ public class ShowOrHideArraw : MonoBehaviour {
 				// below 3.
 				if(pos<3)
 				{
-					showArray = true;
+					showArrow = true;
 				}
 			}
 
-			if(car.IsPlayer() && showArray)
+			if(car.IsPlayer() && showArrow)
 			{
 				this.gameObject.SetActive(true);
 			}else{
