@@ -182,7 +182,7 @@ public class GarageController : BaseMenuController
 		bool skipTutorial = PlayerPrefs.GetInt("skip_tutorial", 0) > 0;
 		if (!skipTutorial && CarManager.Instance.GetSelectedCar().prefabName == CarManager.startingCar &&  upgrades == 0)
 		{
-			if ((int)CloudPlayerPrefs.Instance.GetInt("TUTORIAL_CONFIRM", 0) == 0)
+			if (CloudPlayerPrefs.Instance.GetInt("TUTORIAL_CONFIRM", 0) == 0)
 			{
 				int track = 0;
 				// Get The StartingCar Track

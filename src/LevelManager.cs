@@ -452,7 +452,7 @@ public class LevelManager : MonoBehaviour
         // The local value is only a fallback. When the economy has an entry for the track, that
         // entry is the previous best. Otherwise a worse result is raised to the local best, so it
         // is rewritten unchanged.
-        int oldscore = (int)CloudPlayerPrefs.Instance.GetInt("career_track" + track.GetTrackID() + "_stars", 0);
+        int oldscore = CloudPlayerPrefs.Instance.GetInt("career_track" + track.GetTrackID() + "_stars", 0);
         economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
 
         if (econ.careerLevelInfo.Count > track.GetTrackID())

@@ -34,82 +34,82 @@ public class MusicManager : MonoBehaviour
   /// </summary>
   public void OnMusicWillEnterForeground()
   {
-    Debug.Log((object) "alex : OnMusicWillEnterForeground");
-    if ((Object) GameManager.Instance != (Object) null)
+    Debug.Log("alex : OnMusicWillEnterForeground");
+    if (GameManager.Instance != null)
     {
       ArcadeCarController playerCar = GameManager.Instance.PlayerCar;
-      if ((Object) playerCar != (Object) null && (Object) playerCar.carSounds != (Object) null)
+      if (playerCar != null && playerCar.carSounds != null)
         playerCar.carSounds.recoverSound();
       if (GameManager.Instance.Cars != null)
       {
         for (int index = 0; index < GameManager.Instance.Cars.Count; ++index)
         {
           ArcadeCarController car = GameManager.Instance.Cars[index];
-          if ((Object) car != (Object) null && (Object) car.carSounds != (Object) null)
+          if (car != null && car.carSounds != null)
             car.carSounds.recoverSound();
         }
       }
       else
-        Debug.Log((object) "alex : OnMusicWillEnterForeground GameManager.Instance.Cars == null");
+        Debug.Log("alex : OnMusicWillEnterForeground GameManager.Instance.Cars == null");
       if (GameManager.Instance.ghostCars != null)
       {
         for (int index = 0; index < GameManager.Instance.ghostCars.Count; ++index)
         {
           ArcadeCarController ghostCar = GameManager.Instance.ghostCars[index];
-          if ((Object) ghostCar != (Object) null && (Object) ghostCar.carSounds != (Object) null)
+          if (ghostCar != null && ghostCar.carSounds != null)
             ghostCar.carSounds.recoverSound();
         }
       }
       else
-        Debug.Log((object) "alex : OnMusicWillEnterForeground GameManager.Instance.ghostCars == null");
+        Debug.Log("alex : OnMusicWillEnterForeground GameManager.Instance.ghostCars == null");
     }
-    if ((Object) this.musicSource != (Object) null)
+    if (this.musicSource != null)
       this.musicSource.mute = false;
     SoundManager.Instance.OnSoundWillEnterForeground();
     // The listener is only touched once SetAudioListenerInRace has registered one.
-    if (!((Object) this.CarEngineInRace != (Object) null))
+    if (this.CarEngineInRace == null)
       return;
-    Debug.Log((object) "alex : CarEngineInRace != null");
+    Debug.Log("alex : CarEngineInRace != null");
     this.CarEngineInRace.enabled = true;
   }
 
   public void OnMusicWillEnterBackground()
   {
-    Debug.Log((object) "alex : OnMusicWillEnterBackground");
-    if ((Object) GameManager.Instance != (Object) null)
+    Debug.Log("alex : OnMusicWillEnterBackground");
+    if (GameManager.Instance != null)
     {
       ArcadeCarController playerCar = GameManager.Instance.PlayerCar;
-      if ((Object) playerCar != (Object) null && (Object) playerCar.carSounds != (Object) null)
+      if (playerCar != null && playerCar.carSounds != null)
         playerCar.carSounds.mute();
       if (GameManager.Instance.Cars != null)
       {
         for (int index = 0; index < GameManager.Instance.Cars.Count; ++index)
         {
           ArcadeCarController car = GameManager.Instance.Cars[index];
-          if ((Object) car != (Object) null && (Object) car.carSounds != (Object) null)
+          if (car != null && car.carSounds != null)
             car.carSounds.mute();
         }
       }
       else
-        Debug.Log((object) "alex : GameManager.Instance.Cars == null");
+        Debug.Log("alex : GameManager.Instance.Cars == null");
       if (GameManager.Instance.ghostCars != null)
       {
         for (int index = 0; index < GameManager.Instance.ghostCars.Count; ++index)
         {
           ArcadeCarController ghostCar = GameManager.Instance.ghostCars[index];
-          if ((Object) ghostCar != (Object) null && (Object) ghostCar.carSounds != (Object) null)
+          if (ghostCar != null && ghostCar.carSounds != null)
             ghostCar.carSounds.mute();
         }
       }
       else
-        Debug.Log((object) "alex : GameManager.Instance.ghostCars == null");
+        Debug.Log("alex : GameManager.Instance.ghostCars == null");
     }
-    if ((Object) this.musicSource != (Object) null)
+    if (this.musicSource != null)
       this.musicSource.mute = true;
     SoundManager.Instance.OnSoundWillEnterBackground();
-    if (!((Object) this.CarEngineInRace != (Object) null))
+    if (this.CarEngineInRace == null)
       return;
-    Debug.Log((object) ("alex : CarEngineInRace != null + CarEngineInRace.enabled = " + this.CarEngineInRace.enabled.ToString()));
+    Debug.Log("alex : CarEngineInRace != null + CarEngineInRace.enabled = " + this.CarEngineInRace.enabled.ToString());
     this.CarEngineInRace.enabled = false;
   }
 
@@ -123,7 +123,7 @@ public class MusicManager : MonoBehaviour
   /// </summary>
   public void Awake()
   {
-    if (!((Object) MusicManager.Instance == (Object) null))
+    if (MusicManager.Instance != null)
       return;
     MusicManager.Instance = this;
   }
@@ -139,7 +139,7 @@ public class MusicManager : MonoBehaviour
   /// </summary>
   private void Update()
   {
-    if (this.currentTrack == null || !((Object) this.musicSource != (Object) null) || this.musicSource.isPlaying)
+    if (this.currentTrack == null || this.musicSource == null || this.musicSource.isPlaying)
       return;
     this.musicSource.volume = SettingsManager.GetFloat("music_volume");
     this.musicSource.clip = this.currentTrack.loop;
@@ -159,7 +159,7 @@ public class MusicManager : MonoBehaviour
       if (musicTrackDef.ID == name && this.currentTrack != musicTrackDef)
       {
         this.currentTrack = musicTrackDef;
-        if ((Object) this.currentTrack.intro != (Object) null)
+        if (this.currentTrack.intro != null)
         {
           this.musicSource.volume = SettingsManager.GetFloat("music_volume");
           this.musicSource.clip = this.currentTrack.intro;
@@ -181,7 +181,7 @@ public class MusicManager : MonoBehaviour
   {
     int num = this.music.Count - 1;
     int track = UnityEngine.Random.Range(1, num + 1);
-    this.PlayMusic("RACE_MUSIC" + (object) track);
+    this.PlayMusic("RACE_MUSIC" + track);
   }
 
   /// <summary>

@@ -96,7 +96,7 @@ public class SkinAtlasRenderer : MonoBehaviour
         // Keyed by uniqueID, so a second skin with the same ID is skipped.
         if (!skins.ContainsKey(carSkin.uniqueID))
         {
-            GameObject go = GameObject.Instantiate(prefab) as GameObject;
+            GameObject go = GameObject.Instantiate(prefab);
             // Keeps local coordinates so GetTextureSize can place it in front of the camera.
             go.transform.SetParent(this.transform, false);
             CarBaseSkin skin = go.GetComponent<CarBaseSkin>();
@@ -310,7 +310,7 @@ public class SkinAtlasRenderer : MonoBehaviour
             {               
                 if (renderers[i] != null)
                 {
-                    MeshFilter meshfilter = renderers[i].GetComponent<MeshFilter>() as MeshFilter;
+                    MeshFilter meshfilter = renderers[i].GetComponent<MeshFilter>();
 
                     if (meshfilter != null)
                     {
