@@ -1658,7 +1658,6 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         if (Physics.Raycast(ray, out hit, Mathf.Infinity, layerMask))
         {
             Debug.Log("raycast ground hit");
-            var t = transform;
             Vector3 hitPoint = hit.point;
             Vector3 normal = hit.normal;
             float distance = tires[0].suspensionDistance * 0.75f;
@@ -1669,7 +1668,7 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
             // Both the body and the transform are moved so the new position applies before the
             // next physics step.
             carRigidBody.position = newPosition;
-            t.position = newPosition;
+            transform.position = newPosition;
             carRigidBody.velocity = Vector3.zero;
             carRigidBody.angularVelocity = Vector3.zero;
         }
@@ -1979,5 +1978,4 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
     }
 
     private int splineBalanceTimer;
-    private int splineBalanceTime;
 }

@@ -111,7 +111,6 @@ public class GarageLightController : MonoBehaviour
         var forward = -transform.forward;
         forward.y = 0;
         var angle_to = target.forward;
-        var dif = (transform.position - target.position).normalized;
 
         angle_to.y = 0;
 

@@ -303,7 +303,6 @@ public class LevelManager : MonoBehaviour
     public int GetCollectedCrowns(int index)
     {
         int result = 0;
-        CupDef cup = LevelManager.Instance.careerCup;
 
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -327,7 +326,6 @@ public class LevelManager : MonoBehaviour
     public int GetTotalCrowns(int index)
     {
         // This always returns 18 (6 × 3), however many tracks the page really holds.
-        CupDef cup = LevelManager.Instance.careerCup;
         int result = 0;
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -352,7 +350,6 @@ public class LevelManager : MonoBehaviour
     public int GetCollectedStars(int index)
     {
         int result = 0;
-        CupDef cup = LevelManager.Instance.careerCup;
 
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -376,8 +373,6 @@ public class LevelManager : MonoBehaviour
     public int GetTotalStars(int index)
     {
         // This always returns 18 (6 × 3).
-        CupDef cup = LevelManager.Instance.careerCup;
-
         int result = 0;
         for(int i = index*6; i < (index + 1)*6; i++)
         {

@@ -179,8 +179,7 @@ public class MusicManager : MonoBehaviour
   /// </summary>
   public void PlayRandomRaceMusic()
   {
-    int num = this.music.Count - 1;
-    int track = UnityEngine.Random.Range(1, num + 1);
+    int track = UnityEngine.Random.Range(1, this.music.Count);
     this.PlayMusic("RACE_MUSIC" + track);
   }
 

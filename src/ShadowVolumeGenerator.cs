@@ -209,18 +209,16 @@ public class ShadowVolumeGenerator : MonoBehaviour
 
     public void CreateOutline(List<List<IntPoint>> sourceShapes)
     {
-        List<List<IntPoint>> solution = sourceShapes;
-
         //merge shapes
         outline.Clear();
 
         // Needs at least one front-facing triangle; an empty list throws here.
-        outline.Add(solution[0]);
+        outline.Add(sourceShapes[0]);
 
-        for (int i = 1; i < solution.Count; i++)
+        for (int i = 1; i < sourceShapes.Count; i++)
         {
             List<List<IntPoint>> next = new List<List<IntPoint>>();
-            next.Add(solution[i]);
+            next.Add(sourceShapes[i]);
 
             List<List<IntPoint>> unionSolution = new List<List<IntPoint>>();
 
