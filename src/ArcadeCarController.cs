@@ -613,10 +613,9 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
 
     public void CheckTires()
     {
-        int type = 0;
         for (int i = 0; i < tires.Count; i++)
         {
-            if (tires[i].GetTrackType() == type && tires[i].IsGrounded())
+            if (tires[i].GetTrackType() == (int) TrackType.NONE && tires[i].IsGrounded())
             {
                 carRigidBody.AddForceAtPosition(-transformForward * 5, tires[i].transform.position);
             }
