@@ -190,7 +190,7 @@ public class LapCheck : MonoBehaviour
                     // backwards, and the latest checkpoint stays. Any other wrong hit moves the
                     // latest checkpoint on by one. With 10 checkpoints and latest 5, a hit on 3
                     // keeps 5, and a hit on 8 makes it 6.
-                    int isInvalidCheckpoint = 0;
+                    bool isInvalidCheckpoint = false;
                     for (int i = 1; i < 3; i++)
                     {
                         var lastCheckPoint = startLastCheckPoint - i;
@@ -201,12 +201,12 @@ public class LapCheck : MonoBehaviour
 
                         if (lastCheckPoint % SceneReferences.Instance.Checkpoints.Count == missedCheckpoint)
                         {
-                            isInvalidCheckpoint = 1;
+                            isInvalidCheckpoint = true;
                             break;
                         }
                     }
 
-                    if (isInvalidCheckpoint == 0)
+                    if (!isInvalidCheckpoint)
                     {
                         startLastCheckPoint++;
                     }
@@ -217,7 +217,7 @@ public class LapCheck : MonoBehaviour
 
                     // A skip past the last checkpoint does not wrap onto the start line, so the
                     // reset never counts a lap by itself.
-                    if (isInvalidCheckpoint == 0 && startLastCheckPoint == 0)
+                    if (!isInvalidCheckpoint && startLastCheckPoint == 0)
                     {
                         startLastCheckPoint = SceneReferences.Instance.Checkpoints.Count - 1;
                     }
