@@ -245,18 +245,18 @@ public class LevelManager : MonoBehaviour
 
     /// <summary>
     /// The pool excludes disabled, hidden, locked and personal levels. It needs at least one
-    /// eligible level, because with none, l[0] throws.
+    /// eligible level, because with none, candidates[0] throws.
     /// </summary>
     public Level GetRandomLevel()
     {
-        List<Level> l = new List<Level>();
+        List<Level> candidates = new List<Level>();
         foreach (Level level in levels)
         {
             if ( level.Disable || level.HiddenLevel || level.LockedLevel || level.PersonalLevel)  continue;
-            l.Add(level);
+            candidates.Add(level);
         }
 
-        return l[UnityEngine.Random.Range(0, l.Count)];
+        return candidates[UnityEngine.Random.Range(0, candidates.Count)];
     }
 
     public void ClearRandom()

@@ -311,19 +311,19 @@ public class carinfo
         obj.Add("name", name);
         obj.Add("parts", parts);
 
-        JsonObject obj1 = new JsonObject();
-        Dictionary<string, object> _temp = new Dictionary<string, object>();
+        JsonObject skinPriceJson = new JsonObject();
+        Dictionary<string, object> prices = new Dictionary<string, object>();
         foreach (KeyValuePair<string, object> key in skinPrice) {
             // Only the keys of skinPrice are kept; each price is fetched again from
             // NetOparatePurchaseCommand by skin and car name.
-            _temp[key.Key] = NetOparatePurchaseCommand.Instance.getSkinPrice(key.Key, name)._price;
+            prices[key.Key] = NetOparatePurchaseCommand.Instance.getSkinPrice(key.Key, name)._price;
         }
 
-        foreach (KeyValuePair<string, object> data in _temp) {
-            obj1.Add(data.Key, data.Value);
+        foreach (KeyValuePair<string, object> data in prices) {
+            skinPriceJson.Add(data.Key, data.Value);
         }
 
-        obj.Add("skinPrices", obj1);
+        obj.Add("skinPrices", skinPriceJson);
 
         obj.Add("upgrades", upgrades);
     }
