@@ -74,7 +74,7 @@ public class CustomRaceController : BaseMenuController
 
 
 		// Opening this menu without joining or being in a room leaves at once.
-		if (!(MultiplayerHelper.IsJoiningRoom || MultiplayerHelper.IsInRoom || MultiplayerHelper.IsInRoom))
+		if (!(MultiplayerHelper.IsJoiningRoom || MultiplayerHelper.IsInRoom))
 		{
 			OnBackButton();
 		}
