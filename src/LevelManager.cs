@@ -245,18 +245,18 @@ public class LevelManager : MonoBehaviour
 
     /// <summary>
     /// The pool excludes disabled, hidden, locked and personal levels. It needs at least one
-    /// eligible level, because with none, l[0] throws.
+    /// eligible level, because with none, candidates[0] throws.
     /// </summary>
     public Level GetRandomLevel()
     {
-        List<Level> l = new List<Level>();
+        List<Level> candidates = new List<Level>();
         foreach (Level level in levels)
         {
             if ( level.Disable || level.HiddenLevel || level.LockedLevel || level.PersonalLevel)  continue;
-            l.Add(level);
+            candidates.Add(level);
         }
 
-        return l[UnityEngine.Random.Range(0, l.Count)];
+        return candidates[UnityEngine.Random.Range(0, candidates.Count)];
     }
 
     public void ClearRandom()
@@ -303,7 +303,6 @@ public class LevelManager : MonoBehaviour
     public int GetCollectedCrowns(int index)
     {
         int result = 0;
-        CupDef cup = LevelManager.Instance.careerCup;
 
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -327,7 +326,6 @@ public class LevelManager : MonoBehaviour
     public int GetTotalCrowns(int index)
     {
         // This always returns 18 (6 × 3), however many tracks the page really holds.
-        CupDef cup = LevelManager.Instance.careerCup;
         int result = 0;
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -352,7 +350,6 @@ public class LevelManager : MonoBehaviour
     public int GetCollectedStars(int index)
     {
         int result = 0;
-        CupDef cup = LevelManager.Instance.careerCup;
 
         for (int i = index * 6; i < (index + 1) * 6; i++)
         {
@@ -376,8 +373,6 @@ public class LevelManager : MonoBehaviour
     public int GetTotalStars(int index)
     {
         // This always returns 18 (6 × 3).
-        CupDef cup = LevelManager.Instance.careerCup;
-
         int result = 0;
         for(int i = index*6; i < (index + 1)*6; i++)
         {
@@ -396,10 +391,10 @@ public class LevelManager : MonoBehaviour
     /// </summary>
     public int GetTrackStars(int trackID)
     {
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
-        if (ecl.careerLevelInfo.Count > trackID)
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        if (econ.careerLevelInfo.Count > trackID)
         {
-            return Mathf.Clamp(ecl.careerLevelInfo[trackID], 0, 3);
+            return Mathf.Clamp(econ.careerLevelInfo[trackID], 0, 3);
         }
         else
         {
@@ -409,11 +404,11 @@ public class LevelManager : MonoBehaviour
 
     public int GetTrackCrowns(int trackID)
     {
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
-        if (ecl.careerLevelInfo.Count > trackID)
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        if (econ.careerLevelInfo.Count > trackID)
         {
             // Crowns are the stored value minus 3, kept within 0 to 3.
-            return Mathf.Clamp(ecl.careerLevelInfo[trackID]-3, 0, 3);
+            return Mathf.Clamp(econ.careerLevelInfo[trackID]-3, 0, 3);
         }
         else
         {
@@ -452,12 +447,12 @@ public class LevelManager : MonoBehaviour
         // The local value is only a fallback. When the economy has an entry for the track, that
         // entry is the previous best. Otherwise a worse result is raised to the local best, so it
         // is rewritten unchanged.
-        int oldscore = (int)CloudPlayerPrefs.Instance.GetInt("career_track" + track.GetTrackID() + "_stars", 0);
-        economy ecl = Singleton<NetCacheDataManager>.Instance.getEconomy();
+        int oldscore = CloudPlayerPrefs.Instance.GetInt("career_track" + track.GetTrackID() + "_stars", 0);
+        economy econ = Singleton<NetCacheDataManager>.Instance.getEconomy();
 
-        if (ecl.careerLevelInfo.Count > track.GetTrackID())
+        if (econ.careerLevelInfo.Count > track.GetTrackID())
         {
-            oldscore = ecl.careerLevelInfo[track.GetTrackID()];
+            oldscore = econ.careerLevelInfo[track.GetTrackID()];
         }
         else if(stars < oldscore)
         {
@@ -467,23 +462,23 @@ public class LevelManager : MonoBehaviour
         if (stars >= oldscore)
         {
             CloudPlayerPrefs.Instance.SetInt("career_track" + track.GetTrackID() + "_stars", stars);
-            if (ecl.careerLevelInfo.Count > track.GetTrackID())
+            if (econ.careerLevelInfo.Count > track.GetTrackID())
             {
-                ecl.careerLevelInfo[track.GetTrackID()] = stars;
+                econ.careerLevelInfo[track.GetTrackID()] = stars;
             }
-            else if (ecl.careerLevelInfo.Count == track.GetTrackID())
+            else if (econ.careerLevelInfo.Count == track.GetTrackID())
             {
-                ecl.careerLevelInfo.Add(stars);
+                econ.careerLevelInfo.Add(stars);
             }
             else
             {
                 // Pads with zeros so that list index equals track ID. For example, with count 2
                 // and ID 5, indices 2 to 5 are added and then 5 is set.
-                for (int i = ecl.careerLevelInfo.Count; i <= track.GetTrackID(); i++)
+                for (int i = econ.careerLevelInfo.Count; i <= track.GetTrackID(); i++)
                 {
-                    ecl.careerLevelInfo.Add(0);
+                    econ.careerLevelInfo.Add(0);
                 }
-                ecl.careerLevelInfo[track.GetTrackID()] = stars;
+                econ.careerLevelInfo[track.GetTrackID()] = stars;
             }
             Singleton<NetCacheDataManager>.Instance.writeJson(true, "CompleteTrack");
 
