@@ -10,19 +10,19 @@ public class IntervalHandler
 
     public static int ChestBoost = 1;
     public static int FreeDiamonds = 2;
-    public static int BonustChect = 3;
+    public static int BonusChest = 3;
     public static int OpenChestVideos = 4;
     
     public static int FreeDisconnectMaxValue = 3;
     public static int ChestBoostMaxValue = 5;
     public static int FreeDiamondsMaxValue = 3;
-    public static int BonustChectMaxValue = 3;
+    public static int BonusChestMaxValue = 3;
     public static int OpenChestVideosMaxValue = 5;
 
     public static int FreeDisconnectIntervalSeconds = 60 * 60 * 24 * 7;
     public static int ChestBoostIntervalSeconds = 90 * 60;
     public static int FreeDiamondsIntervalSeconds = 60 * 60 * 8;
-    public static int BonustChectIntervalSeconds = 60 * 60 * 8;
+    public static int BonusChestIntervalSeconds = 60 * 60 * 8;
     public static int OpenChestVideosIntervalSeconds = 60 * 60 * 5;
 
     public long intervalSeconds;
@@ -58,8 +58,8 @@ public class IntervalHandler
                 maxValue = FreeDiamondsMaxValue;
                 break;
             case 3:
-                intervalSeconds = BonustChectIntervalSeconds;
-                maxValue = BonustChectMaxValue;
+                intervalSeconds = BonusChestIntervalSeconds;
+                maxValue = BonusChestMaxValue;
                 break;
             case 4:
                 intervalSeconds = OpenChestVideosIntervalSeconds;
@@ -110,8 +110,8 @@ public class IntervalHandler
     {
         // This only changes the static limit used by later constructors. This instance's maxValue
         // comes from the JSON below.
-        BonustChectMaxValue = PriviFenSDKUtils.Instance.getBonusTimesEveryday();
-        Debug.Log("zhongqiu : 云端下发 神秘礼盒次数" + BonustChectMaxValue);
+        BonusChestMaxValue = PriviFenSDKUtils.Instance.getBonusTimesEveryday();
+        Debug.Log("zhongqiu : 云端下发 神秘礼盒次数" + BonusChestMaxValue);
 
         lastUpdate = json.GetLong("lastUpdate", 0);
         // A saved time in the future would make getTimeSpent negative, so it is clamped to now.

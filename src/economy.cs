@@ -32,7 +32,7 @@ public class economy
     public IntervalHandler freeDisconnectsHandler = new IntervalHandler(IntervalHandler.FreeDisconnect);
     public IntervalHandler chestBoostHandler = new IntervalHandler(IntervalHandler.ChestBoost);
     public IntervalHandler freeDiamondsHandler = new IntervalHandler(IntervalHandler.FreeDiamonds);
-    public IntervalHandler bonusChestsHandler = new IntervalHandler(IntervalHandler.BonustChect);
+    public IntervalHandler bonusChestsHandler = new IntervalHandler(IntervalHandler.BonusChest);
     public IntervalHandler openChestVideosHandler = new IntervalHandler(IntervalHandler.OpenChestVideos);
 
     public economy()
