@@ -103,7 +103,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
         // Refreshes duplicate flags and coin values now that new chests may hold parts.
-        chechDuplicatesPart();
+        checkDuplicatesPart();
         Singleton<NetCacheDataManager>.Instance.writeJson(false, "getUpdateRankQuery");
     }
 
@@ -230,7 +230,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         callback(new JsonResponse(obj2, command, 200));
 
         // clean up extra chests
-        for (int j = eco.chests.Count, taixile = 0; taixile < j; ++taixile)
+        for (int j = eco.chests.Count, pass = 0; pass < j; ++pass)
         {
             // Each removal rewinds the outer counter, so the loop ends only after enough passes
             // find no claimed chest, and every claimed chest is removed. Chest ids are list
@@ -240,7 +240,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                 if(eco.chests[i].claimed)
                 {
                     eco.chests.RemoveAt(i);
-                    taixile--;
+                    pass--;
                     j = eco.chests.Count;
                     break;
                 }
@@ -333,7 +333,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
             // Refreshed before granting, so duplicate flags and coin values reflect ownership
             // before this chest's parts are marked owned.
-            chechDuplicatesPart();
+            checkDuplicatesPart();
 
             // give out part and coins
             for (int i = 0; i < chestInfo2.chests.Count; i++)
@@ -655,14 +655,14 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         if (placement < 0 || placement > 3)
             return;
         randomizeChest(placement, isUpgraded, source, guaranteedPart);
-        chechDuplicatesPart();
+        checkDuplicatesPart();
     }
 
     /// <summary>
     /// Recomputes duplicate flags and coin values for every held chest from current ownership.
     /// Every part's car must exist in "cars".
     /// </summary>
-    public void chechDuplicatesPart()
+    public void checkDuplicatesPart()
     {
         economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
         for (int i = 0; i < eco.chests.Count; i++)
