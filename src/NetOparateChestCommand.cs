@@ -552,10 +552,6 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                     if (obj.ContainsKey("skins"))
                     {
                     }
-
-
-                    JsonObject ct_json = new JsonObject();
-                    ct_json.Add("sack", ct);
                 }
                 else
                 {
@@ -992,9 +988,6 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             return empty;
         }
         chestpart p = result[UnityEngine.Random.Range(0, result.Count)];
-
-        JsonObject obj = new JsonObject();
-        obj.Add("!", p);
 
         // A new part of the next or best car resets the pity counter. A duplicate of it is marked
         // so that claiming raises the counter, and parts of other cars leave it alone.
