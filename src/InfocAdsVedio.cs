@@ -44,13 +44,13 @@ public class InfocAdsVedio : Singleton<InfocAdsVedio>
     private void setDefaultData()
     {
         _AdsData["uptime"] = 0;
-        _AdsData["network"] = (int)0;
+        _AdsData["network"] = 0;
         _AdsData["entrance"] = 0;
-        _AdsData["entrance_action"] = (int)0;
+        _AdsData["entrance_action"] = 0;
         _AdsData["waiting_status"] = 0;
-        _AdsData["offer_place"] = (int)0;
-        _AdsData["offer_source"] = (int)0;
-        _AdsData["offer_status"] = (int)0;
+        _AdsData["offer_place"] = 0;
+        _AdsData["offer_source"] = 0;
+        _AdsData["offer_status"] = 0;
     }
 
     private void setBasicData() {

@@ -195,7 +195,7 @@ public class InfocNativeUtil : MonoBehaviour
 
           //result_star: star performance (10000 = default)
 		  if (GameManager.currentCupTrack != null){
-			    int passNumber = (int)CloudPlayerPrefs.Instance.GetInt("career_play_num_" + GameManager.currentCupTrack.GetTrackID(), 0);
+			    int passNumber = CloudPlayerPrefs.Instance.GetInt("career_play_num_" + GameManager.currentCupTrack.GetTrackID(), 0);
                 if(GameManager.Instance._bIsFirstPassCareer)
 			        RaceData["first_pass"]  = 1;
 				else
@@ -206,7 +206,7 @@ public class InfocNativeUtil : MonoBehaviour
 
 				//map index
 				int trackIndex = CareerMenuController.careerTrack != null ? CareerMenuController.careerTrack.GetIndexID() : 0;
-				RaceData["map_index"] 		= (int)trackIndex;
+				RaceData["map_index"] 		= trackIndex;
 			}
 			else{
 				RaceData["map_index"] 		= 0;

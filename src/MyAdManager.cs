@@ -157,7 +157,7 @@ public class MyAdManager : MonoBehaviour
             // comes sooner. With both times at 120 and a roll of 50, offers can appear once more
             // than 70 further seconds pass.
             lastOfferShown = Time.realtimeSinceStartup - UnityEngine.Random.Range(0, offerMinimumTime);
-            offerCounter = (int)CloudPlayerPrefs.Instance.GetInt("offerCounter", 0);
+            offerCounter = CloudPlayerPrefs.Instance.GetInt("offerCounter", 0);
             Debug.Log("ad settings loaded");
         }
 

@@ -188,7 +188,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                         bGetReward = true;
                         Singleton<NetOparateChestCommand>.Instance.giveChest(0, true, "dailychallenge", false);
                         
-                        if(Singleton<NetOparatePurchaseCommand>.Instance.giveXP((int)CloudPlayerPrefs.SharedInstance.GetInt("dailyChallengeExp", 100)))
+                        if(Singleton<NetOparatePurchaseCommand>.Instance.giveXP(CloudPlayerPrefs.SharedInstance.GetInt("dailyChallengeExp", 100)))
                         {
                             Singleton<NetOparateChestCommand>.Instance.giveChest(0, true, "levelUp", false);
                         }
@@ -238,16 +238,16 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 // An unknown type finds no "_price" key and costs 0, so it always counts as
                 // affordable. If no branch below matches, nothing changes, but a reply is still
                 // sent.
-                int iConversionPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                int iConversionPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
                 bool bCanAffordConversion = Singleton<NetCacheDataManager>.Instance.getDiamond() >= iConversionPrice;
 
                 // Contains, not equality: any type whose name includes "coinConversion" takes this
                 // branch.
                 if (bCanAffordConversion && szType.Contains("coinConversion"))
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
 
                     // Example: price 10, reward 1000, diamonds 25 gives 15 diamonds and 1000 more
                     // coins.
@@ -264,9 +264,9 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 }
                 else if (bCanAffordConversion && szType == "keyConversion")
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
                     Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
                     int szOldValue = mdEconomy.chestBoostHandler.extraValue;
@@ -278,9 +278,9 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 }
                 else if (bCanAffordConversion && szType == "keyConversionTimed")
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
                     Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
                     // Replaces the value with the configured reward rather than adding to it.
@@ -314,7 +314,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 if(szFdEconomy.freeDiamondsHandler.tryUse(1))
                 {
                     // Defaults to 15 diamonds when no "videoReward" value is configured.
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
+                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
 
                     Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() + szReward);
 

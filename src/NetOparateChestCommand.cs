@@ -294,7 +294,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             // and it pays sellChestReward times 0.5 to 1.5 in coins, e.g. 100 * (0.5 + 0.3) = 80.
             if (!chestInfo2.isUpgraded)
             {
-                int sellChestReward = (int)CloudPlayerPrefs.SharedInstance.GetInt("sellChestReward", 100);
+                int sellChestReward = CloudPlayerPrefs.SharedInstance.GetInt("sellChestReward", 100);
                 float rewardBetween50And100 = UnityEngine.Random.Range(0f, 1f);
                 chestInfo2.coins = (int)Math.Floor(sellChestReward * (0.5 + rewardBetween50And100));
 
@@ -600,7 +600,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // Experience is given only for the first rating on a track.
         if (previous_rating <= 0)
         {
-            int xp = (int)CloudPlayerPrefs.SharedInstance.GetInt("careerExperience", 0);
+            int xp = CloudPlayerPrefs.SharedInstance.GetInt("careerExperience", 0);
             bool LeveledUp = Singleton<NetOparatePurchaseCommand>.Instance.giveXP(xp, false);
             if (LeveledUp)
             {
@@ -767,10 +767,10 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // goldMin of 100 with a best of 300 gives 200. With fewer than two league limits t is 0.
         float t_rank = leagueLimits.Count > 1 ? (float)rankProgress / ((float)leagueLimits.Count - 1) : 0f;
 
-        int goldMin = (int)Mathf.Lerp((float)chestType.GetInt("goldMin"), (float)bestChestType.GetInt("goldMin"), t_rank);
-        int goldMax = (int)Mathf.Lerp((float)chestType.GetInt("goldMax"), (float)bestChestType.GetInt("goldMax"), t_rank);
-        int premiumMin = (int)Mathf.Lerp((float)chestType.GetInt("premiumMin"), (float)bestChestType.GetInt("premiumMin"), t_rank);
-        int premiumMax = (int)Mathf.Lerp((float)chestType.GetInt("premiumMax"), (float)bestChestType.GetInt("premiumMax"), t_rank);
+        int goldMin = (int)Mathf.Lerp(chestType.GetInt("goldMin"), bestChestType.GetInt("goldMin"), t_rank);
+        int goldMax = (int)Mathf.Lerp(chestType.GetInt("goldMax"), bestChestType.GetInt("goldMax"), t_rank);
+        int premiumMin = (int)Mathf.Lerp(chestType.GetInt("premiumMin"), bestChestType.GetInt("premiumMin"), t_rank);
+        int premiumMax = (int)Mathf.Lerp(chestType.GetInt("premiumMax"), bestChestType.GetInt("premiumMax"), t_rank);
 
         // The int overload excludes the upper bound, so +1 makes goldMax reachable and coins lie
         // in goldMin..goldMax.
@@ -1124,7 +1124,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
 
         // index / 32 is already integer division, so roll 40 with two ints reads bit 8 of the
         // second int.
-        int listIndex = (int)(Math.Floor((double)(index / 32)) % ints.Count);
+        int listIndex = index / 32 % ints.Count;
         int bitmapIndex = (index % 32);
 
         int list = ints[listIndex];
