@@ -245,49 +245,49 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 // branch.
                 if (bCanAffordConversion && szType.Contains("coinConversion"))
                 {
-                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
 
                     // Example: price 10, reward 1000, diamonds 25 gives 15 diamonds and 1000 more
                     // coins.
-                    Singleton<NetCacheDataManager>.Instance.setCoins(Singleton<NetCacheDataManager>.Instance.getCoins() + szReward);
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
+                    Singleton<NetCacheDataManager>.Instance.setCoins(Singleton<NetCacheDataManager>.Instance.getCoins() + reward);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
 
                     serverMessage message = new serverMessage();
-                    message.addMessage("coins", szReward, "conversion");
+                    message.addMessage("coins", reward, "conversion");
                     mdEconomy.messages.Add(message);
 
                     //coinConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(1, szReward, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_REWARD));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(1, reward, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_REWARD));
                 }
                 else if (bCanAffordConversion && szType == "keyConversion")
                 {
-                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
-                    int szOldValue = mdEconomy.chestBoostHandler.extraValue;
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
+                    int oldExtraValue = mdEconomy.chestBoostHandler.extraValue;
                     // Adds to the existing extra value, so repeated key conversions stack.
-                    mdEconomy.chestBoostHandler.extraValue = szOldValue + szReward;
+                    mdEconomy.chestBoostHandler.extraValue = oldExtraValue + reward;
 
                     //keyConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
                 }
                 else if (bCanAffordConversion && szType == "keyConversionTimed")
                 {
-                    int szPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
                     // Replaces the value with the configured reward rather than adding to it.
-                    mdEconomy.chestBoostHandler.setInfiniteValue(szReward);
+                    mdEconomy.chestBoostHandler.setInfiniteValue(reward);
 
                     //keyConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
                 }
                 SimpleJson.JsonObject root = new SimpleJson.JsonObject();
                 SimpleJson.JsonObject economyJson = Singleton<NetCacheDataManager>.Instance.getEconomyJsonObject();
@@ -310,19 +310,19 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                     Singleton<NetCacheDataManager>.Instance.readJson("freeDiamonds");
                 }
                 string szFreeDiamondsType = param.GetString("type");
-                economy szFdEconomy = Singleton<NetCacheDataManager>.Instance.getEconomy();
-                if(szFdEconomy.freeDiamondsHandler.tryUse(1))
+                economy freeDiamondsEconomy = Singleton<NetCacheDataManager>.Instance.getEconomy();
+                if(freeDiamondsEconomy.freeDiamondsHandler.tryUse(1))
                 {
                     // Defaults to 15 diamonds when no "videoReward" value is configured.
-                    int szReward = CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
 
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() + szReward);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() + reward);
 
                     serverMessage message = new serverMessage();
-                    message.addMessage("diamonds", szReward, "video");
-                    szFdEconomy.messages.Add(message);
+                    message.addMessage("diamonds", reward, "video");
+                    freeDiamondsEconomy.messages.Add(message);
 
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szReward, string.Empty, 0, szFreeDiamondsType, (int)InfocEconomyAction.VIDEO_REWARD));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, reward, string.Empty, 0, szFreeDiamondsType, (int)InfocEconomyAction.VIDEO_REWARD));
                 }
 
                 root = new JsonObject();
@@ -333,7 +333,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 rootData.Add("status", "ok");
 
                 callback(new JsonResponse(rootData, command));
-                szFdEconomy.messages.Clear();
+                freeDiamondsEconomy.messages.Clear();
                 Singleton<NetCacheDataManager>.Instance.writeJson(false, "freeDiamonds");
 
                 break;
