@@ -9,8 +9,6 @@ using static Backend;
 /// </summary>
 public class NetCheckCommand : Singleton<NetCheckCommand>
 {
-	private static Dictionary<string, int> bhk;
-
 	/// <summary>
 	/// Maps a route fragment to the "action" values handled locally for it. A null list means the
 	/// route is handled locally only when the request carries no "action".
