@@ -654,7 +654,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                         _isFirstActivityShow_FootBall = false;
                         SetCacheShowFootBallActivity();
                         
-                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, 1));
+                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                         return ActivityType.FootBallWorldCup;
                     }
@@ -663,7 +663,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                     {
                         _isFirstActivityShow_FootBall = false;
 
-                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, 1));
+                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                         return ActivityType.FootBallWorldCup;
                     }
@@ -688,7 +688,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
 
                     SetCacheShowPayActivity();
 
-                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, 1));
+                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                     return ActivityType.Pay;
                 }
@@ -696,7 +696,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                 {
                     _isFirstActivityShow_Pay = false;
 
-                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, 1));
+                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                     return ActivityType.Pay;
                 }

@@ -99,12 +99,12 @@ public class PayActivity : BaseActivity
         int res = response.GetInt("res");
         if (res == 0)
         {
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, 103));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, InfocPayActivity.ActivityStatus_NoEligibility));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_BONUS_STATUS0"), null, true, true);
         }
         else if (res == 1)
         {
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, 101));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, InfocPayActivity.ActivityStatus_ReceiveSuccess));
             // Rewards go into the local cache before the callback runs and before fresh activity
             // data is requested.
             GetActivityReward();
@@ -114,12 +114,12 @@ public class PayActivity : BaseActivity
         }
         else if (res == -1)
         {
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, 104));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, InfocPayActivity.ActivityStatus_ActivityFailure));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_BONUS_STATUS-1"), null, true, true);
         }
         else if (res == -2)
         {
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, 105));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetStatusInfocDatas(id, InfocPayActivity.ActivityStatus_VersionIsNotCorrect));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_BONUS_STATUS-2"), null, true, true);
         }
     }

@@ -78,7 +78,7 @@ public class SignInActivity : BaseActivity
         {
             GetActivityReward();
             callBack?.Invoke(id);
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.SignIn, InfocSignIn.GetSignInInfocDatas(currentDayIndex, 4));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.SignIn, InfocSignIn.GetSignInInfocDatas(currentDayIndex, (int)InfocSignIn.SignInAction.SignInAction_Success));
         }
         else
         {
@@ -88,7 +88,7 @@ public class SignInActivity : BaseActivity
                 MenuStateController.Instance.OpenMenu(MenuState.MAINMENU);
             }
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("SIGNED_FAILURE"), null, true, true);
-            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.SignIn, InfocSignIn.GetSignInInfocDatas(currentDayIndex, 5));
+            Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.SignIn, InfocSignIn.GetSignInInfocDatas(currentDayIndex, (int)InfocSignIn.SignInAction.SignInAction_Fail));
         }
         // Cleared after every response, whether the claim succeeded or failed.
         canReward = false;

@@ -129,7 +129,7 @@ public class UIPayActivity : BaseMenuController
 		// Action code 101 is sent on open. Close sends 103, claim sends 104 and buy sends 105.
 		Singleton<InfocManager>.Instance.InfocUpLoad(
 			InfocType.PayActivity,
-			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, 101));
+			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, InfocPayActivity.ActivityPageAction_PageDisplay));
 	}
 
 	/// <summary>
@@ -156,7 +156,7 @@ public class UIPayActivity : BaseMenuController
 	{
 		Singleton<InfocManager>.Instance.InfocUpLoad(
 			InfocType.PayActivity,
-			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, 103));
+			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, InfocPayActivity.ActivityPageAction_ButtonLater));
 
 		SubMenuStateController.Instance.CloseSubMenu(SubMenuState.PAY_ACTIVITY);
 	}
@@ -173,7 +173,7 @@ public class UIPayActivity : BaseMenuController
 
 			Singleton<InfocManager>.Instance.InfocUpLoad(
 				InfocType.PayActivity,
-				InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, 105));
+				InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, InfocPayActivity.ActivityPageAction_ButtonPay));
 
 			_inappItemHelperPay.TryPurchase();
 		}
@@ -186,7 +186,7 @@ public class UIPayActivity : BaseMenuController
 	{
 		Singleton<InfocManager>.Instance.InfocUpLoad(
 			InfocType.PayActivity,
-			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, 104));
+			InfocActivity.GetPageActionInfocDatas(_payActivityInfo.id, InfocPayActivity.ActivityPageAction_ButtonReward));
 
 		ActivityManager.Instance.OnSendActivityRewardRequest(_payActivityInfo.id);
 
