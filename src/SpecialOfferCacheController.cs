@@ -41,7 +41,7 @@ public class SpecialOfferCacheController
     /// Returns the flag rather than setting it. True only when every pack returned for the stage's
     /// arena level is in the records, so an empty list gives true and no stage pack gives false.
     /// </summary>
-    public bool SetIsAllPackPurchasedInCurrentStage()
+    public bool IsAllPackPurchasedInCurrentStage()
     {
         if (_specialOfferInfoInCurrentStage != null)
         {
@@ -67,7 +67,7 @@ public class SpecialOfferCacheController
         _specialOfferRecords = specialOfferRecords;
         _isAllPackPurchased = LocalDataManager.Instance.IsAllSpecialOfferFinished(_specialOfferRecords);
         _specialOfferInfoInCurrentStage = LocalDataManager.Instance.GetSpecialOfferInfoByCup(Singleton<NetCacheDataManager>.Instance.getRank());
-        _isAllPackPurchasedInCurrentStage = SetIsAllPackPurchasedInCurrentStage();
+        _isAllPackPurchasedInCurrentStage = IsAllPackPurchasedInCurrentStage();
 
         string jsonString = ActivityManager.Instance.GetSpecialOfferCache();
         if (string.IsNullOrEmpty(jsonString))
