@@ -102,10 +102,6 @@ public class SpecialOfferCache
     /// </summary>
     public void OnReset(int maxId, SpecialOfferInfo superDiscountPackInfo)
     {
-        long lastOpenTime = _openTimeStamp;
-        long lastCloseTime = _closeTimeStamp;
-        long lastMissAndReopenTime = _missAndReopenTimeStamp;
-
         DateTime currentTime = DateTime.UtcNow;
         DateTime closeTime = currentTime.AddSeconds(superDiscountPackInfo.purchaseInterval);
         DateTime missAndReopenTime = closeTime.AddSeconds(superDiscountPackInfo.GetMissIntervalByRandom());
@@ -205,15 +201,11 @@ public class SpecialOfferCache
     {
         if (TimeUtils.GetUtcTimeStamp() < _closeTimeStamp)
         {
-            TimeSpan timeSpan = TimeUtils.GetTimeSpan(_closeTimeStamp);
             if (!_isTips) _isTips = true;
-            if (!_isTips)
-                _isTips = true;
             return true;
         }
         else
         {
-            TimeSpan timeSpan = TimeUtils.GetTimeSpan(_missAndReopenTimeStamp);
             return false;
         }
     }
