@@ -8,7 +8,7 @@ using System.Collections.Generic;
 public class InfocAdsVedio : Singleton<InfocAdsVedio>
 {
     public adsVedioOffPlace _saveForUpLoad_OffPlace;
-    public adsVedioOffSource _saveForUpLoad_OffStatus;
+    public adsVedioOffSource _saveForUpLoad_OffSource;
 
     private Dictionary<string, object> _AdsData = new Dictionary<string, object>();
     private string tableName = "skidstorm_ads_video";
@@ -22,23 +22,23 @@ public class InfocAdsVedio : Singleton<InfocAdsVedio>
     /// Holds the place and source of the last rewarded success until upLoadStatus or
     /// clearUpLoadStatus uses them.
     /// </summary>
-    public void setUpLoadStatus(adsVedioOffPlace a, adsVedioOffSource b) {
-        _saveForUpLoad_OffPlace = a;
-        _saveForUpLoad_OffStatus = b;
+    public void setUpLoadStatus(adsVedioOffPlace place, adsVedioOffSource source) {
+        _saveForUpLoad_OffPlace = place;
+        _saveForUpLoad_OffSource = source;
     }
 
     public void upLoadStatus() {
         // Offer_Source_Business also marks the cleared state, so a stored business-source success
         // is never reported here.
-        if(_saveForUpLoad_OffPlace == adsVedioOffPlace.Offer_None || _saveForUpLoad_OffStatus == adsVedioOffSource.Offer_Source_Business) {
+        if(_saveForUpLoad_OffPlace == adsVedioOffPlace.Offer_None || _saveForUpLoad_OffSource == adsVedioOffSource.Offer_Source_Business) {
             return;
         }
-        this.vedioAdsUpLoad(_saveForUpLoad_OffPlace, _saveForUpLoad_OffStatus, adsVedioOffStatus.Offer_Source_VedioSucc);
+        this.vedioAdsUpLoad(_saveForUpLoad_OffPlace, _saveForUpLoad_OffSource, adsVedioOffStatus.Offer_Source_VedioSucc);
     }
 
     public void clearUpLoadStatus() {
         _saveForUpLoad_OffPlace = adsVedioOffPlace.Offer_None;
-        _saveForUpLoad_OffStatus = adsVedioOffSource.Offer_Source_Business;
+        _saveForUpLoad_OffSource = adsVedioOffSource.Offer_Source_Business;
     }
 
     private void setDefaultData()
