@@ -50,11 +50,11 @@ public class ChestRandomizationManager : MonoBehaviour
             return false;
         }
 
-        int ii = index / 32 % ints.Count;
-        int jj = index % 32;
+        int word = index / 32 % ints.Count;
+        int bit = index % 32;
 
-        int mask = ints[ii];
-        if ((mask & (1 << jj)) != 0)
+        int mask = ints[word];
+        if ((mask & (1 << bit)) != 0)
         {
             return true;
         }
