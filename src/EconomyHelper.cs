@@ -82,9 +82,9 @@ public static class EconomyHelper
 
             if(json.success)
             {
-                JsonObject pretval = json.json.GetJson("player");
+                JsonObject player = json.json.GetJson("player");
 
-                var economy                   = pretval.GetJson("economy");
+                var economy                   = player.GetJson("economy");
                 // Stamps when the response arrived; the interval helpers measure elapsed time from
                 // it.
                 economy["timestamp"]          = Utils.TimestampInt();
@@ -251,37 +251,37 @@ public static class EconomyHelper
 
             if(json.success) 
             {
-                JsonObject test = null;
+                JsonObject economyJson = null;
                 // When the command is not handled locally, the economy is rebuilt through the
                 // economy type and re-parsed from its text form; keys it does not model are kept.
                 if (!local)
                 {
-                    test = new JsonObject();
+                    economyJson = new JsonObject();
                     economy e = new economy();
                     e.initWithJsonObject(json.json.GetJson("economy"));
-                    e.writeToJson(test);
+                    e.writeToJson(economyJson);
 
-                    test = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(test.ToString());
-                    foreach (var kv in json.json.GetJson("economy")) { if (!test.ContainsKey(kv.Key)) test[kv.Key] = kv.Value; }
+                    economyJson = SimpleJson.SimpleJson.DeserializeObject<JsonObject>(economyJson.ToString());
+                    foreach (var kv in json.json.GetJson("economy")) { if (!economyJson.ContainsKey(kv.Key)) economyJson[kv.Key] = kv.Value; }
                     // The server answered on the device's save, so its economy becomes the save.
-                    Singleton<NetCacheDataManager>.Instance.setEconomyJsonObject(test, "/economy/purchase");
+                    Singleton<NetCacheDataManager>.Instance.setEconomyJsonObject(economyJson, "/economy/purchase");
                 }else{
-                    test = json.json.GetJson("economy");
+                    economyJson = json.json.GetJson("economy");
                 }
                 // Same arrival stamp as in Refresh, used by the interval helpers.
-                test["timestamp"] = Utils.TimestampInt();
+                economyJson["timestamp"] = Utils.TimestampInt();
 
 
                 // Checked even when updateEconomy is false.
-                if (test.GetBool("dailyChallengeCompleted")) {
+                if (economyJson.GetBool("dailyChallengeCompleted")) {
 
                     DailyChallengeHelper.Instance.SetCompleted(true);
                 }
 
                 // Check whether this was stuff that updates ecnonomy info
                 if (updateEconomy) {
-                    LatestResponse = test;
-                    Debug.Log("/economy/purchase response: " + test.ToString());
+                    LatestResponse = economyJson;
+                    Debug.Log("/economy/purchase response: " + economyJson.ToString());
                 }
             }
 
