@@ -15,7 +15,7 @@ public class ADMenu : BaseMenuController
     /// </summary>
     void Awake()
     {
-        ShowSeletID();
+        ShowSelectedID();
     }
 
     /// <summary>
@@ -99,10 +99,10 @@ public class ADMenu : BaseMenuController
         // PlayerPrefs.Save isn't called here, so the value reaches disk whenever Unity next
         // flushes PlayerPrefs.
         PlayerPrefs.SetString(_saveAdIdKey, adId);
-        ShowSeletID();
+        ShowSelectedID();
     }
 
-    private void ShowSeletID()
+    private void ShowSelectedID()
     {
         string saveId = PlayerPrefs.GetString(_saveAdIdKey);
         labelID.text = "你当前选择的ID是:  " + saveId;

@@ -320,7 +320,7 @@ public class MyAdManager : MonoBehaviour
         PopupController.Instance.ShowPlainText(I2.Loc.ScriptLocalization.Get(localizationID + "_TITLE"), I2.Loc.ScriptLocalization.Get(localizationID + "_DESCRIPTION"));
     }
 
-    public bool isShowBounsChest()
+    public bool isShowBonusChest()
     {
         List<TrackDef>  allTracks = LevelManager.Instance.careerCup.tracks;
         
@@ -391,7 +391,7 @@ public class MyAdManager : MonoBehaviour
             return false;
         }
         // 与宝箱冲突， 宝箱优先
-        if (isShowBounsChest())
+        if (isShowBonusChest())
         {
             return false;
         }
