@@ -538,7 +538,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
         {
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"),ScriptLocalization.Get("REWARD_FAILURE" ));
             var footBallInfo = GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup);
-            if (footBallInfo != null) footBallInfo.isRewardSate = false;
+            if (footBallInfo != null) footBallInfo.isRewarding = false;
 
             // Failure on the sign-in screen logs the current day as failed and returns to the main
             // menu.
@@ -638,7 +638,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
             {
                 // While a football reward is being granted, no popup is shown at all, including
                 // the pay one.
-                if (worldCupInfo.isRewardSate)
+                if (worldCupInfo.isRewarding)
                     return ActivityType.None;
 
                 // A football event that is unlocked and not finished always blocks the pay popup.
@@ -889,7 +889,7 @@ public abstract class BaseActivity
     /// <summary>
     /// 领取状态
     /// </summary>
-    public bool isRewardSate = false;
+    public bool isRewarding = false;
 
 
     /// <summary>
@@ -968,7 +968,7 @@ public class FootBallWorldCupActivity : BaseActivity
     protected override void SetActivityCacheInfo() {
         isNeedCache = true;
         cacheKey = ActivityUtils.Key_Activity_FootBallWorldCup;
-        isRewardSate = false;
+        isRewarding = false;
     }
 
     public override void Parse(JsonObject jsonObject) {
@@ -995,7 +995,7 @@ public class FootBallWorldCupActivity : BaseActivity
         // The flag is set before the request so GetShowActivity returns None meanwhile. The
         // reward, a refused reply or a failed request clears it.
         if (success && IsCanDealPurchase(product)) {
-            isRewardSate = true;
+            isRewarding = true;
             SingletonMono<ActivityManager>.Instance.OnSendActivityRewardRequest(id);
         }
     }
@@ -1024,7 +1024,7 @@ public class FootBallWorldCupActivity : BaseActivity
 
             SingletonMono<ActivityManager>.Instance.OnSendActivityDatasRequest(id);
         } else {
-            isRewardSate = false;
+            isRewarding = false;
             Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetStatusInfocDatas(id, InfocRewardFailure));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_FAILED"));
         }
@@ -1038,7 +1038,7 @@ public class FootBallWorldCupActivity : BaseActivity
         Singleton<NetCacheDataManager>.Instance.unlockCarByName(ActivityUtils.FootBallWorldCup_CarName);
         var car = CarManager.Instance.FindCar(ActivityUtils.FootBallWorldCup_CarName);
 
-        // If the car isn't found after unlocking, nothing is granted, but isRewardSate is still
+        // If the car isn't found after unlocking, nothing is granted, but isRewarding is still
         // cleared below.
         if (null != car) {
             // The skin grants sit between readJson and writeJson with the same tag, so keep the
@@ -1066,7 +1066,7 @@ public class FootBallWorldCupActivity : BaseActivity
             CarManager.Instance.CheckForUnlock();
         }
 
-        isRewardSate = false;
+        isRewarding = false;
 
     }
 

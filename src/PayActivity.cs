@@ -22,7 +22,7 @@ public class PayActivity : BaseActivity
     {
         isNeedCache = true;
         cacheKey = ActivityUtils.Key_Activity_Pay;
-        isRewardSate = false;
+        isRewarding = false;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public class SignInActivity : BaseActivity
     {
         isNeedCache = false;
         cacheKey = string.Empty;
-        isRewardSate = false;
+        isRewarding = false;
     }
 
     /// <summary>

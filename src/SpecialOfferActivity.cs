@@ -24,7 +24,7 @@ public class SpecialOfferActivity : BaseActivity
     {
         isNeedCache = true;
         cacheKey = ActivityUtils.Key_Activity_SpecialOffer;
-        isRewardSate = false;
+        isRewarding = false;
     }
 
     public override void Parse(JsonObject jsonObject)

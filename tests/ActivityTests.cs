@@ -221,7 +221,7 @@ public class ActivityTests : ServerTest
         PurchasingStandIn.SucceedNextPurchase();
         InappHelper.Instance.TryPurchase("ninja_pack");
         FootBallWorldCupActivity football = Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup);
-        Wait(() => player.ActivitiesRewarded.Contains(Server.FootBallActivityId) && !football.isRewardSate && !HttpHelper.Instance.HasActiveRequests());
+        Wait(() => player.ActivitiesRewarded.Contains(Server.FootBallActivityId) && !football.isRewarding && !HttpHelper.Instance.HasActiveRequests());
         Assert.Empty(new[] { "ae86_0", "ae86_3", "ae86_4" }.Except(Saved().GetJson("cars").GetJson("AE86").GetArray("skins").Select(o => o.ToString())));
         Assert.Equal(0, car.GetSelectedSkinIndex());
         Assert.All(Saved().GetJson("cars").GetJson("AE86").GetArray("parts"), part => Assert.True((bool)part));
@@ -243,9 +243,9 @@ public class ActivityTests : ServerTest
         // A paid football pack the server refuses (the event is over), or a reward request that fails.
         if (requestFails) player.Token = "revoked";
         football.OnPurchase(InappHelper.Instance.GetProduct("ninja_pack"), true);
-        Assert.True(football.isRewardSate);
+        Assert.True(football.isRewarding);
         Wait(() => !HttpHelper.Instance.HasActiveRequests());
-        Assert.False(football.isRewardSate);
+        Assert.False(football.isRewarding);
         Assert.Equal(ActivityType.Pay, Manager.GetShowActivity());
     }
 }
