@@ -102,7 +102,7 @@ public class ActivityUtils
     /// <summary>
     /// 同步下来的活动
     /// </summary>
-    public static readonly string Key_Sunc_Activity = "Key_Sunc_Activity";
+    public static readonly string Key_Sync_Activity = "Key_Sunc_Activity";
 
     /// <summary>
     /// 缓存充值活动状态
@@ -345,7 +345,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
     /// </summary>
     private void ReadLocalCacheData()
     {
-        string cacheValue = SystemSafety.GetValue(ActivityUtils.Key_Sunc_Activity, string.Empty);
+        string cacheValue = SystemSafety.GetValue(ActivityUtils.Key_Sync_Activity, string.Empty);
         
         if (!string.IsNullOrEmpty(cacheValue))
         {
@@ -494,7 +494,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
         if (fromServer)
         {
             //缓存
-            SystemSafety.SetValue(ActivityUtils.Key_Sunc_Activity, _activityInfoCaches.ToString());    
+            SystemSafety.SetValue(ActivityUtils.Key_Sync_Activity, _activityInfoCaches.ToString());    
         }
     }
 

@@ -77,7 +77,7 @@ public class ActivityTests : ServerTest
         Boot();
         Assert.Equal(Server.PayActivityId, Manager.GetActivityInfoByType<PayActivity>(ActivityType.Pay).id);
         Assert.Equal(ActivityStatus.CanPurchase, Manager.GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup).status);
-        JsonObject cache = SystemSafety.GetValue(ActivityUtils.Key_Sunc_Activity, "").ToJson();
+        JsonObject cache = SystemSafety.GetValue(ActivityUtils.Key_Sync_Activity, "").ToJson();
         Assert.True(cache.ContainsKey("activities") && cache.ContainsKey("footBallWorldCup") && !cache.ContainsKey("sign"));
 
         Assert.Equal(ActivityType.SignIn, Manager.GetShowActivity());
