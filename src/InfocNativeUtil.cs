@@ -91,11 +91,6 @@ public class InfocNativeUtil : MonoBehaviour
 		infoc_unity = new AndroidJavaClass("com.cmplay.kinfoc.report.UnityInfocUtil");
 		infoc_utils = new AndroidJavaClass("com.cmplay.kinfoc.report.NetUtil");
 		infoc_common = new AndroidJavaClass("com.cmplay.kinfoc.report.KInfocCommon");
-		string channel	 = "gp";
-		string prefix	 = "gp";
-		string formatPath = "infoc/kfmt.dat";
-		string url 		  = "http://stats.example/c/";
-        int space_time = 180; //in sec
         Event("onResume");
       }
 

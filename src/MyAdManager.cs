@@ -353,9 +353,7 @@ public class MyAdManager : MonoBehaviour
                 return true;
             }
             
-            bool isChannelShow = false;
-            
-            isChannelShow = IronSourceHelper.Instance.IsVideoAvailable();
+            bool isChannelShow = IronSourceHelper.Instance.IsVideoAvailable();
             if (!isChannelShow)
             {
                 isChannelShow = SingletonMono<PromotionUtil>.Instance.canShowRewardedVideo(1, false);
@@ -446,8 +444,7 @@ public class MyAdManager : MonoBehaviour
         }
         if (interstitial != null)
         {
-            bool value = interstitial.IsLoaded();
-            return value;
+            return interstitial.IsLoaded();
         }
         return true;
     }
@@ -473,10 +470,9 @@ public class MyAdManager : MonoBehaviour
 
     void initInterstitial()
     {
-        string adUnitId = string.Empty;
         // PlayerPrefs.GetString returns an empty string for a missing key, so the fallback unit ID
         // applies then.
-        adUnitId = PlayerPrefs.GetString("saveAdId");
+        string adUnitId = PlayerPrefs.GetString("saveAdId");
         if (adUnitId == string.Empty || adUnitId == null)
         {
             adUnitId = "ca-app-pub-0000000000000000/0000000000";
@@ -506,10 +502,9 @@ public class MyAdManager : MonoBehaviour
 
         if (interstitial != null && !interstitial.IsLoaded())
         {
-            bool canSetConsent = true;
             // Outside GDPR-enforced countries consent is assumed. Inside them, without agreement,
             // the request carries npa=1 to ask for non-personalized ads.
-            canSetConsent = CMPGDPRUtilsHelp.checkIsGDPREnforcedCountry() ? CMPGDPRUtilsHelp.checkIfGDPRAgreedAdStayInformed() : true;
+            bool canSetConsent = CMPGDPRUtilsHelp.checkIsGDPREnforcedCountry() ? CMPGDPRUtilsHelp.checkIfGDPRAgreedAdStayInformed() : true;
             Debug.Log("ADManager   canSetConsent:" + canSetConsent);
             AdRequest request;
             if (canSetConsent)

@@ -453,8 +453,7 @@ public class VideoButton : MonoBehaviour
     /// over from zero if the video goes away again.
     /// </summary>
     private void checkAdVideo() {
-        bool bHasAd = false;
-        bHasAd = IronSourceHelper.Instance.IsVideoAvailable();
+        bool bHasAd = IronSourceHelper.Instance.IsVideoAvailable();
 
         if (!bHasAd)
         {
