@@ -94,9 +94,9 @@ public class LeagueManager : MonoBehaviour
         Backend.OnLogin -= OnLogin;
     }
 
-    private void OnCloudLoad(CloudPlayerPrefs obj)
+    private void OnCloudLoad(CloudPlayerPrefs prefs)
     {
-        if(obj.IsShared)
+        if(prefs.IsShared)
         {
             List<ObscuredInt> rankLimits = CloudPlayerPrefs.SharedInstance.GetIntList("leagueLimits");
             // Only leagues covered by both lists are overwritten. Extra leagues keep their asset

@@ -811,13 +811,13 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                     break;
                 }
             }
-            chestpart choicechestpartx = new chestpart();
-            choicechestpartx.partscar = "Lancia";
-            choicechestpartx.partindex = lanciaPartIndex;
-            choicechestpartx.partsisDuplicate = false;
-            choicechestpartx.partscoins = 0;
-            choicechestpartx.partscarUnlocked = false;
-            result.chests.Add(choicechestpartx);
+            chestpart lanciaPart = new chestpart();
+            lanciaPart.partscar = "Lancia";
+            lanciaPart.partindex = lanciaPartIndex;
+            lanciaPart.partsisDuplicate = false;
+            lanciaPart.partscoins = 0;
+            lanciaPart.partscarUnlocked = false;
+            result.chests.Add(lanciaPart);
         }
         // chestchance here!
         else if (source != "bounstemp" && (guaranteedPart || checkChestChance(index)))

@@ -38,10 +38,10 @@ public class PayActivity : BaseActivity
         status = (ActivityStatus)jsonObject.GetInt("status");
         rewardList = new List<RewardData>();
         JsonArray array = jsonObject.GetArray("reward");
-        foreach (JsonObject item2 in array)
+        foreach (JsonObject item in array)
         {
             RewardData data = new RewardData();
-            data.Parse(item2);
+            data.Parse(item);
             rewardList.Add(data);
         }
         conditions = new ActivityCondition();

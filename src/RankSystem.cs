@@ -318,10 +318,10 @@ public class RankSystem : MonoBehaviour
                 WaitedForRank = 0;
                 EndGame();
                 JsonObject metadata = car.GetRaceMetadata();
-                string t = SceneManager.GetActiveScene().name;
+                string sceneName = SceneManager.GetActiveScene().name;
                 if (GameManager.GlobalSettings.LapCount == 3 && metadata != null)
                 {
-                    var cachedScore = new HighscoreHelper.PostScoreCacheItem(t, totalTime, metadata, GameManager.Instance.Settings.CarName);
+                    var cachedScore = new HighscoreHelper.PostScoreCacheItem(sceneName, totalTime, metadata, GameManager.Instance.Settings.CarName);
                     HighscoreHelper.PostRaceScore(cachedScore, GameManager.Instance.Settings.raceType == GameManager.RaceType.RACINGLEAGUE, (Backend.JsonResponse json) =>
                     {
                         if (json.success)
@@ -332,10 +332,10 @@ public class RankSystem : MonoBehaviour
             else if (GameManager.Instance.Settings.raceType == GameManager.RaceType.TIMETRIAL)
             {
                 JsonObject metadata = car.GetMetadata();
-                string t = SceneManager.GetActiveScene().name;
+                string sceneName = SceneManager.GetActiveScene().name;
                 if (GameManager.GlobalSettings.LapCount == 3)
                 {
-                    var cachedScore = new HighscoreHelper.PostScoreCacheItem(t, totalTime, metadata, GameManager.Instance.Settings.CarName);
+                    var cachedScore = new HighscoreHelper.PostScoreCacheItem(sceneName, totalTime, metadata, GameManager.Instance.Settings.CarName);
                     HighscoreHelper.PostScore(cachedScore, GameManager.Instance.Settings.raceType == GameManager.RaceType.TIMETRIAL, (Backend.JsonResponse json) =>
                     {
                         if (json.success)
