@@ -8,7 +8,7 @@ using ALRALOR;
 /// pick is stored as JSON through NetCacheDataManager.
 /// </summary>
 public class DailyChallenge : SingletonMono<DailyChallenge> {
-    JchallengeSave Localfile;
+    JchallengeSave current;
     string Key_Challenge_Info = "Key_Challenge_Info";
     Dictionary<int, List<Jchallenge>> metaInfo = new Dictionary<int, List<Jchallenge>>();
     public override void OnSingletonInit() {
@@ -97,9 +97,9 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
     //提交每日挑战资料
     void SaveChallenge()
     {
-        if (Localfile != null)
+        if (current != null)
         {
-            string result = JsonUtility.ToJson(Localfile);
+            string result = JsonUtility.ToJson(current);
             Singleton<NetCacheDataManager>.Instance.setDailyChallengeInfo(result);
         }
     }
@@ -121,7 +121,7 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
 
     void ResetTaskData()
     {
-        Localfile = MakeNewChallenge();
+        current = MakeNewChallenge();
     }
 
     int GetRandomTask()
@@ -210,25 +210,25 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
     public string GetChallengeInfo()
     {
        
-        // Either branch leaves Localfile set before it is read below.
+        // Either branch leaves current set before it is read below.
         if (NeedResetTask())
         {
             ResetTaskData();
         }
         else
         {
-            Localfile = GetCurrentDailyInfo();
+            current = GetCurrentDailyInfo();
         }
 
         JchallengeAll all = new JchallengeAll();
         // The entry in metaInfo is updated in place, so these values stay on the shared object.
-        Jchallenge task = GetTask(Localfile.id);
+        Jchallenge task = GetTask(current.id);
         if (task != null)
         {
-            task.isCompleted = Localfile.isCompleted;
+            task.isCompleted = current.isCompleted;
             // The helper's value is divided by 1000, so 3,600,000 becomes 3600.
-            task.timeleft = TimeUtils.GetTimeLeft( TimeUtils.GetNextDay(Localfile.resetTime)) / 1000;
-            task.start = TimeUtils.GetFormatTime(Localfile.resetTime);
+            task.timeleft = TimeUtils.GetTimeLeft( TimeUtils.GetNextDay(current.resetTime)) / 1000;
+            task.start = TimeUtils.GetFormatTime(current.resetTime);
         }
         all.challenge = task;
         // Without a challenge (none loaded for this difficulty) the reply is a failure, not an empty challenge.
@@ -271,9 +271,9 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
     /// </summary>
     public void SetChallengeCompleted()
     {
-        if (Localfile != null)
+        if (current != null)
         {
-            Localfile.isCompleted = true;
+            current.isCompleted = true;
             SaveChallenge();
         }
     }
@@ -284,12 +284,12 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
     /// </summary>
     public bool SetFinishChallenge(float time)
     {
-        if (Localfile == null)
+        if (current == null)
         {
             return false;
         }
 
-        Jchallenge challenge = GetTask(Localfile.id);
+        Jchallenge challenge = GetTask(current.id);
         if (challenge != null)
         {
             if (time > challenge.timetarget)
@@ -298,9 +298,9 @@ public class DailyChallenge : SingletonMono<DailyChallenge> {
             }
             else
             {
-                if (!Localfile.isCompleted)
+                if (!current.isCompleted)
                 {
-                    Localfile.isCompleted = true;
+                    current.isCompleted = true;
                     SaveChallenge();
                     return true;
                 }
