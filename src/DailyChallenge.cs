@@ -9,7 +9,6 @@ using ALRALOR;
 /// </summary>
 public class DailyChallenge : SingletonMono<DailyChallenge> {
     JchallengeSave current;
-    string Key_Challenge_Info = "Key_Challenge_Info";
     Dictionary<int, List<Jchallenge>> metaInfo = new Dictionary<int, List<Jchallenge>>();
     public override void OnSingletonInit() {
         Init();
