@@ -873,16 +873,16 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
 
-        BestCar bestCarList = getBestCar(carList);
-        string targetName = bestCarList.curCarName;
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname))
+        BestCar bestCar = getBestCar(carList);
+        string targetName = bestCar.curCarName;
+        if (!string.IsNullOrEmpty(bestCar.nextCarname))
         {
             
-            targetName = bestCarList.nextCarname;
+            targetName = bestCar.nextCarname;
         }
-        if (!string.IsNullOrEmpty(bestCarList.bestCarName))
+        if (!string.IsNullOrEmpty(bestCar.bestCarName))
         {
-            targetName = bestCarList.bestCarName;
+            targetName = bestCar.bestCarName;
         }
         // Config order matters, since cars after the target are cut off.
         foreach (KeyValuePair<string, object> kv in cars)
@@ -903,9 +903,9 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // Pity timer: when the counter plus this roll reaches the next car's "pitytimer", the
         // counter resets and only that car's first missing part is offered. If the car already has
         // all five parts, nothing is offered.
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname))
+        if (!string.IsNullOrEmpty(bestCar.nextCarname))
         {
-            JsonObject tempObj = carList[bestCarList.nextCarname];
+            JsonObject tempObj = carList[bestCar.nextCarname];
             Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
             
             //此处增加判断相应等级是否已读条有东西，无则不计入保底
@@ -917,7 +917,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                 bNext = true;
                 if (tempPityTimer >= tempObj.GetInt("pitytimer"))
                 {
-                    carinfo tempCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(bestCarList.nextCarname);
+                    carinfo tempCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(bestCar.nextCarname);
                     eco.currentPityTimer = 0;
                     hasPityTimerPart = true;
                     for (int j = 0; j < 5; j++)
@@ -926,7 +926,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                         {
                             bNext = false;
                             chestpart tempPart = new chestpart();
-                            tempPart.partscar = bestCarList.nextCarname;
+                            tempPart.partscar = bestCar.nextCarname;
                             tempPart.partindex = j;
                             tempPart.partsisDuplicate = false;
                             tempPart.partscoins = 0;
@@ -991,7 +991,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
 
         // A new part of the next or best car resets the pity counter. A duplicate of it is marked
         // so that claiming raises the counter, and parts of other cars leave it alone.
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname) && p.partscar == bestCarList.nextCarname)
+        if (!string.IsNullOrEmpty(bestCar.nextCarname) && p.partscar == bestCar.nextCarname)
         {
             economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
             carinfo hasPartCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(p.partscar);
@@ -1005,7 +1005,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
 
-        if (!string.IsNullOrEmpty(bestCarList.bestCarName) && p.partscar == bestCarList.bestCarName)
+        if (!string.IsNullOrEmpty(bestCar.bestCarName) && p.partscar == bestCar.bestCarName)
         {
             economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
             carinfo hasPartCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(p.partscar);
@@ -1031,17 +1031,17 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
     {
         BestCar bestCar = new BestCar();
 
-        List<string> prefixList = new List<string>();
+        List<string> carNames = new List<string>();
         foreach (KeyValuePair<string, JsonObject> kv in carList)
         {
-            prefixList.Add(kv.Key);
+            carNames.Add(kv.Key);
         }
 
         int currentIndex = -1;
 
-        for (int i = 0; i < prefixList.Count; i++)
+        for (int i = 0; i < carNames.Count; i++)
         {
-            carinfo car = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(prefixList[i]);
+            carinfo car = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(carNames[i]);
 
             if (car.name != string.Empty && car.isUnlocked())
             {
@@ -1058,29 +1058,29 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             return bestCar;
         }
 
-        bestCar.curCarName = prefixList[currentIndex];
+        bestCar.curCarName = carNames[currentIndex];
 
-        if ((currentIndex + 1) < prefixList.Count)
+        if ((currentIndex + 1) < carNames.Count)
         {
-            JsonObject json = carList[prefixList[currentIndex + 1]];
+            JsonObject json = carList[carNames[currentIndex + 1]];
             if (json != null && json.ContainsKey("requiredLevel") )
             {
                 Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
                 //此处增加判断相应等级是否已读条有东西，无则不计入保底
                 if(json.GetInt("requiredLevel") <= Convert.ToInt32(xpinfo["level"]))
-                    bestCar.nextCarname = prefixList[currentIndex + 1];
+                    bestCar.nextCarname = carNames[currentIndex + 1];
             }
         }
 
-        if ((currentIndex + 2) < prefixList.Count)
+        if ((currentIndex + 2) < carNames.Count)
         {
-            JsonObject json = carList[prefixList[currentIndex + 2]];
+            JsonObject json = carList[carNames[currentIndex + 2]];
             if (json != null && json.ContainsKey("requiredLevel"))
             {
                 Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
                 //此处增加判断相应等级是否已读条有东西，无则不计入保底
                 if (json.GetInt("requiredLevel") <= Convert.ToInt32(xpinfo["level"]))
-                    bestCar.bestCarName = prefixList[currentIndex + 2];
+                    bestCar.bestCarName = carNames[currentIndex + 2];
             }
         }
 
