@@ -179,14 +179,14 @@ public class MyAdManager : MonoBehaviour
     
     void Update()
     {
-        // The close event only sets callBackResult. The callback and OnCloseInterstitial run here
+        // The close event only sets interstitialClosed. The callback and OnCloseInterstitial run here
         // once, then both are cleared. The flag stays set until a callback exists, so a callback
         // assigned later fires on the next frame.
-        if (interstialCallBack != null && callBackResult)
+        if (interstitialCallBack != null && interstitialClosed)
         {
-            interstialCallBack();
-            interstialCallBack = null;
-            callBackResult = false;
+            interstitialCallBack();
+            interstitialCallBack = null;
+            interstitialClosed = false;
             if (OnCloseInterstitial != null)
             {
                 OnCloseInterstitial();
@@ -426,7 +426,7 @@ public class MyAdManager : MonoBehaviour
     public void ShowInterstitial(Action callBack, bool compulsive = false)
     {
         // Update hands the callback on once the ad has closed.
-        interstialCallBack = callBack ?? delegate { };
+        interstitialCallBack = callBack ?? delegate { };
         ShowNativeInterstitial();
     }
 
@@ -454,8 +454,8 @@ public class MyAdManager : MonoBehaviour
         if (!nativeInterstitialIsLoaded())
         {
             // Nothing to show: the caller goes on at once, and the next ad is requested.
-            interstialCallBack();
-            interstialCallBack = null;
+            interstitialCallBack();
+            interstitialCallBack = null;
             RequestNativeInterstitial();
             return;
         }
@@ -534,14 +534,14 @@ public class MyAdManager : MonoBehaviour
         
     }
 
-    System.Action interstialCallBack;
-    bool callBackResult = false;
+    System.Action interstitialCallBack;
+    bool interstitialClosed = false;
     
     public void OnIntersitialClose(object sender, EventArgs e)
     {
         // Only flags the close; Update delivers the callback on a later frame. A remote switch
         // decides whether the next ad is requested right away.
-        callBackResult = true;
+        interstitialClosed = true;
         bool requestInterAtLastShowEnd = CMPlaySDKUtils.Instance.isRequestInterstialAtLastShowEnd();
         Debug.Log(@"alex : 云端下发 是否在上一个插屏关闭的时候请求下一个插屏 " + requestInterAtLastShowEnd);
         if (requestInterAtLastShowEnd)
