@@ -107,7 +107,7 @@ public class InfocNativeUtil : MonoBehaviour
         RaceData["uptime"] = 0;
         RaceData["network"] = Instance.GetNetworkType();
         RaceData["player_id"] = string.Empty;
-        RaceData["player_name"] = string.Empty; ;
+        RaceData["player_name"] = string.Empty;
         RaceData["player_level"] = 0;
 
         RaceData["waiting_status"] = 0;

@@ -50,7 +50,7 @@ public class SignInActivity : BaseActivity
                 dayRewardList.Add(data);
             }
             currentDayIndex = jsonObject.GetInt("index");
-            canReward = jsonObject.GetInt("canReaward") == 1 ? true : false;
+            canReward = jsonObject.GetInt("canReaward") == 1;
             // When today is already claimed, the index steps back to the last claimed day. For
             // example, index 3 with canReaward 0 becomes 2.
             if (!canReward) currentDayIndex--;
