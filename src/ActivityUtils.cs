@@ -102,7 +102,7 @@ public class ActivityUtils
     /// <summary>
     /// 同步下来的活动
     /// </summary>
-    public static readonly string Key_Sunc_Activity = "Key_Sunc_Activity";
+    public static readonly string Key_Sync_Activity = "Key_Sunc_Activity";
 
     /// <summary>
     /// 缓存充值活动状态
@@ -345,7 +345,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
     /// </summary>
     private void ReadLocalCacheData()
     {
-        string cacheValue = SystemSafety.GetValue(ActivityUtils.Key_Sunc_Activity, string.Empty);
+        string cacheValue = SystemSafety.GetValue(ActivityUtils.Key_Sync_Activity, string.Empty);
         
         if (!string.IsNullOrEmpty(cacheValue))
         {
@@ -494,7 +494,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
         if (fromServer)
         {
             //缓存
-            SystemSafety.SetValue(ActivityUtils.Key_Sunc_Activity, _activityInfoCaches.ToString());    
+            SystemSafety.SetValue(ActivityUtils.Key_Sync_Activity, _activityInfoCaches.ToString());    
         }
     }
 
@@ -538,7 +538,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
         {
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"),ScriptLocalization.Get("REWARD_FAILURE" ));
             var footBallInfo = GetActivityInfoByType<FootBallWorldCupActivity>(ActivityType.FootBallWorldCup);
-            if (footBallInfo != null) footBallInfo.isRewardSate = false;
+            if (footBallInfo != null) footBallInfo.isRewarding = false;
 
             // Failure on the sign-in screen logs the current day as failed and returns to the main
             // menu.
@@ -638,7 +638,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
             {
                 // While a football reward is being granted, no popup is shown at all, including
                 // the pay one.
-                if (worldCupInfo.isRewardSate)
+                if (worldCupInfo.isRewarding)
                     return ActivityType.None;
 
                 // A football event that is unlocked and not finished always blocks the pay popup.
@@ -654,7 +654,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                         _isFirstActivityShow_FootBall = false;
                         SetCacheShowFootBallActivity();
                         
-                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, 1));
+                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                         return ActivityType.FootBallWorldCup;
                     }
@@ -663,7 +663,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                     {
                         _isFirstActivityShow_FootBall = false;
 
-                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, 1));
+                        Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetEntranceInfocDatas(worldCupInfo.id, InfocFootBallEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                         return ActivityType.FootBallWorldCup;
                     }
@@ -688,7 +688,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
 
                     SetCacheShowPayActivity();
 
-                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, 1));
+                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                     return ActivityType.Pay;
                 }
@@ -696,7 +696,7 @@ public class ActivityManager : SingletonMono<ActivityManager> {
                 {
                     _isFirstActivityShow_Pay = false;
 
-                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, 1));
+                    Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.PayActivity, InfocActivity.GetEntranceInfocDatas(payInfo.id, InfocPayEntranceFirstShow, InfocActivity.EntranceAction_Show));
 
                     return ActivityType.Pay;
                 }
@@ -889,7 +889,7 @@ public abstract class BaseActivity
     /// <summary>
     /// 领取状态
     /// </summary>
-    public bool isRewardSate = false;
+    public bool isRewarding = false;
 
 
     /// <summary>
@@ -968,7 +968,7 @@ public class FootBallWorldCupActivity : BaseActivity
     protected override void SetActivityCacheInfo() {
         isNeedCache = true;
         cacheKey = ActivityUtils.Key_Activity_FootBallWorldCup;
-        isRewardSate = false;
+        isRewarding = false;
     }
 
     public override void Parse(JsonObject jsonObject) {
@@ -995,7 +995,7 @@ public class FootBallWorldCupActivity : BaseActivity
         // The flag is set before the request so GetShowActivity returns None meanwhile. The
         // reward, a refused reply or a failed request clears it.
         if (success && IsCanDealPurchase(product)) {
-            isRewardSate = true;
+            isRewarding = true;
             SingletonMono<ActivityManager>.Instance.OnSendActivityRewardRequest(id);
         }
     }
@@ -1024,7 +1024,7 @@ public class FootBallWorldCupActivity : BaseActivity
 
             SingletonMono<ActivityManager>.Instance.OnSendActivityDatasRequest(id);
         } else {
-            isRewardSate = false;
+            isRewarding = false;
             Singleton<InfocManager>.Instance.InfocUpLoad(InfocType.FootBallWorldCup, InfocActivity.GetStatusInfocDatas(id, InfocRewardFailure));
             PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("PURCHASE_FAILED"));
         }
@@ -1038,7 +1038,7 @@ public class FootBallWorldCupActivity : BaseActivity
         Singleton<NetCacheDataManager>.Instance.unlockCarByName(ActivityUtils.FootBallWorldCup_CarName);
         var car = CarManager.Instance.FindCar(ActivityUtils.FootBallWorldCup_CarName);
 
-        // If the car isn't found after unlocking, nothing is granted, but isRewardSate is still
+        // If the car isn't found after unlocking, nothing is granted, but isRewarding is still
         // cleared below.
         if (null != car) {
             // The skin grants sit between readJson and writeJson with the same tag, so keep the
@@ -1066,7 +1066,7 @@ public class FootBallWorldCupActivity : BaseActivity
             CarManager.Instance.CheckForUnlock();
         }
 
-        isRewardSate = false;
+        isRewarding = false;
 
     }
 

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 public class InfocAdsVedio : Singleton<InfocAdsVedio>
 {
     public adsVedioOffPlace _saveForUpLoad_OffPlace;
-    public adsVedioOffSource _saveForUpLoad_OffStatus;
+    public adsVedioOffSource _saveForUpLoad_OffSource;
 
     private Dictionary<string, object> _AdsData = new Dictionary<string, object>();
     private string tableName = "skidstorm_ads_video";
@@ -22,35 +22,35 @@ public class InfocAdsVedio : Singleton<InfocAdsVedio>
     /// Holds the place and source of the last rewarded success until upLoadStatus or
     /// clearUpLoadStatus uses them.
     /// </summary>
-    public void setUpLoadStatus(adsVedioOffPlace a, adsVedioOffSource b) {
-        _saveForUpLoad_OffPlace = a;
-        _saveForUpLoad_OffStatus = b;
+    public void setUpLoadStatus(adsVedioOffPlace place, adsVedioOffSource source) {
+        _saveForUpLoad_OffPlace = place;
+        _saveForUpLoad_OffSource = source;
     }
 
     public void upLoadStatus() {
         // Offer_Source_Business also marks the cleared state, so a stored business-source success
         // is never reported here.
-        if(_saveForUpLoad_OffPlace == adsVedioOffPlace.Offer_None || _saveForUpLoad_OffStatus == adsVedioOffSource.Offer_Source_Business) {
+        if(_saveForUpLoad_OffPlace == adsVedioOffPlace.Offer_None || _saveForUpLoad_OffSource == adsVedioOffSource.Offer_Source_Business) {
             return;
         }
-        this.vedioAdsUpLoad(_saveForUpLoad_OffPlace, _saveForUpLoad_OffStatus, adsVedioOffStatus.Offer_Source_VedioSucc);
+        this.vedioAdsUpLoad(_saveForUpLoad_OffPlace, _saveForUpLoad_OffSource, adsVedioOffStatus.Offer_Source_VedioSucc);
     }
 
     public void clearUpLoadStatus() {
         _saveForUpLoad_OffPlace = adsVedioOffPlace.Offer_None;
-        _saveForUpLoad_OffStatus = adsVedioOffSource.Offer_Source_Business;
+        _saveForUpLoad_OffSource = adsVedioOffSource.Offer_Source_Business;
     }
 
     private void setDefaultData()
     {
         _AdsData["uptime"] = 0;
-        _AdsData["network"] = (int)0;
+        _AdsData["network"] = 0;
         _AdsData["entrance"] = 0;
-        _AdsData["entrance_action"] = (int)0;
+        _AdsData["entrance_action"] = 0;
         _AdsData["waiting_status"] = 0;
-        _AdsData["offer_place"] = (int)0;
-        _AdsData["offer_source"] = (int)0;
-        _AdsData["offer_status"] = (int)0;
+        _AdsData["offer_place"] = 0;
+        _AdsData["offer_source"] = 0;
+        _AdsData["offer_status"] = 0;
     }
 
     private void setBasicData() {

@@ -91,11 +91,6 @@ public class InfocNativeUtil : MonoBehaviour
 		infoc_unity = new AndroidJavaClass("com.cmplay.kinfoc.report.UnityInfocUtil");
 		infoc_utils = new AndroidJavaClass("com.cmplay.kinfoc.report.NetUtil");
 		infoc_common = new AndroidJavaClass("com.cmplay.kinfoc.report.KInfocCommon");
-		string channel	 = "gp";
-		string prefix	 = "gp";
-		string formatPath = "infoc/kfmt.dat";
-		string url 		  = "http://stats.example/c/";
-        int space_time = 180; //in sec
         Event("onResume");
       }
 
@@ -112,7 +107,7 @@ public class InfocNativeUtil : MonoBehaviour
         RaceData["uptime"] = 0;
         RaceData["network"] = Instance.GetNetworkType();
         RaceData["player_id"] = string.Empty;
-        RaceData["player_name"] = string.Empty; ;
+        RaceData["player_name"] = string.Empty;
         RaceData["player_level"] = 0;
 
         RaceData["waiting_status"] = 0;
@@ -195,7 +190,7 @@ public class InfocNativeUtil : MonoBehaviour
 
           //result_star: star performance (10000 = default)
 		  if (GameManager.currentCupTrack != null){
-			    int passNumber = (int)CloudPlayerPrefs.Instance.GetInt("career_play_num_" + GameManager.currentCupTrack.GetTrackID(), 0);
+			    int passNumber = CloudPlayerPrefs.Instance.GetInt("career_play_num_" + GameManager.currentCupTrack.GetTrackID(), 0);
                 if(GameManager.Instance._bIsFirstPassCareer)
 			        RaceData["first_pass"]  = 1;
 				else
@@ -206,7 +201,7 @@ public class InfocNativeUtil : MonoBehaviour
 
 				//map index
 				int trackIndex = CareerMenuController.careerTrack != null ? CareerMenuController.careerTrack.GetIndexID() : 0;
-				RaceData["map_index"] 		= (int)trackIndex;
+				RaceData["map_index"] 		= trackIndex;
 			}
 			else{
 				RaceData["map_index"] 		= 0;

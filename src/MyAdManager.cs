@@ -157,7 +157,7 @@ public class MyAdManager : MonoBehaviour
             // comes sooner. With both times at 120 and a roll of 50, offers can appear once more
             // than 70 further seconds pass.
             lastOfferShown = Time.realtimeSinceStartup - UnityEngine.Random.Range(0, offerMinimumTime);
-            offerCounter = (int)CloudPlayerPrefs.Instance.GetInt("offerCounter", 0);
+            offerCounter = CloudPlayerPrefs.Instance.GetInt("offerCounter", 0);
             Debug.Log("ad settings loaded");
         }
 
@@ -179,14 +179,14 @@ public class MyAdManager : MonoBehaviour
     
     void Update()
     {
-        // The close event only sets callBackResult. The callback and OnCloseInterstitial run here
+        // The close event only sets interstitialClosed. The callback and OnCloseInterstitial run here
         // once, then both are cleared. The flag stays set until a callback exists, so a callback
         // assigned later fires on the next frame.
-        if (interstialCallBack != null && callBackResult)
+        if (interstitialCallBack != null && interstitialClosed)
         {
-            interstialCallBack();
-            interstialCallBack = null;
-            callBackResult = false;
+            interstitialCallBack();
+            interstitialCallBack = null;
+            interstitialClosed = false;
             if (OnCloseInterstitial != null)
             {
                 OnCloseInterstitial();
@@ -320,7 +320,7 @@ public class MyAdManager : MonoBehaviour
         PopupController.Instance.ShowPlainText(I2.Loc.ScriptLocalization.Get(localizationID + "_TITLE"), I2.Loc.ScriptLocalization.Get(localizationID + "_DESCRIPTION"));
     }
 
-    public bool isShowBounsChest()
+    public bool isShowBonusChest()
     {
         List<TrackDef>  allTracks = LevelManager.Instance.careerCup.tracks;
         
@@ -353,9 +353,7 @@ public class MyAdManager : MonoBehaviour
                 return true;
             }
             
-            bool isChannelShow = false;
-            
-            isChannelShow = IronSourceHelper.Instance.IsVideoAvailable();
+            bool isChannelShow = IronSourceHelper.Instance.IsVideoAvailable();
             if (!isChannelShow)
             {
                 isChannelShow = SingletonMono<PromotionUtil>.Instance.canShowRewardedVideo(1, false);
@@ -391,7 +389,7 @@ public class MyAdManager : MonoBehaviour
             return false;
         }
         // 与宝箱冲突， 宝箱优先
-        if (isShowBounsChest())
+        if (isShowBonusChest())
         {
             return false;
         }
@@ -428,7 +426,7 @@ public class MyAdManager : MonoBehaviour
     public void ShowInterstitial(Action callBack, bool compulsive = false)
     {
         // Update hands the callback on once the ad has closed.
-        interstialCallBack = callBack ?? delegate { };
+        interstitialCallBack = callBack ?? delegate { };
         ShowNativeInterstitial();
     }
 
@@ -446,8 +444,7 @@ public class MyAdManager : MonoBehaviour
         }
         if (interstitial != null)
         {
-            bool value = interstitial.IsLoaded();
-            return value;
+            return interstitial.IsLoaded();
         }
         return true;
     }
@@ -457,8 +454,8 @@ public class MyAdManager : MonoBehaviour
         if (!nativeInterstitialIsLoaded())
         {
             // Nothing to show: the caller goes on at once, and the next ad is requested.
-            interstialCallBack();
-            interstialCallBack = null;
+            interstitialCallBack();
+            interstitialCallBack = null;
             RequestNativeInterstitial();
             return;
         }
@@ -473,10 +470,9 @@ public class MyAdManager : MonoBehaviour
 
     void initInterstitial()
     {
-        string adUnitId = string.Empty;
         // PlayerPrefs.GetString returns an empty string for a missing key, so the fallback unit ID
         // applies then.
-        adUnitId = PlayerPrefs.GetString("saveAdId");
+        string adUnitId = PlayerPrefs.GetString("saveAdId");
         if (adUnitId == string.Empty || adUnitId == null)
         {
             adUnitId = "ca-app-pub-0000000000000000/0000000000";
@@ -506,10 +502,9 @@ public class MyAdManager : MonoBehaviour
 
         if (interstitial != null && !interstitial.IsLoaded())
         {
-            bool canSetConsent = true;
             // Outside GDPR-enforced countries consent is assumed. Inside them, without agreement,
             // the request carries npa=1 to ask for non-personalized ads.
-            canSetConsent = CMPGDPRUtilsHelp.checkIsGDPREnforcedCountry() ? CMPGDPRUtilsHelp.checkIfGDPRAgreedAdStayInformed() : true;
+            bool canSetConsent = CMPGDPRUtilsHelp.checkIsGDPREnforcedCountry() ? CMPGDPRUtilsHelp.checkIfGDPRAgreedAdStayInformed() : true;
             Debug.Log("ADManager   canSetConsent:" + canSetConsent);
             AdRequest request;
             if (canSetConsent)
@@ -539,14 +534,14 @@ public class MyAdManager : MonoBehaviour
         
     }
 
-    System.Action interstialCallBack;
-    bool callBackResult = false;
+    System.Action interstitialCallBack;
+    bool interstitialClosed = false;
     
     public void OnIntersitialClose(object sender, EventArgs e)
     {
         // Only flags the close; Update delivers the callback on a later frame. A remote switch
         // decides whether the next ad is requested right away.
-        callBackResult = true;
+        interstitialClosed = true;
         bool requestInterAtLastShowEnd = CMPlaySDKUtils.Instance.isRequestInterstialAtLastShowEnd();
         Debug.Log(@"alex : 云端下发 是否在上一个插屏关闭的时候请求下一个插屏 " + requestInterAtLastShowEnd);
         if (requestInterAtLastShowEnd)

@@ -9,8 +9,6 @@ using static Backend;
 /// </summary>
 public class NetCheckCommand : Singleton<NetCheckCommand>
 {
-	private static Dictionary<string, int> bhk;
-
 	/// <summary>
 	/// Maps a route fragment to the "action" values handled locally for it. A null list means the
 	/// route is handled locally only when the request carries no "action".
@@ -188,7 +186,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                         bGetReward = true;
                         Singleton<NetOparateChestCommand>.Instance.giveChest(0, true, "dailychallenge", false);
                         
-                        if(Singleton<NetOparatePurchaseCommand>.Instance.giveXP((int)CloudPlayerPrefs.SharedInstance.GetInt("dailyChallengeExp", 100)))
+                        if(Singleton<NetOparatePurchaseCommand>.Instance.giveXP(CloudPlayerPrefs.SharedInstance.GetInt("dailyChallengeExp", 100)))
                         {
                             Singleton<NetOparateChestCommand>.Instance.giveChest(0, true, "levelUp", false);
                         }
@@ -238,56 +236,56 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 // An unknown type finds no "_price" key and costs 0, so it always counts as
                 // affordable. If no branch below matches, nothing changes, but a reply is still
                 // sent.
-                int iConversionPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                int iConversionPrice = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
                 bool bCanAffordConversion = Singleton<NetCacheDataManager>.Instance.getDiamond() >= iConversionPrice;
 
                 // Contains, not equality: any type whose name includes "coinConversion" takes this
                 // branch.
                 if (bCanAffordConversion && szType.Contains("coinConversion"))
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
 
                     // Example: price 10, reward 1000, diamonds 25 gives 15 diamonds and 1000 more
                     // coins.
-                    Singleton<NetCacheDataManager>.Instance.setCoins(Singleton<NetCacheDataManager>.Instance.getCoins() + szReward);
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
+                    Singleton<NetCacheDataManager>.Instance.setCoins(Singleton<NetCacheDataManager>.Instance.getCoins() + reward);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
 
                     serverMessage message = new serverMessage();
-                    message.addMessage("coins", szReward, "conversion");
+                    message.addMessage("coins", reward, "conversion");
                     mdEconomy.messages.Add(message);
 
                     //coinConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(1, szReward, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_REWARD));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(1, reward, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_REWARD));
                 }
                 else if (bCanAffordConversion && szType == "keyConversion")
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
-                    int szOldValue = mdEconomy.chestBoostHandler.extraValue;
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
+                    int oldExtraValue = mdEconomy.chestBoostHandler.extraValue;
                     // Adds to the existing extra value, so repeated key conversions stack.
-                    mdEconomy.chestBoostHandler.extraValue = szOldValue + szReward;
+                    mdEconomy.chestBoostHandler.extraValue = oldExtraValue + reward;
 
                     //keyConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
                 }
                 else if (bCanAffordConversion && szType == "keyConversionTimed")
                 {
-                    int szPrice = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
+                    int price = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_price", 0);
 
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt(szType + "_reward", 0);
                     
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - szPrice);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() - price);
                     // Replaces the value with the configured reward rather than adding to it.
-                    mdEconomy.chestBoostHandler.setInfiniteValue(szReward);
+                    mdEconomy.chestBoostHandler.setInfiniteValue(reward);
 
                     //keyConversion event monitor
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szPrice, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, price, string.Empty, 0, szType, (int)InfocEconomyAction.TRANSACTION_CURRENCY));
                 }
                 SimpleJson.JsonObject root = new SimpleJson.JsonObject();
                 SimpleJson.JsonObject economyJson = Singleton<NetCacheDataManager>.Instance.getEconomyJsonObject();
@@ -310,19 +308,19 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                     Singleton<NetCacheDataManager>.Instance.readJson("freeDiamonds");
                 }
                 string szFreeDiamondsType = param.GetString("type");
-                economy szFdEconomy = Singleton<NetCacheDataManager>.Instance.getEconomy();
-                if(szFdEconomy.freeDiamondsHandler.tryUse(1))
+                economy freeDiamondsEconomy = Singleton<NetCacheDataManager>.Instance.getEconomy();
+                if(freeDiamondsEconomy.freeDiamondsHandler.tryUse(1))
                 {
                     // Defaults to 15 diamonds when no "videoReward" value is configured.
-                    int szReward = (int)CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
+                    int reward = CloudPlayerPrefs.SharedInstance.GetInt("videoReward", 15);
 
-                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() + szReward);
+                    Singleton<NetCacheDataManager>.Instance.setDiamond(Singleton<NetCacheDataManager>.Instance.getDiamond() + reward);
 
                     serverMessage message = new serverMessage();
-                    message.addMessage("diamonds", szReward, "video");
-                    szFdEconomy.messages.Add(message);
+                    message.addMessage("diamonds", reward, "video");
+                    freeDiamondsEconomy.messages.Add(message);
 
-                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, szReward, string.Empty, 0, szFreeDiamondsType, (int)InfocEconomyAction.VIDEO_REWARD));
+                    InfocManager.Instance.InfocUpLoad(InfocType.Economy, InfocEconomy.GetEconomyInfocDatas(2, reward, string.Empty, 0, szFreeDiamondsType, (int)InfocEconomyAction.VIDEO_REWARD));
                 }
 
                 root = new JsonObject();
@@ -333,7 +331,7 @@ public class NetCheckCommand : Singleton<NetCheckCommand>
                 rootData.Add("status", "ok");
 
                 callback(new JsonResponse(rootData, command));
-                szFdEconomy.messages.Clear();
+                freeDiamondsEconomy.messages.Clear();
                 Singleton<NetCacheDataManager>.Instance.writeJson(false, "freeDiamonds");
 
                 break;

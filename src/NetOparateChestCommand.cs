@@ -103,7 +103,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
         // Refreshes duplicate flags and coin values now that new chests may hold parts.
-        chechDuplicatesPart();
+        checkDuplicatesPart();
         Singleton<NetCacheDataManager>.Instance.writeJson(false, "getUpdateRankQuery");
     }
 
@@ -230,7 +230,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         callback(new JsonResponse(obj2, command, 200));
 
         // clean up extra chests
-        for (int j = eco.chests.Count, taixile = 0; taixile < j; ++taixile)
+        for (int j = eco.chests.Count, pass = 0; pass < j; ++pass)
         {
             // Each removal rewinds the outer counter, so the loop ends only after enough passes
             // find no claimed chest, and every claimed chest is removed. Chest ids are list
@@ -240,7 +240,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                 if(eco.chests[i].claimed)
                 {
                     eco.chests.RemoveAt(i);
-                    taixile--;
+                    pass--;
                     j = eco.chests.Count;
                     break;
                 }
@@ -294,7 +294,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             // and it pays sellChestReward times 0.5 to 1.5 in coins, e.g. 100 * (0.5 + 0.3) = 80.
             if (!chestInfo2.isUpgraded)
             {
-                int sellChestReward = (int)CloudPlayerPrefs.SharedInstance.GetInt("sellChestReward", 100);
+                int sellChestReward = CloudPlayerPrefs.SharedInstance.GetInt("sellChestReward", 100);
                 float rewardBetween50And100 = UnityEngine.Random.Range(0f, 1f);
                 chestInfo2.coins = (int)Math.Floor(sellChestReward * (0.5 + rewardBetween50And100));
 
@@ -333,7 +333,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
             // Refreshed before granting, so duplicate flags and coin values reflect ownership
             // before this chest's parts are marked owned.
-            chechDuplicatesPart();
+            checkDuplicatesPart();
 
             // give out part and coins
             for (int i = 0; i < chestInfo2.chests.Count; i++)
@@ -552,10 +552,6 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                     if (obj.ContainsKey("skins"))
                     {
                     }
-
-
-                    JsonObject ct_json = new JsonObject();
-                    ct_json.Add("sack", ct);
                 }
                 else
                 {
@@ -604,7 +600,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // Experience is given only for the first rating on a track.
         if (previous_rating <= 0)
         {
-            int xp = (int)CloudPlayerPrefs.SharedInstance.GetInt("careerExperience", 0);
+            int xp = CloudPlayerPrefs.SharedInstance.GetInt("careerExperience", 0);
             bool LeveledUp = Singleton<NetOparatePurchaseCommand>.Instance.giveXP(xp, false);
             if (LeveledUp)
             {
@@ -655,14 +651,14 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         if (placement < 0 || placement > 3)
             return;
         randomizeChest(placement, isUpgraded, source, guaranteedPart);
-        chechDuplicatesPart();
+        checkDuplicatesPart();
     }
 
     /// <summary>
     /// Recomputes duplicate flags and coin values for every held chest from current ownership.
     /// Every part's car must exist in "cars".
     /// </summary>
-    public void chechDuplicatesPart()
+    public void checkDuplicatesPart()
     {
         economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
         for (int i = 0; i < eco.chests.Count; i++)
@@ -771,10 +767,10 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // goldMin of 100 with a best of 300 gives 200. With fewer than two league limits t is 0.
         float t_rank = leagueLimits.Count > 1 ? (float)rankProgress / ((float)leagueLimits.Count - 1) : 0f;
 
-        int goldMin = (int)Mathf.Lerp((float)chestType.GetInt("goldMin"), (float)bestChestType.GetInt("goldMin"), t_rank);
-        int goldMax = (int)Mathf.Lerp((float)chestType.GetInt("goldMax"), (float)bestChestType.GetInt("goldMax"), t_rank);
-        int premiumMin = (int)Mathf.Lerp((float)chestType.GetInt("premiumMin"), (float)bestChestType.GetInt("premiumMin"), t_rank);
-        int premiumMax = (int)Mathf.Lerp((float)chestType.GetInt("premiumMax"), (float)bestChestType.GetInt("premiumMax"), t_rank);
+        int goldMin = (int)Mathf.Lerp(chestType.GetInt("goldMin"), bestChestType.GetInt("goldMin"), t_rank);
+        int goldMax = (int)Mathf.Lerp(chestType.GetInt("goldMax"), bestChestType.GetInt("goldMax"), t_rank);
+        int premiumMin = (int)Mathf.Lerp(chestType.GetInt("premiumMin"), bestChestType.GetInt("premiumMin"), t_rank);
+        int premiumMax = (int)Mathf.Lerp(chestType.GetInt("premiumMax"), bestChestType.GetInt("premiumMax"), t_rank);
 
         // The int overload excludes the upper bound, so +1 makes goldMax reachable and coins lie
         // in goldMin..goldMax.
@@ -815,13 +811,13 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                     break;
                 }
             }
-            chestpart choicechestpartx = new chestpart();
-            choicechestpartx.partscar = "Lancia";
-            choicechestpartx.partindex = lanciaPartIndex;
-            choicechestpartx.partsisDuplicate = false;
-            choicechestpartx.partscoins = 0;
-            choicechestpartx.partscarUnlocked = false;
-            result.chests.Add(choicechestpartx);
+            chestpart lanciaPart = new chestpart();
+            lanciaPart.partscar = "Lancia";
+            lanciaPart.partindex = lanciaPartIndex;
+            lanciaPart.partsisDuplicate = false;
+            lanciaPart.partscoins = 0;
+            lanciaPart.partscarUnlocked = false;
+            result.chests.Add(lanciaPart);
         }
         // chestchance here!
         else if (source != "bounstemp" && (guaranteedPart || checkChestChance(index)))
@@ -877,16 +873,16 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
 
-        BestCar bestCarList = getBestCar(carList);
-        string targetName = bestCarList.curCarName;
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname))
+        BestCar bestCar = getBestCar(carList);
+        string targetName = bestCar.curCarName;
+        if (!string.IsNullOrEmpty(bestCar.nextCarname))
         {
             
-            targetName = bestCarList.nextCarname;
+            targetName = bestCar.nextCarname;
         }
-        if (!string.IsNullOrEmpty(bestCarList.bestCarName))
+        if (!string.IsNullOrEmpty(bestCar.bestCarName))
         {
-            targetName = bestCarList.bestCarName;
+            targetName = bestCar.bestCarName;
         }
         // Config order matters, since cars after the target are cut off.
         foreach (KeyValuePair<string, object> kv in cars)
@@ -907,9 +903,9 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         // Pity timer: when the counter plus this roll reaches the next car's "pitytimer", the
         // counter resets and only that car's first missing part is offered. If the car already has
         // all five parts, nothing is offered.
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname))
+        if (!string.IsNullOrEmpty(bestCar.nextCarname))
         {
-            JsonObject tempObj = carList[bestCarList.nextCarname];
+            JsonObject tempObj = carList[bestCar.nextCarname];
             Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
             
             //此处增加判断相应等级是否已读条有东西，无则不计入保底
@@ -921,7 +917,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                 bNext = true;
                 if (tempPityTimer >= tempObj.GetInt("pitytimer"))
                 {
-                    carinfo tempCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(bestCarList.nextCarname);
+                    carinfo tempCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(bestCar.nextCarname);
                     eco.currentPityTimer = 0;
                     hasPityTimerPart = true;
                     for (int j = 0; j < 5; j++)
@@ -930,7 +926,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
                         {
                             bNext = false;
                             chestpart tempPart = new chestpart();
-                            tempPart.partscar = bestCarList.nextCarname;
+                            tempPart.partscar = bestCar.nextCarname;
                             tempPart.partindex = j;
                             tempPart.partsisDuplicate = false;
                             tempPart.partscoins = 0;
@@ -993,12 +989,9 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
         }
         chestpart p = result[UnityEngine.Random.Range(0, result.Count)];
 
-        JsonObject obj = new JsonObject();
-        obj.Add("!", p);
-
         // A new part of the next or best car resets the pity counter. A duplicate of it is marked
         // so that claiming raises the counter, and parts of other cars leave it alone.
-        if (!string.IsNullOrEmpty(bestCarList.nextCarname) && p.partscar == bestCarList.nextCarname)
+        if (!string.IsNullOrEmpty(bestCar.nextCarname) && p.partscar == bestCar.nextCarname)
         {
             economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
             carinfo hasPartCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(p.partscar);
@@ -1012,7 +1005,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             }
         }
 
-        if (!string.IsNullOrEmpty(bestCarList.bestCarName) && p.partscar == bestCarList.bestCarName)
+        if (!string.IsNullOrEmpty(bestCar.bestCarName) && p.partscar == bestCar.bestCarName)
         {
             economy eco = Singleton<NetCacheDataManager>.Instance.getEconomy();
             carinfo hasPartCarInfo = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(p.partscar);
@@ -1038,17 +1031,17 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
     {
         BestCar bestCar = new BestCar();
 
-        List<string> prefixList = new List<string>();
+        List<string> carNames = new List<string>();
         foreach (KeyValuePair<string, JsonObject> kv in carList)
         {
-            prefixList.Add(kv.Key);
+            carNames.Add(kv.Key);
         }
 
         int currentIndex = -1;
 
-        for (int i = 0; i < prefixList.Count; i++)
+        for (int i = 0; i < carNames.Count; i++)
         {
-            carinfo car = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(prefixList[i]);
+            carinfo car = Singleton<NetCacheDataManager>.Instance.getCarInfoByName(carNames[i]);
 
             if (car.name != string.Empty && car.isUnlocked())
             {
@@ -1065,29 +1058,29 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
             return bestCar;
         }
 
-        bestCar.curCarName = prefixList[currentIndex];
+        bestCar.curCarName = carNames[currentIndex];
 
-        if ((currentIndex + 1) < prefixList.Count)
+        if ((currentIndex + 1) < carNames.Count)
         {
-            JsonObject json = carList[prefixList[currentIndex + 1]];
+            JsonObject json = carList[carNames[currentIndex + 1]];
             if (json != null && json.ContainsKey("requiredLevel") )
             {
                 Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
                 //此处增加判断相应等级是否已读条有东西，无则不计入保底
                 if(json.GetInt("requiredLevel") <= Convert.ToInt32(xpinfo["level"]))
-                    bestCar.nextCarname = prefixList[currentIndex + 1];
+                    bestCar.nextCarname = carNames[currentIndex + 1];
             }
         }
 
-        if ((currentIndex + 2) < prefixList.Count)
+        if ((currentIndex + 2) < carNames.Count)
         {
-            JsonObject json = carList[prefixList[currentIndex + 2]];
+            JsonObject json = carList[carNames[currentIndex + 2]];
             if (json != null && json.ContainsKey("requiredLevel"))
             {
                 Dictionary<string, object> xpinfo = Singleton<NetCacheDataManager>.Instance.getXPInfo();
                 //此处增加判断相应等级是否已读条有东西，无则不计入保底
                 if (json.GetInt("requiredLevel") <= Convert.ToInt32(xpinfo["level"]))
-                    bestCar.bestCarName = prefixList[currentIndex + 2];
+                    bestCar.bestCarName = carNames[currentIndex + 2];
             }
         }
 
@@ -1131,7 +1124,7 @@ public class NetOparateChestCommand : Singleton<NetOparateChestCommand>
 
         // index / 32 is already integer division, so roll 40 with two ints reads bit 8 of the
         // second int.
-        int listIndex = (int)(Math.Floor((double)(index / 32)) % ints.Count);
+        int listIndex = index / 32 % ints.Count;
         int bitmapIndex = (index % 32);
 
         int list = ints[listIndex];
